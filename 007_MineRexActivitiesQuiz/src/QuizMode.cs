@@ -1,0 +1,8 @@
+namespace MineRex.Activities.Quiz
+{
+    public enum QuizMode
+    {
+        Auto = 0,
+        Host = 1,
+    }
+}
