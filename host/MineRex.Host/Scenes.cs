@@ -84,10 +84,13 @@ namespace MineRex.Host
 
         static void MainMenu()
         {
+            Menu();
         }
 
-        /// <summary>The world: chat, the players' spawning, the world's systems and the activities,
-        /// each part built in its own file.</summary>
+        static partial void Menu();
+
+        /// <summary>The world: chat, the players' spawning, the world's systems, the activities, the
+        /// car, the venues and the in-world windows, each part built in its own file.</summary>
         static void WorldNew()
         {
             var chat = new GameObject("TextChat");
@@ -96,11 +99,27 @@ namespace MineRex.Host
             Players();
             WorldSystems();
             Activities();
+            Vehicles();
+            Venues();
+            Sites();
+            Naadym();
+            Quiz();
+            Rayon();
+            Shamans();
+            WorldUi();
         }
 
         static partial void Players();
         static partial void WorldSystems();
         static partial void Activities();
+        static partial void Vehicles();
+        static partial void Venues();
+        static partial void Sites();
+        static partial void Naadym();
+        static partial void Quiz();
+        static partial void Rayon();
+        static partial void Shamans();
+        static partial void WorldUi();
 
         /// <summary>Sets a serialized field as the inspector does.</summary>
         static void Serialize(object target, string field, object value)

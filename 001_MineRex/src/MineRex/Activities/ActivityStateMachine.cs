@@ -26,6 +26,7 @@ namespace MineRex.Activities
         TimeUp,
         AllPlayersLeft,
         Cancelled,
+        Error,
     }
 
     /// <summary>
