@@ -103,7 +103,7 @@ namespace MineRex.Activities.Naadym
             if (_finishAt < 0f && AllShot())
                 _finishAt = _elapsed + FinishDelay;
             if (_finishAt >= 0f && _elapsed >= _finishAt)
-                _context.Finish(ActivityStopReason.Completed);
+                _context.Finish(ActivityStopReason.Finished);
         }
 
         public void ServerParticipantLeft(int clientId)

@@ -139,7 +139,7 @@ namespace MineRex.Activities.Naadym
         private void Build()
         {
             UiCanvas canvas = UiCanvas.GetOrCreate();
-            RectTransform overlay = canvas.Layer(UiLayer.Overlay);
+            RectTransform overlay = canvas.Layer(UiLayer.Hud);
 
             _panel = UiBuilder.Panel(overlay, "Archery");
             _panel.GetComponent<Image>().sprite = UiSkin.HelpBox;

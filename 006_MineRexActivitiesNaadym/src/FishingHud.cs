@@ -169,7 +169,7 @@ namespace MineRex.Activities.Naadym
         {
             UiCanvas ui = UiCanvas.GetOrCreate();
 
-            _panel = UiBuilder.Column(ui.Layer(UiLayer.Menu), "FishingPanel", 8f);
+            _panel = UiBuilder.Column(ui.Layer(UiLayer.Windows), "FishingPanel", 8f);
             UiBuilder.AnchorBottomCenter(_panel, PanelWidth, BottomOffset);
             _panel.gameObject.AddComponent<ContentSizeFitter>().verticalFit = ContentSizeFitter.FitMode.PreferredSize;
             _panel.GetComponent<VerticalLayoutGroup>().childAlignment = TextAnchor.LowerCenter;

@@ -248,7 +248,7 @@ namespace MineRex.Activities.Naadym
 
             _field = new GameObject("KhoomeiField",
                 typeof(RectTransform), typeof(Image)).GetComponent<RectTransform>();
-            _field.SetParent(canvas.Layer(UiLayer.Scene), false);
+            _field.SetParent(canvas.Layer(UiLayer.Hud), false);
             _field.anchorMin = _field.anchorMax = new Vector2(0.5f, 0f);
             _field.pivot = new Vector2(0.5f, 0f);
             _field.sizeDelta = new Vector2(width, height);

@@ -73,7 +73,7 @@ namespace MineRex.Activities.Naadym
             _bracket = new KhureshBracket(context.Participants, Random.Range(1, int.MaxValue));
             _match.Value = 0;
             _lastWinner.Value = -1;
-            if (!NextMatch()) { context.Finish(ActivityStopReason.Completed); }
+            if (!NextMatch()) { context.Finish(ActivityStopReason.Finished); }
         }
 
         /// <summary>
@@ -203,7 +203,7 @@ namespace MineRex.Activities.Naadym
                 _context.Scores.Set(_bracket.Champion, _bracket.WinsOf(_bracket.Champion) + 1);
                 Debug.Log($"[Activity] {Id}: чемпион — #{_bracket.Champion}.");
             }
-            _context.Finish(ActivityStopReason.Completed);
+            _context.Finish(ActivityStopReason.Finished);
         }
 
         private void SetStage(byte stage, float seconds)

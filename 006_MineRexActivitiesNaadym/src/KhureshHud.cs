@@ -78,7 +78,7 @@ namespace MineRex.Activities.Naadym
             if (_hint == null)
             {
                 var canvas = UiCanvas.GetOrCreate();
-                _hint = UiBuilder.Hint(canvas.Layer(UiLayer.Info), "KhureshHint", Width);
+                _hint = UiBuilder.Hint(canvas.Layer(UiLayer.Hud), "KhureshHint", Width);
                 _hint.Center();
                 _hint.SetStyle(26f, true);
                 canvas.Corner(UiCorner.BottomCenter).Add((RectTransform)_hint.transform, HintOrder);

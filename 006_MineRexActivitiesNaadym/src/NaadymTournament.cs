@@ -64,7 +64,7 @@ namespace MineRex.Activities.Naadym
                 var state = runner.State;
                 // A station must have been seen Running on an earlier frame. A station that starts
                 // already Finished, or skips Running, is never counted.
-                if (state == ActivityState.Finished && _seen[i] == ActivityState.Running)
+                if (state == ActivityState.Results && _seen[i] == ActivityState.Running)
                 {
                     _standings.Add(runner.Ranking);
                     Publish();

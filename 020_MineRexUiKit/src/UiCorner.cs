@@ -9,6 +9,7 @@ namespace MineRex.UiKit
         TopRight,
         BottomLeft,
         BottomRight,
-        TopCenter
+        TopCenter,
+        BottomCenter
     }
 }

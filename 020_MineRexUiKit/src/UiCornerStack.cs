@@ -23,12 +23,13 @@ namespace MineRex.UiKit
 
         internal static UiCornerStack Create(RectTransform parent, UiCorner corner)
         {
-            // TopCenter is neither left nor right, so its horizontal anchor is taken as 0.5 before
+            // TopCenter and BottomCenter are neither left nor right, so their horizontal anchor is 0.5 before
             // the right check.
             bool right = corner == UiCorner.TopRight || corner == UiCorner.BottomRight;
             bool topCenter = corner == UiCorner.TopCenter;
+            bool bottomCenter = corner == UiCorner.BottomCenter;
             bool top = corner == UiCorner.TopLeft || corner == UiCorner.TopRight || topCenter;
-            Vector2 anchor = new(topCenter ? 0.5f : right ? 1f : 0f, top ? 1f : 0f);
+            Vector2 anchor = new(topCenter || bottomCenter ? 0.5f : right ? 1f : 0f, top ? 1f : 0f);
 
             RectTransform rect = new GameObject(corner.ToString(), typeof(RectTransform)).GetComponent<RectTransform>();
             rect.SetParent(parent, false);
@@ -40,7 +41,7 @@ namespace MineRex.UiKit
             VerticalLayoutGroup group = rect.gameObject.AddComponent<VerticalLayoutGroup>();
             group.padding = new RectOffset(UiCornerStack.Margin, UiCornerStack.Margin, UiCornerStack.Margin, UiCornerStack.Margin);
             group.spacing = UiCornerStack.Spacing;
-            group.childAlignment = topCenter ? TextAnchor.UpperCenter
+            group.childAlignment = topCenter ? TextAnchor.UpperCenter : bottomCenter ? TextAnchor.LowerCenter
                 : top ? (right ? TextAnchor.UpperRight : TextAnchor.UpperLeft)
                 : (right ? TextAnchor.LowerRight : TextAnchor.LowerLeft);
             group.childControlWidth = true;
