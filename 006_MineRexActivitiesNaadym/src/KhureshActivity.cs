@@ -117,6 +117,7 @@ namespace MineRex.Activities.Naadym
                 // The fighter ids are read after Remove, which leaves the synced ids untouched, so
                 // the opponent is still found.
                 _lastWinner.Value = clientId == _fighterA.Value ? _fighterB.Value : _fighterA.Value;
+                _context.Scores.Set(_lastWinner.Value, _bracket.WinsOf(_lastWinner.Value));
                 SetStage(StagePause, _config.PauseSeconds);
             }
         }

@@ -14,8 +14,7 @@ namespace MineRex.Host
         /// <summary>
         /// The Naadym festival field on its own ground: the Khuresh ring, the archery range and the
         /// Khoomei stage, each a station with its runner, sign-up zone, ready button, board and HUD;
-        /// the tournament board over the three; the fishing pier and ice hole with their service
-        /// and HUD; and the season stone.
+        /// the tournament board over the three; and fishing with the season stone.
         /// </summary>
         static partial void Naadym()
         {
@@ -62,7 +61,6 @@ namespace MineRex.Host
             Serialize(tournament.GetComponent<NaadymTournament>(), "_board", tournament.AddComponent<TextMeshPro>());
 
             Fishing(field);
-            Button<SeasonStone>("SeasonStone", field, new Vector3(-12f, 0.5f, 15f));
         }
 
         /// <summary>
@@ -102,7 +100,8 @@ namespace MineRex.Host
 
         /// <summary>
         /// Fishing by the pond: the pier for summer and the ice hole for winter, the service that
-        /// runs the casts on a scene NetworkObject, a spot to press at each and the fishing HUD.
+        /// runs the casts on a scene NetworkObject, a spot to press at each, the fishing HUD and,
+        /// between the two, the season stone that turns summer to winter and back.
         /// </summary>
         static void Fishing(Transform field)
         {
@@ -116,6 +115,7 @@ namespace MineRex.Host
             for (int i = 0; i < spots.Length; i++)
                 Button<FishingSpotButton>("FishingSpot" + i, spots[i], new Vector3(0f, 0.5f, 1f)).Configure(service, i);
             new GameObject("FishingHud").AddComponent<FishingHud>().Configure(service);
+            Button<SeasonStone>("SeasonStone", go.transform, new Vector3(-0.5f, 0.5f, -0.5f));
         }
     }
 }

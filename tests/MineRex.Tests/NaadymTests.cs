@@ -226,5 +226,278 @@ namespace MineRex.Tests
             Assert.False(hud.GetComponent<AudioSource>().isPlaying);
             Assert.Empty(Errors);
         }
+
+        [Fact]
+        public void AFishBitesIsHookedAndReeledInAndItsKindAndWeightAreToldInChat()
+        {
+            NetworkPlayer host = HostWithPlayer();
+            var service = UnityEngine.Object.FindAnyObjectByType<FishingService>();
+            var hud = UnityEngine.Object.FindAnyObjectByType<FishingHud>();
+            PlaceAt(host, Find("FishingPier").transform.position);
+            LookAt(host, Find("FishingSpot0").transform.position);
+            Assert.Equal("закинуть удочку", Part<Interactor>(host).Current.Prompt);
+            Press(Key.E);
+            Assert.Equal(FishingService.StateWaiting, service.LocalState);
+            Assert.Equal("Ждём поклёвки…", hud.StateText);
+            Assert.Equal("смотать удочку", Part<Interactor>(host).Current.Prompt);
+
+            for (int i = 0; i < 11 * 60 && service.LocalState == FishingService.StateWaiting; i++) Frames(1);
+            Assert.Equal(FishingService.StateBite, service.LocalState);
+            Assert.Contains("Клюёт! Подсекай!", hud.StateText);
+            Click(Mouse.current.leftButton);
+            Assert.Equal(FishingService.StateReeling, service.LocalState);
+            Frames(1);
+            Assert.True(hud.AreBarsShown);
+
+            // The player reels while the line holds and lets go when the tension bar runs high.
+            for (int i = 0; i < 120 * 60 && service.LocalState == FishingService.StateReeling; i++)
+            {
+                Mouse.current.leftButton.SetPressed(hud.Reel.Tension < 0.7f);
+                Frames(1);
+            }
+            Mouse.current.leftButton.SetPressed(false);
+            Frames(1);
+            Assert.Equal(FishingService.StateNone, service.LocalState);
+            Assert.Equal("Есть улов!", hud.LastMessage);
+            var caught = System.Text.RegularExpressions.Regex.Match(Lines(Chat).Last(), $"^{host.PlayerName} поймал: (.+), (\\d+\\.\\d) кг$");
+            Assert.True(caught.Success, Lines(Chat).Last());
+            FishingConfig.Fish fish = service.Config.Catch.Single(f => Loc.T("fish." + f.Id) == caught.Groups[1].Value);
+            Assert.InRange(float.Parse(caught.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture), fish.MinKg, fish.MaxKg);
+            Assert.Empty(Errors);
+        }
+
+        [Fact]
+        public void TheSeasonStoneBringsWinterWhichFreezesThePierAndOpensTheIceHole()
+        {
+            NetworkPlayer host = HostWithPlayer();
+            var service = UnityEngine.Object.FindAnyObjectByType<FishingService>();
+            var hud = UnityEngine.Object.FindAnyObjectByType<FishingHud>();
+            var season = ServiceLocator.Get<ISeasonService>();
+            PlaceAt(host, Find("FishingPier").transform.position);
+            LookAt(host, Find("FishingSpot0").transform.position);
+            Press(Key.E);
+            Assert.Equal(FishingService.StateWaiting, service.LocalState);
+            var spots = UnityEngine.Object.FindObjectsByType<FishingSpotButton>(FindObjectsSortMode.None);
+            Assert.False(spots.Single(s => s.name == "FishingSpot1").CanInteract(new InteractionContext()));
+
+            LookAt(host, Find("SeasonStone").transform.position);
+            Assert.Equal("наступить зиме", Part<Interactor>(host).Current.Prompt);
+            Press(Key.E);
+            Assert.True(season.IsWinter);
+            Seconds(0.6f);
+            Assert.Equal(FishingService.StateNone, service.LocalState);
+            Assert.Equal("Зима: здесь лёд, лови в лунке", hud.LastMessage);
+            Assert.False(spots.Single(s => s.name == "FishingSpot0").CanInteract(new InteractionContext()));
+            Assert.True(spots.Single(s => s.name == "FishingSpot1").CanInteract(new InteractionContext()));
+
+            LookAt(host, Find("SeasonStone").transform.position);
+            Assert.Equal("вернуть лето", Part<Interactor>(host).Current.Prompt);
+            Press(Key.E);
+            Assert.False(season.IsWinter);
+        }
+    }
+
+    public class NaadymServerRuleTests : NaadymTest
+    {
+        [Fact]
+        public void AKhureshFighterWhoLeavesHandsHisRivalTheBoutAndItsWinAtOnce()
+        {
+            HostWithPlayer();
+            Guest(out NetworkConnection first, "Первый");
+            Guest(out NetworkConnection second, "Второй");
+            ActivityRunner runner = Play("Khuresh", first, second);
+            var khuresh = runner.GetComponent<KhureshActivity>();
+            Seconds(3.1f);
+            Assert.Equal(KhureshActivity.StageFight, khuresh.Stage);
+
+            int leaver = khuresh.FighterA != 0 ? khuresh.FighterA : khuresh.FighterB;
+            int rival = leaver == khuresh.FighterA ? khuresh.FighterB : khuresh.FighterA;
+            As(leaver == first.ClientId ? first : second, runner.RequestLeave);
+            Frames(2);
+            Assert.Equal(KhureshActivity.StagePause, khuresh.Stage);
+            Assert.Equal(rival, khuresh.LastWinner);
+            Assert.Equal(1f, runner.Ranking.Single(e => e.ClientId == rival).Score);
+            Assert.True(runner.Ranking.Single(e => e.ClientId == leaver).Left);
+
+            // The bye waited out the first round: the rival meets him next.
+            Seconds(3.1f);
+            Assert.Equal(2, khuresh.Match);
+            Assert.Contains(rival, new[] { khuresh.FighterA, khuresh.FighterB });
+        }
+
+        [Fact]
+        public void TheServerRefusesArrowsFromOutsidersEarlyShotsBlankAimsAndEmptyQuivers()
+        {
+            HostWithPlayer();
+            Guest(out NetworkConnection connection);
+            Guest(out NetworkConnection outsider, "Зритель");
+            ActivityRunner runner = Play("Archery", connection);
+            var archery = runner.GetComponent<ArcheryActivity>();
+            int Named() => UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Count(t => t.name == "Arrow");
+            int marker = Named();
+            int Arrows() => Named() - marker;
+
+            As(outsider, () => archery.RequestShoot(Vector3.forward, 1f));
+            As(connection, () => archery.RequestShoot(Vector3.zero, 1f));
+            Frames(1);
+            Assert.Equal(0, Arrows());
+            for (int shot = 0; shot < archery.Config.Arrows + 1; shot++)
+            {
+                As(connection, () => archery.RequestShoot(Vector3.up, 1f));
+                As(connection, () => archery.RequestShoot(Vector3.up, 1f));
+                Seconds(archery.Config.ShotCooldown + 0.1f);
+            }
+            Assert.Equal(archery.Config.Arrows, Arrows());
+            Assert.Equal(0f, runner.Ranking.Single(e => e.ClientId == connection.ClientId).Score);
+        }
+
+        [Fact]
+        public void FishingRefusesAFarCastAndABusySpotAndLosesTheFishToAnEarlyOrLateStrikeOrWalkingAway()
+        {
+            NetworkPlayer host = HostWithPlayer();
+            NetworkPlayer guest = Guest(out NetworkConnection connection);
+            var service = UnityEngine.Object.FindAnyObjectByType<FishingService>();
+            var hud = UnityEngine.Object.FindAnyObjectByType<FishingHud>();
+            Vector3 pier = Find("FishingPier").transform.position;
+
+            service.RequestCast(0);
+            Assert.Equal(FishingService.StateNone, service.LocalState);
+
+            PlaceAt(host, pier);
+            PlaceAt(guest, pier + new Vector3(1f, 0f, 0f));
+            LookAt(host, Find("FishingSpot0").transform.position);
+            Press(Key.E);
+            As(connection, () => service.RequestCast(0));
+            Press(Key.E);
+            Assert.Equal(FishingService.StateNone, service.LocalState);
+            Assert.False(service.IsSpotBusy(0));
+
+            Press(Key.E);
+            Click(Mouse.current.leftButton);
+            Assert.Equal("Рано подсёк — рыба ушла", hud.LastMessage);
+
+            Press(Key.E);
+            for (int i = 0; i < 11 * 60 && service.LocalState == FishingService.StateWaiting; i++) Frames(1);
+            Seconds(service.Config.HookWindow + 0.3f);
+            Assert.Equal(FishingService.StateNone, service.LocalState);
+            Assert.Equal("Не успел подсечь — рыба ушла", hud.LastMessage);
+
+            Press(Key.E);
+            PlaceAt(host, pier + new Vector3(0f, 0f, -10f));
+            Seconds(0.6f);
+            Assert.Equal(FishingService.StateNone, service.LocalState);
+            Assert.Equal("Ты отошёл от места — удочка смотана", hud.LastMessage);
+        }
+    }
+
+    public class NaadymRuleTests
+    {
+        static ScoreEntry Entry(string name, int place, bool left = false) => new() { Name = name, Place = place, Left = left };
+
+        [Fact]
+        public void StandingsGiveFiveThreeAndTwoForTheTopPlacesOneForTakingPartAndNoneToLeavers()
+        {
+            var standings = new NaadymStandings();
+            standings.Add(new[] { Entry("Аня", 1), Entry("Боря", 2), Entry("Вера", 3), Entry("Гоша", 4), Entry("Дина", 1, left: true) });
+            standings.Add(Array.Empty<ScoreEntry>());
+            standings.Add(new[] { Entry("Гоша", 1), Entry("Аня", 4), Entry("", 2) });
+            Assert.Equal(2, standings.EventsPlayed);
+            Assert.Equal(new[] { ("Аня", 6, 1, 2), ("Гоша", 6, 1, 2), ("Боря", 3, 0, 1), ("Вера", 2, 0, 1), ("Дина", 0, 0, 1) },
+                standings.Sorted().Select(r => (r.Name, r.Points, r.Wins, r.Events)));
+            Assert.Equal(1, NaadymStandings.PointsFor(0));
+
+            standings.Clear();
+            Assert.Empty(standings.Sorted());
+            Assert.Equal(0, standings.EventsPlayed);
+        }
+
+        [Fact]
+        public void TheBracketPairsBySeedGivesAByeCreditsWalkoversAndIgnoresStaleReports()
+        {
+            int[] players = { 1, 2, 3 };
+            var bracket = new KhureshBracket(players, 42);
+            var again = new KhureshBracket(players, 42);
+            Assert.True(bracket.TryGetMatch(out int a, out int b));
+            Assert.True(again.TryGetMatch(out int a2, out int b2));
+            Assert.Equal((a, b), (a2, b2));
+            int bye = players.Single(p => p != a && p != b);
+
+            bracket.ReportWinner(bye);
+            Assert.Equal((a, b), bracket.TryGetMatch(out int x, out int y) ? (x, y) : default);
+            bracket.Remove(b);
+            Assert.Equal(1, bracket.WinsOf(a));
+            Assert.Equal(2, bracket.RoundNumber);
+            Assert.True(bracket.TryGetMatch(out x, out y));
+            Assert.Equal(new[] { a, bye }, new[] { x, y });
+            bracket.ReportWinner(bye);
+            Assert.Equal(bye, bracket.Champion);
+            Assert.True(bracket.IsFinished);
+            Assert.Equal(1, new KhureshBracket(new[] { 7 }, 1).Champion == 7 ? 1 : 0);
+        }
+
+        [Fact]
+        public void ABoutIsLostByAFallOrARingOutAndTiesAndTimeUpGoToTheFighterNearerTheMiddle()
+        {
+            Assert.Equal(-1, KhureshRules.Decide(false, false, 1f, false, false, 3f, false));
+            Assert.Equal(1, KhureshRules.Decide(true, false, 0f, false, false, 3f, false));
+            Assert.Equal(0, KhureshRules.Decide(false, false, 3f, false, true, 5f, false));
+            Assert.Equal(1, KhureshRules.Decide(true, false, 2f, false, true, 1f, false));
+            Assert.Equal(1, KhureshRules.Decide(false, false, 2f, false, false, 1f, true));
+            Assert.Equal(0, KhureshRules.Decide(false, false, 2f, false, false, 2f, true));
+        }
+
+        [Fact]
+        public void ArrowsScoreByRingFlyFasterWithTheDrawAndOnlyHitATargetFromItsFace()
+        {
+            var config = ScriptableObject.CreateInstance<NaadymConfig>();
+            Assert.Equal(new[] { 10, 8, 1, 0, 0 }, new[] { (0f, 1f), (0.25f, 1f), (1f, 1f), (1.01f, 1f), (0f, 0f) }.Select(h => ArcheryBallistics.Points(h.Item1, h.Item2)));
+            Assert.Equal(config.MinSpeed, ArcheryBallistics.Speed(0f, config));
+            Assert.Equal(config.MaxSpeed, ArcheryBallistics.Speed(5f, config));
+
+            Vector3 target = new(0f, 1.5f, 20f), face = new(0f, 0f, -1f);
+            Assert.True(ArcheryBallistics.HitPlane(new Vector3(0f, 1.5f, 0f), new Vector3(0f, 3f, 40f), Vector3.zero, target, face, -1.5f, out float time, out Vector3 hit));
+            Assert.Equal(0.5f, time, 2);
+            Assert.Equal(ArcheryBallistics.PositionAt(new Vector3(0f, 1.5f, 0f), new Vector3(0f, 3f, 40f), Vector3.zero, time).y, hit.y, 2);
+            Assert.False(ArcheryBallistics.HitPlane(new Vector3(0f, 1.5f, 40f), new Vector3(0f, 3f, -40f), Vector3.zero, target, face, -1.5f, out _, out _));
+            Assert.False(ArcheryBallistics.HitPlane(new Vector3(0f, 1.5f, 0f), new Vector3(0f, -5f, 4f), Vector3.zero, target, face, -1.5f, out _, out _));
+        }
+
+        [Fact]
+        public void TheChartFollowsItsSeedAndPressesAreJudgedInWidenedWindows()
+        {
+            var chart = KhoomeiChart.Generate(7, 60f, 70f, 110f, 3f);
+            Assert.Equal(chart, KhoomeiChart.Generate(7, 60f, 70f, 110f, 3f));
+            Assert.NotEqual(chart, KhoomeiChart.Generate(8, 60f, 70f, 110f, 3f));
+            Assert.Equal(3f, chart[0].Time);
+            Assert.All(chart.Zip(chart.Skip(1)), pair => Assert.InRange(pair.Second.Time - pair.First.Time, 60f / 110f / 2f, 60f / 70f));
+            Assert.All(chart, note => Assert.InRange(note.Lane, 0, KhoomeiChart.Lanes - 1));
+
+            Assert.Equal(new[] { 3, 3, 1, 1, 0 }, new[] { 0f, 0.24f, 0.25f, 0.33f, 0.34f }.Select(error => KhoomeiJudge.Points(10f, 10f - error, 0.15f)));
+            Assert.Equal(1, KhoomeiJudge.Points(10f, 10.1f, -1f));
+            Assert.True(KhoomeiJudge.StillPlayable(10f, 2f, 0.15f));
+            Assert.False(KhoomeiJudge.StillPlayable(10f, 10.34f, 0.15f));
+        }
+
+        [Fact]
+        public void TheCatchIsPickedByWeightAndTheReelLandsOrSnapsByTensionAndDifficulty()
+        {
+            FishingConfig.Fish[] fish = { new("a", 1f, 0f, 1f, 0f), new("b", 0f, 0f, 1f, 0f), new("c", 3f, 0f, 1f, 0f) };
+            Assert.Equal(new[] { 0, 0, 2, 2 }, new[] { 0.0, 0.25, 0.26, 0.999 }.Select(roll => FishingConfig.Pick(fish, roll)));
+
+            var easy = new ReelModel(0f);
+            for (int i = 0; i < 240 && !easy.Done; i++) easy.Step(1f / 60f, true, 1f);
+            Assert.True(easy.Caught);
+            easy.Step(1f, false, 0f);
+            Assert.Equal(1f, easy.Progress);
+
+            var hard = new ReelModel(1f);
+            hard.Step(0.5f, true, 0f);
+            hard.Step(0.5f, false, 0f);
+            Assert.Equal(0f, hard.Tension);
+            Assert.True(hard.Progress > 0f);
+            for (int i = 0; i < 60 && !hard.Done; i++) hard.Step(1f / 60f, true, 1f);
+            Assert.True(hard.Snapped);
+            Assert.False(hard.Caught);
+        }
     }
 }
