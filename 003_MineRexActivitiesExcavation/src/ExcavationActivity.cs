@@ -205,7 +205,7 @@ namespace MineRex.Activities.Excavation
             if (_burials.Count > 0 && inMuseum + broken >= _burials.Count)
             {
                 Debug.Log($"[Activity] {Id}: в музее {inMuseum}, разбито {broken}, очки {points}.");
-                _context.Finish(ActivityStopReason.Completed);
+                _context.Finish(ActivityStopReason.Finished);
             }
         }
 
@@ -221,7 +221,7 @@ namespace MineRex.Activities.Excavation
             IsNetworkSpawned
             && _runner != null
             && _runner.IsLocalParticipant
-            && _runner.State == ActivityState.InProgress
+            && _runner.State == ActivityState.Running
             && StrokesOf(cell) < _config.MaxStrokes;
 
         public void RequestBrush(int cell) => ServerBrushRpc(cell);

@@ -96,7 +96,7 @@ namespace MineRex.Activities.Excavation
 
         private void Update()
         {
-            if (_activity == null || _runner == null || !_runner.IsNetworkSpawned || !_runner.IsLocalParticipant || _runner.State != ActivityState.InProgress)
+            if (_activity == null || _runner == null || !_runner.IsNetworkSpawned || !_runner.IsLocalParticipant || _runner.State != ActivityState.Running)
             {
                 HideAll();
                 return;
@@ -105,7 +105,7 @@ namespace MineRex.Activities.Excavation
             if (_state == null)
             {
                 var canvas = UiCanvas.GetOrCreate();
-                var layer = canvas.Layer(UiLayer.Screen);
+                var layer = canvas.Layer(UiLayer.Hud);
                 var column = canvas.Corner(UiCorner.TopRight);
                 _state = UiBuilder.Hint(layer, "ExcavationState", Width);
                 _state.Center();

@@ -259,7 +259,7 @@ namespace MineRex.Activities.Football
 
             // достигнут счёт — можно закруглять матч, не дожидаясь конца времени
             if (_scoreRed.Value >= _goalsToWin || _scoreBlue.Value >= _goalsToWin)
-                _context.Finish(ActivityStopReason.Completed);
+                _context.Finish(ActivityStopReason.Finished);
         }
 
         private void ResetBall()

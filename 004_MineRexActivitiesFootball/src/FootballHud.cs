@@ -93,7 +93,7 @@ namespace MineRex.Activities.Football
             }
         }
 
-        private bool Active => _activity != null && _runner != null && _runner.IsNetworkSpawned && _runner.IsLocalParticipant && _runner.State == ActivityState.Active;
+        private bool Active => _activity != null && _runner != null && _runner.IsNetworkSpawned && _runner.IsLocalParticipant && _runner.State == ActivityState.Running;
 
         private void OnGoal(int team, string scorer, int red, int blue)
         {
@@ -180,8 +180,8 @@ namespace MineRex.Activities.Football
         private void BuildView()
         {
             UiCanvas canvas = UiCanvas.GetOrCreate();
-            RectTransform layer = canvas.Layer(UiLayer.Prompt);
-            UiCornerStack corner = canvas.Corner(UiCorner.Best);
+            RectTransform layer = canvas.Layer(UiLayer.Hud);
+            UiCornerStack corner = canvas.Corner(UiCorner.TopCenter);
 
             _score = UiBuilder.Hint(layer, "FootballScore", Width);
             _score.Center();

@@ -8,6 +8,7 @@ namespace MineRex.Activities.Football
     public static class FootballMath
     {
         public const int NoGoal = -1;
+        public const int TeamRed = 0;
 
         /// <summary>
         /// Participants alternate: even order indices are team 0, odd ones team 1.

@@ -119,7 +119,7 @@ namespace MineRex.Activities.Log
 
         /// <summary>Переключать сложность можно до игры и в конце, пока идёт — нельзя (4.3).</summary>
         public bool CanChangeDifficulty => _runner != null &&
-            (_runner.State == ActivityState.Waiting || _runner.State == ActivityState.Completed);
+            (_runner.State == ActivityState.Idle || _runner.State == ActivityState.Lobby || _runner.State == ActivityState.Results);
 
         public void RequestCycleDifficulty() => CycleDifficultyRpc();
 
@@ -397,7 +397,7 @@ namespace MineRex.Activities.Log
             foreach (int clientId in _round.Remaining) _context.Scores.Set(clientId, _elapsed);
 
             // Scores are written before the finish, so survivors get the full elapsed time.
-            if (_round.IsOver) _context.Finish(ActivityStopReason.Completed);
+            if (_round.IsOver) _context.Finish(ActivityStopReason.Finished);
         }
 
         public void ServerParticipantLeft(int clientId) => Eliminate(clientId, "вышел");
