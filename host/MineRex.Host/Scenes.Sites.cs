@@ -60,9 +60,9 @@ namespace MineRex.Host
             shovel.AddComponent<ExcavationShovel>().Configure(excavation);
 
             // The museum: a table with the trigger box over it that counts what lies there.
-            Shape(PrimitiveType.Cube, "MuseumTable", mound, new Vector3(6f, 0.4f, 0f), new Vector3(1.6f, 0.8f, 1f), solid: true);
+            Shape(PrimitiveType.Cube, "MuseumTable", mound, new Vector3(6f, 0.4f, 0f), new Vector3(3.2f, 0.8f, 1f), solid: true);
             var museum = Child("Museum", mound, new Vector3(6f, 1.4f, 0f)).gameObject.AddComponent<BoxCollider>();
-            museum.size = new Vector3(1.6f, 1.2f, 1f);
+            museum.size = new Vector3(3.2f, 1.2f, 1f);
             museum.isTrigger = true;
 
             Serialize(excavation, "_config", Config<ExcavationConfig>());
