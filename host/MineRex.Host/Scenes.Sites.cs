@@ -32,13 +32,13 @@ namespace MineRex.Host
             Transform site = SiteGround("ExcavationSite", ExcavationSite, new Vector3(30f, 1f, 34f));
             var excavation = Station<ExcavationActivity>("Excavation", site, Vector3.zero, "Раскопки",
                 "Кистью (E) снимай грунт слой за слоем, лопатой — быстрее, но находка может разбиться; находки неси в музей", 1, 300f,
-                new[] { new Vector3(-3.5f, StandingCentre, 0f), new Vector3(3.5f, StandingCentre, 0f), new Vector3(0f, StandingCentre, -3.5f), new Vector3(0f, StandingCentre, 3.5f) },
+                new[] { new Vector3(-4.5f, StandingCentre, 0f), new Vector3(4.5f, StandingCentre, 0f), new Vector3(0f, StandingCentre, -3f), new Vector3(0f, StandingCentre, 3f) },
                 out ActivityRunner runner);
             Transform mound = excavation.transform;
 
-            var cells = new ExcavationCell[9];
+            var cells = new ExcavationCell[8];
             for (int i = 0; i < cells.Length; i++)
-                cells[i] = Shape(PrimitiveType.Cube, "Cell" + i, mound, new Vector3(-1.5f + 1.5f * (i % 3), 0f, -1.5f + 1.5f * (i / 3)), new Vector3(1.4f, 1f, 1.4f), solid: true).AddComponent<ExcavationCell>();
+                cells[i] = Shape(PrimitiveType.Cube, "Cell" + i, mound, new Vector3(-2.25f + 1.5f * (i % 4), 0f, -0.75f + 1.5f * (i / 4)), new Vector3(1.4f, 1f, 1.4f), solid: true).AddComponent<ExcavationCell>();
 
             // The vault under the mound: each find waits on its floor at its own spot.
             Shape(PrimitiveType.Cube, "Vault", mound, new Vector3(0f, -3.5f, 0f), new Vector3(8f, 0.5f, 2f), solid: true);
@@ -55,13 +55,13 @@ namespace MineRex.Host
                 finds[i] = find.GetComponent<NetworkedPhysicsProp>();
             }
 
-            GameObject shovel = Prop("Shovel", mound.TransformPoint(new Vector3(-2.5f, 0.1f, -3f)), new Vector3(0.2f, 0.2f, 1.2f), 2f, 1);
+            GameObject shovel = Prop("Shovel", mound.TransformPoint(new Vector3(-3.5f, 0.1f, -3f)), new Vector3(0.2f, 0.2f, 1.2f), 2f, 1);
             shovel.GetComponent<GrabbableProp>().HoldInView = true;
             shovel.AddComponent<ExcavationShovel>().Configure(excavation);
 
             // The museum: a table with the trigger box over it that counts what lies there.
-            Shape(PrimitiveType.Cube, "MuseumTable", mound, new Vector3(6f, 0.4f, 0f), new Vector3(3.2f, 0.8f, 1f), solid: true);
-            var museum = Child("Museum", mound, new Vector3(6f, 1.4f, 0f)).gameObject.AddComponent<BoxCollider>();
+            Shape(PrimitiveType.Cube, "MuseumTable", mound, new Vector3(8f, 0.4f, 0f), new Vector3(3.2f, 0.8f, 1f), solid: true);
+            var museum = Child("Museum", mound, new Vector3(8f, 1.4f, 0f)).gameObject.AddComponent<BoxCollider>();
             museum.size = new Vector3(3.2f, 1.2f, 1f);
             museum.isTrigger = true;
 

@@ -18,12 +18,15 @@ namespace MineRex.Tests
     /// </summary>
     public abstract class SiteTest : NaadymTest
     {
-        /// <summary>The host steps up beside a point from the -z side (above anything there, to stand on it) and looks at it.</summary>
-        protected static void StepUpTo(NetworkPlayer host, Vector3 point)
+        /// <summary>The host steps up to a point from the given side, to stand on the ground that far from it, and looks at it.</summary>
+        protected static void StepUpTo(NetworkPlayer host, Vector3 point, Vector3 side, float distance = 1.6f)
         {
-            PlaceAt(host, new Vector3(point.x, 1.7f, point.z - 1.2f));
+            PlaceAt(host, new Vector3(point.x, 0.95f, point.z) + side * distance);
             LookAt(host, point);
         }
+
+        /// <summary>The side of the mound a cell looks out to.</summary>
+        protected static Vector3 Outward(Transform cell) => new(0f, 0f, Mathf.Sign(cell.localPosition.z));
 
         /// <summary>A guest runs to a point at 6 m/s, his client's position updates arriving frame by frame.</summary>
         protected static void Run(NetworkPlayer guest, Vector3 to)
@@ -54,14 +57,12 @@ namespace MineRex.Tests
             Frames(1);
             Assert.StartsWith($"Раскрыто: 0/{burials.Length}, в музее: 0, разбито: 0", hud.Text);
 
-            // The host brushes an edge cell with E until its find's layer is off.
-            var first = burials.First(b => b.Cell != 4);
+            // The host brushes a cell with E from beside the mound until its find's layer is off.
+            var first = burials[0];
             Transform cell = site.Cells[first.Cell].transform;
-            Vector3 outward = cell.localPosition.x != 0f ? new Vector3(Mathf.Sign(cell.localPosition.x), 0f, 0f) : new Vector3(0f, 0f, Mathf.Sign(cell.localPosition.z));
-            PlaceAt(host, cell.position + outward * 1.6f + Vector3.up * 0.9f);
             for (int stroke = 0; stroke < first.Layer * config.BrushStrokesPerLayer; stroke++)
             {
-                LookAt(host, cell.position + Vector3.up * (cell.localScale.y * 0.5f) + outward * 0.5f);
+                StepUpTo(host, cell.position + Vector3.up * (cell.localScale.y * 0.5f) + Outward(cell) * 0.5f, Outward(cell), 1.1f);
                 Assert.Equal("расчистить кистью", Part<Interactor>(host).Current.Prompt);
                 Press(Key.E);
             }
@@ -71,15 +72,15 @@ namespace MineRex.Tests
             Assert.Contains("Найдено: глиняный черепок", hud.FeedText);
 
             // The shovel thrown at a cell takes a layer a throw, and this time breaks the find.
-            var dug = burials.Where(b => b.Cell != first.Cell).First();
+            var dug = burials[1];
             site.ForceShovelBreakForTests = true;
             GameObject shovel = Find("Shovel");
             cell = site.Cells[dug.Cell].transform;
             for (int layer = 0; layer < dug.Layer; layer++)
             {
-                StepUpTo(host, shovel.transform.position);
+                StepUpTo(host, shovel.transform.position, Outward(cell), 1.2f);
                 Press(Key.E);
-                StepUpTo(host, cell.position);
+                StepUpTo(host, cell.position, Outward(cell));
                 Click(Mouse.current.leftButton);
                 Physics.Collide(shovel.GetComponent<Collider>(), cell.GetComponent<Collider>(), shovel.GetComponent<Rigidbody>().linearVelocity);
                 Seconds(0.5f);
@@ -88,15 +89,18 @@ namespace MineRex.Tests
             Frames(2);
             Assert.Equal(1, site.Broken);
             Assert.Contains("Найдено, но разбито: глиняный черепок", hud.FeedText);
+            // The pieces lie about for a while and are cleared away.
+            Seconds(6f);
 
             // The guest brushes out the rest from beside each cell.
-            foreach (var burial in burials.Where(b => b.Cell != first.Cell && b.Cell != dug.Cell))
+            foreach (var burial in burials.Skip(2))
             {
-                Walk(guest, site.Cells[burial.Cell].transform.position + new Vector3(0f, 1.7f, -1.2f));
+                cell = site.Cells[burial.Cell].transform;
+                Run(guest, new Vector3(cell.position.x, 0.95f, cell.position.z) + Outward(cell) * 1.6f);
                 for (int stroke = 0; stroke < burial.Layer * config.BrushStrokesPerLayer; stroke++)
                     As(connection, () => site.RequestBrush(burial.Cell));
             }
-            Frames(1);
+            Run(guest, site.transform.position + new Vector3(0f, 0.95f, -6f));
             Assert.Equal(burials.Length, site.Revealed);
 
             // The host carries each whole find to the museum table and lets it go there.
@@ -105,12 +109,12 @@ namespace MineRex.Tests
             Assert.Equal(burials.Length - 1, whole.Length);
             for (int i = 0; i < whole.Length; i++)
             {
-                StepUpTo(host, whole[i].transform.position);
+                NetworkedPhysicsProp find = whole[i];
+                StepUpTo(host, find.transform.position, new Vector3(0f, 0f, Mathf.Sign(find.transform.position.z - site.transform.position.z)));
                 Press(Key.E);
-                Assert.Same(whole[i].GetComponent<GrabbableProp>(), Part<PropGrabber>(host).Held);
-                Vector3 spot = museum.position + new Vector3(0.7f * (i - 2), 0f, 0f);
-                PlaceAt(host, spot + new Vector3(0f, -0.5f, -1.1f));
-                LookAt(host, spot + new Vector3(0f, -0.6f, 0.4f));
+                Assert.Same(find.GetComponent<GrabbableProp>(), Part<PropGrabber>(host).Held);
+                Vector3 spot = museum.position + new Vector3(0.7f * (i - 2), -0.6f, 0.4f);
+                StepUpTo(host, spot, new Vector3(0f, 0f, -1f), 1.5f);
                 Press(Key.E);
             }
             Frames(2);
@@ -188,6 +192,84 @@ namespace MineRex.Tests
             Assert.Equal(ActivityState.Results, runner.State);
             Assert.Equal(ActivityStopReason.Finished, runner.LastStopReason);
             Assert.Equal(new[] { (1, 3f), (0, 1f), (2, 1f) }, runner.Ranking.Select(e => (e.ClientId, e.Score)));
+            Assert.Empty(Errors);
+        }
+
+        [Fact]
+        public void TheLogSpinsFromItsSeedKnocksPlayersDownTheFallenJudgeThePlatformShrinksAndTheLastStandingWins()
+        {
+            NetworkPlayer host = HostWithPlayer();
+            NetworkPlayer guest = Guest(out NetworkConnection connection);
+            Guest(out NetworkConnection third, "Третий");
+            var log = Station("Log").GetComponent<LogActivity>();
+
+            // Before the game the host's button cycles the difficulty; the guest's request is refused.
+            Transform button = Find("LogDifficulty").transform;
+            PlaceAt(host, button.position + new Vector3(0f, -0.1f, -1.2f));
+            LookAt(host, button.position);
+            Assert.Equal("сложность: 1 (сменить)", Part<Interactor>(host).Current.Prompt);
+            Press(Key.E);
+            As(connection, log.RequestCycleDifficulty);
+            Frames(1);
+            Assert.Equal((1, 2), (log.Difficulty, log.AxisCount));
+            Assert.Equal(new[] { false, true, false }, Enumerable.Range(0, 3).Select(d => log.transform.Find("PlatformTop/Rotor/Difficulty" + d).gameObject.activeSelf));
+
+            ActivityRunner runner = Play("Log", connection, third);
+            Assert.False(log.CanChangeDifficulty);
+            LogConfig config = log.Config;
+            Transform rotor = log.transform.Find("PlatformTop/Rotor");
+            float SpinTime() => (float)log.TimeManager.TicksToTime(log.TimeManager.Tick - log._spinStartTick.Value);
+            var reversals = new System.Collections.Generic.List<float>();
+            LogMath.ReversalTimes(log._seed.Value, config.ReverseMinGap, config.ReverseMaxGap, 600f, reversals);
+
+            // The log sweeps over the host where he stands and knocks him down.
+            var ragdoll = Part<RagdollController>(host);
+            for (int i = 0; i < 600 && !ragdoll.IsDown; i++) Frames(1);
+            Assert.True(ragdoll.IsDown);
+
+            // The rotor turns by the angle every peer works out from the seed, and turns back at its first reversal.
+            bool warned = false;
+            while (log.TimeToReversal > 0f && log.TimeToReversal < 100f)
+            {
+                warned |= log.WarningText == "Разворот!";
+                Frames(1);
+                if (log.CurrentDirection != log._direction.Value) break;
+            }
+            Assert.True(warned);
+            Assert.Equal(-log._direction.Value, log.CurrentDirection);
+            float t = SpinTime();
+            Assert.InRange(t - reversals[0], 0f, 0.1f);
+            var events = new System.Collections.Generic.List<LogEvent>();
+            LogMath.MergeEvents(reversals, null, null, events);
+            float angle = config.RestAngle + log._direction.Value * LogMath.AngleWithEvents(t, config.StartSpeed, config.Acceleration, config.MaxSpeed, events, config.SurgeFactor, config.MaxSpeedMultiplier);
+            Assert.Equal(angle, log.CurrentAngle, 3);
+            // The rotor is turned at the fixed step, at most a step behind.
+            Assert.True(Vector3.Angle(Quaternion.Euler(0f, angle, 0f) * Vector3.right, rotor.rotation * Vector3.right) < 3f);
+
+            // The host falls off the platform: he is out with the seconds he stood, and judges with Q.
+            while (ragdoll.IsDown) Frames(1);
+            float fell = SpinTime();
+            PlaceAt(host, log.transform.position + new Vector3(-8f, 0.9f, 0f));
+            Frames(1);
+            Assert.True(runner.IsEliminated(0));
+            float judged = SpinTime();
+            Press(Key.Q);
+            Assert.InRange(Assert.Single(log._judgeReversals) - judged - config.JudgeLead, -0.001f, 0.2f);
+            Seconds(config.JudgeLead + 0.1f);
+            Assert.Equal(-log._direction.Value * LogMath.DirectionAtEvents(SpinTime(), events), log.CurrentDirection);
+
+            // After its delay the platform narrows.
+            Seconds(config.ShrinkDelay + 5f - SpinTime());
+            Transform platform = log.transform.Find("Platform");
+            Assert.Equal(12f * log.CurrentPlatformRadius / 6f, platform.localScale.x, 1);
+            Assert.True(log.CurrentPlatformRadius < 6f);
+
+            // The guest steps off too; the one left on the platform wins on time.
+            Run(guest, log.transform.position + new Vector3(8f, 0.9f, 0f));
+            Frames(1);
+            Assert.Equal(ActivityState.Results, runner.State);
+            Assert.Equal(new[] { third.ClientId, connection.ClientId, 0 }, runner.Ranking.Select(e => e.ClientId));
+            Assert.Equal(fell, runner.Ranking[2].Score, 1);
             Assert.Empty(Errors);
         }
     }
