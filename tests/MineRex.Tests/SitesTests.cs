@@ -116,6 +116,8 @@ namespace MineRex.Tests
                 Vector3 spot = museum.position + new Vector3(0.7f * (i - 2), -0.6f, 0.4f);
                 StepUpTo(host, spot, new Vector3(0f, 0f, -1f), 1.5f);
                 Press(Key.E);
+                // The drop reaches the server a fixed step later, from where he still stands.
+                Frames(3);
             }
             Frames(2);
             Assert.Equal(ActivityState.Results, runner.State);
@@ -271,6 +273,234 @@ namespace MineRex.Tests
             Assert.Equal(new[] { third.ClientId, connection.ClientId, 0 }, runner.Ranking.Select(e => e.ClientId));
             Assert.Equal(fell, runner.Ranking[2].Score, 1);
             Assert.Empty(Errors);
+        }
+    }
+}
+
+namespace MineRex.Tests
+{
+    public class SiteServerRuleTests : SiteTest
+    {
+        [Fact]
+        public void TheExcavationTakesNoBrushFromOutsidersFromAfarOrOnADugOutCellNorASlowFarOrHastyShovel()
+        {
+            NetworkPlayer host = HostWithPlayer();
+            NetworkPlayer guest = Guest(out NetworkConnection connection);
+            NetworkPlayer outsider = Guest(out NetworkConnection outside, "Зевака");
+            var site = Station("Excavation").GetComponent<ExcavationActivity>();
+            Transform cell = site.Cells[0].transform;
+            Vector3 beside = new Vector3(cell.position.x, 0.95f, cell.position.z) + Outward(cell) * 1.6f;
+            // Before the game nobody digs.
+            StepUpTo(host, cell.position, Outward(cell));
+            Assert.False(Part<Interactor>(host).CurrentAvailable);
+            site.RequestBrush(0);
+            Assert.Equal(0, site.StrokesOf(0));
+
+            ActivityRunner runner = Play("Excavation", connection);
+            Run(outsider, beside + Vector3.right * 0.5f);
+            As(outside, () => site.RequestBrush(0));
+            Run(guest, beside + new Vector3(0f, 0f, -3f));
+            As(connection, () => site.RequestBrush(0));
+            Assert.Equal(0, site.StrokesOf(0));
+            StepUpTo(host, cell.position, Outward(cell));
+            for (int stroke = 0; stroke <= site.Config.MaxStrokes; stroke++) site.RequestBrush(0);
+            Assert.Equal(site.Config.MaxStrokes, site.StrokesOf(0));
+            Assert.False(site.CanBrush(0));
+
+            // The shovel digs only on a hard hit near the cell, once in its cooldown.
+            Collider shovel = Find("Shovel").GetComponent<Collider>();
+            Collider target = site.Cells[1].GetComponent<Collider>();
+            Physics.Collide(shovel, target, Vector3.forward * 10f);
+            Assert.Equal(0, site.StrokesOf(1));
+            shovel.transform.position = target.transform.position + Vector3.up;
+            Physics.Collide(shovel, target, Vector3.forward * (site.Config.ShovelMinSpeed - 0.5f));
+            Assert.Equal(0, site.StrokesOf(1));
+            Physics.Collide(shovel, target, Vector3.forward * 10f);
+            Physics.Collide(shovel, target, Vector3.forward * 10f);
+            Assert.Equal(site.Config.BrushStrokesPerLayer, site.StrokesOf(1));
+            Seconds(0.5f);
+            Physics.Collide(shovel, target, Vector3.forward * 10f);
+            Assert.Equal(2 * site.Config.BrushStrokesPerLayer, site.StrokesOf(1));
+        }
+
+        [Fact]
+        public void FootballTakesNoKickInTheKickoffPauseFromAfarAgainInItsCooldownOrFromOutsiders_AndALonePassGoesAlongTheAim()
+        {
+            NetworkPlayer host = HostWithPlayer();
+            Guest(out NetworkConnection connection);
+            NetworkPlayer outsider = Guest(out NetworkConnection outside, "Зевака");
+            ActivityRunner runner = Play("Football", connection);
+            var football = runner.GetComponent<FootballActivity>();
+            Transform pitch = football.transform.Find("Pitch");
+            Rigidbody ball = football.Ball;
+            FootballConfig config = football.Config;
+            Vector3 spot = pitch.TransformPoint(new Vector3(-1.5f, 0.9f, 0f));
+            PlaceAt(host, spot);
+            football.RequestKick(pitch.right, 1f);
+            Assert.Equal(Vector3.zero, ball.linearVelocity);
+
+            Seconds(1f);
+            PlaceAt(host, pitch.TransformPoint(new Vector3(-5f, 0.9f, 0f)));
+            football.RequestKick(pitch.right, 1f);
+            Run(outsider, spot + pitch.forward);
+            As(outside, () => football.RequestKick(pitch.right, 1f));
+            Assert.Equal(Vector3.zero, ball.linearVelocity);
+
+            PlaceAt(host, spot);
+            football.RequestKick(pitch.right, 2f);
+            Assert.Equal(config.MaxKickSpeed, ball.linearVelocity.magnitude, 3);
+            football.ServerPutBall(pitch.TransformPoint(new Vector3(0f, 0.35f, 0f)));
+            football.RequestKick(pitch.right, 1f);
+            football.RequestPass(pitch.right);
+            Assert.Equal(Vector3.zero, ball.linearVelocity);
+
+            // With no teammate in the cone the pass goes along the aim as far as the fallback.
+            Seconds(config.KickCooldown + 0.1f);
+            football.RequestPass(pitch.right);
+            Assert.True(Vector3.Angle(pitch.right, ball.linearVelocity - Vector3.up * ball.linearVelocity.y) < 0.1f);
+            Assert.Equal(config.PassFallbackDistance * config.PassSpeedPerMeter, new Vector2(ball.linearVelocity.x, ball.linearVelocity.z).magnitude, 3);
+
+            // A ball in the goal during the pause after a goal counts only once the pause is over.
+            Vector3 goal = pitch.TransformPoint(new Vector3(config.PitchHalfLength + 0.5f, 0.35f, 0f));
+            football.ServerPutBall(goal);
+            Frames(1);
+            football.ServerPutBall(goal);
+            Frames(1);
+            Assert.Equal(1, football.ScoreRed);
+            Seconds(config.KickoffPause);
+            Assert.Equal(2, football.ScoreRed);
+        }
+
+        [Fact]
+        public void TheLogHearsOnlyFallenJudgesEachInTurnAndLetsTheDifficultyGoRoundOnlyBetweenGames()
+        {
+            NetworkPlayer host = HostWithPlayer();
+            NetworkPlayer first = Guest(out NetworkConnection firstConnection, "Первый");
+            Guest(out NetworkConnection second, "Второй");
+            Guest(out NetworkConnection third, "Третий");
+            var log = Station("Log").GetComponent<LogActivity>();
+            Transform button = Find("LogDifficulty").transform;
+            PlaceAt(host, button.position + new Vector3(0f, -0.1f, -1.2f));
+            for (int press = 0; press < 3; press++)
+            {
+                LookAt(host, button.position);
+                Press(Key.E);
+            }
+            Assert.Equal(0, log.Difficulty);
+
+            ActivityRunner runner = Play("Log", firstConnection, second, third);
+            LookAt(host, button.position);
+            Assert.False(Part<Interactor>(host).CurrentAvailable);
+            As(firstConnection, () => log.RequestJudge(LogEventKind.Reverse));
+            Assert.Empty(log._judgeReversals);
+
+            // The host and the first guest step off; the host's order holds the guest's back, then his own.
+            var ragdoll = Part<RagdollController>(host);
+            while (ragdoll.IsDown) Frames(1);
+            PlaceAt(host, log.transform.position + new Vector3(-8f, 0.9f, 0f));
+            Run(first, log.transform.position + new Vector3(8f, 0.9f, 0f));
+            Assert.True(runner.IsEliminated(0) && runner.IsEliminated(firstConnection.ClientId));
+            log.RequestJudge(LogEventKind.Surge);
+            As(firstConnection, () => log.RequestJudge(LogEventKind.Reverse));
+            Assert.Single(log._judgeSurges);
+            Assert.Empty(log._judgeReversals);
+            Seconds(log.Config.JudgeGlobalCooldown);
+            log.RequestJudge(LogEventKind.Surge);
+            As(firstConnection, () => log.RequestJudge(LogEventKind.Reverse));
+            Assert.Single(log._judgeSurges);
+            Assert.Single(log._judgeReversals);
+            Seconds(log.Config.JudgeCooldown - log.Config.JudgeGlobalCooldown + 0.1f);
+            log.RequestJudge(LogEventKind.Surge);
+            Assert.Equal(2, log._judgeSurges.Count);
+
+            // The host calls the game off, and the ghosts' feed with it.
+            runner.RequestCancelByHost();
+            Frames(1);
+            Assert.Equal(ActivityState.Idle, runner.State);
+        }
+    }
+
+    public class SiteRuleTests
+    {
+        [Fact]
+        public void BurialsFollowTheSeedOnePerCellAndTheShovelSnapsToTheNextLayerUpToTheBottom()
+        {
+            var burials = ExcavationRules.Bury(7, 8, 6, 3);
+            Assert.Equal(burials.Select(b => (b.Cell, b.Layer)), ExcavationRules.Bury(7, 8, 6, 3).Select(b => (b.Cell, b.Layer)));
+            Assert.Equal(6, burials.Select(b => b.Cell).Distinct().Count());
+            Assert.All(burials, b => Assert.InRange(b.Layer, 1, 3));
+            Assert.Equal(new[] { 0, 1, 2, 3 }, ExcavationRules.Bury(1, 4, 10, 2).Select(b => b.Cell).OrderBy(c => c));
+
+            Assert.False(ExcavationRules.IsLayerCleared(7, 2, 4));
+            Assert.True(ExcavationRules.IsLayerCleared(8, 2, 4));
+            Assert.Equal(new[] { 4, 8, 8, 12 }, new[] { 0, 4, 5, 11 }.Select(s => ExcavationRules.AfterShovel(s, 4, 12)));
+        }
+
+        [Fact]
+        public void TeamsAlternateAGoalNeedsTheWholeBallOverTheLineBetweenThePostsAndUnderTheBarAndKicksAndDribblesKeepTheirLimits()
+        {
+            Assert.Equal(new[] { 0, 1, 0, 1 }, Enumerable.Range(0, 4).Select(FootballMath.TeamOf));
+            Assert.Equal(FootballMath.NoGoal, FootballMath.GoalScoredBy(new Vector3(11.3f, 0.35f, 0f), 0.35f, 11f, 1.95f, 2.2f));
+            Assert.Equal(FootballMath.TeamRed, FootballMath.GoalScoredBy(new Vector3(11.4f, 0.35f, 0f), 0.35f, 11f, 1.95f, 2.2f));
+            Assert.Equal(1, FootballMath.GoalScoredBy(new Vector3(-11.4f, 0.35f, 0f), 0.35f, 11f, 1.95f, 2.2f));
+            Assert.Equal(FootballMath.NoGoal, FootballMath.GoalScoredBy(new Vector3(11.4f, 0.35f, 2f), 0.35f, 11f, 1.95f, 2.2f));
+            Assert.Equal(FootballMath.NoGoal, FootballMath.GoalScoredBy(new Vector3(11.4f, 2.6f, 0f), 0.35f, 11f, 1.95f, 2.2f));
+
+            Assert.Equal(Vector3.zero, FootballMath.KickVelocity(Vector3.up, 1f, 6f, 16f, 0.2f));
+            Assert.Equal(45f, Vector3.Angle(Vector3.right, FootballMath.KickVelocity(Vector3.right, 0.5f, 6f, 16f, 1f)), 2);
+            Assert.Equal(11f, FootballMath.KickVelocity(Vector3.right, 0.5f, 6f, 16f, 1f).magnitude, 3);
+            Assert.Equal(Vector3.zero, FootballMath.DribbleVelocity(Vector3.right, Vector3.zero, 1.2f, 1.15f));
+            Assert.Equal(Vector3.zero, FootballMath.DribbleVelocity(Vector3.right * 4f, Vector3.right * 5f, 1.2f, 1.15f));
+            Assert.Equal(4.6f, FootballMath.DribbleVelocity(Vector3.right * 4f, Vector3.right * 2f, 1.2f, 1.15f).x, 3);
+        }
+
+        [Fact]
+        public void ALogRoundEndsByItsNumbersAndTheLogsPathSpeedAndPlatformKeepTheirRules()
+        {
+            var lone = new LogRound();
+            lone.Start(new[] { 5 });
+            Assert.False(lone.IsOver);
+            Assert.True(lone.Eliminate(5));
+            Assert.False(lone.Eliminate(5));
+            Assert.True(lone.IsOver);
+            var pair = new LogRound();
+            pair.Start(new[] { 1, 2 });
+            pair.Eliminate(2);
+            Assert.True(pair.IsOver);
+
+            var times = new System.Collections.Generic.List<float>();
+            LogMath.ReversalTimes(3, 6f, 12f, 60f, times);
+            var again = new System.Collections.Generic.List<float>();
+            LogMath.ReversalTimes(3, 6f, 12f, 60f, again);
+            Assert.Equal(times, again);
+            Assert.All(times.Zip(times.Prepend(0f), (t, before) => t - before), gap => Assert.InRange(gap, 6f, 12f));
+            Assert.True(times[^1] <= 60f);
+
+            // A surge speeds the log up from its moment, capped at the highest multiplier; a reversal turns it back.
+            var surges = new System.Collections.Generic.List<LogEvent>();
+            LogMath.MergeEvents(null, null, new[] { 1f, 2f, 3f }, surges);
+            Assert.Equal(10f + 12f + 14.4f + 1.5f * 10f * 2f, LogMath.AngleWithEvents(5f, 10f, 0f, 10f, surges, 1.2f, 1.5f), 3);
+            var turn = new System.Collections.Generic.List<LogEvent>();
+            LogMath.MergeEvents(new[] { 2f }, null, null, turn);
+            Assert.Equal(10f, LogMath.AngleWithEvents(3f, 10f, 0f, 10f, turn, 1.2f, 1.5f), 3);
+            Assert.Equal(-1, LogMath.DirectionAtEvents(3f, turn));
+
+            Assert.Equal(6f, LogMath.PlatformRadius(19f, 6f, 20f, 0.1f, 2.5f));
+            Assert.Equal(5f, LogMath.PlatformRadius(30f, 6f, 20f, 0.1f, 2.5f), 3);
+            Assert.Equal(2.5f, LogMath.PlatformRadius(100f, 6f, 20f, 0.1f, 2.5f));
+
+            // A low beam is jumped, a high one ducked; either end of the log hits.
+            Assert.False(LogMath.BeamTouchesBody(false, 0.7f, 2.5f, 0.6f, 1.2f, 1.7f));
+            Assert.False(LogMath.BeamTouchesBody(true, 0f, 1.1f, 0.6f, 1.2f, 1.7f));
+            Assert.True(LogMath.BeamTouchesBody(true, 0f, 1.8f, 0.6f, 1.2f, 1.7f));
+            Assert.True(LogMath.SweepHits(0f, 10f, 185f, 3f));
+            Assert.False(LogMath.SweepHits(0f, 10f, 90f, 3f));
+            Assert.True(LogMath.SweepAxisHits(0f, 10f, 95f, 3f, 1, 2));
+
+            Assert.Equal(LogWarningRules.Warning.Reverse, LogWarningRules.Current(1f, 1.2f, 0.5f, 1.3f, 20.5f, 0.1f, 20f, 3f));
+            Assert.Equal(LogWarningRules.Warning.Surge, LogWarningRules.Current(5f, 1.2f, 0.5f, 1.3f, 20.5f, 0.1f, 20f, 3f));
+            Assert.Equal(LogWarningRules.Warning.Shrink, LogWarningRules.Current(5f, 1.2f, 5f, 1.3f, 20.5f, 0.1f, 20f, 3f));
+            Assert.Equal(LogWarningRules.Warning.None, LogWarningRules.Current(5f, 1.2f, 5f, 1.3f, 23.5f, 0.1f, 20f, 3f));
         }
     }
 }
