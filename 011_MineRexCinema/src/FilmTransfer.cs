@@ -184,7 +184,7 @@ namespace MineRex.Cinema
             try
             {
                 if (_config != null)
-                    FilmCache.Trim(_config.CacheLimitBytes, exclude: Name);
+                    FilmCache.Trim(_config.CacheLimitBytes, keepName: Name);
                 Directory.CreateDirectory(FilmCache.Root);
                 string path = FilmCache.PathFor(Name);
 
@@ -197,7 +197,7 @@ namespace MineRex.Cinema
                 // The info is rewritten with zero received before writing starts, so if the game
                 // stops before the next checkpoint a later resume starts from zero rather than
                 // trusting bytes that were never flushed.
-                FilmCache.WriteInfo(Name, _size, _hash, verified: false, received: 0);
+                FilmCache.WriteInfo(Name, _size, _hash, complete: false, received: 0);
 
                 _part = new FileStream(path, FileMode.OpenOrCreate, FileAccess.Write,
                                        FileShare.Read, ChunkSize);
@@ -273,7 +273,7 @@ namespace MineRex.Cinema
             if (_nextWrite % 16 == 0)
             {
                 _part.Flush();
-                FilmCache.WriteInfo(Name, _size, _hash, verified: false, received: ReceivedBytes);
+                FilmCache.WriteInfo(Name, _size, _hash, complete: false, received: ReceivedBytes);
             }
             _retries = 0;
             _lastActivity = Time.unscaledTime;
@@ -323,7 +323,7 @@ namespace MineRex.Cinema
             {
                 // Received is saved as zero once verified; completeness is then judged from the
                 // verified flag, size and hash.
-                FilmCache.WriteInfo(Name, _size, _hash, verified: true, received: 0);
+                FilmCache.WriteInfo(Name, _size, _hash, complete: true, received: 0);
                 Finish(FilmCache.PathFor(Name));
             }
             catch (Exception e)
@@ -338,8 +338,8 @@ namespace MineRex.Cinema
         {
             if (!CinemaPlaylist.IsPlayableFile(name))
                 return null;
-            string path = Path.Combine(CinemaPlaylist.Folder, name);
-            return File.Exists(path) ? path : null;
+            // Как и Resolve: папка фильмов, затем скачанное за сеанс.
+            return CinemaPlaylist.Resolve(name);
         }
 
         private FileFacts FactsFor(string name, string path)

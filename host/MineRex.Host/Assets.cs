@@ -22,6 +22,8 @@ namespace MineRex.Host
             ["Nature/river"] = AudioClip.Create("river", 4410, 1, 44100, false),
             ["Nature/night"] = AudioClip.Create("night", 4410, 1, 44100, false),
             ["Nature/town"] = AudioClip.Create("town", 4410, 1, 44100, false),
+            ["Music/menu"] = AudioClip.Create("menu", 44100, 1, 44100, false),
+            ["Music/hub"] = AudioClip.Create("hub", 44100, 1, 44100, false),
         };
 
         /// <summary>Fills every clip list of an asset with one blank clip, as the asset file would fill them with sounds.</summary>

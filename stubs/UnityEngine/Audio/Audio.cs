@@ -11,6 +11,13 @@ namespace UnityEngine
 
     public enum AudioDataLoadState { Unloaded, Loading, Loaded, Failed }
 
+    public enum FFTWindow { Rectangular, Triangle, Hamming, Hanning, Blackman, BlackmanHarris }
+
+    public static class AudioSettings
+    {
+        public static int outputSampleRate => 48000;
+    }
+
     public sealed class AudioClip : Object
     {
         public delegate void PCMReaderCallback(float[] data);
@@ -109,6 +116,9 @@ namespace UnityEngine
         public void Stop() => _startedAt = -1f;
         public void Pause() => _startedAt = -1f;
         public void UnPause() => Play();
+
+        /// <summary>Nothing is heard here, so the spectrum is silent.</summary>
+        public void GetSpectrumData(float[] samples, int channel, FFTWindow window) => Array.Clear(samples);
 
         public void PlayOneShot(AudioClip oneShot) => PlayOneShot(oneShot, 1f);
 

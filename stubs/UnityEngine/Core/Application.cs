@@ -132,6 +132,7 @@ namespace UnityEngine
         public static string graphicsDeviceName => "Null Device";
         public static int graphicsMemorySize => 0;
         public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Null;
+        public static bool supportsAsyncGPUReadback => true;
         public static string deviceUniqueIdentifier => Environment.MachineName;
     }
 

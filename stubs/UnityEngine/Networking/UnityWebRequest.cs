@@ -54,6 +54,9 @@ namespace UnityEngine.Networking
 
         public DownloadHandlerAudioClip(string url, AudioType audioType) { _type = audioType; }
 
+        /// <summary>Held only: the clip is decoded whole either way.</summary>
+        public bool streamAudio { get; set; }
+
         internal override void Received(UnityWebRequest request)
         {
             _clip = AudioDecoder.Decode(data, _type, Path.GetFileName(new Uri(request.url).LocalPath), out string failure);

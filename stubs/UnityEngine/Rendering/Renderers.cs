@@ -90,12 +90,21 @@ namespace UnityEngine
 
         public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
 
-        public Bounds bounds
+        /// <summary>The mesh's bounds in the renderer's own space; a unit box without a mesh.</summary>
+        public Bounds localBounds
         {
             get
             {
                 Mesh mesh = GetComponent<MeshFilter>()?.sharedMesh ?? (this as SkinnedMeshRenderer)?.sharedMesh;
-                Bounds local = mesh != null ? mesh.bounds : new Bounds(Vector3.zero, Vector3.one);
+                return mesh != null ? mesh.bounds : new Bounds(Vector3.zero, Vector3.one);
+            }
+        }
+
+        public Bounds bounds
+        {
+            get
+            {
+                Bounds local = localBounds;
                 var world = new Bounds(transform.TransformPoint(local.center), Vector3.zero);
                 for (int i = 0; i < 8; i++)
                     world.Encapsulate(transform.TransformPoint(local.center + Vector3.Scale(local.extents,

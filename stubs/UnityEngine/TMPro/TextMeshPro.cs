@@ -54,6 +54,10 @@ namespace TMPro
         }
 
         public void SetText(string value) => text = value;
+
+        /// <summary>No text mesh is built here: the bounds stay empty.</summary>
+        public Bounds textBounds => default;
+        public void ForceMeshUpdate() { }
     }
 
     public class TextMeshProUGUI : TMP_Text { }

@@ -169,4 +169,10 @@ namespace UnityEngine
         public static string TextField(string text, int maxLength, params GUILayoutOption[] options) => text;
         public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => value;
     }
+
+    /// <summary>The clipboard: it holds what was copied (a test sets it as the player's copy would).</summary>
+    public static class GUIUtility
+    {
+        public static string systemCopyBuffer { get; set; } = string.Empty;
+    }
 }
