@@ -207,7 +207,7 @@ namespace MineRex.Tests
         public void ADedicatedServerFetchesThroughTheCinemaServiceAndViewersGetItsLink()
         {
             byte[] video = Video("dQw4w9WgXcQ", "Клип");
-            using var service = new CinemaService.Service(FreePort(), "secret", Library, Folder("Served"));
+            using var service = new CinemaService.Service(Port(), "secret", Library, Folder("Served"));
             Environment.SetEnvironmentVariable("COA_CINEMA_TOKEN", "secret");
             // The -coa-dedicated argument: the program starts as a dedicated server and loads the world.
             typeof(DedicatedServer).GetField("_isDedicated", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, true);
@@ -276,6 +276,103 @@ namespace MineRex.Tests
             Assert.Equal(FilmTransferState.Ready, transfer.State);
         }
 
+        [Fact]
+        public void ASeatedViewerThrowsATomatoThatSplatsOnTheScreenForEveryone_StandingTooSoonOrTooFarIsRefused()
+        {
+            HostWithPlayer();
+            NetworkPlayer guest = Guest(out NetworkConnection viewer);
+            var reactions = Find("CinemaGameplay").GetComponent<CinemaReactions>();
+            var seats = Find("CinemaSeats").GetComponent<SeatingArea>();
+            Vector3 screen = Find("PreparedVideoScreen").transform.position;
+
+            using (RpcCaller.SpeakFor(viewer)) reactions.RequestReact(2, screen);
+            Frames(1);
+            Assert.Equal(0, reactions.ReactionsPlayed);
+
+            PlaceAt(guest, Find("CinemaSeat 0").transform.position + new Vector3(0f, 0.65f, -1f));
+            using (RpcCaller.SpeakFor(viewer))
+            {
+                seats.RequestSit(0);
+                reactions.RequestReact(2, screen - Vector3.right);
+                reactions.RequestReact(1, screen);
+            }
+            Frames(1);
+            Assert.Equal(viewer.ClientId, seats.OccupantOf(0));
+            Assert.Equal(1, reactions.ReactionsPlayed);
+            Seconds(1.2f);
+            Assert.Equal(1, reactions.SplatsMade);
+            Assert.Equal(1, reactions.LiveSplats);
+            Transform splat = Find("TomatoSplat").transform;
+            Assert.Equal(Find("PreparedVideoScreen").transform, splat.parent);
+            Assert.Equal(screen.x - 1f, splat.position.x, 3);
+
+            using (RpcCaller.SpeakFor(viewer)) reactions.RequestReact(0, screen - Vector3.forward * 20f);
+            Frames(1);
+            Assert.Equal(1, reactions.ReactionsPlayed);
+        }
+
+        [Fact]
+        public void TheHallLightsItsSconcesAndAisle_DimsForAFilmAndTheScreenGlowsWithThePicture()
+        {
+            Film("glow.mp4", 60f);
+            NetworkPlayer host = HostWithPlayer();
+            CinemaScreen screen = Screen;
+            Frames(2);
+            Light[] lights = UnityEngine.Object.FindObjectsByType<Light>(FindObjectsSortMode.None);
+            Assert.Equal(2, lights.Count(l => l.name == CinemaSideLights.LampName));
+            Assert.Equal(2, lights.Count(l => l.name == "CinemaSeatFill"));
+            Assert.Equal(3, lights.Count(l => l.name == CinemaSeatGuide.GuideName));
+            Assert.Equal(screen.Config.SideLightColor * screen.Config.SideLightEmission,
+                Find("WallSconce_L").GetComponent<Renderer>().sharedMaterial.GetColor("_EmissionColor"));
+            Light hallLamp = lights.First(l => l.name == "CinemaInteriorLight"), doorLamp = lights.First(l => l.name == "Light");
+
+            PlaceAt(host, new Vector3(60f, 0.9f, 36f));
+            screen.RequestSelect("glow.mp4", "Свет");
+            Until(() => screen.VideoIsPlaying);
+            Seconds(1.5f);
+            Assert.Equal(VenueAmbience.HallFilmAmbient, IndoorLighting.Multiplier, 3);
+            Assert.Equal(1.2f * VenueAmbience.CinemaDimmedLight, hallLamp.intensity, 3);
+            Assert.Equal(1.2f, doorLamp.intensity, 3);
+
+            // The decoded frame (the stand-in decodes nothing): a red picture on the screen.
+            var red = new Texture2D(8, 8);
+            red.SetPixels(Enumerable.Repeat(Color.red, 64).ToArray());
+            Graphics.Blit(red, (RenderTexture)screen.ScreenTexture);
+            var ambilight = screen.GetComponent<CinemaAmbilight>();
+            Seconds(1f);
+            Assert.True(ambilight.IsGlowing);
+            Color glow = Find("AmbilightLight").GetComponent<Light>().color;
+            Assert.True(glow.r > 0.9f && glow.g < 0.1f && glow.b < 0.1f);
+
+            SettingsService.CurrentOrNull().CinemaAmbilight = false;
+            SettingsService.CurrentOrNull().CinemaLightsOff = true;
+            Seconds(2f);
+            Assert.False(ambilight.IsGlowing);
+            Assert.Equal(screen.Config.DarkHallAmbient, IndoorLighting.Multiplier, 3);
+            Assert.Equal(0f, hallLamp.intensity);
+        }
+
+        [Fact]
+        public void ThePlayingCinemaIsAnnouncedAsAPlaceAndTunedInAsARadioStation()
+        {
+            Film("news.mp4", 60f);
+            HostWithPlayer();
+            CinemaScreen screen = Screen;
+            Assert.Equal(Loc.T("place.idle", Loc.T("place.cinema")), PlaceStatusRegistry.Describe(screen));
+            Assert.Equal(new[] { "cinema", "stadium" }, RadioStations.Available().Select(s => s.RadioKey));
+
+            screen.RequestSelect("news.mp4", "Новости");
+            Frames(1);
+            Assert.True(screen.IsActive);
+            Assert.Equal(Loc.T("place.active", Loc.T("place.cinema"), "Новости"), PlaceStatusRegistry.Describe(screen));
+            IRadioStation station = RadioStations.Available()[0];
+            station.SetCabinListening(true);
+            Assert.Equal(0f, screen.SpatialBlend);
+            station.SetCabinListening(false);
+            Seconds(1f);
+            Assert.Equal(1f, screen.SpatialBlend);
+        }
+
         static void Ffmpeg(string arguments, string output)
         {
             using Process ffmpeg = Process.Start(new ProcessStartInfo("/usr/bin/ffmpeg", "-y -v error " + arguments + " \"" + output + "\"") { RedirectStandardError = true });
@@ -283,13 +380,287 @@ namespace MineRex.Tests
             Assert.True(ffmpeg.ExitCode == 0, ffmpeg.StandardError.ReadToEnd());
         }
 
-        protected static int FreePort()
+        internal static int Port()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             return port;
+        }
+    }
+}
+
+namespace MineRex.Tests
+{
+    public class CinemaRuleTests : VenueTest
+    {
+        static FilmTransfer Transfer => Screen.GetComponent<FilmTransfer>();
+
+        [Fact]
+        public void AFilmLeftMidwayResumesWhereItStopped_TheTailIsNotKept()
+        {
+            Film("long.mp4", 600f);
+            Film("other.mp4", 60f);
+            HostWithPlayer();
+            CinemaScreen screen = Screen;
+            screen.RequestSelect("long.mp4", "Долгий");
+            Until(() => screen.Length > 0f);
+            screen.RequestSeekBy(200f - screen.ExpectedPosition);
+            screen.RequestSelect("other.mp4", "Другой");
+            Frames(1);
+
+            screen.RequestSelect("long.mp4", "Долгий");
+            Frames(1);
+            Assert.Equal(200f, screen.ExpectedPosition, 1);
+            Assert.EndsWith(Loc.T("cinema.resume", "3:20"), Label);
+            Assert.Contains("\"long.mp4\": 200", File.ReadAllText(CinemaResume.PathOverride));
+
+            Until(() => screen.Length > 0f);
+            screen.RequestSeekBy(590f - screen.ExpectedPosition);
+            screen.RequestSelect("other.mp4", "Другой");
+            Frames(1);
+            screen.RequestSelect("long.mp4", "Долгий");
+            Frames(1);
+            Assert.True(screen.ExpectedPosition < 1f);
+        }
+
+        [Fact]
+        public void AtTheEndTheNextFilmStartsByItself_TheLastOneStaysAtItsEnd()
+        {
+            Film("a.mp4", 1f);
+            Film("b.mp4", 1f);
+            HostWithPlayer();
+            CinemaScreen screen = Screen;
+            screen.AutoNextDelayForTests = 0.5f;
+            screen.RequestSelect("a.mp4", "А");
+            Until(() => screen.Length > 0f);
+            Seconds(2.5f);
+            Assert.Equal("b.mp4", screen.Source);
+            Until(() => screen.Length > 0f);
+            Seconds(3f);
+            Assert.Equal("b.mp4", screen.Source);
+            Assert.False(screen.IsPlaying);
+            Assert.Equal(1f, screen.ExpectedPosition);
+        }
+
+        [Fact]
+        public void APlayerThatDriftsPastTheLimitIsSeekedBackToTheSharedTime()
+        {
+            Film("drift.mp4", 60f);
+            HostWithPlayer();
+            CinemaScreen screen = Screen;
+            screen.RequestSelect("drift.mp4", "Дрейф");
+            Until(() => screen.VideoIsPlaying);
+            Seconds(2f);
+            var video = screen.GetComponent<UnityEngine.Video.VideoPlayer>();
+
+            video.time += 0.3;
+            Frames(1);
+            Assert.InRange(video.time - screen.ExpectedPosition, 0.2, 0.31);
+            video.time += 3.0;
+            Frames(1);
+            Assert.Equal(screen.ExpectedPosition, video.time, 2);
+        }
+
+        [Fact]
+        public void TheLibraryListsThePlaylistThenTheFolder_SkippingMissingFilesAndUnsafeNames()
+        {
+            File.WriteAllText(Path.Combine(Films, CinemaPlaylist.FileName),
+                "[{\"title\": \"С сайта\", \"source\": \"https://films.example/a.mp4\"}, {\"title\": \" \", \"source\": \"z.mp4\"},"
+                + " {\"title\": \"Чужой\", \"source\": \"../secret.mp4\"}, {\"title\": \"Пропал\", \"source\": \"gone.mp4\"}]");
+            Film("z.mp4", 10f);
+            Film("c.MOV", 10f);
+            Film("ＦＭＡ_01.mp4", 10f);
+            File.WriteAllText(Path.Combine(Films, "notes.txt"), "-");
+
+            Assert.Equal(new[] { ("С сайта", "https://films.example/a.mp4"), ("z.mp4", "z.mp4"), ("c", "c.MOV"), ("FMA 01", "ＦＭＡ_01.mp4") },
+                CinemaPlaylist.Load().Select(e => (e.Title, e.Source)));
+        }
+
+        [Fact]
+        public void LinksToAVideoAListOrAVideoInAListAreRecognised_OthersAreNot()
+        {
+            foreach (string link in new[] { "https://www.youtube.com/watch?v=dQw4w9WgXcQ&t=1", "youtu.be/dQw4w9WgXcQ?si=x", "https://m.youtube.com/shorts/dQw4w9WgXcQ" })
+            {
+                Assert.True(YouTubeLink.TryParse(link, out string id), link);
+                Assert.Equal("dQw4w9WgXcQ", id);
+            }
+            Assert.True(YouTubeLink.TryParseInPlaylist("https://www.youtube.com/watch?v=dQw4w9WgXcQ&list=PLx1&index=3", out string video, out string list, out int index));
+            Assert.Equal(("dQw4w9WgXcQ", "PLx1", 3), (video, list, index));
+            Assert.False(YouTubeLink.TryParseInPlaylist("https://www.youtube.com/playlist?list=PLx1", out _, out _, out _));
+            Assert.True(YouTubeLink.TryParsePlaylist("https://www.youtube.com/playlist?list=PLx1", out list));
+            Assert.False(YouTubeLink.TryParse("https://vimeo.com/watch?v=dQw4w9WgXcQ", out _));
+            Assert.False(YouTubeLink.TryParse("https://www.youtube.com/watch?v=short", out _));
+
+            Assert.True(CinemaScreen.IsRecognizedLink("https://films.example/film.mp4", 1000));
+            Assert.False(CinemaScreen.IsRecognizedLink("file:///etc/passwd", 1000));
+            Assert.False(CinemaScreen.IsRecognizedLink("../film.mp4", 1000));
+            Assert.False(CinemaScreen.IsRecognizedLink("https://films.example/" + new string('a', 1000), 1000));
+        }
+
+        [Fact]
+        public void WithoutYtDlpALinkShowsTheMissingToolHint_ABusyOrFailedFetchSaysSo()
+        {
+            HostWithPlayer();
+            CinemaScreen screen = Screen;
+            screen.RequestYouTube("dQw4w9WgXcQ");
+            Frames(1);
+            Assert.EndsWith(Loc.T("cinema.yt.notool"), Label);
+
+            YtDlp();
+            Video("dQw4w9WgXcQ", "Клип");
+            screen.RequestYouTube("dQw4w9WgXcQ");
+            screen.RequestYouTube("aaaaaaaaaaa");
+            Frames(1);
+            Assert.EndsWith(Loc.T("cinema.yt.busy"), Label);
+            Until(() => screen.Source == "Клип.mp4");
+
+            screen.RequestYouTube("zzzzzzzzzzz");
+            Until(() => Label.EndsWith(Loc.T("cinema.yt.failed", "ERROR: [youtube] zzzzzzzzzzz: Video unavailable")));
+            Assert.Equal("Клип.mp4", screen.Source);
+        }
+
+        [Fact]
+        public void AVideoLinkInsideAListQueuesFromThatVideo_AMissingListFallsBackToTheVideo()
+        {
+            YtDlp();
+            Video("aaaaaaaaaaa", "A");
+            Video("bbbbbbbbbbb", "B");
+            Video("ccccccccccc", "C");
+            File.WriteAllLines(Path.Combine(Library, "PLthree.list"), new[] { "aaaaaaaaaaa", "bbbbbbbbbbb", "ccccccccccc" });
+            HostWithPlayer();
+            CinemaScreen screen = Screen;
+
+            screen.RequestSubmitLink("https://www.youtube.com/watch?v=bbbbbbbbbbb&list=PLthree&index=2");
+            Until(() => screen.Source == "B.mp4");
+            Until(() => !screen.HasDownload);
+            Assert.Equal(new[] { "B.mp4", "C.mp4" }, screen.Entries.Select(e => e.Source).OrderBy(s => s));
+
+            screen.RequestSubmitLink("https://www.youtube.com/watch?v=aaaaaaaaaaa&list=PLgone");
+            Until(() => screen.Source == "A.mp4");
+        }
+
+        [Fact]
+        public void WithoutFfmpegTheHostIsTold_ABrokenFileFailsOnceAndIsNotTriedAgain()
+        {
+            File.WriteAllBytes(Path.Combine(Films, "first.mkv"), new byte[2000]);
+            HostWithPlayer();
+            Frames(1);
+            Assert.EndsWith(Loc.T("cinema.convert.notool"), Label);
+
+            Tool("ffmpeg.exe", "/usr/bin/ffmpeg");
+            File.WriteAllBytes(Path.Combine(Films, "torn.mkv"), new byte[2000]);
+            Seconds(5f);
+            Until(() => Label.Contains(Loc.T("cinema.convert.failed", "").TrimEnd()));
+            Seconds(11f);
+            Assert.Single(Log, l => l.StartsWith("[Cinema] Конвертация torn.mkv"));
+            Assert.DoesNotContain(Log, l => l.StartsWith("[Cinema] Конвертация first.mkv"));
+            Assert.Equal(new[] { "first.mkv", "torn.mkv" }, Directory.GetFiles(Films).Select(Path.GetFileName).OrderBy(n => n));
+        }
+
+        [Fact]
+        public void FfmpegGetsTheVideoCopiedWhenItIsH264AndReencodedOtherwise()
+        {
+            Assert.Equal("-y -hide_banner -nostdin -i \"in.ts\" -c:v copy -c:a aac -b:a 192k -movflags +faststart -f mp4 \"out.mp4.part\"",
+                FilmConverter.BuildArguments("in.ts", "out.mp4.part", true));
+            Assert.Contains("-i \"my film.avi\" -c:v libx264 -preset veryfast -crf 22 -pix_fmt yuv420p -c:a aac",
+                FilmConverter.BuildArguments("my \"film\".avi", "out", false));
+            Assert.True(FilmConverter.TryParseDuration("  Duration: 01:02:03.50, start: 0", out double duration));
+            Assert.Equal(3723.5, duration);
+            Assert.Equal("film.mp4", FilmConverter.TargetName("..?.mkv"));
+        }
+
+        [Fact]
+        public void AnInterruptedDownloadResumesFromItsCache_ACorruptOneIsDroppedAndFetchedWhole()
+        {
+            const int Chunk = FilmTransfer.ChunkSize;
+            byte[] film = Film("Resume.mp4", 60f, 400_000);
+            byte[] torn = Film("Torn.mp4", 60f, 300_000);
+            Directory.CreateDirectory(FilmCache.Root);
+            File.WriteAllBytes(FilmCache.PathFor("Resume.mp4"), film.Take(3 * Chunk).Concat(new byte[film.Length - 3 * Chunk]).ToArray());
+            FilmCache.WriteInfo("Resume.mp4", film.Length, Sha256(film), complete: false, received: 3 * Chunk);
+            File.WriteAllBytes(FilmCache.PathFor("Torn.mp4"), new byte[torn.Length]);
+            FilmCache.WriteInfo("Torn.mp4", torn.Length, Sha256(torn), complete: false, received: 2 * Chunk);
+            HostWithPlayer();
+            CinemaScreen screen = Screen;
+            Transfer.ForceDownload = true;
+
+            screen.RequestSelect("Resume.mp4", "Продолжение");
+            Until(() => Transfer.State == FilmTransferState.Ready);
+            Assert.Equal(film.Length - 3 * Chunk, Transfer.ServedBytes);
+            Assert.Equal(film, File.ReadAllBytes(FilmCache.PathFor("Resume.mp4")));
+
+            screen.RequestSelect("Torn.mp4", "Рваный");
+            Until(() => Transfer.State == FilmTransferState.Failed);
+            Frames(1);
+            Assert.False(File.Exists(FilmCache.PathFor("Torn.mp4")));
+            Assert.EndsWith(Loc.T("cinema.downloadfailed", "хеш не совпал — файл повреждён, скачай заново") + "\nTorn.mp4", Label);
+
+            screen.RequestSelect("Resume.mp4", "Продолжение");
+            Frames(1);
+            screen.RequestSelect("Torn.mp4", "Рваный");
+            Until(() => Transfer.Name == "Torn.mp4" && Transfer.State == FilmTransferState.Ready);
+            Assert.Equal(torn, File.ReadAllBytes(FilmCache.PathFor("Torn.mp4")));
+        }
+
+        [Fact]
+        public void TheHostServesFilmsFetchedForThisSession_AndSaysSoWhenItHasNoSuchFilm()
+        {
+            YtDlp();
+            byte[] video = Video("dQw4w9WgXcQ", "Сеанс");
+            HostWithPlayer();
+            CinemaScreen screen = Screen;
+            Transfer.ForceDownload = true;
+
+            screen.RequestSelect("ghost.mp4", "Призрак");
+            Until(() => Transfer.State == FilmTransferState.Failed);
+            Frames(1);
+            Assert.EndsWith(Loc.T("cinema.downloadfailed", "у хоста нет такого файла") + "\nghost.mp4", Label);
+
+            screen.RequestYouTube("dQw4w9WgXcQ");
+            Until(() => screen.Source == "Сеанс.mp4" && Transfer.State == FilmTransferState.Ready);
+            Assert.Equal(video, File.ReadAllBytes(FilmCache.PathFor("Сеанс.mp4")));
+        }
+
+        [Fact]
+        public void TheCacheDropsTheOldestFinishedFilmsToFitItsLimit_NeverTheKeptOrAnUnfinishedOne()
+        {
+            Directory.CreateDirectory(FilmCache.Root);
+            var age = new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            foreach ((string name, int size, bool complete) in new[] { ("keep.mp4", 1000, true), ("old.mp4", 1000, true), ("mid.mp4", 1000, true), ("new.mp4", 1000, true), ("part.mp4", 5000, false) })
+            {
+                File.WriteAllBytes(FilmCache.PathFor(name), new byte[size]);
+                File.SetLastWriteTimeUtc(FilmCache.PathFor(name), age = age.AddMinutes(1));
+                FilmCache.WriteInfo(name, size, "00", complete);
+            }
+
+            FilmCache.Trim(2000, "keep.mp4");
+
+            Assert.Equal(new[] { "keep.mp4", "mid.mp4", "new.mp4", "part.mp4" },
+                Directory.GetFiles(FilmCache.Root, "*.mp4").Select(Path.GetFileName).OrderBy(n => n));
+            Assert.False(File.Exists(FilmCache.PathFor("old.mp4") + ".info"));
+        }
+
+        [Fact]
+        public void TheCinemaServiceRefusesAWrongTokenAndAnUnknownVideo()
+        {
+            Video("dQw4w9WgXcQ", "Клип");
+            int port = CinemaJobTests.Port();
+            using var service = new CinemaService.Service(port, "secret", Library, Folder("Served"));
+
+            var wrong = new CinemaServerFetch(" 127.0.0.1:" + port + "/ ", "guess");
+            Assert.True(wrong.Start("dQw4w9WgXcQ", Films));
+            wrong.Completion.Wait();
+            Assert.Equal(FetchState.Failed, wrong.State);
+            Assert.StartsWith("кино-сервис ответил 401", wrong.Error);
+
+            var unknown = new CinemaServerFetch(service.BaseUrl, "secret");
+            Assert.True(unknown.Start("zzzzzzzzzzz", Films));
+            unknown.Completion.Wait();
+            Assert.Equal("zzzzzzzzzzz: Video unavailable", unknown.Error);
+
+            Assert.False(new CinemaServerFetch(" ", "secret").Start("dQw4w9WgXcQ", Films));
         }
     }
 }
