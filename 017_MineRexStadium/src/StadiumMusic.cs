@@ -395,7 +395,8 @@ namespace MineRex.Stadium
             // _endHandled remembers the track whose end was already acted on, so the host requests
             // the next track once and not on every frame while the step is still travelling to the
             // server.
-            if (!CanControl || !_playing.Value || _clip == null || _endHandled == _loadedTrack) return;
+            // Паузу в самом конце ставит сервер (ServerTick) — конец видно и на ней.
+            if (!CanControl || _clip == null || _endHandled == _loadedTrack) return;
             if (CinemaClock.IsFinished(ExpectedPosition, _clip.length))
             {
                 _endHandled = _loadedTrack;
