@@ -9,9 +9,10 @@ using UnityEngine.Video;
 namespace MineRex.Host
 {
     /// <summary>
-    /// The venues in "WorldNew": the cinema hall around (60, 0, 40) and the stadium around
-    /// (60, 0, 120), each on its own floor. The hub music makes itself (HubMusic.Create); the
-    /// stadium's VenueAmbience ducks each venue inside the other and lights the cinema hall.
+    /// The venues in "WorldNew", east of the river (x 54..66) that runs through the hub: the cinema
+    /// hall at (80, 0, 40) and the stadium at (82, 0, 120), each on its own floor. The hub music
+    /// makes itself (HubMusic.Create); the stadium's VenueAmbience ducks each venue inside the
+    /// other and lights the cinema hall.
     /// </summary>
     public static partial class Scenes
     {
@@ -20,8 +21,8 @@ namespace MineRex.Host
 
         static partial void Venues()
         {
-            CinemaHall(new Vector3(60f, 0f, 40f));
-            Stadium(new Vector3(60f, 0f, 120f));
+            CinemaHall(new Vector3(80f, 0f, 40f));
+            Stadium(new Vector3(82f, 0f, 120f));
         }
 
         /// <summary>

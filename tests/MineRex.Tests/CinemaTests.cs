@@ -53,6 +53,9 @@ namespace MineRex.Tests
         protected static StadiumMusic Music => UnityEngine.Object.FindAnyObjectByType<StadiumMusic>();
         protected static string Label => Find("ScreenLabel").GetComponent<TextMeshPro>().text;
 
+        /// <summary>Where a standing player's body is at (x, z) from a venue's centre, on its floor.</summary>
+        protected static Vector3 In(string venue, float x, float z) => Find(venue).transform.position + new Vector3(x, 0.9f, z);
+
         /// <summary>Puts a tool into the tools folder.</summary>
         protected void Tool(string name, string target) => File.CreateSymbolicLink(Path.Combine(Tools, name), target);
 
@@ -326,7 +329,7 @@ namespace MineRex.Tests
                 Find("WallSconce_L").GetComponent<Renderer>().sharedMaterial.GetColor("_EmissionColor"));
             Light hallLamp = lights.First(l => l.name == "CinemaInteriorLight"), doorLamp = lights.First(l => l.name == "Light");
 
-            PlaceAt(host, new Vector3(60f, 0.9f, 36f));
+            PlaceAt(host, In("Cinema", 0f, -4f));
             screen.RequestSelect("glow.mp4", "Свет");
             Until(() => screen.VideoIsPlaying);
             Seconds(1.5f);

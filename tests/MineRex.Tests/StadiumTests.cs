@@ -34,7 +34,7 @@ namespace MineRex.Tests
             Guest(out NetworkConnection guest);
             StadiumMusic music = Music;
             Assert.Equal(Loc.T("stadium.idle"), Board);
-            PlaceAt(host, new Vector3(52f, 0.9f, 113f));
+            PlaceAt(host, In("Stadium", -8f, -7f));
 
             Push(host, StadiumAction.PlayPause);
             Until(() => music.IsSounding);
@@ -100,13 +100,13 @@ namespace MineRex.Tests
             StadiumMusic music = Music;
             screen.RequestSelect("show.mp4", "Показ");
             music.RequestTogglePlay();
-            PlaceAt(host, new Vector3(60f, 0.9f, 120f));
+            PlaceAt(host, In("Stadium", 0f, 0f));
             Seconds(1f);
             Assert.Equal(0f, hub.Level);
             Assert.Equal(VenueAmbience.DuckedVolume, screen.Duck, 3);
             Assert.Equal(1f, music.Duck);
 
-            PlaceAt(host, new Vector3(60f, 0.9f, 36f));
+            PlaceAt(host, In("Cinema", 0f, -4f));
             Seconds(1f);
             Assert.Equal(VenueAmbience.DuckedVolume, music.Duck, 3);
             Assert.Equal(1f, screen.Duck);
