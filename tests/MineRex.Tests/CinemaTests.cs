@@ -225,7 +225,9 @@ namespace MineRex.Tests
             Until(() => screen.PreparationStatus.StartsWith(Loc.T("cinema.yt.downloading", "").TrimEnd('%')));
             Until(() => screen.Source.Length > 0);
             Assert.Equal(service.BaseUrl + "/films/dQw4w9WgXcQ.mp4", screen.Source);
-            Assert.Equal(video, new HttpClient().GetByteArrayAsync(screen.Source).Result);
+            using var film = new MemoryStream();
+            new HttpClient().Send(new HttpRequestMessage(HttpMethod.Get, screen.Source)).Content.ReadAsStream().CopyTo(film);
+            Assert.Equal(video, film.ToArray());
             Assert.True(screen.IsPlaying);
         }
 
@@ -654,13 +656,13 @@ namespace MineRex.Tests
 
             var wrong = new CinemaServerFetch(" 127.0.0.1:" + port + "/ ", "guess");
             Assert.True(wrong.Start("dQw4w9WgXcQ", Films));
-            wrong.Completion.Wait();
+            Until(() => wrong.State != FetchState.Running);
             Assert.Equal(FetchState.Failed, wrong.State);
             Assert.StartsWith("кино-сервис ответил 401", wrong.Error);
 
             var unknown = new CinemaServerFetch(service.BaseUrl, "secret");
             Assert.True(unknown.Start("zzzzzzzzzzz", Films));
-            unknown.Completion.Wait();
+            Until(() => unknown.State != FetchState.Running);
             Assert.Equal("zzzzzzzzzzz: Video unavailable", unknown.Error);
 
             Assert.False(new CinemaServerFetch(" ", "secret").Start("dQw4w9WgXcQ", Films));
