@@ -25,6 +25,7 @@ namespace UnityEngine.Video
         static readonly HttpClient Http = new();
 
         Task<(double length, uint width, uint height)> _reading;
+        string _opened;
         bool _playWhenPrepared;
         double _time;
         float _startedAt = -1f;
@@ -65,10 +66,12 @@ namespace UnityEngine.Video
         public void EnableAudioTrack(ushort trackIndex, bool enabled) { }
         public void SetTargetAudioSource(ushort trackIndex, AudioSource source) { }
 
+        /// <summary>Opens the url; one already open or opening stays as it is.</summary>
         public void Prepare()
         {
-            if (_reading != null || isPrepared) return;
-            string address = url;
+            if (url == _opened && (_reading != null || isPrepared)) return;
+            string address = _opened = url;
+            isPrepared = false;
             _reading = Task.Run(() => ReadHeader(address));
         }
 
