@@ -201,7 +201,7 @@ namespace MineRex.Activities.Quiz
         public IReadOnlyList<string> FinalAnswerLines => _finalAnswerLines;
 
         /// <summary>До старта партии — пока её ещё настраивают.</summary>
-        public bool CanChangeOptions => _runner != null && (_runner.State is ActivityState.Idle or ActivityState.Gathering or ActivityState.PendingStart);
+        public bool CanChangeOptions => _runner != null && (_runner.State is ActivityState.Idle or ActivityState.Lobby or ActivityState.Countdown);
 
         // --- отображение ---
 
@@ -715,7 +715,7 @@ namespace MineRex.Activities.Quiz
             // _packIdSync — настоящий id загруженного пака.
             _packIdSync.Value = pack.Manifest.Id;
             // Зерно не задаём — жеребьёвка случайная.
-            _game = new QuizGame(pack, rules, players, seed: null);
+            _game = new QuizGame(pack, rules, players, seed: 0);
             // Handlers are attached before Start so the first phase change is already mirrored and
             // timed.
             _game.PhaseChanged += OnGamePhaseChanged;
@@ -742,7 +742,7 @@ namespace MineRex.Activities.Quiz
             // Партия кончилась — сообщаем ранеру.
             if (_game.Phase == QuizPhase.Finished)
             {
-                _context.Finish(ActivityStopReason.Completed);
+                _context.Finish(ActivityStopReason.Finished);
             }
         }
 
@@ -1099,7 +1099,7 @@ namespace MineRex.Activities.Quiz
 
             // Once the engine phase is reset to None after the game, the runner's finished state
             // still shows the winners.
-            if (_runner != null && _runner.State == ActivityState.Finished)
+            if (_runner != null && _runner.State == ActivityState.Results)
             {
                 return $"{FinishedText}{NL}<size=70%>{_runner.WinnersText}</size>";
             }

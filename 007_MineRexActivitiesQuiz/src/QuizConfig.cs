@@ -5,7 +5,7 @@ namespace MineRex.Activities.Quiz
     [CreateAssetMenu(menuName = "MineRex/Activities/Quiz Config", fileName = "QuizConfig")]
     public sealed class QuizConfig : ScriptableObject
     {
-        [SerializeField] private QuizMode _mode = QuizMode.Interactive;
+        [SerializeField] private QuizMode _mode = QuizMode.Auto;
 
         [Header("Чтение и гонка")]
         [SerializeField, Min(0f)] private float _readSecondsPerChar = 0.06f;

@@ -158,7 +158,7 @@ namespace MineRex.Activities.Quiz
         /// </summary>
         public void Start(int firstChooser = -1)
         {
-            if (Phase != QuizPhase.Setup)
+            if (Phase != QuizPhase.None)
             {
                 return;
             }
@@ -179,7 +179,7 @@ namespace MineRex.Activities.Quiz
 
         public void Tick(float deltaTime)
         {
-            if (Phase == QuizPhase.Setup || Phase == QuizPhase.Finished)
+            if (Phase == QuizPhase.None || Phase == QuizPhase.Finished)
             {
                 return;
             }
@@ -372,7 +372,7 @@ namespace MineRex.Activities.Quiz
         public bool SubmitAnswer(int playerId, string answer)
         {
             // In Host mode answers are not matched here; the host calls Judge instead.
-            if (Phase != QuizPhase.Answering || playerId != AnswererId || _rules.Mode != QuizMode.Interactive)
+            if (Phase != QuizPhase.Answering || playerId != AnswererId || _rules.Mode != QuizMode.Auto)
             {
                 return false;
             }

@@ -98,7 +98,7 @@ namespace MineRex.Activities.Quiz
             {
                 // Special types are rejected in the final, and the final's price is not checked,
                 // since the stake there is the player's bet.
-                if (question.Type != QuizQuestionType.Regular)
+                if (question.Type != QuizQuestionType.Normal)
                     errors.Add($"{path}: в финале особых вопросов не бывает");
             }
             else if (question.Price <= 0)

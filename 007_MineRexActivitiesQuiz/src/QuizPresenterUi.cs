@@ -37,7 +37,7 @@ namespace MineRex.Activities.Quiz
         {
             // Closed in the lobby and after the game, and for everyone except the presenter.
             bool open = _activity != null && _activity.IsNetworkSpawned && _activity.IsLocalPresenter
-                && _activity.Phase != QuizPhase.Lobby && _activity.Phase != QuizPhase.Finished;
+                && _activity.Phase != QuizPhase.None && _activity.Phase != QuizPhase.Finished;
 
             SetHolding(open);
 

@@ -127,7 +127,7 @@ namespace MineRex.Activities.Quiz
             }
 
             // Игра не идёт или кончилась — все люки закрыты.
-            if (next == QuizPhase.NotStarted || next == QuizPhase.Finished)
+            if (next == QuizPhase.None || next == QuizPhase.Finished)
                 _openHatches.Value = 0;
         }
 

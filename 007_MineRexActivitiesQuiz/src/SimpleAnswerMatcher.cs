@@ -27,7 +27,7 @@ namespace MineRex.Activities.Quiz
             return false;
         }
 
-        private static string Normalize(string text)
+        internal static string Normalize(string text)
         {
             // Only edge spaces are trimmed; inner spacing and punctuation must match.
             return (text ?? string.Empty).Trim().ToLowerInvariant().Replace('ё', 'е');

@@ -167,6 +167,7 @@ namespace UnityEngine
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Pressed(text);
         public static string TextField(string text, params GUILayoutOption[] options) => text;
         public static string TextField(string text, int maxLength, params GUILayoutOption[] options) => text;
+        public static string TextField(string text, int maxLength, GUIStyle style, params GUILayoutOption[] options) => text;
         public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => value;
     }
 }
