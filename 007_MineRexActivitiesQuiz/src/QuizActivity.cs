@@ -289,8 +289,8 @@ namespace MineRex.Activities.Quiz
             }
 
             // Phase is captured before Buzz because a successful press changes it; only a refused
-            // press during reading counts as a false start.
-            var reading = _game.Phase == QuizPhase.Reading;
+            // press during the reading of a normal question counts as a false start.
+            var reading = _game.Phase == QuizPhase.Reading && _game.Question.Type == QuizQuestionType.Normal;
             if (_game.Buzz(caller.ClientId))
             {
                 Debug.Log($"[Activity] {Id}: первым нажал {NameOf(caller.ClientId)}.");
@@ -773,8 +773,10 @@ namespace MineRex.Activities.Quiz
             _presenterQuestion = null;
             _spokenAnswer.Value = string.Empty;
             _finalAnswerLines.Clear();
+            var previous = _phase.Value;
             _phase.Value = QuizPhase.None;
             _phaseDuration.Value = 0f;
+            ServerPhaseChanged?.Invoke(previous, QuizPhase.None);
             _seats.Clear();
             _header.Value = string.Empty;
             _questionText.Value = string.Empty;

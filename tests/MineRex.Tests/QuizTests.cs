@@ -1,0 +1,225 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using FishNet.Connection;
+using FishNet.Object.Delegating;
+using MineRex.Activities;
+using MineRex.Activities.Quiz;
+using MineRex.Core;
+using MineRex.Player;
+using TMPro;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+
+namespace MineRex.Tests
+{
+    /// <summary>
+    /// The quiz studio in the hosted world: the host's player and a simulated guest sign up at
+    /// its runner, stand at the podiums and play the test pack through the buzzers, the player's
+    /// and presenter's screens and the studio's buttons.
+    /// </summary>
+    public abstract class QuizTest : AvatarTest
+    {
+        protected static QuizActivity Quiz => UnityEngine.Object.FindAnyObjectByType<QuizActivity>();
+        protected static ActivityRunner QuizRunner => Quiz.GetComponent<ActivityRunner>();
+        protected static string Screen => Find("QuizScreen").GetComponent<TextMeshPro>().text;
+        protected static string ModsFolder => Path.Combine(Application.persistentDataPath, "Mods", "quiz");
+
+        protected static void As(NetworkConnection client, Action request)
+        {
+            using (RpcCaller.SpeakFor(client)) request();
+        }
+
+        /// <summary>The host's player and a guest sign up, get ready and wait out the countdown to the first choice.</summary>
+        protected NetworkConnection HostAndGuestPlaying(out NetworkPlayer host)
+        {
+            host = HostWithPlayer();
+            Guest(out NetworkConnection guest);
+            QuizRunner.RequestJoin();
+            As(guest, QuizRunner.RequestJoin);
+            QuizRunner.RequestToggleReady();
+            As(guest, QuizRunner.RequestToggleReady);
+            Frames(60, 0.1f);
+            Assert.Equal(ActivityState.Running, QuizRunner.State);
+            Assert.Equal(QuizPhase.ChoosingQuestion, Quiz.Phase);
+            return guest;
+        }
+
+        /// <summary>Steps until the game reaches a phase.</summary>
+        protected static void Until(QuizPhase phase)
+        {
+            for (int i = 0; i < 1200 && Quiz.Phase != phase; i++) Frames(1, 0.05f);
+            Assert.Equal(phase, Quiz.Phase);
+            // The screen and the podiums redraw every tenth of a second.
+            Frames(6);
+        }
+
+        /// <summary>A player acts: the host's own client, or the guest through its client.</summary>
+        protected static void Act(NetworkConnection guest, int clientId, Action request)
+        {
+            if (clientId == guest.ClientId) As(guest, request);
+            else request();
+            Frames(1);
+        }
+
+        /// <summary>Whoever chooses picks a cell: the host on its screen's price button, the guest by its request.</summary>
+        protected static void Choose(NetworkConnection guest, int theme, int question)
+        {
+            Act(guest, Quiz.ChooserId, () => Quiz.RequestChoose(theme, question));
+            Frames(6);
+        }
+
+        /// <summary>The host's player looks at its podium's buzzer and presses E.</summary>
+        protected static void Buzz(NetworkPlayer host)
+        {
+            LookAt(host, Quiz.Podiums[Quiz.SeatOf(0)].transform.Find("Buzzer").position);
+            Press(Key.E);
+        }
+
+        protected static int Score(int clientId) => Quiz.Score(clientId);
+
+        protected static string Plate(int podium) => Quiz.Podiums[podium].transform.Find("Plate").GetComponent<TextMeshPro>().text;
+
+        /// <summary>The colour the podium's buzzer is lit with.</summary>
+        protected static Color ButtonColor(int podium)
+        {
+            var block = new MaterialPropertyBlock();
+            Quiz.Podiums[podium].transform.Find("Buzzer").GetComponent<Renderer>().GetPropertyBlock(block);
+            return block.GetColor("_BaseColor");
+        }
+    }
+
+    public class QuizJobTests : QuizTest
+    {
+        [Fact]
+        public void PlayersChooseBuzzAndAnswerWithTyposForgivenAndScoresShowOnThePodiums()
+        {
+            NetworkConnection guest = HostAndGuestPlaying(out NetworkPlayer host);
+            Assert.Contains("Тува", Screen);
+            Assert.Contains("Природа", Screen);
+
+            Choose(guest, 0, 0);
+            Assert.Equal(QuizPhase.Reading, Quiz.Phase);
+            Assert.Contains("Столица Тувы?", Screen);
+            // A press while the question is read locks the button for a moment.
+            Buzz(host);
+            Assert.Equal(QuizPhase.Reading, Quiz.Phase);
+            Assert.Contains("Фальстарт! Кнопка заблокирована", GUI.DrawnThisFrame);
+            Until(QuizPhase.Buzzing);
+            Assert.Equal(QuizColors.Ready, ButtonColor(0));
+            Buzz(host);
+            Assert.Equal(0, Quiz.AnswererId);
+            Assert.Contains("Ваш ответ", GUI.DrawnThisFrame);
+            Quiz.RequestAnswer("кызл");
+            Frames(7);
+            Assert.Equal(QuizPhase.ShowingAnswer, Quiz.Phase);
+            Assert.Contains("Правильный ответ: Кызыл", Screen);
+            Assert.Equal(100, Score(0));
+            Assert.EndsWith("<b>100</b>", Plate(0));
+
+            // The one who answered right chooses next, on the price buttons of the screen.
+            Until(QuizPhase.ChoosingQuestion);
+            Assert.Equal(0, Quiz.ChooserId);
+            Frames(1);
+            GUI.Click("200");
+            Frames(1);
+            Until(QuizPhase.Buzzing);
+            As(guest, () => Quiz.RequestBuzz(1));
+            Assert.Equal(1, Quiz.AnswererId);
+            As(guest, () => Quiz.RequestAnswer("кот"));
+            Frames(1);
+            // A wrong answer costs the price and opens the race to the others, but not to him again.
+            Assert.Equal(-200, Score(1));
+            Assert.Equal(QuizPhase.Buzzing, Quiz.Phase);
+            As(guest, () => Quiz.RequestBuzz(1));
+            Assert.Equal(QuizPhase.Buzzing, Quiz.Phase);
+            Buzz(host);
+            Quiz.RequestAnswer("Ничего");
+            Frames(7);
+            Assert.Equal(300, Score(0));
+            Assert.EndsWith("<b>-200</b>", Plate(1));
+            Assert.Equal(new[] { 0, 1 }, QuizRunner.Ranking.Select(e => e.ClientId));
+        }
+
+        [Fact]
+        public void TheCatTheAuctionTheNoRiskQuestionAndTheFinalPlayOutToTheWinners()
+        {
+            NetworkConnection guest = HostAndGuestPlaying(out _);
+            int chooser = Quiz.ChooserId, other = 1 - chooser;
+
+            // The cat in the bag goes to the other player, who answers it at its own price.
+            Choose(guest, 0, 2);
+            Assert.Equal(QuizPhase.CatTransfer, Quiz.Phase);
+            Assert.Contains("Кот в мешке · Реки · 300", Screen);
+            Act(guest, chooser, () => Quiz.RequestGiveCat(chooser));
+            Assert.Equal(QuizPhase.CatTransfer, Quiz.Phase);
+            Act(guest, chooser, () => Quiz.RequestGiveCat(other));
+            Until(QuizPhase.Answering);
+            Assert.Equal(other, Quiz.AnswererId);
+            Act(guest, other, () => Quiz.RequestAnswer("Енисей"));
+            Assert.Equal(300, Score(other));
+
+            // No risk: a wrong answer costs nothing.
+            Until(QuizPhase.ChoosingQuestion);
+            Assert.Equal(other, Quiz.ChooserId);
+            Choose(guest, 1, 0);
+            Assert.Contains("Вопрос без риска · Природа · 100", Screen);
+            Until(QuizPhase.Answering);
+            Act(guest, other, () => Quiz.RequestAnswer("Ладога"));
+            Assert.Equal(300, Score(other));
+
+            // The auction: a bid above the score is refused, the other passes, the leader answers for his bid.
+            Until(QuizPhase.ChoosingQuestion);
+            Choose(guest, 1, 1);
+            Assert.Equal(QuizPhase.Auction, Quiz.Phase);
+            Assert.Equal(other, Quiz.AuctionTurnId);
+            Act(guest, other, () => Quiz.RequestBid(400));
+            Assert.Equal(0, Quiz.AuctionBid);
+            Act(guest, other, () => Quiz.RequestBid(250));
+            Assert.Equal(chooser, Quiz.AuctionTurnId);
+            Act(guest, chooser, Quiz.RequestPass);
+            Until(QuizPhase.Answering);
+            Assert.Equal(other, Quiz.AnswererId);
+            Act(guest, other, () => Quiz.RequestAnswer("синий кит"));
+            Assert.Equal(550, Score(other));
+
+            // The rest of the board: the chooser earns a little, the others time out.
+            Until(QuizPhase.ChoosingQuestion);
+            Choose(guest, 0, 0);
+            Until(QuizPhase.Buzzing);
+            Act(guest, chooser, () => Quiz.RequestBuzz(Quiz.SeatOf(chooser)));
+            Act(guest, chooser, () => Quiz.RequestAnswer("Кызыл"));
+            Assert.Equal(100, Score(chooser));
+            Until(QuizPhase.ChoosingQuestion);
+            Choose(guest, 0, 1);
+            Until(QuizPhase.ChoosingQuestion);
+            Choose(guest, 1, 2);
+
+            // The final: the lower score removes a theme, both bet, both write, the answers are judged.
+            Until(QuizPhase.FinalThemeRemoval);
+            Assert.Equal(chooser, Quiz.FinalTurnId);
+            Assert.Equal(new[] { "Горы", "Числа" }, Quiz.FinalThemes);
+            Act(guest, chooser, () => Quiz.RequestRemoveFinalTheme(0));
+            Assert.Equal(QuizPhase.FinalBetting, Quiz.Phase);
+            Act(guest, chooser, () => Quiz.RequestFinalBet(100));
+            Act(guest, other, () => Quiz.RequestFinalBet(500));
+            Until(QuizPhase.FinalAnswering);
+            Assert.Contains("Сколько будет дважды два?", Screen);
+            Act(guest, chooser, () => Quiz.RequestAnswer("4"));
+            Act(guest, other, () => Quiz.RequestAnswer("5"));
+            Assert.Equal(QuizPhase.ShowingAnswer, Quiz.Phase);
+            Assert.Equal(200, Score(chooser));
+            Assert.Equal(50, Score(other));
+
+            Until(QuizPhase.None);
+            Assert.Equal(ActivityState.Results, QuizRunner.State);
+            Assert.Equal(ActivityStopReason.Finished, QuizRunner.LastStopReason);
+            Assert.Equal(chooser, QuizRunner.Ranking[0].ClientId);
+            Assert.StartsWith("Игра окончена", Screen);
+            Assert.Contains(QuizRunner.WinnersText, Screen);
+        }
+    }
+}
