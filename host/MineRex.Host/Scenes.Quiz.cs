@@ -56,7 +56,7 @@ namespace MineRex.Host
             var config = Config<QuizConfig>();
             Serialize(quiz, "_config", config);
             Serialize(quiz, "_screen", Child("QuizScreen", root.transform, new Vector3(0f, 4f, 5f)).gameObject.AddComponent<TextMeshPro>());
-            Serialize(quiz, "_presenterPoint", Child("PresenterDesk", root.transform, new Vector3(6f, stage + StandingCentre, 0f)));
+            Serialize(quiz, "_presenterPoint", Child("PresenterDesk", root.transform, new Vector3(6f, StandingCentre, 0f)));
             Serialize(quiz, "_podiums", podiums);
 
             var rules = ScriptableObject.CreateInstance<ActivityConfig>();

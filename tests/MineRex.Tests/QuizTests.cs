@@ -79,6 +79,43 @@ namespace MineRex.Tests
             Press(Key.E);
         }
 
+        /// <summary>The host's player walks up to one of the studio's buttons and presses E on it.</summary>
+        protected static void PressButton(NetworkPlayer host, string button)
+        {
+            Vector3 at = Find(button).transform.position;
+            PlaceAt(host, new Vector3(at.x, 0.9f, at.z - 1.5f));
+            LookAt(host, at);
+            Press(Key.E);
+        }
+
+        /// <summary>A pack folder as a player puts it into Mods/quiz: its manifest, questions and media files.</summary>
+        protected static string WritePack(string folder, string id, string questions, params (string Name, byte[] Bytes)[] media)
+        {
+            string root = Path.Combine(ModsFolder, folder);
+            Directory.CreateDirectory(Path.Combine(root, "media"));
+            File.WriteAllText(Path.Combine(root, "manifest.json"), $$"""{ "id": "{{id}}", "version": 1, "type": "quiz", "title": "{{folder}}", "files": ["questions.json"] }""");
+            File.WriteAllText(Path.Combine(root, "questions.json"), questions);
+            foreach ((string name, byte[] bytes) in media) File.WriteAllBytes(Path.Combine(root, name), bytes);
+            return root;
+        }
+
+        /// <summary>Questions of one normal round with one theme, from (price, text, answer, image) rows.</summary>
+        protected static string OneTheme(string theme, params string[] questions)
+            => $$"""{ "rounds": [ { "name": "Раунд", "themes": [ { "name": "{{theme}}", "questions": [ {{string.Join(", ", questions)}} ] } ] } ] }""";
+
+        /// <summary>A SIGame pack: a zip with content.xml at its root and its files.</summary>
+        protected static string WriteSiq(string name, string contentXml, params (string Name, byte[] Bytes)[] files)
+        {
+            Directory.CreateDirectory(ModsFolder);
+            string path = Path.Combine(ModsFolder, name);
+            using ZipArchive zip = ZipFile.Open(path, ZipArchiveMode.Create);
+            foreach ((string entry, byte[] bytes) in files.Prepend(("content.xml", System.Text.Encoding.UTF8.GetBytes(contentXml))))
+                using (Stream stream = zip.CreateEntry(entry).Open()) stream.Write(bytes);
+            return path;
+        }
+
+        protected static byte[] Picture => File.ReadAllBytes(Path.Combine(QuizPackLoader.BuiltInFolder, "test-pack", "media", "image.png"));
+
         protected static int Score(int clientId) => Quiz.Score(clientId);
 
         protected static string Plate(int podium) => Quiz.Podiums[podium].transform.Find("Plate").GetComponent<TextMeshPro>().text;
@@ -220,6 +257,88 @@ namespace MineRex.Tests
             Assert.Equal(chooser, QuizRunner.Ranking[0].ClientId);
             Assert.StartsWith("Игра окончена", Screen);
             Assert.Contains(QuizRunner.WinnersText, Screen);
+        }
+
+        [Fact]
+        public void InPresenterModeTheHostJudgesFromTheDeskAndAdjustsScores()
+        {
+            NetworkPlayer host = HostWithPlayer();
+            Guest(out NetworkConnection guest);
+            As(guest, Quiz.RequestToggleMode);
+            Frames(1);
+            Assert.Equal(QuizMode.Auto, Quiz.Mode);
+            PressButton(host, "QuizModeButton");
+            Assert.Equal(QuizMode.Host, Quiz.Mode);
+            Assert.Equal("Режим: ведущий-игрок", Find("QuizModeButton").GetComponent<QuizModeButton>().Prompt);
+
+            QuizRunner.RequestJoin();
+            As(guest, QuizRunner.RequestJoin);
+            QuizRunner.RequestToggleReady();
+            As(guest, QuizRunner.RequestToggleReady);
+            Frames(60, 0.1f);
+            Assert.Equal(0, Quiz.PresenterId);
+            Assert.Equal(new[] { -1, 1 }, Quiz.Seats);
+            Assert.InRange(Vector3.Distance(Find("PresenterDesk").transform.position, host.transform.position), 0f, 0.1f);
+            Assert.Equal(1, Quiz.ChooserId);
+
+            Choose(guest, 0, 0);
+            Assert.Contains("Ответ: Кызыл", GUI.DrawnThisFrame);
+            Until(QuizPhase.Buzzing);
+            As(guest, () => Quiz.RequestBuzz(1));
+            As(guest, () => Quiz.RequestAnswer("Кажется, Кызыл"));
+            Frames(7);
+            Assert.Equal(QuizPhase.Answering, Quiz.Phase);
+            Assert.Contains("Написал: Кажется, Кызыл", GUI.DrawnThisFrame.Single(t => t.StartsWith("Отвечает")));
+            Assert.Contains("«Кажется, Кызыл»", Screen);
+            As(guest, () => Quiz.RequestJudge(false));
+            Frames(1);
+            Assert.Equal(QuizPhase.Answering, Quiz.Phase);
+            GUI.Click("Верно");
+            Frames(2);
+            Assert.Equal(QuizPhase.ShowingAnswer, Quiz.Phase);
+            Assert.Equal(100, Score(1));
+            GUI.Click("+100");
+            Frames(2);
+            Assert.Equal(200, Score(1));
+        }
+
+        [Fact]
+        public void TheHostCyclesThroughTheBuiltInModAndSiqPacksAndABrokenPackIsReported()
+        {
+            WritePack("my-pack", "test.mod", OneTheme("Моя тема", """{ "price": 100, "text": "Два плюс два?", "answer": "4" }"""));
+            WritePack("broken", "test.broken", OneTheme("Сломано", """{ "price": 100, "text": "Без ответа" }"""));
+            WriteSiq("show.siq", """
+                <package name="Шоу" language="ru"><info><authors><author>Автор</author></authors></info><rounds>
+                  <round name="Первый"><themes><theme name="Картинки"><questions>
+                    <question price="100"><scenario><atom>Что это?</atom><atom type="image">@pic.png</atom></scenario><right><answer>Квадрат</answer></right></question>
+                  </questions></theme></themes></round>
+                </rounds></package>
+                """, ("Images/pic.png", Picture));
+
+            NetworkPlayer host = HostWithPlayer();
+            QuizPackLibrary library = QuizPackLibrary.GetOrCreate();
+            string siq = SiqConverter.PackIdFor(Path.Combine(ModsFolder, "show.siq"));
+            Assert.Equal(new[] { "claude.test-pack", "test.mod", siq }, library.Packs.Select(p => p.Id));
+            Assert.Contains(library.Errors, e => e.StartsWith("test.broken: ") && e.EndsWith("нет ответа"));
+            Assert.Contains(Log, l => l.StartsWith("[Activity] паки: test.broken: "));
+            Assert.True(File.Exists(Path.Combine(ModsFolder, QuizPackLibrary.ModsReadmeName)));
+            Frames(7);
+            Assert.Contains("Пак: Тестовый пак (8 вопр.) · режим: автомат", Screen);
+
+            PressButton(host, "QuizPackButton");
+            Assert.Equal("test.mod", Quiz.SelectedPackId);
+            PressButton(host, "QuizPackButton");
+            Assert.Equal(siq, Quiz.SelectedPackId);
+            Assert.Equal("Пак: Шоу (1 вопр.)", Find("QuizPackButton").GetComponent<QuizPackButton>().Prompt);
+
+            QuizRunner.RequestJoin();
+            QuizRunner.RequestToggleReady();
+            Frames(60, 0.1f);
+            Assert.Equal(siq, Quiz.PackId);
+            Quiz.RequestChoose(0, 0);
+            Frames(7);
+            Assert.Contains("Картинки · 100", Screen);
+            Assert.Equal("media/0001.png", Quiz.ImagePath);
         }
     }
 }
