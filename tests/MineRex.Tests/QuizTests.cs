@@ -340,5 +340,114 @@ namespace MineRex.Tests
             Assert.Contains("Картинки · 100", Screen);
             Assert.Equal("media/0001.png", Quiz.ImagePath);
         }
+
+        [Fact]
+        public void TheQuestionsPictureShowsAndItsSoundPlaysFromThePack()
+        {
+            NetworkConnection guest = HostAndGuestPlaying(out _);
+            QuizMedia media = Quiz.GetComponent<QuizMedia>();
+
+            Choose(guest, 0, 1);
+            Assert.Equal("media/image.png", Quiz.ImagePath);
+            Assert.True(media.IsImageShown);
+            Assert.Contains("(картинка на экране)", Screen);
+            Until(QuizPhase.ChoosingQuestion);
+            Assert.False(media.IsImageShown);
+
+            // The sound loads off the frame; the blank one lasts a tenth of a second.
+            Act(guest, Quiz.ChooserId, () => Quiz.RequestChoose(1, 2));
+            AudioSource speaker = Find("QuizSpeaker").GetComponent<AudioSource>();
+            for (int i = 0; i < 2000 && speaker.clip == null; i++)
+            {
+                System.Threading.Thread.Sleep(1);
+                Frames(1, 0.0001f);
+            }
+            Assert.True(media.IsAudioPlaying);
+            Assert.Equal(2205, speaker.clip.samples);
+            Frames(6);
+            Assert.Contains("(слушайте звук)", Screen);
+        }
+
+        /// <summary>
+        /// A guest's copy without the pack asks the host for the current question's file and keeps
+        /// it in its cache. One process holds only the host's copy, and a [TargetRpc] reaches only
+        /// this process's own client, so the asking client here is the host's own one.
+        /// </summary>
+        [Fact]
+        public void TheHostSendsTheCurrentQuestionsFileInChunksToTheClientThatAsks()
+        {
+            var big = new byte[40000];
+            new System.Random(1).NextBytes(big);
+            WritePack("media-pack", "test.media", OneTheme("Медиа",
+                """{ "price": 100, "text": "Большая", "image": "media/big.png", "answer": "да" }""",
+                """{ "price": 200, "text": "Огромная", "image": "media/huge.png", "answer": "да" }"""),
+                ("media/big.png", big), ("media/huge.png", new byte[QuizMediaTransfer.MaxBytes + 1]));
+            NetworkPlayer host = HostWithPlayer();
+            PressButton(host, "QuizPackButton");
+            QuizRunner.RequestJoin();
+            QuizRunner.RequestToggleReady();
+            Frames(60, 0.1f);
+            QuizMedia media = Quiz.GetComponent<QuizMedia>();
+            string cache = Path.Combine(QuizMedia.CacheRoot, "test.media", "media");
+
+            Quiz.RequestChoose(0, 0);
+            Frames(1);
+            Rpc(media, "ServerRequestMediaRpc", "media/huge.png");
+            Rpc(media, "ServerRequestMediaRpc", "media/big.png");
+            Frames(1);
+            Assert.Equal(big, File.ReadAllBytes(Path.Combine(cache, "big.png")));
+            Assert.False(File.Exists(Path.Combine(cache, "huge.png")));
+
+            Until(QuizPhase.ChoosingQuestion);
+            Quiz.RequestChoose(0, 1);
+            Frames(1);
+            Rpc(media, "ServerRequestMediaRpc", "media/huge.png");
+            Assert.Contains("[Activity] quiz: «media/huge.png» не пересылаю (нет файла или больше 2 МБ).", Log);
+            Assert.False(File.Exists(Path.Combine(cache, "huge.png")));
+        }
+
+        [Fact]
+        public void TrapsBlowTheFanMoveTheButtonsGateTheBuzzerOpenAHatchAndFireConfetti()
+        {
+            NetworkConnection guest = HostAndGuestPlaying(out NetworkPlayer host);
+            QuizTraps traps = Quiz.GetComponent<QuizTraps>();
+            var config = (QuizTrapsConfig)typeof(QuizTraps).GetField("_config", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(traps);
+            typeof(QuizTrapsConfig).GetField("_fanChance", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(config, 1f);
+            Transform guestButton = Quiz.Podiums[1].transform.Find("Buzzer");
+            Vector3 home = guestButton.localPosition;
+
+            Choose(guest, 1, 2);
+            Assert.True(traps.FanActive);
+            Assert.True(traps.ButtonsMoving);
+            Assert.Contains("Вентилятор! Держитесь на месте", GUI.DrawnThisFrame);
+            Assert.NotEqual(home, guestButton.localPosition);
+
+            // Away from his podium the guest's button does nothing.
+            Until(QuizPhase.Buzzing);
+            Transform body = ((Component)guest.FirstObject).transform;
+            Vector3 stand = body.position;
+            body.position = stand + new Vector3(0f, 0f, -3f);
+            As(guest, () => Quiz.RequestBuzz(1));
+            Assert.Equal(QuizPhase.Buzzing, Quiz.Phase);
+            body.position = stand;
+            As(guest, () => Quiz.RequestBuzz(1));
+            As(guest, () => Quiz.RequestAnswer("Ветер"));
+            Frames(1);
+            Collider hatch = Find("Hatch1").GetComponent<Collider>();
+            Assert.True(traps.IsHatchOpen(1));
+            Assert.False(hatch.enabled);
+            Assert.False(hatch.GetComponent<Renderer>().enabled);
+
+            Buzz(host);
+            Quiz.RequestAnswer("Тишина");
+            Frames(1);
+            Assert.Equal(150, Find("Confetti").GetComponent<ParticleSystem>().particleCount);
+            Assert.False(traps.FanActive);
+            Frames(4);
+            Assert.Equal(home, guestButton.localPosition);
+            Frames(160);
+            Assert.False(traps.IsHatchOpen(1));
+            Assert.True(hatch.enabled);
+        }
     }
 }
