@@ -451,3 +451,216 @@ namespace MineRex.Tests
         }
     }
 }
+
+namespace MineRex.Tests
+{
+    public class QuizAnswerRuleTests
+    {
+        static QuizQuestion Question(string answer, params string[] accept) => new() { Answer = answer, Accept = accept.ToList() };
+
+        [Fact]
+        public void TyposUpToAFifthOfTheRightAnswerAreForgivenAndNoMore()
+        {
+            var matcher = new AnswerMatcher(new QuizRules());
+            Assert.True(matcher.IsCorrect(Question("Кызыл"), "кызл"));
+            Assert.False(matcher.IsCorrect(Question("Кызыл"), "кзл"));
+            Assert.True(matcher.IsCorrect(Question("Монгун-Тайга"), "мангун тайга"));
+            Assert.False(matcher.IsCorrect(Question("Монгун-Тайга"), "мангун таега"));
+            Assert.True(matcher.IsCorrect(Question("Пустота", "Ничего"), "ничео"));
+            Assert.True(matcher.IsCorrect(Question("Ёж"), "  еЖ "));
+            Assert.False(matcher.IsCorrect(Question("Кызыл"), "   "));
+        }
+
+        [Fact]
+        public void ShortAnswersAndAnswersFromOptionsMustMatchExactly()
+        {
+            var matcher = new AnswerMatcher(new QuizRules());
+            Assert.False(matcher.IsCorrect(Question("уж"), "ужик"));
+            Assert.False(matcher.IsCorrect(Question("кот"), "кит"));
+            var options = new QuizQuestion { Answer = "1990", Options = new List<string> { "1990", "1991" } };
+            Assert.False(matcher.IsCorrect(options, "1991"));
+            Assert.True(matcher.IsCorrect(options, "1990"));
+            Assert.True(new AnswerMatcher(new QuizRules { FuzzyMinLength = 3 }).IsCorrect(Question("кот"), "кит"));
+        }
+    }
+
+    public class QuizGameRuleTests
+    {
+        static QuizQuestion Q(int price, string answer = "ответ", QuizQuestionType type = QuizQuestionType.Normal)
+            => new() { Price = price, Type = type, Text = "вопрос", Answer = answer, CatPrice = price, CatTheme = "Кот" };
+
+        /// <summary>One normal round of one theme with the given questions, and a one-theme final when asked.</summary>
+        static QuizPack Pack(bool final, params QuizQuestion[] questions)
+        {
+            var pack = new QuizPack { Rounds = { new QuizRound { Name = "Раунд", Themes = { new QuizTheme { Name = "Тема", Questions = questions.ToList() } } } } };
+            if (final) pack.Rounds.Add(new QuizRound { Name = "Финал", Type = QuizRoundType.Final, Themes = { new QuizTheme { Name = "Финал", Questions = { Q(0, "финал") } } } });
+            return pack;
+        }
+
+        static QuizGame Game(QuizPack pack, params int[] players)
+        {
+            var game = new QuizGame(pack, new QuizRules(), players, seed: 7);
+            game.Start(players.FirstOrDefault());
+            return game;
+        }
+
+        /// <summary>Runs the engine's clock past the current phase's window.</summary>
+        static void Timeout(QuizGame game) => game.Tick(game.PhaseTimeLeft + 0.001f);
+
+        [Fact]
+        public void AGameStartsOnceAndWithoutPlayersIsOverAtOnce()
+        {
+            var empty = new QuizGame(Pack(false, Q(100)), null, new int[0]);
+            empty.Start();
+            Assert.Equal(QuizPhase.Finished, empty.Phase);
+
+            QuizGame game = Game(Pack(false, Q(100)), 5, 6);
+            Assert.Equal(5, game.ChooserId);
+            game.Start(6);
+            Assert.Equal(5, game.ChooserId);
+            Assert.False(game.ChooseQuestion(6, 0, 0));
+            Assert.False(game.ChooseQuestion(5, 0, 3));
+        }
+
+        [Fact]
+        public void AFalseStartLocksTheButtonOnlyWhileANormalQuestionIsRead()
+        {
+            QuizGame game = Game(Pack(false, Q(100), Q(200, type: QuizQuestionType.NoRisk)), 1, 2);
+            game.ChooseQuestion(1, 0, 0);
+            game.Tick(1.5f);
+            Assert.False(game.Buzz(1));
+            Assert.True(game.IsLockedOut(1));
+            Timeout(game);
+            Assert.Equal(QuizPhase.Buzzing, game.Phase);
+            Assert.False(game.Buzz(1));
+            game.Tick(0.6f);
+            Assert.True(game.Buzz(1));
+
+            Assert.True(game.SubmitAnswer(1, "ответ"));
+            Timeout(game);
+            game.ChooseQuestion(1, 0, 1);
+            Assert.Equal(QuizPhase.Reading, game.Phase);
+            Assert.False(game.Buzz(2));
+            Assert.False(game.IsLockedOut(2));
+        }
+
+        [Fact]
+        public void ASilentPlayerIsDecidedForOnTimeoutAndASilentAnswererIsWrong()
+        {
+            QuizGame game = Game(Pack(false, Q(100), Q(200)), 1, 2);
+            Timeout(game);
+            Assert.Equal(QuizPhase.Reading, game.Phase);
+            Assert.NotEqual(game.IsPlayed(0, 0), game.IsPlayed(0, 1));
+            Timeout(game);
+            game.Buzz(1);
+            Timeout(game);
+            Assert.Equal(-game.Question.Price, game.Score(1));
+            Assert.Equal(QuizPhase.Buzzing, game.Phase);
+
+            QuizGame cat = Game(Pack(false, Q(200, type: QuizQuestionType.Cat)), 1, 2);
+            cat.ChooseQuestion(1, 0, 0);
+            Timeout(cat);
+            Assert.Equal(2, cat.AnswererId);
+
+            QuizGame auction = Game(Pack(false, Q(300, type: QuizQuestionType.Auction)), 1, 2);
+            auction.ChooseQuestion(1, 0, 0);
+            Timeout(auction);
+            Assert.Equal(2, auction.AuctionTurnId);
+            Timeout(auction);
+            Assert.Equal(1, auction.AnswererId);
+            Assert.Equal(300, auction.Stake);
+        }
+
+        [Fact]
+        public void SpecialQuestionsFollowTheirOwnStakes()
+        {
+            // A lone player answers the cat himself; no risk pays double and costs nothing.
+            QuizGame alone = Game(Pack(false, Q(200, type: QuizQuestionType.Cat), Q(100, type: QuizQuestionType.NoRisk)), 1);
+            alone.ChooseQuestion(1, 0, 0);
+            Assert.Equal(QuizPhase.Reading, alone.Phase);
+            Assert.Equal(1, alone.AnswererId);
+            Timeout(alone);
+            alone.SubmitAnswer(1, "ответ");
+            Assert.Equal(200, alone.Score(1));
+            Timeout(alone);
+            alone.ChooseQuestion(1, 0, 1);
+            Timeout(alone);
+            alone.SubmitAnswer(1, "не то");
+            Assert.Equal(200, alone.Score(1));
+
+            // All-in from nothing is the base price; everyone passing leaves the chooser at the base.
+            QuizGame game = Game(Pack(false, Q(300, type: QuizQuestionType.Auction), Q(200, type: QuizQuestionType.Auction)), 1, 2);
+            game.ChooseQuestion(1, 0, 0);
+            Assert.True(game.AllIn(1));
+            Assert.Equal(300, game.AuctionBid);
+            Assert.False(game.AllIn(2));
+            Assert.True(game.Pass(2));
+            Assert.Equal(1, game.AnswererId);
+            Timeout(game);
+            Timeout(game);
+            Timeout(game);
+            game.ChooseQuestion(game.ChooserId, 0, 1);
+            game.Pass(game.AuctionTurnId);
+            game.Pass(game.AuctionTurnId);
+            Assert.Equal(game.ChooserId, game.AnswererId);
+            Assert.Equal(200, game.Stake);
+        }
+
+        [Fact]
+        public void OnlyPlayersInThePlusReachTheFinalAndBetUpToTheirScore()
+        {
+            QuizGame game = Game(Pack(true, Q(100), Q(200)), 1, 2, 3);
+            game.ChooseQuestion(1, 0, 0);
+            Timeout(game);
+            game.Buzz(1);
+            game.SubmitAnswer(1, "ответ");
+            Timeout(game);
+            game.ChooseQuestion(1, 0, 1);
+            Timeout(game);
+            game.Buzz(2);
+            game.SubmitAnswer(2, "нет");
+            game.Buzz(3);
+            game.SubmitAnswer(3, "ответ");
+            Timeout(game);
+
+            Assert.Equal(QuizPhase.FinalBetting, game.Phase);
+            Assert.Equal(new[] { 1, 3 }, game.Finalists);
+            Assert.False(game.FinalBet(2, 1));
+            Assert.False(game.FinalBet(1, 101));
+            Assert.False(game.FinalBet(1, 0));
+            Assert.True(game.FinalBet(3, 200));
+            Timeout(game);
+            Assert.Equal(1, game.FinalBetOf(1));
+            Timeout(game);
+            Assert.True(game.FinalAnswer(3, "финал"));
+            Timeout(game);
+            Assert.Equal(99, game.Score(1));
+            Assert.Equal(400, game.Score(3));
+
+            QuizGame nobody = Game(Pack(true, Q(100)), 1);
+            nobody.ChooseQuestion(1, 0, 0);
+            Timeout(nobody);
+            Timeout(nobody);
+            Timeout(nobody);
+            Assert.Equal(QuizPhase.Finished, nobody.Phase);
+        }
+
+        [Fact]
+        public void APlayerWhoLeavesHandsOnTheChoiceAndTheRace()
+        {
+            QuizGame game = Game(Pack(false, Q(100), Q(200)), 1, 2, 3);
+            game.PlayerLeft(1);
+            Assert.Equal(2, game.ChooserId);
+            game.ChooseQuestion(2, 0, 0);
+            Timeout(game);
+            game.Buzz(2);
+            game.PlayerLeft(2);
+            Assert.Equal(QuizPhase.Buzzing, game.Phase);
+            Assert.True(game.Buzz(3));
+            Assert.False(game.AdjustScore(9, 100));
+            game.PlayerLeft(3);
+            Assert.Equal(QuizPhase.Finished, game.Phase);
+            Assert.False(game.AdjustScore(3, 100));
+        }
+    }
+}
