@@ -664,3 +664,163 @@ namespace MineRex.Tests
         }
     }
 }
+
+namespace MineRex.Tests
+{
+    /// <summary>Pack files on disk: parsing, validation, loading and the library's scan, and .siq import.</summary>
+    public class QuizPackRuleTests : PlayerTest
+    {
+        static string Mods => Path.Combine(Application.persistentDataPath, "Mods", "quiz");
+
+        static List<string> Validate(string json, Func<string, bool> exists = null)
+        {
+            var errors = new List<string>();
+            QuizPack pack = QuizPackParser.Parse(json, "questions.json", errors);
+            return pack == null ? errors : QuizPackValidator.Validate(pack, exists ?? (_ => true));
+        }
+
+        [Fact]
+        public void TheValidatorNamesEveryFaultOfABrokenPack()
+        {
+            List<string> errors = Validate("""
+                { "rounds": [
+                  { "name": "Финал", "type": "final", "themes": [ { "name": "Ф", "questions": [
+                    { "text": "а", "answer": "б", "type": "cat" }, { "text": "в", "answer": "г" } ] } ] },
+                  { "name": "Р", "themes": [ { "name": "Т", "questions": [
+                    { "price": 0, "text": "д", "answer": "е" },
+                    { "price": 100, "type": "cat", "text": "ж", "answer": "з" },
+                    { "price": 100, "text": "и", "answer": "к", "options": ["л", "м"] },
+                    { "price": 100, "answer": "н" },
+                    { "price": 100, "text": "о", "image": "../п.png", "audio": "нет.ogg", "answer": "р" } ] },
+                    { "name": "2", "questions": [ { "price": 1, "text": "с" } ] }, { "name": "3" }, { "name": "4" }, { "name": "5" }, { "name": "6" }, { "name": "7" } ] } ] }
+                """, file => file != "нет.ogg");
+            Assert.Equal(new[]
+            {
+                "Финал: финал должен быть последним раундом",
+                "Финал → Ф: в теме финала ровно 1 вопрос, сейчас 2",
+                "Финал → Ф → вопрос 1: в финале особых вопросов не бывает",
+                "Финал → Ф → вопрос 1: у кота в мешке нужна catPrice больше 0",
+                "Р: тем должно быть от 1 до 6, сейчас 7",
+                "Р → Т → вопрос 1: цена должна быть больше 0",
+                "Р → Т → вопрос 2: у кота в мешке нужна catPrice больше 0",
+                "Р → Т → вопрос 3: ответ «к» не входит в варианты",
+                "Р → Т → вопрос 4: нет текста вопроса (или картинки/звука)",
+                "Р → Т → вопрос 5: картинка «../п.png» вне папки пака",
+                "Р → Т → вопрос 5: звук «нет.ogg» не найден(а) в паке",
+                "Р → 2 → вопрос 1: нет ответа",
+                "Р → 3: вопросов должно быть от 1 до 6, сейчас 0",
+            }, errors.Take(13));
+            Assert.Equal(new[] { "в паке нет раундов" }, Validate("""{ "rounds": [] }"""));
+            Assert.Equal(new[] { "нужен хотя бы один обычный раунд" },
+                Validate("""{ "rounds": [ { "type": "final", "themes": [ { "name": "Ф", "questions": [ { "text": "а", "answer": "б" } ] } ] } ] }"""));
+        }
+
+        [Fact]
+        public void TheParserRefusesANewerFormatAndNumbersForNamesButSkipsUnknownFields()
+        {
+            Assert.Equal(new[] { "questions.json: формат вопросов версии 2 новее, чем понимает игра (1)" }, Validate("""{ "formatVersion": 2, "rounds": [] }"""));
+            Assert.StartsWith("questions.json: ошибка разбора", Validate("""{ "rounds": [ { "type": 1 } ] }""").Single());
+            Assert.StartsWith("questions.json: ошибка разбора", Validate("""{ "rounds": [ """).Single());
+            Assert.Empty(Validate("""{ "extra": 1, "rounds": [ { "name": "Р", "themes": [ { "name": "Т", "questions": [ { "price": 100, "text": "а", "answer": "б", "hint": "в" } ] } ] } ] }"""));
+        }
+
+        [Fact]
+        public void TheLoaderNeedsAQuizManifestAndItsQuestionsFileAndTheFirstPackOfAnIdWins()
+        {
+            var errors = new List<string>();
+            string folder = Path.Combine(Mods, "a");
+            Directory.CreateDirectory(folder);
+            Assert.Null(QuizPackLoader.Load(folder, errors));
+            File.WriteAllText(Path.Combine(folder, "manifest.json"), """{ "id": "claude.test-pack", "version": 1, "type": "props", "files": ["q.json"] }""");
+            Assert.Null(QuizPackLoader.Load(folder, errors));
+            File.WriteAllText(Path.Combine(folder, "manifest.json"), """{ "id": "claude.test-pack", "version": 1, "type": "quiz", "files": ["q.json"] }""");
+            Assert.Null(QuizPackLoader.Load(folder, errors));
+            Assert.Equal(new[] { folder + ": нет manifest.json", "claude.test-pack: это пак типа «props», а не «quiz»", "claude.test-pack: нет файла вопросов q.json" }, errors);
+
+            File.WriteAllText(Path.Combine(folder, "q.json"), """{ "rounds": [ { "name": "Р", "themes": [ { "name": "Т", "questions": [ { "price": 100, "text": "а", "answer": "б" } ] } ] } ] }""");
+            var library = new QuizPackLibrary();
+            library.Rescan();
+            Assert.Equal(QuizPackSource.BuiltIn, library.Packs.Single().Source);
+            Assert.Contains(library.Warnings, w => w.StartsWith("пак «claude.test-pack» уже есть"));
+            Assert.Equal("Тестовый пак", library.Packs[0].Title);
+            Assert.Equal(8, library.Packs[0].QuestionCount);
+        }
+
+        static string Siq(string name, string content, params (string Name, byte[] Bytes)[] files)
+        {
+            Directory.CreateDirectory(Mods);
+            string path = Path.Combine(Mods, name);
+            using ZipArchive zip = ZipFile.Open(path, ZipArchiveMode.Create);
+            foreach ((string entry, byte[] bytes) in files.Prepend(("content.xml", System.Text.Encoding.UTF8.GetBytes(content))))
+                using (Stream stream = zip.CreateEntry(entry).Open()) stream.Write(bytes);
+            return path;
+        }
+
+        [Fact]
+        public void ASiqPackOfTheFifthFormatConvertsItsTypesFinalAndLongRounds()
+        {
+            string themes = string.Concat(Enumerable.Range(1, 7).Select(i => $"""<theme name="Т{i}"><questions><question price="100"><params><param name="question" type="content"><item>Вопрос {i}</item></param></params><right><answer>Ответ</answer></right></question></questions></theme>"""));
+            string path = Siq("v5.siq", $"""
+                <package name="Пятый"><rounds>
+                  <round name="Длинный"><themes>{themes}</themes></round>
+                  <round name="Особый"><themes><theme name="Особое"><questions>
+                    <question price="200" type="secret"><params><param name="question" type="content"><item type="image" isRef="True">кот 1.png</item><item>Что это?</item></param><param name="theme">Коты</param><param name="price"><numberSet minimum="300" maximum="500" /></param></params><right><answer>Кот</answer><answer>Кошка</answer></right><info><comments>мяу</comments></info></question>
+                    <question price="300" type="stake"><params><param name="question" type="content"><item type="video">@v.mp4</item></param></params><right><answer>Да</answer></right></question>
+                    <question price="0"><params><param name="question" type="content"><item>Без цены</item></param></params><right><answer>А</answer></right></question>
+                  </questions></theme></themes></round>
+                  <round name="Финал" type="final"><themes><theme name="Ф"><questions>
+                    <question><params><param name="question" type="content"><item>Первый</item></param></params><right><answer>1</answer></right></question>
+                    <question><params><param name="question" type="content"><item>Второй</item></param></params><right><answer>2</answer></right></question>
+                  </questions></theme></themes></round>
+                </rounds></package>
+                """, ("Images/кот%201.png", new byte[] { 1, 2, 3 }));
+            var warnings = new List<string>();
+            var errors = new List<string>();
+            string output = Path.Combine(Application.persistentDataPath, "out");
+
+            Assert.True(SiqConverter.Convert(path, output, warnings, errors));
+            QuizPack pack = QuizPackLoader.Load(output, errors);
+            Assert.Empty(errors);
+            Assert.Equal(new[] { "Длинный", "Длинный (2)", "Особый", "Финал" }, pack.Rounds.Select(r => r.Name));
+            Assert.Equal(new[] { 6, 1 }, pack.Rounds.Take(2).Select(r => r.Themes.Count));
+            QuizQuestion cat = pack.Rounds[2].Themes[0].Questions[0];
+            Assert.Equal((QuizQuestionType.Cat, "Коты", 300, "Что это?", "Кот", "мяу"), (cat.Type, cat.CatTheme, cat.CatPrice, cat.Text, cat.Answer, cat.Comment));
+            Assert.Equal(new[] { "Кошка" }, cat.Accept);
+            Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(output, cat.Image)));
+            QuizQuestion stake = pack.Rounds[2].Themes[0].Questions[1];
+            Assert.Equal((QuizQuestionType.Auction, "(здесь в паке видео — игра его пока не показывает)"), (stake.Type, stake.Text));
+            Assert.Equal(2, pack.Rounds[2].Themes[0].Questions.Count);
+            Assert.Equal("Первый", pack.Final.Themes[0].Questions.Single().Text);
+            Assert.Equal("Пятый", pack.Manifest.Title);
+            Assert.Contains(warnings, w => w.Contains("в раунде «Длинный» 7 тем — разбит на части по 6"));
+        }
+
+        [Fact]
+        public void WhatIsNoSiqPackIsRefusedAndAConvertedOneIsKeptUntilItsFileChanges()
+        {
+            var warnings = new List<string>();
+            var errors = new List<string>();
+            Directory.CreateDirectory(Mods);
+            File.WriteAllText(Path.Combine(Mods, "text.siq"), "не архив");
+            Assert.False(SiqConverter.Convert(Path.Combine(Mods, "text.siq"), Path.Combine(Mods, "x"), warnings, errors));
+            Assert.False(SiqConverter.Convert(Siq("empty.siq", "<package />"), Path.Combine(Mods, "x"), warnings, errors));
+            File.Delete(Path.Combine(Mods, "empty.siq"));
+            using (ZipArchive zip = ZipFile.Open(Path.Combine(Mods, "bare.siq"), ZipArchiveMode.Create)) zip.CreateEntry("other.xml");
+            Assert.False(SiqConverter.Convert(Path.Combine(Mods, "bare.siq"), Path.Combine(Mods, "x"), warnings, errors));
+            Assert.StartsWith("text.siq: не zip-архив", errors[0]);
+            Assert.Equal("empty.siq: нет ни одного обычного раунда с вопросами", errors[1]);
+            Assert.Equal("bare.siq: нет content.xml — это не пак SIGame", errors[2]);
+
+            File.Delete(Path.Combine(Mods, "text.siq"));
+            File.Delete(Path.Combine(Mods, "bare.siq"));
+            Siq("one.siq", """<package name="Один"><rounds><round name="Р"><themes><theme name="Т"><questions><question price="100"><scenario><atom>Вопрос</atom></scenario><right><answer>Ответ</answer></right></question></questions></theme></themes></round></rounds></package>""");
+            var logs = new List<string>();
+            Application.logMessageReceived += (message, _, _) => logs.Add(message);
+            var library = new QuizPackLibrary();
+            library.Rescan();
+            library.Rescan();
+            Assert.Equal("Один", library.Packs.Single(p => p.Source == QuizPackSource.SiGame).Title);
+            Assert.Single(logs, l => l.EndsWith("«one.siq» сконвертирован из SIGame."));
+        }
+    }
+}
