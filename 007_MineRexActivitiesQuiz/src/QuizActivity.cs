@@ -669,10 +669,10 @@ namespace MineRex.Activities.Quiz
             if (pack == null)
             {
                 Debug.LogError($"[Activity] {Id}: пак «{packId}» не загрузился:\n{string.Join("\n", problems)}", this);
-                _header.Value = PackErrorText;
-                // On a failed load the header keeps the error text, and the runner is told to stop
-                // with an error.
+                // On a failed load the runner is told to stop with an error, and the header keeps
+                // the error text: it is set after the stop, which clears the header.
                 context.Finish(ActivityStopReason.Error);
+                _header.Value = PackErrorText;
                 return;
             }
 
@@ -1099,18 +1099,18 @@ namespace MineRex.Activities.Quiz
                     return FinishedText;
             }
 
-            // Once the engine phase is reset to None after the game, the runner's finished state
-            // still shows the winners.
-            if (_runner != null && _runner.State == ActivityState.Results)
-            {
-                return $"{FinishedText}{NL}<size=70%>{_runner.WinnersText}</size>";
-            }
-
             // A header with no phase remains only after a failed pack load, so the error stays on
             // screen.
             if (!string.IsNullOrEmpty(_header.Value))
             {
                 return _header.Value;
+            }
+
+            // Once the engine phase is reset to None after the game, the runner's finished state
+            // still shows the winners.
+            if (_runner != null && _runner.State == ActivityState.Results)
+            {
+                return $"{FinishedText}{NL}<size=70%>{_runner.WinnersText}</size>";
             }
 
             return $"{QuizScreenText.Idle}{NL}<size=50%>{Loc.T("quiz.screen.idle_info", SelectedPackTitle, DescribeMode(_mode.Value))}</size>";

@@ -824,3 +824,147 @@ namespace MineRex.Tests
         }
     }
 }
+
+namespace MineRex.Tests
+{
+    public class QuizMediaRuleTests : PlayerTest
+    {
+        [Fact]
+        public void AFileTravelsInWholeChunksIntoItsPacksCacheFolderOnly()
+        {
+            Assert.Equal(new[] { 1, 1, 2, 128 }, new[] { 0, QuizMediaTransfer.ChunkSize, QuizMediaTransfer.ChunkSize + 1, QuizMediaTransfer.MaxBytes }.Select(QuizMediaTransfer.ChunkCount));
+            byte[] file = Enumerable.Range(0, QuizMediaTransfer.ChunkSize + 10).Select(i => (byte)i).ToArray();
+            var transfer = new QuizMediaTransfer(2);
+            Assert.True(transfer.Add(1, QuizMediaTransfer.Chunk(file, 1)));
+            Assert.False(transfer.Add(1, QuizMediaTransfer.Chunk(file, 1)));
+            Assert.False(transfer.Add(2, new byte[1]));
+            Assert.False(transfer.Add(0, new byte[QuizMediaTransfer.ChunkSize + 1]));
+            Assert.Null(transfer.Assemble());
+            Assert.True(transfer.Add(0, QuizMediaTransfer.Chunk(file, 0)));
+            Assert.Equal(file, transfer.Assemble());
+
+            string root = Path.Combine(Application.persistentDataPath, "cache");
+            Assert.Equal(Path.Combine(root, "pack", "media", "a.png"), QuizMediaTransfer.CachePath(root, "pack", "media/a.png"));
+            Assert.Null(QuizMediaTransfer.CachePath(root, "..", "a.png"));
+            Assert.Null(QuizMediaTransfer.CachePath(root, "a/b", "a.png"));
+            Assert.Null(QuizMediaTransfer.CachePath(root, "pack", "../other/a.png"));
+        }
+
+        [Fact]
+        public void OnlyPicturesAndSoundsOfTheirKindAndSizeAreLoaded()
+        {
+            string folder = Application.persistentDataPath;
+            File.WriteAllText(Path.Combine(folder, "text.png"), "не картинка");
+            File.WriteAllBytes(Path.Combine(folder, "big.png"), new byte[QuizMediaLoader.MaxImageBytes + 1]);
+            File.WriteAllBytes(Path.Combine(folder, "sound.aac"), new byte[4]);
+            Assert.Null(QuizMediaLoader.LoadTexture(Path.Combine(folder, "text.png"), out string error));
+            Assert.StartsWith("не картинка (нужен PNG или JPG)", error);
+            Assert.Null(QuizMediaLoader.LoadTexture(Path.Combine(folder, "big.png"), out error));
+            Assert.StartsWith("картинка больше 4 МБ", error);
+            Assert.False(QuizMediaLoader.CanLoadAudio(Path.Combine(folder, "sound.aac"), out error));
+            Assert.StartsWith("звук должен быть OGG, WAV или MP3", error);
+            Assert.Equal(AudioType.MPEG, QuizMediaLoader.AudioTypeFor("a.MP3"));
+        }
+    }
+
+    public class QuizActivityRuleTests : QuizTest
+    {
+        [Fact]
+        public void OnlyTheHostChangesModePackAndTrapsBeforeTheGameAndTrapsOffSpareTheWrong()
+        {
+            NetworkPlayer host = HostWithPlayer();
+            Guest(out NetworkConnection guest);
+            QuizTraps traps = Quiz.GetComponent<QuizTraps>();
+            As(guest, Quiz.RequestNextPack);
+            As(guest, traps.RequestToggle);
+            Frames(1);
+            Assert.True(traps.TrapsEnabled);
+            PressButton(host, "QuizTrapsButton");
+            Assert.False(traps.TrapsEnabled);
+            Assert.Equal("Подлянки: выкл", Find("QuizTrapsButton").GetComponent<QuizTrapsButton>().Prompt);
+
+            QuizRunner.RequestJoin();
+            As(guest, QuizRunner.RequestJoin);
+            QuizRunner.RequestToggleReady();
+            As(guest, QuizRunner.RequestToggleReady);
+            Frames(60, 0.1f);
+            Quiz.RequestToggleMode();
+            traps.RequestToggle();
+            Frames(1);
+            Assert.Equal(QuizMode.Auto, Quiz.Mode);
+            Assert.False(traps.TrapsEnabled);
+
+            Choose(guest, 0, 0);
+            Until(QuizPhase.Buzzing);
+            ((Component)guest.FirstObject).transform.position += new Vector3(0f, 0f, -3f);
+            As(guest, () => Quiz.RequestBuzz(1));
+            As(guest, () => Quiz.RequestAnswer("Москва"));
+            Frames(1);
+            Assert.Equal(-100, Score(1));
+            Assert.False(traps.IsHatchOpen(1));
+        }
+
+        [Fact]
+        public void APressWhileASpecialQuestionIsReadIsNoFalseStart()
+        {
+            NetworkConnection guest = HostAndGuestPlaying(out NetworkPlayer host);
+            Choose(guest, 1, 0);
+            Assert.Equal(QuizPhase.Reading, Quiz.Phase);
+            Buzz(host);
+            Assert.Equal(0f, Quiz.FalseStartUntil);
+            Assert.DoesNotContain("Фальстарт! Кнопка заблокирована", GUI.DrawnThisFrame);
+        }
+
+        [Fact]
+        public void AGameStoppedMidQuestionPutsItsTrapsToRestAndAPlayerWhoLeftLosesHisSeat()
+        {
+            NetworkConnection guest = HostAndGuestPlaying(out _);
+            QuizTraps traps = Quiz.GetComponent<QuizTraps>();
+            Choose(guest, 1, 2);
+            Assert.True(traps.ButtonsMoving);
+            Until(QuizPhase.Buzzing);
+            As(guest, () => Quiz.RequestBuzz(1));
+            As(guest, () => Quiz.RequestAnswer("Ветер"));
+            Frames(1);
+            Assert.True(traps.IsHatchOpen(1));
+
+            guest.Disconnect(true);
+            Frames(7);
+            Assert.Equal(new[] { 0, -1 }, Quiz.Seats);
+            Assert.Equal(string.Empty, Plate(1));
+            QuizRunner.RequestCancelByHost();
+            Frames(2);
+            Assert.Equal(QuizPhase.None, Quiz.Phase);
+            Assert.False(traps.ButtonsMoving);
+            Assert.False(traps.IsHatchOpen(1));
+        }
+
+        [Fact]
+        public void APackThatNoLongerLoadsEndsTheRoundWithAnError()
+        {
+            string pack = WritePack("gone", "test.gone", OneTheme("Т", """{ "price": 100, "text": "а", "answer": "б" }"""));
+            NetworkPlayer host = HostWithPlayer();
+            PressButton(host, "QuizPackButton");
+            Assert.Equal("test.gone", Quiz.SelectedPackId);
+            File.Delete(Path.Combine(pack, "questions.json"));
+            QuizRunner.RequestJoin();
+            QuizRunner.RequestToggleReady();
+            Frames(60, 0.1f);
+            Assert.Equal(ActivityStopReason.Error, QuizRunner.LastStopReason);
+            Assert.Equal("Пак вопросов не загрузился — смотрите лог", Screen);
+            Assert.Contains(Errors, e => e.StartsWith("[Activity] quiz: пак «test.gone» не загрузился:\ntest.gone: нет файла вопросов questions.json"));
+        }
+
+        [Fact]
+        public void EachPlayerGetsThePanelOfHisTurnOnly()
+        {
+            Assert.Equal(QuizPanel.None, QuizPlayerUi.PanelFor(QuizPhase.ChoosingQuestion, 1, seated: false, 1, -1, -1, -1, false, false));
+            Assert.Equal(QuizPanel.Choose, QuizPlayerUi.PanelFor(QuizPhase.ChoosingQuestion, 1, true, 1, -1, -1, -1, false, false));
+            Assert.Equal(QuizPanel.None, QuizPlayerUi.PanelFor(QuizPhase.ChoosingQuestion, 2, true, 1, -1, -1, -1, false, false));
+            Assert.Equal(QuizPanel.Answer, QuizPlayerUi.PanelFor(QuizPhase.Answering, 2, true, 1, 2, -1, -1, false, false));
+            Assert.Equal(QuizPanel.None, QuizPlayerUi.PanelFor(QuizPhase.Answering, 2, true, 1, 2, -1, -1, false, sent: true));
+            Assert.Equal(QuizPanel.FinalBet, QuizPlayerUi.PanelFor(QuizPhase.FinalBetting, 2, true, 1, -1, -1, 1, true, false));
+            Assert.Equal(QuizPanel.None, QuizPlayerUi.PanelFor(QuizPhase.FinalAnswering, 2, true, 1, -1, -1, 1, false, false));
+        }
+    }
+}
