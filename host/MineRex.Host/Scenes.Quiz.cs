@@ -41,7 +41,7 @@ namespace MineRex.Host
                 hatches[i] = Shape(PrimitiveType.Cube, "Hatch" + i, root.transform, new Vector3(x, stage - 0.1f, -0.8f), new Vector3(1.2f, 0.2f, 1.2f), solid: true).GetComponent<Collider>();
                 Transform desk = Child("QuizPodium" + i, root.transform, new Vector3(x, stage, 0f));
                 stands[i] = Child("Stand", desk, new Vector3(0f, StandingCentre, -0.8f));
-                GameObject buzzer = Shape(PrimitiveType.Cube, "Buzzer", desk, new Vector3(0f, 1f, -0.45f), new Vector3(0.3f, 0.1f, 0.3f), solid: true);
+                GameObject buzzer = Shape(PrimitiveType.Cube, "Buzzer", desk, new Vector3(0f, 1f, -0.1f), new Vector3(0.3f, 0.1f, 0.3f), solid: true);
                 var plate = Child("Plate", desk, new Vector3(0f, 1.3f, -0.3f)).gameObject.AddComponent<TextMeshPro>();
                 podiums[i] = desk.gameObject.AddComponent<QuizPodium>();
                 Serialize(podiums[i], "_index", i);

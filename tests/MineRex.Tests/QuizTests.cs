@@ -26,7 +26,7 @@ namespace MineRex.Tests
         protected static QuizActivity Quiz => UnityEngine.Object.FindAnyObjectByType<QuizActivity>();
         protected static ActivityRunner QuizRunner => Quiz.GetComponent<ActivityRunner>();
         protected static string Screen => Find("QuizScreen").GetComponent<TextMeshPro>().text;
-        protected static string ModsFolder => Path.Combine(Application.persistentDataPath, "Mods", "quiz");
+        internal static string ModsFolder => Path.Combine(Application.persistentDataPath, "Mods", "quiz");
 
         protected static void As(NetworkConnection client, Action request)
         {
@@ -104,7 +104,7 @@ namespace MineRex.Tests
             => $$"""{ "rounds": [ { "name": "Раунд", "themes": [ { "name": "{{theme}}", "questions": [ {{string.Join(", ", questions)}} ] } ] } ] }""";
 
         /// <summary>A SIGame pack: a zip with content.xml at its root and its files.</summary>
-        protected static string WriteSiq(string name, string contentXml, params (string Name, byte[] Bytes)[] files)
+        internal static string WriteSiq(string name, string contentXml, params (string Name, byte[] Bytes)[] files)
         {
             Directory.CreateDirectory(ModsFolder);
             string path = Path.Combine(ModsFolder, name);
@@ -670,7 +670,7 @@ namespace MineRex.Tests
     /// <summary>Pack files on disk: parsing, validation, loading and the library's scan, and .siq import.</summary>
     public class QuizPackRuleTests : PlayerTest
     {
-        static string Mods => Path.Combine(Application.persistentDataPath, "Mods", "quiz");
+        static string Mods => QuizTest.ModsFolder;
 
         static List<string> Validate(string json, Func<string, bool> exists = null)
         {
@@ -746,21 +746,11 @@ namespace MineRex.Tests
             Assert.Equal(8, library.Packs[0].QuestionCount);
         }
 
-        static string Siq(string name, string content, params (string Name, byte[] Bytes)[] files)
-        {
-            Directory.CreateDirectory(Mods);
-            string path = Path.Combine(Mods, name);
-            using ZipArchive zip = ZipFile.Open(path, ZipArchiveMode.Create);
-            foreach ((string entry, byte[] bytes) in files.Prepend(("content.xml", System.Text.Encoding.UTF8.GetBytes(content))))
-                using (Stream stream = zip.CreateEntry(entry).Open()) stream.Write(bytes);
-            return path;
-        }
-
         [Fact]
         public void ASiqPackOfTheFifthFormatConvertsItsTypesFinalAndLongRounds()
         {
             string themes = string.Concat(Enumerable.Range(1, 7).Select(i => $"""<theme name="Т{i}"><questions><question price="100"><params><param name="question" type="content"><item>Вопрос {i}</item></param></params><right><answer>Ответ</answer></right></question></questions></theme>"""));
-            string path = Siq("v5.siq", $"""
+            string path = QuizTest.WriteSiq("v5.siq", $"""
                 <package name="Пятый"><rounds>
                   <round name="Длинный"><themes>{themes}</themes></round>
                   <round name="Особый"><themes><theme name="Особое"><questions>
@@ -803,7 +793,7 @@ namespace MineRex.Tests
             Directory.CreateDirectory(Mods);
             File.WriteAllText(Path.Combine(Mods, "text.siq"), "не архив");
             Assert.False(SiqConverter.Convert(Path.Combine(Mods, "text.siq"), Path.Combine(Mods, "x"), warnings, errors));
-            Assert.False(SiqConverter.Convert(Siq("empty.siq", "<package />"), Path.Combine(Mods, "x"), warnings, errors));
+            Assert.False(SiqConverter.Convert(QuizTest.WriteSiq("empty.siq", "<package />"), Path.Combine(Mods, "x"), warnings, errors));
             File.Delete(Path.Combine(Mods, "empty.siq"));
             using (ZipArchive zip = ZipFile.Open(Path.Combine(Mods, "bare.siq"), ZipArchiveMode.Create)) zip.CreateEntry("other.xml");
             Assert.False(SiqConverter.Convert(Path.Combine(Mods, "bare.siq"), Path.Combine(Mods, "x"), warnings, errors));
@@ -813,7 +803,7 @@ namespace MineRex.Tests
 
             File.Delete(Path.Combine(Mods, "text.siq"));
             File.Delete(Path.Combine(Mods, "bare.siq"));
-            Siq("one.siq", """<package name="Один"><rounds><round name="Р"><themes><theme name="Т"><questions><question price="100"><scenario><atom>Вопрос</atom></scenario><right><answer>Ответ</answer></right></question></questions></theme></themes></round></rounds></package>""");
+            QuizTest.WriteSiq("one.siq", """<package name="Один"><rounds><round name="Р"><themes><theme name="Т"><questions><question price="100"><scenario><atom>Вопрос</atom></scenario><right><answer>Ответ</answer></right></question></questions></theme></themes></round></rounds></package>""");
             var logs = new List<string>();
             Application.logMessageReceived += (message, _, _) => logs.Add(message);
             var library = new QuizPackLibrary();
