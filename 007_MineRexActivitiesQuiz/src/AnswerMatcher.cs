@@ -43,7 +43,7 @@ namespace MineRex.Activities.Quiz
             if (exact || right.Length < _rules.FuzzyMinLength)
                 return false;
             int allowed = Math.Max(1, (int)(right.Length * _rules.FuzzyFraction));
-            return Math.Abs(given.Length - right.Length) <= allowed && Distance(given, right) <= allowed;
+            return Distance(given, right) <= allowed;
         }
 
         /// <summary>Расстояние Левенштейна: вставки, удаления и замены по одной.</summary>
