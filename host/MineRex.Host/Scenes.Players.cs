@@ -32,7 +32,7 @@ namespace MineRex.Host
             foreach ((int index, Vector3 at) in new[] { (0, new Vector3(0f, 0f, 0f)), (1, new Vector3(1.5f, 0f, -2f)), (2, new Vector3(-1.5f, 0f, -2f)), (3, new Vector3(0f, 0f, -4f)) })
             {
                 var point = new GameObject("PlayerSpawnPoint " + index);
-                // The point holds the standing body's centre: no physics here lifts a body off the floor.
+                // The point holds the standing body's centre, where its ride spring keeps it off the floor.
                 point.transform.position = at + Vector3.up * StandingCentre;
                 Serialize(point.AddComponent<PlayerSpawnPoint>(), "_index", index);
             }
@@ -235,7 +235,7 @@ namespace MineRex.Host
             GameObject crate = Prop("Crate", new Vector3(0.9f, top + 0.2f, 1.5f), new Vector3(0.4f, 0.4f, 0.4f), 8f, 1);
             crate.AddComponent<ImpactDealer>();
 
-            Prop("Log", new Vector3(1.3f, 0.15f, 0.9f), new Vector3(0.3f, 0.3f, 2f), 30f, 2);
+            Prop("Log", new Vector3(1.3f, 0.15f, -0.3f), new Vector3(0.3f, 0.3f, 2f), 30f, 2);
         }
 
         /// <summary>A networked prop to pick up: a solid box with its body, highlight and grab parts.</summary>

@@ -1,10 +1,17 @@
-// Stands in for FishNet's code generation, for the one thing the game's RPCs need from it here:
-// every [ServerRpc] method whose last parameter is a NetworkConnection gets, at its start,
+// Stands in for FishNet's code generation, for what the game's RPCs need from it here, where a
+// call runs the RPC's body in this process:
+// - every [ServerRpc] method whose last parameter is a NetworkConnection gets, at its start,
 //     if (caller == null) caller = FishNet.Object.Delegating.RpcCaller.Of(this);
-// so a handler sees which client called it (FishNet's generated code passes the sender). The
-// rewritten assembly is marked [assembly: FishNet.CodeGenerating.CodeGenerated] and a marked one
-// is left alone. Usage: FishNet.CodeGen <assembly.dll> [reference folder...] (its .pdb beside it
-// is rewritten too; the folders are where its references are found).
+//   so a handler sees which client called it (FishNet's generated code passes the sender);
+// - every [TargetRpc] starts with
+//     if (!FishNet.Object.Delegating.RpcCaller.Reaches(this, connection, "Name", new object[] { arguments })) return;
+//   so it runs only when its target is this process's client (FishNet sends it to that client);
+// - every [ObserversRpc(ExcludeOwner = true)] starts with
+//     if (FishNet.Object.Delegating.RpcCaller.OwnerIsLocal(this)) return;
+//   so the owner's client, when it is this process's, does not run it.
+// The rewritten assembly is marked [assembly: FishNet.CodeGenerating.CodeGenerated] and a marked
+// one is left alone. Usage: FishNet.CodeGen <assembly.dll> [reference folder...] (its .pdb beside
+// it is rewritten too; the folders are where its references are found).
 using System;
 using System.IO;
 using System.Linq;
@@ -17,6 +24,8 @@ namespace FishNet.CodeGen
     {
         const string FishNetAssembly = "FishNet";
         const string ServerRpc = "FishNet.Object.ServerRpcAttribute";
+        const string TargetRpc = "FishNet.Object.TargetRpcAttribute";
+        const string ObserversRpc = "FishNet.Object.ObserversRpcAttribute";
         const string Connection = "FishNet.Connection.NetworkConnection";
         const string Marker = "FishNet.CodeGenerating.CodeGeneratedAttribute";
 
@@ -30,7 +39,7 @@ namespace FishNet.CodeGen
             try
             {
                 int filled = Rewrite(args[0], args.Skip(1));
-                if (filled >= 0) Console.WriteLine($"FishNet.CodeGen: {Path.GetFileName(args[0])}: {filled} server RPC caller(s) filled.");
+                if (filled >= 0) Console.WriteLine($"FishNet.CodeGen: {Path.GetFileName(args[0])}: {filled} RPC(s) rewritten.");
                 return 0;
             }
             catch (Exception e)
@@ -55,18 +64,60 @@ namespace FishNet.CodeGen
             if (fishNet == null || module.Assembly.CustomAttributes.Any(a => a.AttributeType.FullName == Marker)) return -1;
 
             var rpcCaller = new TypeReference("FishNet.Object.Delegating", "RpcCaller", module, fishNet);
+            var connection = new TypeReference("FishNet.Connection", "NetworkConnection", module, fishNet);
             int filled = 0;
             foreach (MethodDefinition method in module.GetTypes().SelectMany(t => t.Methods))
             {
-                if (!method.HasBody || method.IsStatic || !method.HasParameters) continue;
+                if (!method.HasBody || method.IsStatic) continue;
+                ILProcessor il = method.Body.GetILProcessor();
+                Instruction first = method.Body.Instructions[0];
+                if (method.CustomAttributes.Any(a => a.AttributeType.FullName == TargetRpc) && method.HasParameters
+                    && method.Parameters[0].ParameterType.FullName == Connection && method.ReturnType.FullName == "System.Void")
+                {
+                    var reaches = new MethodReference("Reaches", module.TypeSystem.Boolean, rpcCaller) { HasThis = false };
+                    reaches.Parameters.Add(new ParameterDefinition(module.TypeSystem.Object));
+                    reaches.Parameters.Add(new ParameterDefinition(connection));
+                    reaches.Parameters.Add(new ParameterDefinition(module.TypeSystem.String));
+                    reaches.Parameters.Add(new ParameterDefinition(new ArrayType(module.TypeSystem.Object)));
+                    il.InsertBefore(first, il.Create(OpCodes.Ldarg_0));
+                    il.InsertBefore(first, il.Create(OpCodes.Ldarg, method.Parameters[0]));
+                    il.InsertBefore(first, il.Create(OpCodes.Ldstr, method.Name));
+                    il.InsertBefore(first, il.Create(OpCodes.Ldc_I4, method.Parameters.Count));
+                    il.InsertBefore(first, il.Create(OpCodes.Newarr, module.TypeSystem.Object));
+                    foreach (ParameterDefinition parameter in method.Parameters)
+                    {
+                        il.InsertBefore(first, il.Create(OpCodes.Dup));
+                        il.InsertBefore(first, il.Create(OpCodes.Ldc_I4, parameter.Index));
+                        il.InsertBefore(first, il.Create(OpCodes.Ldarg, parameter));
+                        if (parameter.ParameterType.IsValueType || parameter.ParameterType.IsPrimitive)
+                            il.InsertBefore(first, il.Create(OpCodes.Box, parameter.ParameterType));
+                        il.InsertBefore(first, il.Create(OpCodes.Stelem_Ref));
+                    }
+                    il.InsertBefore(first, il.Create(OpCodes.Call, reaches));
+                    il.InsertBefore(first, il.Create(OpCodes.Brtrue, first));
+                    il.InsertBefore(first, il.Create(OpCodes.Ret));
+                    filled++;
+                    continue;
+                }
+                if (method.CustomAttributes.Any(a => a.AttributeType.FullName == ObserversRpc
+                        && a.Properties.Any(p => p.Name == "ExcludeOwner" && p.Argument.Value is true)) && method.ReturnType.FullName == "System.Void")
+                {
+                    var ownerIsLocal = new MethodReference("OwnerIsLocal", module.TypeSystem.Boolean, rpcCaller) { HasThis = false };
+                    ownerIsLocal.Parameters.Add(new ParameterDefinition(module.TypeSystem.Object));
+                    il.InsertBefore(first, il.Create(OpCodes.Ldarg_0));
+                    il.InsertBefore(first, il.Create(OpCodes.Call, ownerIsLocal));
+                    il.InsertBefore(first, il.Create(OpCodes.Brfalse, first));
+                    il.InsertBefore(first, il.Create(OpCodes.Ret));
+                    filled++;
+                    continue;
+                }
+                if (!method.HasParameters) continue;
                 ParameterDefinition caller = method.Parameters[method.Parameters.Count - 1];
                 if (caller.ParameterType.FullName != Connection) continue;
                 if (!method.CustomAttributes.Any(a => a.AttributeType.FullName == ServerRpc)) continue;
 
                 var of = new MethodReference("Of", caller.ParameterType, rpcCaller) { HasThis = false };
                 of.Parameters.Add(new ParameterDefinition(module.TypeSystem.Object));
-                ILProcessor il = method.Body.GetILProcessor();
-                Instruction first = method.Body.Instructions[0];
                 il.InsertBefore(first, il.Create(OpCodes.Ldarg, caller));
                 il.InsertBefore(first, il.Create(OpCodes.Brtrue, first));
                 il.InsertBefore(first, il.Create(OpCodes.Ldarg_0));

@@ -54,7 +54,9 @@ namespace MineRex.Tests
         {
             Runner.RequestJoin();
             As(guest, Runner.RequestJoin);
-            Frames(40, 0.05f);
+            Frames(20, 0.05f);
+            Arrive(guest);
+            Frames(20, 0.05f);
             Assert.Equal(new[] { 0, 1 }, Runner.Participants.OrderBy(id => id));
             var ready = GameObject.Find("ReadyButton").GetComponent<ActivityReadyButton>();
             Assert.True(ready.CanInteract(new InteractionContext()));
@@ -134,6 +136,7 @@ namespace MineRex.Tests
             SignUpAndStart(guest);
 
             As(watcher, Runner.RequestSpectate);
+            Arrive(watcher);
             Frames(1);
             Assert.True(Runner.IsSpectator(watcher.ClientId));
             Assert.True(Avatar(watcher).IsSpectating);

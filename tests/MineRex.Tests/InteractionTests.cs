@@ -54,13 +54,28 @@ namespace MineRex.Tests
             Assert.True(Part<PlayerMovement>(player).SpeedMultiplier < 1f);
             Assert.Equal(grabber.CarrySpeedMultiplier, Part<PlayerMovement>(player).SpeedMultiplier);
 
+            // Turning away from the table he brings it along at his hand; thrown, it flies along the view and lands out there.
+            Vector3 view = Vector3.right;
+            for (float yaw = 45f; yaw <= 90f; yaw += 15f)
+            {
+                LookAt(player, player.transform.Find("Eyes").position + Quaternion.Euler(0f, yaw, 0f) * Vector3.forward);
+                Seconds(0.3f);
+            }
+            Seconds(0.5f);
             Click(Mouse.current.leftButton);
             Assert.Null(grabber.Held);
-            Assert.Equal(GrabMath.ThrowSpeed(60f, body.mass, 18f), body.linearVelocity.magnitude, 3);
-            Assert.True(Vector3.Angle(player.transform.Find("Eyes").forward, body.linearVelocity) < 1f);
+            // The hand's pull still acts in the physics step of the throw's frame.
+            Vector3 flying = Vector3.ProjectOnPlane(body.linearVelocity, Vector3.up);
+            Assert.InRange(flying.magnitude, GrabMath.ThrowSpeed(60f, body.mass, 18f) - 1.2f, GrabMath.ThrowSpeed(60f, body.mass, 18f));
+            Assert.True(Vector3.Angle(view, flying) < 1f);
             Frames(3);
             Assert.False(crate.GetComponent<NetworkObject>().Owner.IsValid);
             Assert.Equal(1f, Part<PlayerMovement>(player).SpeedMultiplier);
+            Seconds(3f);
+            Vector3 landed = crate.transform.position - player.transform.position;
+            Assert.Equal(0.2f, crate.transform.position.y, 2);
+            Assert.True(landed.magnitude > 4f && Vector3.Angle(view, Vector3.ProjectOnPlane(landed, Vector3.up)) < 3f);
+            Assert.Equal(Vector3.zero, body.linearVelocity);
         }
 
         [Fact]
@@ -74,6 +89,7 @@ namespace MineRex.Tests
 
             LookAt(host, log.transform.position);
             Press(Key.E);
+            Seconds(1f);
             float alone = movement.SpeedMultiplier;
             Assert.Equal(1, shared.NetworkCarrierCount);
 
@@ -86,7 +102,7 @@ namespace MineRex.Tests
             Assert.True(movement.SpeedMultiplier > alone);
 
             using (RpcCaller.SpeakFor(connection)) Rpc(shared, "ServerLeaveCarry", Vector3.zero);
-            Frames(2);
+            Seconds(1f);
             Assert.Equal(1, shared.NetworkCarrierCount);
             Assert.Equal(alone, movement.SpeedMultiplier, 3);
         }

@@ -84,6 +84,17 @@ namespace MineRex.Tests
             typeof(NetworkConfig).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(config, value);
         }
 
+        /// <summary>
+        /// A simulated guest's game takes the teleports the server sent it, as the guest's own game
+        /// runs them: its avatar arrives there, the pose the server then hears from it.
+        /// </summary>
+        protected static void Arrive(NetworkConnection guest)
+        {
+            foreach ((object avatar, _, object[] args) in guest.TargetRpcs.Where(r => r.Method == "TargetTeleport"))
+                avatar.GetType().GetMethod("TeleportLocal", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(avatar, new[] { args[1], args[2] });
+            guest.TargetRpcs.RemoveAll(r => r.Method == "TargetTeleport");
+        }
+
         protected static string ActiveScene => UnitySceneManager.GetActiveScene().name;
 
         protected static string[] Lines(ITextChat chat) => chat.History.Select(l => l.Describe()).ToArray();

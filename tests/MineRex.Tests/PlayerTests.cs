@@ -100,6 +100,7 @@ namespace MineRex.Tests
         protected static void PlaceAt(NetworkPlayer player, Vector3 position)
         {
             player.ServerTeleport(position, Quaternion.identity);
+            Arrive(player.Owner);
             Frames(2);
         }
     }
@@ -112,7 +113,8 @@ namespace MineRex.Tests
             NetworkPlayer host = HostWithPlayer();
             Assert.True(host.IsLocal);
             Assert.Equal(NetworkPlayer.LocalName, host.name);
-            Assert.Equal(Find("PlayerSpawnPoint 0").transform.position, host.transform.position);
+            // Spawned at the point, he settles on his ride spring.
+            Assert.InRange(Vector3.Distance(Find("PlayerSpawnPoint 0").transform.position, host.transform.position), 0f, 0.01f);
             Assert.Equal(PlayerNameStore.Load(), host.PlayerName);
             Assert.True(Part<PlayerMovement>(host).enabled);
             Assert.Same(host.GetComponentInChildren<Camera>(), Camera.main);
@@ -153,14 +155,14 @@ namespace MineRex.Tests
             var camera = Part<PlayerCamera>(player);
 
             player.ServerTeleport(new Vector3(5f, 3f, 5f), Quaternion.Euler(0f, 90f, 0f));
-            Frames(2);
             Assert.Equal(new Vector3(5f, 0.95f, 5f), player.transform.position);
+            Frames(2);
             Assert.Equal(90f, camera.Yaw, 3);
 
             Assert.True(player.CanReturnToSpawn);
             player.RequestReturnToSpawn();
-            Frames(2);
             Assert.Equal(new Vector3(0f, 0.95f, 0f), player.transform.position);
+            Frames(2);
             Assert.False(player.CanReturnToSpawn);
         }
 
@@ -193,7 +195,9 @@ namespace MineRex.Tests
             NetworkPlayer player = EnterWorld();
             Frames(2);
 
-            Assert.Equal(new Vector3(4f, 0.95f, -6f), player.transform.position);
+            // Put down there, he settles on his ride spring.
+            Assert.Equal(new Vector2(4f, -6f), new Vector2(player.transform.position.x, player.transform.position.z));
+            Assert.InRange(player.transform.position.y, 0.85f, 0.95f);
             Assert.Equal(180f, Part<PlayerCamera>(player).Yaw, 3);
             Assert.Equal(3, player.Falls);
         }
@@ -250,10 +254,11 @@ namespace MineRex.Tests
             Frames(5);
             Assert.True(movement.IsGrounded);
 
+            LookAt(player, player.transform.Find("Eyes").position + new Vector3(-1f, 0f, -1f));
             Keyboard.current.SetKey(Key.W, true);
             Frames(20);
             Assert.Equal(movement.Config.WalkSpeed, movement.HorizontalSpeed, 2);
-            Assert.True(movement.Velocity.z > 0f);
+            Assert.True(Vector3.Dot(movement.Velocity, new Vector3(-1f, 0f, -1f)) > 0f);
 
             // An activity turns stamina on and shows its bar, as "Шаманы" does.
             movement.Stamina.Enabled = true;
@@ -281,6 +286,7 @@ namespace MineRex.Tests
             NetworkPlayer player = HostWithPlayer();
             var movement = Part<PlayerMovement>(player);
             Animator animator = player.GetComponentInChildren<Animator>();
+            LookAt(player, player.transform.Find("Eyes").position + new Vector3(-1f, 0f, -1f));
             Keyboard.current.SetKey(Key.W, true);
             Frames(30);
             Assert.Equal(movement.HorizontalSpeed, animator.GetFloat(PlayerAnimatorParams.Speed), 1);
@@ -288,7 +294,10 @@ namespace MineRex.Tests
 
             Press(Key.Space);
             Assert.False(movement.IsGrounded);
-            Assert.Equal(MovementMath.JumpVelocity(movement.Config.JumpHeight, 9.81f), animator.GetFloat(PlayerAnimatorParams.VerticalSpeed), 2);
+            // It takes off at the jump's speed, which gravity has slowed for a few steps since.
+            float takeOff = MovementMath.JumpVelocity(movement.Config.JumpHeight, 9.81f);
+            Assert.Equal(movement.Velocity.y, animator.GetFloat(PlayerAnimatorParams.VerticalSpeed), 2);
+            Assert.InRange(movement.Velocity.y, takeOff - 3f * 9.81f * Time.fixedDeltaTime, takeOff);
 
             Keyboard.current.SetKey(Key.LeftCtrl, true);
             Frames(30);
@@ -300,22 +309,23 @@ namespace MineRex.Tests
         {
             NetworkPlayer player = HostWithPlayer();
             var push = Part<PlayerPush>(player);
-            int pushes = 0;
-            push.Pushed += () => pushes++;
-            Rigidbody crate = Find("Crate").GetComponent<Rigidbody>();
-            LookAt(player, crate.position);
+            Rigidbody target = Find("Crate").GetComponent<Rigidbody>();
+            var speeds = new List<float>();
+            push.Pushed += () => speeds.Add(target.linearVelocity.magnitude);
+            LookAt(player, target.position);
 
             Click(Mouse.current.rightButton);
-            Assert.Equal(push.Config.Impulse / crate.mass, crate.linearVelocity.magnitude, 3);
             Click(Mouse.current.rightButton);
-            Assert.Equal(1, pushes);
+            Assert.Equal(new[] { push.Config.Impulse / target.mass }, speeds.Select(v => MathF.Round(v, 3)));
 
-            crate.linearVelocity = Vector3.zero;
+            // The crate has flown out of reach; the vase is next.
+            target = Find("Vase").GetComponent<Rigidbody>();
             Seconds(push.Config.Cooldown);
+            LookAt(player, target.position);
             Keyboard.current.SetKey(Key.LeftShift, true);
             Click(Mouse.current.rightButton);
-            Assert.Equal(push.Config.SprintImpulse / crate.mass, crate.linearVelocity.magnitude, 3);
-            Assert.Equal(2, pushes);
+            Assert.Equal(2, speeds.Count);
+            Assert.Equal(push.Config.SprintImpulse / target.mass, speeds[1], 3);
         }
 
         [Fact]
@@ -622,6 +632,7 @@ namespace MineRex.Tests
             var footsteps = Part<PlayerFootsteps>(player);
             var body = Part<PlayerBodySounds>(player);
 
+            LookAt(player, player.transform.Find("Eyes").position + new Vector3(-1f, 0f, -1f));
             Keyboard.current.SetKey(Key.W, true);
             Seconds(1f);
             Assert.Equal(3, footsteps.StepCount);
@@ -669,10 +680,10 @@ namespace MineRex.Tests
             Assert.Equal(3.5f, Vector3.Distance(eyes.position, camera.ViewCamera.transform.position), 0);
 
             Press(Key.F5);
-            float standing = eyes.position.y;
+            float standing = eyes.localPosition.y;
             Keyboard.current.SetKey(Key.LeftCtrl, true);
             Frames(30);
-            Assert.Equal(standing - 0.7f, eyes.position.y, 3);
+            Assert.Equal(standing - 0.7f, eyes.localPosition.y, 3);
         }
 
     }

@@ -285,12 +285,15 @@ namespace MineRex.Tests
             Assert.Equal(PackSyncStatus.Unknown, sync.ServerStatusOf(guest.ClientId, WallPack));
             using (RpcCaller.SpeakFor(guest)) Rpc(sync, "ServerRequestPackRpc", WallPack);
 
-            string received = Path.Combine(ContentRegistry.ReceivedRoot, "props", WallPack);
+            // The chunks go to the guest alone; its game puts them together into the pack.
+            var chunks = guest.TargetRpcs.Where(r => r.Method == "TargetPackChunk").Select(r => r.Args).ToList();
+            var assembler = new ChunkAssembler((int)chunks[0][3]);
+            foreach (object[] chunk in chunks) Assert.True(assembler.Add((int)chunk[2], (byte[])chunk[4]));
+            string received = PackBundle.Unpack(assembler.Assemble(), Path.Combine(DataPath, "Guest"), WallPack, pack.Hash, int.MaxValue, out _);
             Assert.True(File.Exists(Path.Combine(received, "manifest.json")));
             Assert.Equal(File.ReadAllBytes(Path.Combine(pack.Folder, "image.png")), File.ReadAllBytes(Path.Combine(received, "image.png")));
             Assert.Contains(Log, l => l.StartsWith($"[Content] пересылаю пак «{WallPack}» игроку #{guest.ClientId}"));
-            Assert.Equal(PackSyncStatus.Same, sync.ServerStatusOf(guest.ClientId, WallPack));
-            Assert.Equal($"Пак «{WallPack}» получен от хоста", sync.LastMessage);
+            Assert.False(Directory.Exists(Path.Combine(ContentRegistry.ReceivedRoot, "props", WallPack)));
         }
 
         [Fact]
@@ -632,8 +635,8 @@ namespace MineRex.Tests
             using (RpcCaller.SpeakFor(guest)) Rpc(sync, "ServerRequestPackRpc", "hidden.props");
             Assert.DoesNotContain(Log, l => l.Contains("пересылаю пак"));
 
-            using (RpcCaller.SpeakFor(guest)) Rpc(sync, "TargetPackChunk", guest, WallPack, 0, 1, new byte[] { 1, 2, 3 });
-            Assert.Equal(PackSyncStatus.Unavailable, sync.ServerStatusOf(guest.ClientId, WallPack));
+            Rpc(sync, "TargetPackChunk", Manager.ClientManager.Connection, WallPack, 0, 1, new byte[] { 1, 2, 3 });
+            Assert.Equal(PackSyncStatus.Unavailable, sync.ServerStatusOf(0, WallPack));
             Assert.False(Directory.Exists(Path.Combine(ContentRegistry.ReceivedRoot, "props", WallPack)));
         }
     }
@@ -655,7 +658,8 @@ namespace MineRex.Tests
             Vector3 outside = HostPlayer.Position;
             Frames(40);
 
-            Assert.Equal(outside, HostPlayer.Position);
+            // With no ground out there he only falls.
+            Assert.Equal((outside.x, outside.z), (HostPlayer.Position.x, HostPlayer.Position.z));
             Assert.Equal(rescues, WorldBounds.Rescues);
             Assert.Null(WorldBounds.FindZone(Vector3.zero, 4f));
         }

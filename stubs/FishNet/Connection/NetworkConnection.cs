@@ -40,6 +40,9 @@ namespace FishNet.Connection
         /// <summary>Scenes this connection is present in on the server.</summary>
         public HashSet<Scene> Scenes { get; } = new();
 
+        /// <summary>Stand-in only: the target RPCs sent to this client that did not run in this process: on what, which, with what.</summary>
+        public List<(object Behaviour, string Method, object[] Args)> TargetRpcs { get; } = new();
+
         /// <summary>The first object this connection owns, usually its player.</summary>
         public NetworkObject FirstObject => Owned.Count > 0 ? Owned[0] : null;
 

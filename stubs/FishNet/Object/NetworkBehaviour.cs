@@ -1,9 +1,11 @@
 // Stand-in for FishNet.Object.NetworkBehaviour and the RPC attributes: a MonoBehaviour on a
 // NetworkObject (its own or a parent's) that reads the object's network state and gets its
 // callbacks. Awake is public virtual, as game scripts override it. RPC attributes only mark
-// methods: a call runs the method's body here, as a host runs it; for a [ServerRpc] the code step
-// (stubs/FishNet.CodeGen) fills a trailing NetworkConnection left null with the caller
-// (RpcCaller.Of), which the generated RPC code does in FishNet.
+// methods: a call runs the method's body here, as a host runs it; the code step
+// (stubs/FishNet.CodeGen) fills a [ServerRpc]'s trailing NetworkConnection left null with the
+// caller (RpcCaller.Of), which the generated RPC code does in FishNet, runs a [TargetRpc] only
+// for this process's client and skips an [ObserversRpc(ExcludeOwner = true)] when that client owns
+// the object.
 using System;
 using FishNet.Connection;
 using FishNet.Managing.Client;

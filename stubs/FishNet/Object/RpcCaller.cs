@@ -1,8 +1,12 @@
 // Stand-in for the caller side of FishNet's generated RPC code (FishNet.Object.Delegating): who
-// calls a [ServerRpc]. The code step (stubs/FishNet.CodeGen) makes every [ServerRpc] whose
-// trailing NetworkConnection is left null start by asking Of(this). That is the client a test
-// speaks for (SpeakFor, stand-in only, e.g. a simulated remote client), else the client of this
-// process on the object's server, else this process's connected client, else null.
+// calls a [ServerRpc] and who a [TargetRpc] or [ObserversRpc(ExcludeOwner = true)] reaches. The
+// code step (stubs/FishNet.CodeGen) makes every [ServerRpc] whose trailing NetworkConnection is
+// left null start by asking Of(this). That is the client a test speaks for (SpeakFor, stand-in
+// only, e.g. a simulated remote client), else this process's client of the object. A [TargetRpc]
+// runs only when its target is this process's client of the object (Reaches); one sent to another
+// client is noted on that connection with its arguments (NetworkConnection.TargetRpcs, stand-in
+// only). An [ObserversRpc(ExcludeOwner = true)] does not run when the owner is this process's
+// client.
 using System;
 using FishNet.Connection;
 using FishNet.Managing.Client;
@@ -22,9 +26,23 @@ namespace FishNet.Object.Delegating
         }
 
         /// <summary>The connection a server RPC on <paramref name="behaviour"/> comes from; null if there is none.</summary>
-        public static NetworkConnection Of(object behaviour)
+        public static NetworkConnection Of(object behaviour) => _speaker ?? LocalClient(behaviour);
+
+        /// <summary>Whether a target RPC on <paramref name="behaviour"/> to <paramref name="target"/> runs here.</summary>
+        public static bool Reaches(object behaviour, NetworkConnection target, string method, object[] args)
         {
-            if (_speaker != null) return _speaker;
+            if (target != null && target == LocalClient(behaviour)) return true;
+            target?.TargetRpcs.Add((behaviour, method, args));
+            return false;
+        }
+
+        /// <summary>Whether <paramref name="behaviour"/>'s owner is this process's client.</summary>
+        public static bool OwnerIsLocal(object behaviour)
+            => behaviour is NetworkBehaviour owned && owned.Owner.IsValid && owned.Owner == LocalClient(behaviour);
+
+        /// <summary>This process's client of the object's server, else this process's connected client, else null.</summary>
+        private static NetworkConnection LocalClient(object behaviour)
+        {
             NetworkObject nob = behaviour is NetworkBehaviour networkBehaviour ? networkBehaviour.NetworkObject : null;
             if (nob != null && nob.IsSpawned)
             {

@@ -1,7 +1,8 @@
 // Stand-in for the Unity player loop (no Unity type of this name): it keeps the live objects,
 // sends the messages in Unity's order (Awake/OnEnable at once, Start before the first Update,
-// FixedUpdate at fixed steps, Update, coroutines, LateUpdate, OnGUI, end of frame, destroys) and
-// runs one frame per Step call: the host calls Step in real time, tests call it without waiting.
+// FixedUpdate and the physics step at fixed steps, Update, coroutines, LateUpdate, OnGUI, end of
+// frame, destroys) and runs one frame per Step call: the host calls Step in real time, tests call
+// it without waiting.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -26,9 +27,6 @@ namespace UnityEngine
 
         /// <summary>Raised at the start of each frame, before any message (input devices latch here).</summary>
         internal static event Action FrameStarted;
-
-        /// <summary>Raised at each fixed step, after FixedUpdate (the physics stand-in's place).</summary>
-        internal static event Action FixedStepped;
 
         public static bool HasQuit { get; private set; }
         public static int ExitCode { get; private set; }
@@ -70,7 +68,7 @@ namespace UnityEngine
                 Time.BeginFixedStep();
                 RunStarts();
                 Broadcast("FixedUpdate");
-                FixedStepped?.Invoke();
+                Physics.Simulate(Time.fixedDeltaTime);
                 ResumeCoroutines(Wait.FixedUpdate);
                 Time.EndFixedStep();
             }

@@ -1,7 +1,7 @@
-// Stand-in for Unity's physics: no simulation. Rigidbodies hold their values and MovePosition /
-// MoveRotation set the pose; colliders answer with their world bounds, and raycasts and overlaps
-// are worked out from the enabled colliders' bounds; no collision or trigger callbacks are sent
-// of themselves: a test reports a collision through Physics.Collide (stand-in only).
+// Stand-in for Unity's physics, no physics engine: after each fixed step's FixedUpdate the step
+// (PhysicsStep.cs) moves the non-kinematic bodies and stops them at contacts, sending the collision
+// messages; MovePosition / MoveRotation set the pose; colliders answer with their world bounds, and
+// raycasts and overlaps are worked out from the enabled colliders' bounds.
 using System;
 using System.Reflection;
 using System.Collections.Generic;
@@ -54,15 +54,15 @@ namespace UnityEngine
 
     public class Collision
     {
-        readonly ContactPoint[] _contacts = Array.Empty<ContactPoint>();
+        internal ContactPoint[] Contacts = Array.Empty<ContactPoint>();
         public Collider collider { get; set; }
         public Vector3 relativeVelocity { get; set; }
         public Vector3 impulse { get; set; }
         public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
         public GameObject gameObject => collider != null ? collider.gameObject : null;
         public Transform transform => collider != null ? collider.transform : null;
-        public int contactCount => _contacts.Length;
-        public ContactPoint GetContact(int index) => _contacts[index];
+        public int contactCount => Contacts.Length;
+        public ContactPoint GetContact(int index) => Contacts[index];
     }
 
     public class Rigidbody : Component
@@ -81,7 +81,8 @@ namespace UnityEngine
         public RigidbodyConstraints constraints { get; set; }
         public Vector3 centerOfMass { get; set; }
         public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
-        public Vector3 inertiaTensor { get; set; } = Vector3.one;
+        public Vector3 inertiaTensor { get => _inertiaTensor ?? BoxInertia(); set => _inertiaTensor = value; }
+        Vector3? _inertiaTensor;
         public float sleepThreshold { get; set; } = 0.005f;
 
         public Vector3 position { get => transform.position; set => transform.position = value; }
@@ -93,24 +94,55 @@ namespace UnityEngine
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
         {
             if (isKinematic) return;
-            switch (mode)
-            {
-                case ForceMode.Force: linearVelocity += force / Mathf.Max(mass, 1e-7f) * Time.fixedDeltaTime; break;
-                case ForceMode.Acceleration: linearVelocity += force * Time.fixedDeltaTime; break;
-                case ForceMode.Impulse: linearVelocity += force / Mathf.Max(mass, 1e-7f); break;
-                case ForceMode.VelocityChange: linearVelocity += force; break;
-            }
+            linearVelocity += Change(mode, force, force / Mathf.Max(mass, 1e-7f));
         }
 
-        public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force) => AddForce(force, mode);
-        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) { }
+        public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force)
+        {
+            AddForce(force, mode);
+            AddTorque(Vector3.Cross(position - worldCenterOfMass, force), mode);
+        }
+
+        /// <summary>Torque about the centre of mass: the inertia tensor lies along the body's own axes.</summary>
+        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
+        {
+            if (isKinematic) return;
+            Vector3 local = Quaternion.Inverse(rotation) * torque, inertia = Vector3.Max(inertiaTensor, Vector3.one * 1e-7f);
+            angularVelocity += Change(mode, torque, rotation * new Vector3(local.x / inertia.x, local.y / inertia.y, local.z / inertia.z));
+        }
+
+        /// <summary>The velocity change: Force and Acceleration act over a fixed step, Impulse and VelocityChange at once;
+        /// Force and Impulse are divided by the mass (the inertia).</summary>
+        static Vector3 Change(ForceMode mode, Vector3 amount, Vector3 perMass) => mode switch
+        {
+            ForceMode.Force => perMass * Time.fixedDeltaTime,
+            ForceMode.Acceleration => amount * Time.fixedDeltaTime,
+            ForceMode.Impulse => perMass,
+            _ => amount,
+        };
+
+        /// <summary>The tensor Unity works out from the colliders when none is set: here a solid box of their bounds.</summary>
+        Vector3 BoxInertia()
+        {
+            Bounds? box = null;
+            foreach (Collider c in GetComponentsInChildren<Collider>())
+                if (c.attachedRigidbody == this)
+                {
+                    Bounds b = c.bounds;
+                    if (box is Bounds sum) b.Encapsulate(sum);
+                    box = b;
+                }
+            Vector3 s = box is Bounds found ? Vector3.Scale(found.size, found.size) : Vector3.one;
+            return new Vector3(s.y + s.z, s.x + s.z, s.x + s.y) * (mass / 12f);
+        }
+
         public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force) => AddForce(transform.TransformDirection(force), mode);
         public Vector3 GetPointVelocity(Vector3 worldPoint) => linearVelocity + Vector3.Cross(angularVelocity, worldPoint - worldCenterOfMass);
         public void WakeUp() { }
         public void Sleep() { linearVelocity = Vector3.zero; angularVelocity = Vector3.zero; }
         public bool IsSleeping() => linearVelocity.sqrMagnitude < sleepThreshold && angularVelocity.sqrMagnitude < sleepThreshold;
         public void ResetCenterOfMass() => centerOfMass = Vector3.zero;
-        public void ResetInertiaTensor() { }
+        public void ResetInertiaTensor() => _inertiaTensor = null;
     }
 
     public abstract class Collider : Component
@@ -189,7 +221,7 @@ namespace UnityEngine
         internal override Bounds LocalBounds() => sharedMesh != null ? sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.zero);
     }
 
-    public static class Physics
+    public static partial class Physics
     {
         public const int IgnoreRaycastLayer = 4;
         public const int DefaultRaycastLayers = ~(1 << IgnoreRaycastLayer);
@@ -403,6 +435,7 @@ namespace UnityEngine
 
         static void SendCollision(Collider self, Collision collision)
         {
+            if (self == null) return;
             GameObject target = self.attachedRigidbody != null ? self.attachedRigidbody.gameObject : self.gameObject;
             foreach (MonoBehaviour script in target.GetComponents<MonoBehaviour>())
             {
