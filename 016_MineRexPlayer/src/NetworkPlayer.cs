@@ -33,6 +33,7 @@ namespace MineRex.Player
         private RagdollController _ragdoll;
 
         private bool _applied;
+        private PlayerNetworkSync _sync;
 
         public readonly SyncVar<string> _playerName = new SyncVar<string>(string.Empty);
 
@@ -458,6 +459,7 @@ namespace MineRex.Player
         public override void Awake()
         {
             base.Awake();
+            _sync = GetComponent<PlayerNetworkSync>();
             _playerName.OnChange += OnPlayerNameChanged;
             _falls.OnChange += OnFallsChanged;
             _spectating.OnChange += OnSpectatingChanged;
@@ -675,7 +677,7 @@ namespace MineRex.Player
             {
                 profile.Scene = gameObject.scene.name;
                 profile.Position = transform.position;
-                profile.Yaw = transform.eulerAngles.y;
+                profile.Yaw = _sync.ServerYaw;
             }
             else if (previous != null)
             {

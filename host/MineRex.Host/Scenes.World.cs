@@ -54,7 +54,9 @@ namespace MineRex.Host
         /// </summary>
         static void Season()
         {
-            Renderer ground = WorldBlock("Land", new Vector3(0f, -0.5f, 0f), new Vector3(300f, 1f, 300f), "Grass");
+            // The land is solid and reaches the hub's bounds (Zones), where the world's edge is.
+            Renderer ground = WorldBlock("Land", new Vector3(0f, -0.5f, 0f), new Vector3(320f, 1f, 320f), "Grass");
+            ground.gameObject.AddComponent<BoxCollider>();
             Renderer river = WorldBlock("River", new Vector3(60f, -0.6f, 0f), new Vector3(12f, 1f, 300f), "Water");
             var ice = WorldChild(river.transform, "IceFloor", Vector3.up * 0.5f).AddComponent<BoxCollider>();
             var bank = WorldChild(river.transform, "RiverBank", Vector3.up * 0.5f).AddComponent<BoxCollider>();

@@ -8,6 +8,7 @@ using MineRex.Interaction;
 using MineRex.Networking;
 using TMPro;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using Xunit;
 
 namespace MineRex.Tests
@@ -182,16 +183,23 @@ namespace MineRex.Tests
         }
 
         [Fact]
-        public void StandingInTheZoneSignsUpAndStepingOutLeaves()
+        public void WalkingIntoTheZoneSignsUpAndWalkingOutLeaves()
         {
             HostWithPlayers(out _);
             IPlayerAvatar me = Avatar(Manager.ClientManager.Connection);
-            Walk(me, new Vector3(12f, 0.9f, 0f));
+            Turn(90f);
+            Keyboard.current.SetKey(Key.W, true);
+            Frames(150);
+            Keyboard.current.SetKey(Key.W, false);
             Frames(20);
+            Assert.InRange(me.Position.x, 10f, 14f);
             Assert.Equal(new[] { 0 }, Runner.Participants);
             Assert.Equal(ActivityState.Lobby, Runner.State);
 
-            Walk(me, new Vector3(0f, 0.9f, -4f));
+            Turn(180f);
+            Keyboard.current.SetKey(Key.W, true);
+            Frames(60);
+            Keyboard.current.SetKey(Key.W, false);
             Frames(20);
             Assert.Empty(Runner.Participants);
             Assert.Equal(ActivityState.Idle, Runner.State);

@@ -79,7 +79,7 @@ namespace MineRex.Tests
         }
 
         [Fact]
-        public void TwoPlayersCarryTheLogTogetherAndEachBearsHalfItsWeight()
+        public void TwoPlayersCarryTheLogTogetherAndEachBearsHalfItsWeight_ARefusalToOneLeavesTheOthersHold()
         {
             NetworkPlayer host = HostWithPlayer();
             NetworkPlayer guest = Guest(out NetworkConnection connection);
@@ -100,6 +100,13 @@ namespace MineRex.Tests
             Assert.Equal(2, shared.NetworkCarrierCount);
             Assert.True(shared.ServerIsCarriedBy(connection.ClientId));
             Assert.True(movement.SpeedMultiplier > alone);
+
+            // Joining twice is refused to the guest's game alone: the host keeps his hold.
+            using (RpcCaller.SpeakFor(connection)) Rpc(shared, "ServerJoinCarry", Vector3.zero, eyes.position, eyes.rotation);
+            Assert.Contains(Log, l => l.Contains($"клиенту #{connection.ClientId} отказано взять Log: уже держит"));
+            Assert.Contains(connection.TargetRpcs, r => r.Method == "TargetGrabDenied");
+            Assert.Same(log.GetComponent<GrabbableProp>(), Part<PropGrabber>(host).Held);
+            Assert.Equal(2, shared.NetworkCarrierCount);
 
             using (RpcCaller.SpeakFor(connection)) Rpc(shared, "ServerLeaveCarry", Vector3.zero);
             Seconds(1f);
@@ -141,18 +148,34 @@ namespace MineRex.Tests
         }
 
         [Fact]
-        public void AHardLandingBreaksTheVaseIntoShardsThatFadeWhileASoftOneDoesNot()
+        public void AVaseSetDownGentlyHoldsButThrownHardAtTheGroundBreaksIntoShardsThatFade()
         {
-            HostWithPlayer();
+            NetworkPlayer player = HostWithPlayer();
             GameObject vase = Find("Vase");
-            Collider ground = Find("Ground").GetComponent<Collider>();
-            Seconds(0.3f);
+            var breakable = vase.GetComponent<BreakableProp>();
+            Vector3 eyes = player.transform.Find("Eyes").position, down = eyes + Quaternion.Euler(40f, -90f, 0f) * Vector3.forward;
 
-            Physics.Collide(vase.GetComponent<Collider>(), ground, new Vector3(0f, -2f, 0f));
-            Assert.False(vase.GetComponent<BreakableProp>().IsBroken);
+            // Lifted off the table, brought round to his left and lowered there, then let go: a short drop.
+            LookAt(player, vase.transform.position);
+            Press(Key.E);
+            foreach (float yaw in new[] { -30f, -60f, -90f })
+            {
+                LookAt(player, eyes + Quaternion.Euler(0f, yaw, 0f) * Vector3.forward);
+                Seconds(0.5f);
+            }
+            LookAt(player, down);
+            Seconds(0.5f);
+            Press(Key.E);
+            Seconds(0.5f);
+            Assert.False(breakable.IsBroken);
+            Assert.Equal(0.2f, vase.transform.position.y, 2);
 
-            Physics.Collide(vase.GetComponent<Collider>(), ground, new Vector3(0f, -6f, 0f));
-            Assert.True(vase.GetComponent<BreakableProp>().IsBroken);
+            LookAt(player, vase.transform.position);
+            Press(Key.E);
+            LookAt(player, down);
+            Seconds(0.5f);
+            Click(Mouse.current.leftButton);
+            Assert.True(breakable.IsBroken);
             Assert.True(vase.GetComponent<NetworkedPhysicsProp>().IsBrokenNetworked);
             Assert.Equal(8, Object.FindObjectsByType<Rigidbody>(FindObjectsSortMode.None).Count(b => b.name == "Vase_Shard"));
             Seconds(6.1f);
@@ -165,10 +188,10 @@ namespace MineRex.Tests
             HostWithPlayer();
             GameObject beer = Find("Beer");
             var drink = beer.GetComponent<DrinkProp>();
-            Seconds(0.3f);
 
-            beer.transform.position = new Vector3(0.5f, 0.05f, 0.8f);
-            Physics.Collide(beer.GetComponent<Collider>(), Find("Ground").GetComponent<Collider>(), new Vector3(0f, -5f, 0f));
+            // Dropped from a height, it breaks on the ground.
+            beer.transform.position = new Vector3(0.5f, 1.5f, 0.8f);
+            Seconds(0.6f);
             Assert.True(beer.GetComponent<BreakableProp>().IsBroken);
             Seconds(9.5f);
             Assert.True(beer.GetComponent<BreakableProp>().IsBroken);
@@ -183,20 +206,18 @@ namespace MineRex.Tests
         public void AFlyingCrateKnocksDownThePlayerItHitsWithASoundByItsWeight_ASlowOneDoesNeither()
         {
             NetworkPlayer player = HostWithPlayer();
-            GameObject crate = Find("Crate");
-            var body = crate.GetComponent<Rigidbody>();
-            Collider capsule = player.GetComponent<Collider>();
-            Vector3 towards = (player.transform.position - crate.transform.position).normalized;
+            var body = Find("Crate").GetComponent<Rigidbody>();
+            Vector3 before = player.transform.position + new Vector3(0f, 0.3f, 0.6f);
 
-            body.linearVelocity = towards;
-            Frames(2);
-            Physics.Collide(crate.GetComponent<Collider>(), capsule, towards);
+            body.position = before;
+            body.linearVelocity = -Vector3.forward;
+            Frames(6);
             Assert.False(Part<RagdollController>(player).IsDown);
             Assert.Null(Find("Sfx impactMedium"));
 
-            body.linearVelocity = towards * 7.5f;
-            Frames(2);
-            Physics.Collide(crate.GetComponent<Collider>(), capsule, towards * 7.5f);
+            body.position = before;
+            body.linearVelocity = -Vector3.forward * 7.5f;
+            Frames(3);
             Assert.True(Part<RagdollController>(player).IsRagdolled);
             Assert.NotNull(Find("Sfx impactMedium"));
         }

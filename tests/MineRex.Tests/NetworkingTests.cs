@@ -10,6 +10,7 @@ using FishNet.Transporting.Tugboat;
 using MineRex.Core;
 using MineRex.Networking;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using Xunit;
 using UnitySceneManager = UnityEngine.SceneManagement.SceneManager;
 
@@ -93,6 +94,13 @@ namespace MineRex.Tests
             foreach ((object avatar, _, object[] args) in guest.TargetRpcs.Where(r => r.Method == "TargetTeleport"))
                 avatar.GetType().GetMethod("TeleportLocal", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(avatar, new[] { args[1], args[2] });
             guest.TargetRpcs.RemoveAll(r => r.Method == "TargetTeleport");
+        }
+
+        /// <summary>Turns the local player's view by <paramref name="degrees"/> with the mouse.</summary>
+        protected static void Turn(float degrees)
+        {
+            Mouse.current.delta.SetValue(new Vector2(degrees / (0.09f * SettingsService.GetOrCreate().Current.MouseSensitivity), 0f));
+            Frames(1);
         }
 
         protected static string ActiveScene => UnitySceneManager.GetActiveScene().name;

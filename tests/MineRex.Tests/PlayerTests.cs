@@ -203,6 +203,23 @@ namespace MineRex.Tests
         }
 
         [Fact]
+        public void APlayerWhoLeavesFacingNinetyDegreesComesBackFacingThem()
+        {
+            HostWithPlayer();
+            Turn(90f);
+            Seconds(0.5f);
+            Network.Stop();
+            Frames(3);
+            PlayerProfileStore.Reset();
+
+            Assert.True(Network.StartHost());
+            Frames(2);
+            Assert.True(Network.LoadGlobalScene(SceneNames.WorldNew));
+            Frames(5);
+            Assert.Equal(90f, Part<PlayerCamera>(Manager.ClientManager.Connection.FirstObject).Yaw, 1);
+        }
+
+        [Fact]
         public void ASpectatorIsAnUnseenGhostThatPassesThroughAndCannotActUntilHeIsBack()
         {
             NetworkPlayer player = HostWithPlayer();
