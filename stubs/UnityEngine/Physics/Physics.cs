@@ -421,8 +421,8 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// Stand-in only (nothing here moves bodies into each other): the collision the physics step
-        /// would report when two colliders meet at <paramref name="relativeVelocity"/>:
+        /// Stand-in only, for tests of the rules: the collision the physics step reports when two
+        /// colliders meet, here at a chosen <paramref name="relativeVelocity"/>:
         /// OnCollisionEnter(Collision) on the scripts of each side's rigidbody object (the collider's
         /// own without one), disabled ones too, as Unity sends it; none for an ignored pair.
         /// </summary>

@@ -93,6 +93,7 @@ namespace UnityEngine
                         Contacts = new[] { new ContactPoint { point = point, normal = -normal, thisCollider = other.Collider, otherCollider = mine.Collider } } }));
                 }
             }
+            // A body at rest stays put: rounding at a contact moves nothing.
             if (moved != Vector3.zero) body.position += moved;
             foreach (Solid s in own) s.Box = s.Collider.bounds;
             body.linearVelocity = v;
