@@ -264,7 +264,7 @@ namespace MineRex.UI
         static ActivityState StateOf(ActivityRunner runner)
         {
             // Before the networked object exists there's no state to read yet.
-            return runner != null && runner.IsNetworkSpawned ? runner.State : ActivityState.Picking;
+            return runner != null && runner.IsNetworkSpawned ? runner.State : ActivityState.Idle;
         }
 
         ActivityRunner Selected => _selected >= 0 && _selected < _runners.Length ? _runners[_selected] : null;
@@ -274,11 +274,11 @@ namespace MineRex.UI
             // Built lazily on first open, so nothing exists on the canvas until the house is used;
             // OnDestroy removes both objects since they aren't children of this component.
             _backdrop = new GameObject("ActivityHouseBackdrop", typeof(RectTransform), typeof(Image)).GetComponent<RectTransform>();
-            _backdrop.SetParent(UiCanvas.GetOrCreate().Layer(UiLayer.Window), false);
+            _backdrop.SetParent(UiCanvas.GetOrCreate().Layer(UiLayer.Windows), false);
             UiBuilder.Stretch(_backdrop);
             _backdrop.GetComponent<Image>().color = new Color(0f, 0f, 0f, 0.72f);
 
-            _window = UiBuilder.Panel(UiCanvas.GetOrCreate().Layer(UiLayer.Window), "ActivityHouse");
+            _window = UiBuilder.Panel(UiCanvas.GetOrCreate().Layer(UiLayer.Windows), "ActivityHouse");
             _window.GetComponent<Image>().sprite = UiSkin.Card;
             UiBuilder.AnchorCenter(_window, WindowWidth);
             var vertical = _window.GetComponent<VerticalLayoutGroup>();
@@ -542,7 +542,7 @@ namespace MineRex.UI
                 joinBlock = watchAvailability ?? Loc.T("house.spectate_hint");
             }
 
-            bool queued = spawned && !mine && state == ActivityState.Warmup;
+            bool queued = spawned && !mine && state == ActivityState.Results;
             bool holdingSeat = queued && _queuedRunner == runner;
             // Forgets the queued runner once it leaves Warmup, so a later warmup offers Join again
             // instead of still showing Queued.
@@ -588,7 +588,7 @@ namespace MineRex.UI
             runner.RequestJoin();
             // Read straight after the request; a still-false local participant during Warmup means
             // the join was queued rather than seated.
-            if (runner.State == ActivityState.Warmup && !runner.IsLocalParticipant) _queuedRunner = runner;
+            if (runner.State == ActivityState.Results && !runner.IsLocalParticipant) _queuedRunner = runner;
             // Entering a room hands the player over to it, so the window gets out of the way.
             if (runner.GetComponent<ActivityRoom>() != null) Close();
         }

@@ -188,7 +188,7 @@ namespace MineRex.UI
 
                 string txt = line.Describe();
                 if (t.text != txt) t.text = txt; // установка TMP_Text.text даже тем же текстом пересчитывает геометрию
-                t.color = line.Kind == ChatKind.Normal ? UiTheme.Text : UiTheme.Accent;
+                t.color = line.Kind == ChatKind.Player ? UiTheme.Text : UiTheme.Accent;
                 _groups[slot].alpha = ChatFade.Alpha(age, _open);
             }
 
@@ -210,7 +210,7 @@ namespace MineRex.UI
             _root = new GameObject("Chat", typeof(RectTransform)).GetComponent<RectTransform>();
             // The root is placed in the underlay layer here and then handed to the bottom-left
             // stack below.
-            _root.SetParent(ui.Layer(UiLayer.Underlay), false);
+            _root.SetParent(ui.Layer(UiLayer.Hud), false);
 
             var v = _root.gameObject.AddComponent<VerticalLayoutGroup>();   // прошлые строки — над текущей, поле ввода внизу
             v.spacing              = 2f;

@@ -127,7 +127,7 @@ namespace MineRex.UI
         void BuildHint()
         {
             var ui = UiCanvas.GetOrCreate();
-            _hint = UiBuilder.Hint(ui.Layer(UiLayer.Underlay), "ControlsHint", HintWidth);
+            _hint = UiBuilder.Hint(ui.Layer(UiLayer.Hud), "ControlsHint", HintWidth);
             // Общий угол с подсказкой взаимодействия: подсказки складываются по порядку,
             // а не наезжают друг на друга
             ui.Corner(UiCorner.TopLeft).Add((RectTransform)_hint.transform, HintOrder);
@@ -136,7 +136,7 @@ namespace MineRex.UI
         void BuildCard()
         {
             var ui = UiCanvas.GetOrCreate();
-            _card = UiBuilder.Panel(ui.Layer(UiLayer.Overlay), "ControlsHelp");
+            _card = UiBuilder.Panel(ui.Layer(UiLayer.Windows), "ControlsHelp");
             _card.GetComponent<Image>().sprite = UiSkin.Card;
             UiBuilder.AnchorCenter(_card, CardWidth);
 

@@ -74,7 +74,7 @@ namespace MineRex.UI
             if (_hint == null)
             {
                 var ui = UiCanvas.GetOrCreate();
-                _hint = UiBuilder.Hint(ui.Layer(UiLayer.Underlay), "InteractionPrompt", HintWidth);
+                _hint = UiBuilder.Hint(ui.Layer(UiLayer.Hud), "InteractionPrompt", HintWidth);
                 ui.Corner(UiCorner.TopLeft).Add((RectTransform)_hint.transform, HintOrder);
             }
 

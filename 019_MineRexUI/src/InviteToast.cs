@@ -96,7 +96,7 @@ namespace MineRex.UI
         private void Build()
         {
             UiCanvas canvas = UiCanvas.GetOrCreate();
-            _panel = UiBuilder.Panel(canvas.Layer(UiLayer.Popups), "InviteToast");
+            _panel = UiBuilder.Panel(canvas.Layer(UiLayer.Toasts), "InviteToast");
             _panel.GetComponent<UnityEngine.UI.Image>().sprite = UiSkin.HelpBox;
             _panel.gameObject.AddComponent<UnityEngine.UI.LayoutElement>().preferredWidth = Width;
             _text = UiBuilder.Label(_panel, "Text", 22f, TextAlignmentOptions.Center);
@@ -139,7 +139,7 @@ namespace MineRex.UI
                 return;
             // An active network session is stopped and the menu scene reloaded before joining, so
             // the lobby join never runs alongside a live match.
-            if (ServiceLocator.TryGet(out INetworkService network) && network.Mode != NetworkMode.None)
+            if (ServiceLocator.TryGet(out INetworkService network) && network.Mode != NetworkMode.Offline)
             {
                 LastSessionStore.MarkLeft();
                 network.Stop();

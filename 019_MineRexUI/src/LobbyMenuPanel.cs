@@ -55,7 +55,7 @@ namespace MineRex.UI
         private void OnGameStarted(string address)
         {
             // The running-game message is set only when the menu actually started the join.
-            if (_menu != null && _menu.JoinVia(address, NetworkRoute.Platform))
+            if (_menu != null && _menu.JoinVia(address, NetworkRoute.Steam))
                 _message = GameRunningText;
         }
 
@@ -189,7 +189,7 @@ namespace MineRex.UI
             _message = null;
             // The game is announced to the lobby only if hosting started; the platform player id
             // becomes the address members join by.
-            if (_menu.HostVia(NetworkRoute.Platform) &&
+            if (_menu.HostVia(NetworkRoute.Steam) &&
                 ServiceLocator.TryGet(out IPlatformService platform))
                 _lobby.AnnounceGame(platform.PlayerId.ToString());
         }

@@ -93,7 +93,7 @@ namespace MineRex.UI
         {
             var canvas = UiCanvas.GetOrCreate();
             _root = new GameObject("MainMenuScreen", typeof(RectTransform)).GetComponent<RectTransform>();
-            _root.SetParent(canvas.Layer(UiLayer.Menu), false);
+            _root.SetParent(canvas.Layer(UiLayer.Windows), false);
             UiBuilder.Stretch(_root);
 
             var title = UiBuilder.OverlayLabel(_root, "Title", 76f, TextAlignmentOptions.TopLeft);

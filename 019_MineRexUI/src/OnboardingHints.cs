@@ -116,7 +116,7 @@ namespace MineRex.UI
             if (_hint == null)
             {
                 var canvas = UiCanvas.GetOrCreate();
-                _hint = UiBuilder.Hint(canvas.Layer(UiLayer.Screen), "OnboardingHint", HintWidth);
+                _hint = UiBuilder.Hint(canvas.Layer(UiLayer.Hud), "OnboardingHint", HintWidth);
                 canvas.Corner(UiCorner.TopCenter).Add((RectTransform)_hint.transform, HintOrder);
             }
             // A duration of 0 is passed on every frame the hint is shown, so the text follows the
@@ -130,7 +130,7 @@ namespace MineRex.UI
             {
                 case OnboardingStep.Move:
                     return Loc.T("onboarding.move");
-                case OnboardingStep.Find:
+                case OnboardingStep.FindHouse:
                     // An empty string hides the hint until the house has been found.
                     if (_house == null) return string.Empty;
                     var camera = Camera.main;

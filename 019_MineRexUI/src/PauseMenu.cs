@@ -141,11 +141,11 @@ namespace MineRex.UI
             var rootCanvas = UiCanvas.GetOrCreate();
 
             _backdrop = new GameObject("PauseBackdrop", typeof(RectTransform), typeof(Image)).GetComponent<RectTransform>();
-            _backdrop.SetParent(rootCanvas.Layer(UiLayer.Overlay), false);
+            _backdrop.SetParent(rootCanvas.Layer(UiLayer.Windows), false);
             UiBuilder.Stretch(_backdrop);
             _backdrop.GetComponent<Image>().color = new Color(0f, 0f, 0f, 0.6f);
 
-            _window = UiBuilder.Panel(rootCanvas.Layer(UiLayer.Overlay), "Pause");
+            _window = UiBuilder.Panel(rootCanvas.Layer(UiLayer.Windows), "Pause");
             _window.GetComponent<Image>().sprite = UiSkin.Card;
             UiBuilder.AnchorCenter(_window, WindowWidth);
             var layout = _window.GetComponent<VerticalLayoutGroup>();

@@ -109,11 +109,11 @@ namespace MineRex.UI
         {
             var canvas = UiCanvas.GetOrCreate();
             _backdrop = new GameObject("SettingsBackdrop", typeof(RectTransform), typeof(Image)).GetComponent<RectTransform>();
-            _backdrop.SetParent(canvas.Layer(UiLayer.Modals), false);
+            _backdrop.SetParent(canvas.Layer(UiLayer.Windows), false);
             UiBuilder.Stretch(_backdrop);
             _backdrop.GetComponent<Image>().color = new Color(0f, 0f, 0f, 0.72f);
 
-            _window = UiBuilder.Panel(canvas.Layer(UiLayer.Modals), PanelName);
+            _window = UiBuilder.Panel(canvas.Layer(UiLayer.Windows), PanelName);
             _window.GetComponent<Image>().sprite = UiSkin.Card;
             UiBuilder.AnchorCenter(_window, WindowWidth);
             var layout = _window.GetComponent<VerticalLayoutGroup>();

@@ -15,7 +15,7 @@ namespace MineRex.Host
         public static IDictionary<string, Object> Build() => new Dictionary<string, Object>
         {
             [Sfx.LibraryPath] = Filled(ScriptableObject.CreateInstance<SfxLibrary>()),
-            ["Fonts/UiFont-ru"] = ScriptableObject.CreateInstance<TMPro.TMP_FontAsset>(),
+            ["Fonts/UiFont-ru"] = UiFont(),
             [NatureAmbienceConfig.ResourcePath] = Filled(ScriptableObject.CreateInstance<NatureAmbienceConfig>()),
             ["Nature/wind"] = AudioClip.Create("wind", 4410, 1, 44100, false),
             ["Nature/birds"] = AudioClip.Create("birds", 4410, 1, 44100, false),
@@ -23,6 +23,15 @@ namespace MineRex.Host
             ["Nature/night"] = AudioClip.Create("night", 4410, 1, 44100, false),
             ["Nature/town"] = AudioClip.Create("town", 4410, 1, 44100, false),
         };
+
+        /// <summary>The UI font: a blank font asset made from a blank font file, which IMGUI uses.</summary>
+        static TMPro.TMP_FontAsset UiFont()
+        {
+            var font = ScriptableObject.CreateInstance<TMPro.TMP_FontAsset>();
+            font.name = "UiFont-ru";
+            font.sourceFontFile = new Font { name = "UiFont-ru" };
+            return font;
+        }
 
         /// <summary>Fills every clip list of an asset with one blank clip, as the asset file would fill them with sounds.</summary>
         static T Filled<T>(T asset) where T : Object

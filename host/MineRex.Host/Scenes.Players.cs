@@ -6,6 +6,7 @@ using FishNet.Object;
 using MineRex.Interaction;
 using MineRex.Networking;
 using MineRex.Player;
+using MineRex.UI;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
@@ -190,9 +191,12 @@ namespace MineRex.Host
             Serialize(driver, "_animator", animator);
 
             PlayerInputDebugOverlay overlay = root.AddComponent<PlayerInputDebugOverlay>();
+            InteractionPromptView prompt = root.AddComponent<InteractionPromptView>();
+            Serialize(prompt, "_interactor", interactor);
+            Serialize(prompt, "_input", input);
 
             NetworkPlayer player = root.AddComponent<NetworkPlayer>();
-            Behaviour[] localOnly = { input, movement, playerCamera, interactor, grabber, interaction, push, emotes, driver, overlay };
+            Behaviour[] localOnly = { input, movement, playerCamera, interactor, grabber, interaction, push, emotes, driver, overlay, prompt };
             foreach (Behaviour behaviour in localOnly) behaviour.enabled = false;
             Serialize(player, "_body", body);
             Serialize(player, "_localOnlyBehaviours", localOnly);

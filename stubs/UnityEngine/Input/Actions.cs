@@ -88,7 +88,7 @@ namespace UnityEngine.InputSystem
         }
     }
 
-    public sealed class InputAction
+    public sealed class InputAction : IDisposable
     {
         const float PressPoint = 0.5f;
 
@@ -149,6 +149,8 @@ namespace UnityEngine.InputSystem
             _last = default;
             if (inProgress) Raise(canceled);
         }
+
+        public void Dispose() => Disable();
 
         internal void SetOverridePath(int index, string path) => Bindings[index].overridePath = path;
 

@@ -24,7 +24,11 @@ namespace TMPro
 
     public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
 
-    public sealed class TMP_FontAsset : ScriptableObject { }
+    public sealed class TMP_FontAsset : ScriptableObject
+    {
+        /// <summary>The font file the asset was made from (set by the program that hands in the asset).</summary>
+        public Font sourceFontFile { get; set; }
+    }
 
     public abstract class TMP_Text : MaskableGraphic
     {

@@ -327,5 +327,24 @@ namespace UnityEngine
             localPoint = new Vector2(local.x, local.y);
             return true;
         }
+
+        /// <summary>The bounds of child and its rect descendants' corners in root's local space.</summary>
+        public static Bounds CalculateRelativeRectTransformBounds(Transform root, Transform child)
+        {
+            var corners = new Vector3[4];
+            Bounds bounds = default;
+            bool any = false;
+            foreach (RectTransform rect in child.GetComponentsInChildren<RectTransform>(false))
+            {
+                rect.GetWorldCorners(corners);
+                foreach (Vector3 corner in corners)
+                {
+                    Vector3 local = root.InverseTransformPoint(corner);
+                    if (!any) { bounds = new Bounds(local, Vector3.zero); any = true; }
+                    else bounds.Encapsulate(local);
+                }
+            }
+            return bounds;
+        }
     }
 }
