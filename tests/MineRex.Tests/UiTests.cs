@@ -2,10 +2,12 @@ using System;
 using System.IO;
 using System.Linq;
 using FishNet.Managing;
+using FishNet.Managing.Scened;
 using MineRex.Activities;
 using MineRex.Core;
 using MineRex.Networking;
 using MineRex.Player;
+using MineRex.Steam;
 using MineRex.UI;
 using Steamworks;
 using TMPro;
@@ -21,11 +23,11 @@ namespace MineRex.Tests
     /// <summary>The menu and the in-world windows as the host's scenes join them, driven by clicks, typing and keys.</summary>
     public abstract class UiTest : AvatarTest
     {
-        /// <summary>The one live, active button of that name (under a window when given).</summary>
+        /// <summary>The one live button of that name (under a window when given).</summary>
         protected static Button ButtonNamed(string name, string under = null) => Named<Button>(name, under);
 
         protected static T Named<T>(string name, string under = null) where T : Component
-            => Object.FindObjectsByType<T>(FindObjectsSortMode.None)
+            => Object.FindObjectsByType<T>(FindObjectsInactive.Include, FindObjectsSortMode.None)
                 .Single(c => c.name == name && (under == null || c.transform.IsChildOf(GameObject.Find(under).transform)));
 
         /// <summary>Clicks a button as the pointer does (an inactive or disabled one ignores it) and lets a frame run.</summary>
@@ -77,6 +79,295 @@ namespace MineRex.Tests
             Assert.True(player.IsLocal);
             Assert.Equal("Вася Пупкин", player.PlayerName);
             Assert.Equal(LastSessionRole.Host, LastSessionStore.Current.Role);
+        }
+
+        [Fact]
+        public void ByIpAnUnreachableAddressShowsTheFailureAndAnEmptyOneJoinsTheDefault()
+        {
+            BootToMenu();
+            Click("PlayIp");
+            Type(Named<TMP_InputField>("AddressInput", "MainMenuScreen"), "  203.0.113.10 ");
+            Click("Join", "MainMenuScreen");
+            Frames(1);
+            Assert.Equal(string.Format(Loc.T("menu.connect_failed"), "203.0.113.10"), Menu.Status);
+            Assert.Contains(Menu.Status, Shown("MainMenuScreen"));
+
+            NetworkManager host = OtherHost();
+            Type(Named<TMP_InputField>("AddressInput", "MainMenuScreen"), "");
+            Click("Join", "MainMenuScreen");
+            Frames(2);
+            Assert.Equal(Loc.T("menu.connected"), Menu.Status);
+            Assert.Equal("127.0.0.1", LastSessionStore.Current.Address);
+            host.SceneManager.LoadGlobalScenes(new SceneLoadData(SceneNames.WorldNew) { ReplaceScenes = ReplaceOption.All });
+            Frames(2);
+            Assert.Equal(SceneNames.WorldNew, ActiveScene);
+        }
+
+        [Fact]
+        public void AfterTheGameClosedInTheWorldReturnHostsAgain()
+        {
+            BootToMenu();
+            Click("PlaySolo");
+            Frames(4);
+            // The game closes while in the world, then starts again.
+            Engine.Reset();
+            ServiceLocator.Clear();
+            LastSessionStore.Reset();
+            BootToMenu();
+            Assert.Equal(Loc.T("menu.return_host"), ButtonNamed("Return").GetComponentInChildren<TMP_Text>().text);
+
+            Click("Return");
+            Frames(4);
+            Assert.Equal(NetworkMode.Host, Network.Mode);
+            Assert.Equal(SceneNames.WorldNew, ActiveScene);
+        }
+
+        [Fact]
+        public void SettingsOpenOverTheMenuWhichWaitsForThemAndQuitEndsTheGame()
+        {
+            BootToMenu();
+            Assert.False(ButtonNamed("Return").gameObject.activeInHierarchy);
+            Click("Settings", "MainMenuScreen");
+            Assert.True(Object.FindAnyObjectByType<SettingsWindow>().IsOpen);
+            Assert.False(ButtonNamed("PlaySolo").interactable);
+            Click("Cancel");
+            Assert.True(ButtonNamed("PlaySolo").interactable);
+
+            Click("Quit", "MainMenuScreen");
+            Assert.True(Engine.HasQuit);
+        }
+
+        [Fact]
+        public void PublicJoinsTheConfiguredServerAndWhenItsHostLeavesTheMenuReconnectsOnceItIsBack()
+        {
+            BootToMenu();
+            NetworkManager host = OtherHost();
+            Click("PlayPublic");
+            Frames(2);
+            Assert.True(Network.IsClientConnected);
+            Assert.Same(host.ServerManager.Clients.Values.Single(), Manager.ClientManager.Connection);
+            Assert.Equal("127.0.0.1", LastSessionStore.Current.Address);
+            host.SceneManager.LoadGlobalScenes(new SceneLoadData(SceneNames.WorldNew) { ReplaceScenes = ReplaceOption.All });
+            Frames(2);
+
+            host.ServerManager.StopConnection(true);
+            Frames(3);
+            Assert.Equal(SceneNames.MainMenu, ActiveScene);
+            Assert.True(Menu.IsReconnecting);
+            Assert.Equal(Loc.T("menu.host_left") + " " + Loc.T("menu.reconnect_soon"), Menu.Status);
+
+            OtherHost();
+            Seconds(3.2f);
+            Assert.True(Network.IsClientConnected);
+            Assert.False(Menu.IsReconnecting);
+            Assert.Equal(Loc.T("menu.connected"), Menu.Status);
+        }
+    }
+
+    public class LobbyPanelJobTests : UiTest
+    {
+        [Fact]
+        public void TheOwnerCreatesALobbySeesItsMembersInvitesAndStartsTheGameOverSteamAndAnnouncesIt()
+        {
+            BootToMenu();
+            Frames(2);
+            var lobby = ServiceLocator.Get<ILobbyService>();
+            // The friends section made a lobby on its own; the player leaves it and opens a public one.
+            Click("Leave");
+            Frames(2);
+            Assert.False(lobby.InLobby);
+            Click("CreatePublic");
+            Frames(2);
+            Assert.True(lobby.InLobby && lobby.IsOwner);
+            Assert.Contains(" • " + Environment.UserName + Loc.T("lobby.owner_mark"), Shown("MainMenuScreen"));
+
+            Click("Invite");
+            Frames(1);
+            Assert.Contains(Loc.T("lobby.no_friends"), Shown("MainMenuScreen"));
+            Assert.Contains(Loc.T("lobby.no_overlay"), Shown("MainMenuScreen"));
+            Click("HideFriends");
+            Assert.DoesNotContain(Loc.T("lobby.no_friends"), Shown("MainMenuScreen"));
+
+            Click("Start");
+            Frames(4);
+            Assert.Equal(NetworkMode.Host, Network.Mode);
+            Assert.Equal(NetworkRoute.Steam, LastSessionStore.Current.Route);
+            Assert.Equal(SceneNames.WorldNew, ActiveScene);
+            Assert.Equal(SteamUser.GetSteamID().m_SteamID.ToString(), lobby.GameAddress);
+        }
+
+        [Fact]
+        public void AnInviteShowsAToastYJoinsTheFriendsLobbyAndTheMenuJoinsItsGameOverSteam()
+        {
+            BootToMenu();
+            CSteamID friends = StandInFriend.OpenLobby((SteamLobbyService.HostKey, StandInFriend.Id.m_SteamID.ToString()));
+            StandInFriend.InviteToLobby(friends, acceptedInOverlay: false);
+            Frames(2);
+            var toast = Object.FindAnyObjectByType<InviteToast>();
+            Assert.True(toast.IsShown);
+            Assert.Equal(Loc.T("invite.toast", StandInFriend.Name), toast.ToastText);
+
+            Press(Key.Y);
+            Frames(2);
+            var lobby = ServiceLocator.Get<ILobbyService>();
+            Assert.False(toast.IsShown);
+            Assert.Equal(friends.m_SteamID, lobby.LobbyId);
+            Assert.False(lobby.IsOwner);
+            // The friend's game is in no process here, so the Steam join the menu starts fails as such.
+            Assert.Contains("[Net] Подключаюсь через Steam к " + StandInFriend.Id.m_SteamID + "…", Log);
+            Assert.Equal(Loc.T("menu.steam_connect_failed"), Menu.Status);
+        }
+    }
+
+    public class SettingsWindowJobTests : UiTest
+    {
+        /// <summary>The row under a setting's caption: a choice's arrows, or its slider.</summary>
+        static Transform RowOf(string title)
+        {
+            TMP_Text caption = Object.FindObjectsByType<TMP_Text>(FindObjectsSortMode.None)
+                .Single(t => (t.name == "ChoiceTitle" || t.name == "SliderTitle") && t.text.StartsWith(title, StringComparison.Ordinal));
+            return caption.transform.parent.GetChild(caption.transform.GetSiblingIndex() + 1);
+        }
+
+        static void Choose(string title, int steps)
+        {
+            for (int i = 0; i < steps; i++) RowOf(title).Find("Next").GetComponent<Button>().OnPointerClick(null);
+            Frames(1);
+        }
+
+        static void Slide(string title, float value)
+        {
+            RowOf(title).GetComponent<Slider>().value = value;
+            Frames(1);
+        }
+
+        static GameSettings Saved => JsonUtility.FromJson<GameSettings>(File.ReadAllText(Path.Combine(Application.persistentDataPath, SettingsService.FileName)));
+
+        [Fact]
+        public void EveryTabsValuesAreAppliedAndSavedCancelDropsThemAndDefaultsRestoreTheStart()
+        {
+            BootToMenu();
+            Click("Settings", "MainMenuScreen");
+            Choose(Loc.T("settings.resolution"), 1);
+            Choose(Loc.T("settings.fullscreen"), 1);
+            Choose(Loc.T("settings.fps"), 2);
+            Click("Tab1");
+            Slide(Loc.T("settings.volume.master"), 0.5f);
+            Choose(Loc.T("settings.voice.mode"), 1);
+            Click("Tab2");
+            Slide(Loc.T("settings.sensitivity"), 2.5f);
+            Choose(Loc.T("settings.invert_y"), 1);
+            Assert.Contains(Loc.T("settings.keys.in_game_only"), Shown(SettingsWindow.PanelName));
+            Click("Tab3");
+            Slide(Loc.T("settings.ui_scale"), 1.26f);
+            Choose(Loc.T("settings.language"), 1);
+            Click("Apply");
+
+            GameSettings saved = Saved;
+            Assert.Equal((1280, 720, false), (saved.ResolutionWidth, saved.ResolutionHeight, saved.Fullscreen));
+            Assert.Equal(SettingsRules.FpsOptions[2], saved.FpsLimit);
+            Assert.Equal((0.5f, VoiceMode.VoiceActivation), (saved.MasterVolume, saved.VoiceMode));
+            Assert.Equal((2.5f, true), (saved.MouseSensitivity, saved.InvertY));
+            Assert.Equal((1.25f, "en"), (saved.UiScale, saved.Language));
+            Assert.Equal((1280, false), (Screen.width, Screen.fullScreen));
+            Assert.Equal("Solo", Loc.T("menu.play_solo"));
+
+            Click("Settings", "MainMenuScreen");
+            Click("Tab1");
+            Slide(Loc.T("settings.volume.master"), 0.1f);
+            Click("Cancel");
+            Assert.Equal(0.5f, SettingsService.GetOrCreate().Current.MasterVolume);
+
+            Click("Settings", "MainMenuScreen");
+            Click("Defaults");
+            Click("Apply");
+            Assert.Equal(new GameSettings().MasterVolume, Saved.MasterVolume);
+            Assert.Equal(Loc.DefaultLanguage, Saved.Language);
+        }
+
+        [Fact]
+        public void InTheWorldAKeyIsReboundAndEachOtherSpeakerGetsAVolumeAndAMute()
+        {
+            NetworkPlayer player = HostWithPlayer();
+            Guest(out var guest);
+            var input = Part<PlayerInputReader>(player);
+            int jumps = 0;
+            input.JumpPressed += () => jumps++;
+            Press(Key.Escape);
+            Click("Settings", "Pause");
+
+            Click("Tab1");
+            Assert.Contains("Гость", Shown(SettingsWindow.PanelName));
+            Named<Slider>("Volume", "Player_" + guest.ClientId).value = 1.5f;
+            VoiceRoster roster = VoiceRoster.GetOrCreate();
+            Assert.Equal(1.5f, roster.VolumeOf(guest.ClientId));
+            Click("Mute", "Player_" + guest.ClientId);
+            Assert.True(roster.IsMuted(guest.ClientId));
+            Assert.Equal(0f, roster.VolumeOf(guest.ClientId));
+
+            Click("Tab2");
+            Click("Rebind", "Key_key.jump");
+            Assert.Contains(Loc.T("settings.keys.waiting"), Shown("Key_key.jump"));
+            Press(Key.K);
+            Frames(10);
+            Assert.Contains("K", Shown("Key_key.jump"));
+            Click("Apply");
+            Click("Resume");
+            Press(Key.Space);
+            Press(Key.K);
+            Assert.Equal(1, jumps);
+            Assert.Contains("<Keyboard>/k", Saved.BindingOverrides);
+        }
+    }
+
+    public class PauseMenuJobTests : UiTest
+    {
+        [Fact]
+        public void EscOpensThePauseMenuWhoseButtonsResumeReturnToSpawnSaveAReportAndLeaveToTheMenu()
+        {
+            NetworkPlayer player = HostWithPlayer();
+            var pause = Object.FindAnyObjectByType<PauseMenu>();
+            Press(Key.Escape);
+            Assert.True(pause.IsOpen && pause.IsWindowShown);
+            Assert.True(UiInputFocus.IsBlocking());
+            Click("Resume");
+            Assert.False(pause.IsOpen || pause.IsWindowShown || UiInputFocus.IsBlocking());
+
+            PlaceAt(player, new Vector3(30f, 0.9f, 30f));
+            Press(Key.Escape);
+            Click("Unstuck");
+            Frames(3);
+            Assert.False(pause.IsOpen);
+            Assert.True(Vector3.Distance(Find("PlayerSpawnPoint 0").transform.position, player.transform.position) < 0.1f);
+
+            Press(Key.Escape);
+            Click("Report");
+            string report = Directory.GetFiles(Path.Combine(DataPath, BugReport.Folder), "*.zip").Single();
+            Assert.Equal(Loc.T("pause.report.done", Path.GetFileName(report)), pause.ReportStatus);
+            Assert.Contains(pause.ReportStatus, Shown("Pause"));
+
+            Click("Menu");
+            Frames(2);
+            Assert.Equal(SceneNames.MainMenu, ActiveScene);
+            Assert.Equal(NetworkMode.Offline, Network.Mode);
+            Assert.False(LastSessionStore.Current.Active);
+        }
+
+        [Fact]
+        public void ThePauseMenuHidesWhileItsSettingsAreOpenAndEscClosesThemFirstAndQuitEndsTheGame()
+        {
+            HostWithPlayer();
+            var pause = Object.FindAnyObjectByType<PauseMenu>();
+            Press(Key.Escape);
+            Click("Settings", "Pause");
+            Assert.True(Object.FindAnyObjectByType<SettingsWindow>().IsOpen);
+            Assert.False(pause.IsWindowShown);
+            Press(Key.Escape);
+            Assert.False(Object.FindAnyObjectByType<SettingsWindow>().IsOpen);
+            Assert.True(pause.IsWindowShown);
+
+            Click("Quit", "Pause");
+            Assert.True(Engine.HasQuit);
         }
     }
 }
