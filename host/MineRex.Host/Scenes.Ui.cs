@@ -64,7 +64,7 @@ namespace MineRex.Host
             ui.AddComponent<OnboardingHints>();
             ui.AddComponent<MobilePhone>();
 
-            var house = new GameObject("ActivityHouse");
+            var house = new GameObject("GamesHouse");
             house.transform.position = ActivityHousePosition;
             house.AddComponent<BoxCollider>().size = new Vector3(1.2f, 2f, 1.2f);
             // Every runner this scene holds, in the order the scene built them.

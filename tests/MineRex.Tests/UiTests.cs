@@ -370,4 +370,139 @@ namespace MineRex.Tests
             Assert.True(Engine.HasQuit);
         }
     }
+
+    public class ActivityHouseJobTests : UiTest
+    {
+        static ActivityHouseMenu House => Object.FindAnyObjectByType<ActivityHouseMenu>();
+        static ActivityRunner Runner => ActivityRunner.All.Single();
+
+        /// <summary>Walks up to the house, looks at it and presses the interact key.</summary>
+        static void OpenHouse(NetworkPlayer player)
+        {
+            PlaceAt(player, Host.Scenes.ActivityHousePosition + new Vector3(0f, -0.1f, -2f));
+            LookAt(player, House.transform.position);
+            Press(Key.E);
+            Assert.True(House.IsOpen);
+        }
+
+        [Fact]
+        public void TheHouseOpensThroughTheInteractorListsTheGamesAndTheCardTakesThePlayerIntoTheShownGamesRoom()
+        {
+            NetworkPlayer player = HostWithPlayer();
+            OpenHouse(player);
+            Assert.True(UiInputFocus.IsBlocking());
+            string shown = Shown("ActivityHouse");
+            Assert.Contains("Забег на время", shown);
+            Assert.Contains("Пройди как можно больше: очко за каждый метр", shown);
+            Assert.Contains(Loc.T("house.status.free"), shown);
+            Assert.Equal(Loc.T("house.enter_room"), ButtonNamed("Join", "ActivityHouse").GetComponentInChildren<TMP_Text>().text);
+
+            Click("Join", "ActivityHouse");
+            Frames(40, 0.05f);
+            Assert.True(Runner.IsLocalParticipant);
+            Assert.False(House.IsOpen);
+            Assert.False(UiInputFocus.IsBlocking());
+        }
+
+        [Fact]
+        public void InAGameWithoutARoomThePlayerSignsUpTheHostStartsAndStopsReadyStartsItAndThePlayerLeaves()
+        {
+            NetworkPlayer player = HostWithPlayer();
+            Object.Destroy(Runner.GetComponent<ActivityRoom>());
+            OpenHouse(player);
+            Click("Join", "ActivityHouse");
+            Seconds(0.2f);
+            Assert.True(Runner.IsLocalParticipant);
+            Assert.Equal(Loc.T("house.leave"), ButtonNamed("Join", "ActivityHouse").GetComponentInChildren<TMP_Text>().text);
+
+            Click("Start", "ActivityHouse");
+            Frames(2);
+            Assert.Equal(ActivityState.Countdown, Runner.State);
+            // A game of the player's own starting closes the window.
+            Assert.False(House.IsOpen);
+            OpenHouse(player);
+            Assert.Equal(Loc.T("house.stop"), ButtonNamed("Start", "ActivityHouse").GetComponentInChildren<TMP_Text>().text);
+            Click("Start", "ActivityHouse");
+            Seconds(0.2f);
+            Assert.Equal(ActivityState.Idle, Runner.State);
+
+            Click("Join", "ActivityHouse");
+            Seconds(0.2f);
+            Click("Ready", "ActivityHouse");
+            Frames(2);
+            Assert.True(Runner.IsLocalReady);
+            Assert.Equal(ActivityState.Countdown, Runner.State);
+            OpenHouse(player);
+            Click("Join", "ActivityHouse");
+            Seconds(0.2f);
+            Assert.False(Runner.IsLocalParticipant);
+            Press(Key.Escape);
+            Assert.False(House.IsOpen);
+            Assert.False(Object.FindAnyObjectByType<PauseMenu>().IsOpen);
+        }
+
+        /// <summary>A guest signs up for the game without its room and gets it running alone.</summary>
+        void GuestRunsTheGame()
+        {
+            Object.Destroy(Runner.GetComponent<ActivityRoom>());
+            Guest(out var guest);
+            using (FishNet.Object.Delegating.RpcCaller.SpeakFor(guest)) { Runner.RequestJoin(); Runner.RequestToggleReady(); }
+            Frames(60, 0.1f);
+            Assert.Equal(ActivityState.Running, Runner.State);
+        }
+
+        [Fact]
+        public void AnotherPlayersRunningGameIsWatchedFromTheHouse()
+        {
+            NetworkPlayer player = HostWithPlayer();
+            GuestRunsTheGame();
+            OpenHouse(player);
+            Assert.Equal(Loc.T("house.spectate"), ButtonNamed("Join", "ActivityHouse").GetComponentInChildren<TMP_Text>().text);
+            Click("Join", "ActivityHouse");
+            Frames(2);
+            Assert.True(Runner.IsLocalSpectator);
+            Assert.False(House.IsOpen);
+        }
+
+        [Fact]
+        public void DuringAnotherPlayersResultsASignUpQueuesForTheNextRound()
+        {
+            NetworkPlayer player = HostWithPlayer();
+            GuestRunsTheGame();
+            Runner.ServerFinishNow();
+            Frames(2);
+            OpenHouse(player);
+            Assert.Equal(Loc.T("house.join_queue"), ButtonNamed("Join", "ActivityHouse").GetComponentInChildren<TMP_Text>().text);
+            Assert.Equal(Loc.T("house.why.results"), House.ReasonText);
+            Click("Join", "ActivityHouse");
+            Seconds(0.2f);
+            Assert.Equal(Loc.T("house.queued"), ButtonNamed("Join", "ActivityHouse").GetComponentInChildren<TMP_Text>().text);
+            Assert.Equal(Loc.T("house.why.queued"), House.ReasonText);
+            Assert.False(House.CanPressJoin);
+            Seconds(7f);
+            Assert.True(Runner.IsLocalParticipant);
+        }
+
+        /// <summary>A game whose host sets its difficulty, as the log and delivery games do.</summary>
+        sealed class HostDifficulty : MonoBehaviour, IActivityDifficulty
+        {
+            public int Difficulty { get; private set; }
+            public bool CanChangeDifficulty => true;
+            public bool IsServerInitialized => GetComponent<ActivityRunner>().IsServerInitialized;
+            public void RequestCycleDifficulty() => Difficulty = (Difficulty + 1) % 3;
+        }
+
+        [Fact]
+        public void TheHostCyclesTheDifficultyOfAGameThatHasOne()
+        {
+            NetworkPlayer player = HostWithPlayer();
+            Runner.gameObject.AddComponent<HostDifficulty>();
+            OpenHouse(player);
+            Assert.Equal(Loc.T("ui.log.difficulty", Loc.T("ui.log.level.0")), ButtonNamed("ChangeDifficulty").GetComponentInChildren<TMP_Text>().text);
+            Click("ChangeDifficulty");
+            Seconds(0.2f);
+            Assert.Equal(1, Runner.GetComponent<IActivityDifficulty>().Difficulty);
+            Assert.Equal(Loc.T("ui.log.difficulty", Loc.T("ui.log.level.1")), ButtonNamed("ChangeDifficulty").GetComponentInChildren<TMP_Text>().text);
+        }
+    }
 }
