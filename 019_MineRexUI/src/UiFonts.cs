@@ -11,10 +11,8 @@ namespace MineRex.UI
     {
         public const string ResourcePath = "Fonts/UiFont-ru";
 
-        static TMP_FontAsset _font;
-
-        /// <summary>Шрифт TMP; null, пока ресурса нет (ищется заново при каждом обращении).</summary>
-        public static TMP_FontAsset Font => _font != null ? _font : _font = Resources.Load<TMP_FontAsset>(ResourcePath);
+        /// <summary>Шрифт TMP из ресурсов; null, если его нет.</summary>
+        public static TMP_FontAsset Font => Resources.Load<TMP_FontAsset>(ResourcePath);
 
         /// <summary>Шрифт для GUI.skin: файл, из которого собран шрифт интерфейса.</summary>
         public static Font ImguiFont => Font != null ? Font.sourceFontFile : null;

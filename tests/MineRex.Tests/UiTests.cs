@@ -505,4 +505,127 @@ namespace MineRex.Tests
             Assert.Equal(Loc.T("ui.log.difficulty", Loc.T("ui.log.level.1")), ButtonNamed("ChangeDifficulty").GetComponentInChildren<TMP_Text>().text);
         }
     }
+
+    public class WorldWindowJobTests : UiTest
+    {
+        [Fact]
+        public void EnterOpensTheChatWhereTheTypedLineIsSentEscClosesItAndTheHistoryFades()
+        {
+            NetworkPlayer player = HostWithPlayer();
+            var chat = Object.FindAnyObjectByType<ChatView>();
+            Press(Key.Enter);
+            Assert.True(chat.IsOpen && UiInputFocus.IsTyping);
+            Frames(3);
+            Assert.True(chat.Field.isFocused);
+            Type(chat.Field, "  Привет,   всем ");
+            Press(Key.Enter);
+            Assert.False(chat.IsOpen || UiInputFocus.IsTyping || UiInputFocus.IsBlocking());
+            Assert.Equal(player.PlayerName + ": Привет, всем", Lines(Chat).Last());
+            Assert.Contains(Lines(Chat).Last(), Shown("Chat"));
+
+            Press(Key.Enter);
+            Type(chat.Field, "не отправлю");
+            Press(Key.Escape);
+            Assert.False(chat.IsOpen);
+            Assert.False(Object.FindAnyObjectByType<PauseMenu>().IsOpen);
+            Assert.DoesNotContain("не отправлю", string.Join("\n", Lines(Chat)));
+
+            Seconds(13f);
+            Assert.Equal(0, chat.VisibleLineCount);
+        }
+
+        [Fact]
+        public void LookingAtTheHouseShowsItsKeyAndActionInThePrompt()
+        {
+            NetworkPlayer player = HostWithPlayer();
+            var prompt = player.GetComponent<InteractionPromptView>();
+            PlaceAt(player, Host.Scenes.ActivityHousePosition + new Vector3(0f, -0.1f, -2f));
+            LookAt(player, Host.Scenes.ActivityHousePosition);
+            Assert.True(prompt.Hint.IsShown);
+            Assert.Contains(">E<", prompt.Hint.Text);
+            Assert.EndsWith(" — " + Loc.T("house.prompt"), prompt.Hint.Text);
+
+            LookAt(player, player.transform.position + new Vector3(0f, 5f, -1f));
+            Assert.False(prompt.Hint.IsShown);
+        }
+
+        [Fact]
+        public void TheControlsHintShowsOnArrivalF1OpensTheKeyCardAndF3TogglesTheDebugPanels()
+        {
+            HostWithPlayer();
+            var help = Object.FindAnyObjectByType<ControlsHelp>();
+            Assert.True(help.IsHintShown);
+            Press(Key.F1);
+            Assert.True(help.IsOpen);
+            Assert.False(help.IsHintShown);
+            string card = Shown("ControlsHelp");
+            Assert.Contains(Loc.T("help.group.move").ToUpperInvariant(), card);
+            Assert.Contains(Loc.T("key.jump"), card);
+            Press(Key.F1);
+            Assert.False(help.IsOpen);
+
+            Press(Key.F3);
+            Assert.True(DebugPanels.Visible);
+            Press(Key.F3);
+            Assert.False(DebugPanels.Visible);
+        }
+
+        [Fact]
+        public void TheOnboardingHintsLeadFromWalkingToTheHouseAndItsMenuToTheTipsAndAreDoneForGood()
+        {
+            NetworkPlayer player = HostWithPlayer();
+            var hints = Object.FindAnyObjectByType<OnboardingHints>();
+            Frames(2);
+            Assert.Equal(Loc.T("onboarding.move"), hints.HintText);
+
+            // Walks to the house in steps, as a walking player's positions come (bodies move under physics, issue 8).
+            Vector3 from = player.transform.position, to = Host.Scenes.ActivityHousePosition + new Vector3(0f, -0.1f, 2f);
+            for (int i = 1; i <= 12; i++)
+            {
+                player.transform.position = Vector3.Lerp(from, to, i / 12f);
+                Frames(1);
+            }
+            Frames(1);
+            Assert.Equal(Loc.T("onboarding.menu"), hints.HintText);
+
+            LookAt(player, Host.Scenes.ActivityHousePosition);
+            Press(Key.E);
+            Assert.Equal(Loc.T("onboarding.tips"), hints.HintText);
+            Press(Key.Escape);
+            Seconds(15f);
+            Assert.False(hints.IsHintShown);
+            Assert.True(SettingsService.GetOrCreate().Current.OnboardingDone);
+            Assert.Contains("\"_onboardingDone\": true", File.ReadAllText(Path.Combine(DataPath, SettingsService.FileName)));
+        }
+
+        [Fact]
+        public void TabOpensThePhoneWithTheClockAndWithoutAMechanicServiceTheCallIsUnavailable()
+        {
+            HostWithPlayer();
+            var phone = Object.FindAnyObjectByType<MobilePhone>();
+            Press(Key.Tab);
+            Assert.True(phone.IsOpen && UiInputFocus.IsBlocking());
+            string shown = Shown("MobilePhone");
+            Assert.Contains(Loc.T("phone.brand"), shown);
+            Assert.Contains(Loc.T("phone.mechanic.unavailable"), shown);
+            Assert.False(ButtonNamed("CallMechanic").interactable);
+
+            Press(Key.Escape);
+            Assert.False(phone.IsOpen);
+            Assert.False(Object.FindAnyObjectByType<PauseMenu>().IsOpen);
+            Press(Key.Tab);
+            Click("ClosePhone");
+            Assert.False(phone.IsOpen);
+        }
+
+        [Fact]
+        public void TheUiFontIsPutOnEveryTextAndOnTheImguiSkin()
+        {
+            BootToMenu();
+            Seconds(1.1f);
+            TMP_FontAsset font = Resources.Load<TMP_FontAsset>(UiFonts.ResourcePath);
+            Assert.All(Object.FindObjectsByType<TMP_Text>(FindObjectsInactive.Include, FindObjectsSortMode.None), t => Assert.Same(font, t.font));
+            Assert.Same(font.sourceFontFile, GUI.skin.font);
+        }
+    }
 }
