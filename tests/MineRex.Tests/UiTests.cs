@@ -628,4 +628,101 @@ namespace MineRex.Tests
             Assert.Same(font.sourceFontFile, GUI.skin.font);
         }
     }
+
+    public class UiRuleTests : UiTest
+    {
+        [Fact]
+        public void AnEmptyNameBecomesTheDefaultAndALongOneIsCutAtTwentyLetters()
+        {
+            BootToMenu();
+            var name = Named<TMP_InputField>("NameInput", "MainMenuScreen");
+            Type(name, new string('Щ', 30));
+            Assert.Equal(new string('Щ', PlayerNameRules.MaxLength), Menu.PlayerName);
+            Type(name, "  \t ");
+            Click("PlaySolo");
+            Assert.Equal(PlayerNameRules.DefaultName, PlayerNameStore.Load());
+        }
+
+        [Fact]
+        public void TheMenuGivesUpReconnectingAfterFourAttemptsWithoutTheHost()
+        {
+            BootToMenu();
+            NetworkManager host = OtherHost();
+            Click("PlayPublic");
+            Frames(2);
+            host.SceneManager.LoadGlobalScenes(new SceneLoadData(SceneNames.WorldNew) { ReplaceScenes = ReplaceOption.All });
+            Frames(2);
+            host.ServerManager.StopConnection(true);
+            Frames(3);
+
+            Seconds(16f);
+            Assert.False(Menu.IsReconnecting);
+            Assert.Equal(Loc.T("menu.host_left") + " " + Loc.T("menu.reconnect_failed"), Menu.Status);
+            Assert.Equal(4, Log.Count(l => l.StartsWith("[Net] Подключаюсь к 127.0.0.1", StringComparison.Ordinal)) - 1);
+            Assert.True(ButtonNamed("PlaySolo").interactable);
+        }
+
+        [Fact]
+        public void AnInviteIsDeclinedWithNIgnoredWhileAWindowHoldsTheKeysAndGoneAfterThirtySeconds()
+        {
+            BootToMenu();
+            var toast = Object.FindAnyObjectByType<InviteToast>();
+            var lobby = ServiceLocator.Get<ILobbyService>();
+            Frames(2);
+            ulong own = lobby.LobbyId;
+            CSteamID friends = StandInFriend.OpenLobby();
+            StandInFriend.InviteToLobby(friends, acceptedInOverlay: false);
+            Frames(2);
+            Press(Key.N);
+            Assert.False(toast.IsShown);
+            Assert.Equal(own, lobby.LobbyId);
+
+            StandInFriend.InviteToLobby(friends, acceptedInOverlay: false);
+            Click("Settings", "MainMenuScreen");
+            Press(Key.Y);
+            Assert.True(toast.IsShown);
+            Assert.Equal(own, lobby.LobbyId);
+            Click("Cancel");
+            Seconds(30f);
+            Assert.False(toast.HasOffer || toast.IsShown);
+        }
+
+        [Fact]
+        public void WhileTheChatIsTypedInItsKeysReachNeitherThePhoneNorTheDebugPanelsNorTheHouse()
+        {
+            NetworkPlayer player = HostWithPlayer();
+            PlaceAt(player, Host.Scenes.ActivityHousePosition + new Vector3(0f, -0.1f, -2f));
+            LookAt(player, Host.Scenes.ActivityHousePosition);
+            Press(Key.Enter);
+            Press(Key.Tab);
+            Press(Key.F3);
+            Press(Key.E);
+            Assert.False(Object.FindAnyObjectByType<MobilePhone>().IsOpen);
+            Assert.False(DebugPanels.Visible);
+            Assert.False(Object.FindAnyObjectByType<ActivityHouseMenu>().IsOpen);
+            Assert.True(Object.FindAnyObjectByType<ChatView>().IsOpen);
+        }
+
+        [Fact]
+        public void OnboardingHintsStayHiddenWhenTurnedOff()
+        {
+            BootToMenu();
+            GameSettings settings = SettingsService.GetOrCreate().Current.Clone();
+            settings.ShowHints = false;
+            SettingsService.GetOrCreate().Apply(settings);
+            EnterWorld();
+            Frames(2);
+            Assert.False(Object.FindAnyObjectByType<OnboardingHints>().IsHintShown);
+        }
+
+        [Fact]
+        public void TheHouseListsEveryRunnerOfTheWorld()
+        {
+            HostWithPlayer();
+            var house = Object.FindAnyObjectByType<ActivityHouseMenu>();
+            house.Open();
+            Frames(1);
+            Assert.Equal(ActivityRunner.All.Count, Object.FindObjectsByType<Button>(FindObjectsSortMode.None).Count(b => b.name.StartsWith("Game ", StringComparison.Ordinal)));
+        }
+    }
 }
