@@ -170,6 +170,9 @@ namespace MineRex.Activities
 
         private void OnDisable() => Instances.Remove(this);
 
+        // Уходя вместе со сценой, пока локальный призрак смотрит, активность снимает и свой фид.
+        private void OnDestroy() => SpectateFeed.Clear(this);
+
         public override void Awake()
         {
             _networkObject = GetComponent<NetworkObject>();
