@@ -374,7 +374,7 @@ namespace MineRex.Tests
     public class ActivityHouseJobTests : UiTest
     {
         static ActivityHouseMenu House => Object.FindAnyObjectByType<ActivityHouseMenu>();
-        static ActivityRunner Runner => ActivityRunner.All.Single();
+        static ActivityRunner Runner => ActivityRunner.All.Single(r => r.name == "TimedTestActivity");
 
         /// <summary>Walks up to the house, looks at it and presses the interact key.</summary>
         static void OpenHouse(NetworkPlayer player)
