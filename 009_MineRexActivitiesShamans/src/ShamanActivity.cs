@@ -577,7 +577,7 @@ namespace MineRex.Activities.Shamans
                 TargetToastRpc(caller, "shaman.horror.wasted_" + Mathf.Clamp(prop.ToolId == "flour" ? _horrorSession.FlourLeft : _horrorSession.MirrorLeft, 0, 2));
             if (result == HorrorUse.Empty) TargetToastRpc(caller, "shaman.horror.probe_empty");
             if (result == HorrorUse.OffBeat) { TargetToastRpc(caller, "shaman.horror.off_beat"); ObserversSpectralCueRpc(2, position + Vector3.up * 0.7f); }
-            if (result == HorrorUse.NoEffect)
+            if (result == HorrorUse.None)
             {
                 var key = HorrorNoEffectKey(prop.ToolId, atLair, Vector3.Distance(position, _horrorLair.Value));
                 if (key != null) TargetToastRpc(caller, key);
@@ -632,7 +632,7 @@ namespace MineRex.Activities.Shamans
             PlayerCombat combat;
             // Only players whose combat state is Active count as able to act. Downed players are
             // ignored everywhere.
-            return _context != null && _context.TryGetAvatar(id, out avatar) && ((Component)avatar).TryGetComponent(out combat) && combat.State == FighterState.Active;
+            return _context != null && _context.TryGetAvatar(id, out avatar) && ((Component)avatar).TryGetComponent(out combat) && combat.State == FighterState.Fine;
         }
 
         private void TickHorror(float deltaTime)
@@ -665,7 +665,7 @@ namespace MineRex.Activities.Shamans
             }
             // Counts time with nobody able to act. 3 s of that ends the round as a rampage.
             _horrorAllDown = active == 0 ? _horrorAllDown + step : 0;
-            if (_horrorAllDown >= 3) { End(OutcomeRampage, ActivityStopReason.Completed); return; }
+            if (_horrorAllDown >= 3) { End(OutcomeRampage, ActivityStopReason.Finished); return; }
             // Compare against the last threat this method reacted to, not the synced byte, so each
             // change is handled once.
             var previousThreat = _horrorSeenThreat;
@@ -687,7 +687,7 @@ namespace MineRex.Activities.Shamans
             else if (_horrorSession.Threat != HorrorThreat.Warning) RoamHorrorSpirit(step);
             SyncHorror();
             // Horror rounds end at 720 s (12 minutes).
-            if (_elapsed >= 720) End(OutcomeTimeout, ActivityStopReason.TimeLimit);
+            if (_elapsed >= 720) End(OutcomeTimeout, ActivityStopReason.TimeUp);
         }
 
         private void MoveHorrorSpirit(float seconds)
@@ -1493,7 +1493,7 @@ namespace MineRex.Activities.Shamans
             // Anger is synced rounded to one decimal.
             _anger.Value = Mathf.Round(_brain.Anger * 10f) / 10f;
             // A time limit of 0 or less means no limit.
-            if (_case.TimeLimitMinutes > 0 && _elapsed >= _case.TimeLimitMinutes * 60f) End(OutcomeTimeout, ActivityStopReason.TimeLimit);
+            if (_case.TimeLimitMinutes > 0 && _elapsed >= _case.TimeLimitMinutes * 60f) End(OutcomeTimeout, ActivityStopReason.TimeUp);
         }
 
         private bool Ended => _context == null || _brain == null || _outcome.Value != OutcomeNone;
@@ -1748,7 +1748,7 @@ namespace MineRex.Activities.Shamans
                 if (receiver != null)
                     receiver.ReceiveImpact((away.sqrMagnitude > 0.01f ? away.normalized : Vector3.forward) * 80f + Vector3.up * 30f);
             }
-            End(OutcomeRampage, ActivityStopReason.Completed);
+            End(OutcomeRampage, ActivityStopReason.Finished);
         }
 
         private void CheckEvidence()
@@ -1834,7 +1834,7 @@ namespace MineRex.Activities.Shamans
             }
             ObserversToastRpc("shaman.toast.drive_away");
             // Leaving counts as solved only after a horror seal.
-            End(HorrorActive && HorrorSealed ? OutcomeSolved : OutcomeLeft, ActivityStopReason.Completed);
+            End(HorrorActive && HorrorSealed ? OutcomeSolved : OutcomeLeft, ActivityStopReason.Finished);
         }
 
         public void RequestNextCase() { ServerNextCaseRpc(); }
@@ -1973,7 +1973,7 @@ namespace MineRex.Activities.Shamans
             switch (result)
             {
                 case RiteResult.Correct:
-                    Apply(offering ? SpiritEvent.Offering : SpiritEvent.CorrectStep);
+                    Apply(offering ? SpiritEvent.CorrectOffering : SpiritEvent.CorrectStep);
                     if (Ended) return;
                     Announce("shaman.toast.correct", 5);
                     return;
@@ -1990,7 +1990,7 @@ namespace MineRex.Activities.Shamans
                     return;
                 case RiteResult.Completed:
                     Announce("shaman.toast.solved", 5);
-                    End(OutcomeSolved, ActivityStopReason.Completed);
+                    End(OutcomeSolved, ActivityStopReason.Finished);
                     return;
             }
         }

@@ -179,7 +179,7 @@ namespace MineRex.Activities.Shamans
 
         bool Visible => _activity != null && _runner != null
             && _runner.IsNetworkSpawned && _runner.IsLocalParticipant
-            && (_runner.State == ActivityState.Running || _runner.State == ActivityState.Ended);
+            && (_runner.State == ActivityState.Running || _runner.State == ActivityState.Results);
 
         void Update()
         {
@@ -271,7 +271,7 @@ namespace MineRex.Activities.Shamans
             EnsureBuilt();
 
             // Once the round has ended the journal shows the results instead.
-            _journal.Show(_runner.State == ActivityState.Ended ? BuildResults() : BuildJournal(false));
+            _journal.Show(_runner.State == ActivityState.Results ? BuildResults() : BuildJournal(false));
 
             if (_journalOpen)
             {
@@ -314,7 +314,7 @@ namespace MineRex.Activities.Shamans
             _possessed = UiBuilder.Hint(layer, "ShamanPossessed", Width);
             topRight.Add((RectTransform)_possessed.transform, PossessedOrder);
 
-            var modalLayer = canvas.Layer(UiLayer.Dialog);
+            var modalLayer = canvas.Layer(UiLayer.Windows);
             _backdrop = new GameObject("ShamanJournalBackdrop", typeof(RectTransform), typeof(Image)).GetComponent<RectTransform>();
             _backdrop.SetParent(modalLayer, false);
             UiBuilder.Stretch(_backdrop);
@@ -345,7 +345,7 @@ namespace MineRex.Activities.Shamans
             BuildSlots(canvas, layer);
 
             // Above the dialogs: nothing else sits over a black screen.
-            _curtain = UiBuilder.Curtain(canvas.Layer(UiLayer.Overlay), "ShamanDriving", 44f);
+            _curtain = UiBuilder.Curtain(canvas.Layer(UiLayer.Toasts), "ShamanDriving", 44f);
         }
 
         void BuildSlots(UiCanvas canvas, RectTransform layer)
@@ -521,7 +521,7 @@ namespace MineRex.Activities.Shamans
 
         void BuildVoteWindow()
         {
-            _voteWindow = UiBuilder.Panel(UiCanvas.GetOrCreate().Layer(UiLayer.Dialog), "ShamanVote");
+            _voteWindow = UiBuilder.Panel(UiCanvas.GetOrCreate().Layer(UiLayer.Windows), "ShamanVote");
             _voteWindow.GetComponent<Image>().sprite = UiSkin.Card;
             UiBuilder.AnchorCenter(_voteWindow, VoteWidth);
             var layout = _voteWindow.GetComponent<VerticalLayoutGroup>();

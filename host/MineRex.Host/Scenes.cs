@@ -6,6 +6,7 @@ using FishNet.Managing.Transporting;
 using FishNet.Object;
 using FishNet.Transporting.Multipass;
 using FishNet.Transporting.Tugboat;
+using MineRex.Activities.Shamans;
 using MineRex.Core;
 using MineRex.Networking;
 using MineRex.Steam;
@@ -26,6 +27,9 @@ namespace MineRex.Host
             [SceneNames.MainMenu] = MainMenu,
             [SceneNames.WorldNew] = WorldNew,
             [ActivityRoomScene] = ActivityRoom,
+            [ShamanIds.OfficeScene] = ShamanOffice,
+            [ShamanIds.LocationScene(ShamanIds.DefaultLocation)] = AalLocation,
+            [ShamanIds.LocationScene("kyzyl-house")] = KyzylHouseLocation,
         };
 
         static void Bootstrap()

@@ -18,7 +18,7 @@ namespace MineRex.Tests
     /// </summary>
     public abstract class ActivityTest : NetworkTest
     {
-        protected ActivityRunner Runner => ActivityRunner.All.Single();
+        protected ActivityRunner Runner => ActivityRunner.All.Single(r => r.ActivityId == TimedTestActivity.ActivityId);
 
         /// <summary>Hosts in the world and waits until every player's avatar stands there.</summary>
         protected void HostWithPlayers(out NetworkConnection guest)

@@ -12,6 +12,12 @@ namespace UnityEngine.Rendering
 
     public struct ScriptableRenderContext { }
 
+    public struct SubMeshDescriptor
+    {
+        public Bounds bounds;
+        public int indexCount;
+    }
+
     public static class RenderPipelineManager
     {
         public static event Action<ScriptableRenderContext, Camera> beginCameraRendering;
@@ -158,6 +164,10 @@ namespace UnityEngine
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
         public void SetTriangles(List<int> inTriangles, int submesh) => triangles = inTriangles.ToArray();
         public void SetColors(List<Color> inColors) => colors = inColors.ToArray();
+        public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) uv = uvs.ToArray(); }
+        /// <summary>One submesh holds every triangle.</summary>
+        public int subMeshCount => 1;
+        public SubMeshDescriptor GetSubMesh(int index) => new() { bounds = bounds, indexCount = triangles.Length };
 
         public void RecalculateBounds()
         {
@@ -194,6 +204,7 @@ namespace UnityEngine
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
         public float spotAngle { get; set; } = 30f;
+        public float innerSpotAngle { get; set; } = 21.8f;
         public float bounceIntensity { get; set; } = 1f;
         public float colorTemperature { get; set; } = 6570f;
         public LightShadows shadows { get; set; }

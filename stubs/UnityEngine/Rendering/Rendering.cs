@@ -46,6 +46,35 @@ namespace UnityEngine
             return new Vector3((x * 0.5f + 0.5f) * pixelWidth, (y * 0.5f + 0.5f) * pixelHeight, view.z);
         }
 
+        public RenderTexture targetTexture { get; set; }
+        public Matrix4x4 worldToCameraMatrix { get; set; } = Matrix4x4.identity;
+        public Matrix4x4 projectionMatrix { get; set; } = Matrix4x4.identity;
+
+        /// <summary>The other camera's settings (its pose too), as Unity copies them.</summary>
+        public void CopyFrom(Camera other)
+        {
+            transform.SetPositionAndRotation(other.transform.position, other.transform.rotation);
+            fieldOfView = other.fieldOfView; nearClipPlane = other.nearClipPlane; farClipPlane = other.farClipPlane;
+            depth = other.depth; cullingMask = other.cullingMask; clearFlags = other.clearFlags; backgroundColor = other.backgroundColor;
+            orthographic = other.orthographic; orthographicSize = other.orthographicSize; targetTexture = other.targetTexture;
+            worldToCameraMatrix = other.worldToCameraMatrix; projectionMatrix = other.projectionMatrix;
+        }
+
+        /// <summary>Nothing is drawn here: a render is only announced to the pipeline.</summary>
+        public void Render() => UnityEngine.Rendering.RenderPipelineManager.RenderCamera(this);
+
+        /// <summary>The projection with its near plane replaced by the given camera-space plane (Lengyel's oblique clipping).</summary>
+        public Matrix4x4 CalculateObliqueMatrix(Vector4 clipPlane)
+        {
+            Matrix4x4 m = projectionMatrix, i = m.inverse;
+            float sx = Mathf.Sign(clipPlane.x), sy = Mathf.Sign(clipPlane.y);
+            var q = new Vector4(i.m00 * sx + i.m01 * sy + i.m02 + i.m03, i.m10 * sx + i.m11 * sy + i.m12 + i.m13,
+                i.m20 * sx + i.m21 * sy + i.m22 + i.m23, i.m30 * sx + i.m31 * sy + i.m32 + i.m33);
+            float k = 2f / (clipPlane.x * q.x + clipPlane.y * q.y + clipPlane.z * q.z + clipPlane.w * q.w);
+            m.m20 = clipPlane.x * k - m.m30; m.m21 = clipPlane.y * k - m.m31; m.m22 = clipPlane.z * k - m.m32; m.m23 = clipPlane.w * k - m.m33;
+            return m;
+        }
+
         void OnEnable() => Enabled.Add(this);
         void OnDisable() => Enabled.Remove(this);
     }
@@ -95,8 +124,16 @@ namespace UnityEngine
         public void SetTexture(string name, Texture value) => _values[Shader.PropertyToID(name)] = value;
         public void SetTexture(int id, Texture value) => _values[id] = value;
         public Texture GetTexture(string name) => _values.TryGetValue(Shader.PropertyToID(name), out object v) ? v as Texture : null;
+        public void SetMatrix(string name, Matrix4x4 value) => _values[Shader.PropertyToID(name)] = value;
         public void EnableKeyword(string keyword) { }
         public void DisableKeyword(string keyword) { }
+    }
+
+    /// <summary>Low-level graphics state: held, nothing is drawn.</summary>
+    public static class GL
+    {
+        public static bool invertCulling { get; set; }
+        public static Matrix4x4 GetGPUProjectionMatrix(Matrix4x4 proj, bool renderIntoTexture) => proj;
     }
 
     public static class Gizmos
@@ -109,5 +146,51 @@ namespace UnityEngine
         public static void DrawSphere(Vector3 center, float radius) { }
         public static void DrawWireCube(Vector3 center, Vector3 size) { }
         public static void DrawCube(Vector3 center, Vector3 size) { }
+    }
+}
+
+namespace UnityEngine
+{
+    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7 }
+
+    /// <summary>A render target: holds its size and format; nothing is drawn into it.</summary>
+    public sealed class RenderTexture : Texture
+    {
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
+        {
+            this.width = width;
+            this.height = height;
+            this.depth = depth;
+            this.format = format;
+        }
+
+        public int depth { get; }
+        public RenderTextureFormat format { get; }
+        public int antiAliasing { get; set; } = 1;
+        public bool IsCreated() => _created;
+        public bool Create() => _created = true;
+        public void Release() => _created = false;
+        bool _created;
+    }
+
+    /// <summary>A line through points: holds them and its look.</summary>
+    public sealed class LineRenderer : Renderer
+    {
+        Vector3[] _positions = new Vector3[0];
+
+        public bool loop { get; set; }
+        public bool useWorldSpace { get; set; } = true;
+        public float widthMultiplier { get; set; } = 1f;
+        public Color startColor { get; set; } = Color.white;
+        public Color endColor { get; set; } = Color.white;
+
+        public int positionCount
+        {
+            get => _positions.Length;
+            set => System.Array.Resize(ref _positions, value);
+        }
+
+        public void SetPosition(int index, Vector3 position) => _positions[index] = position;
+        public Vector3 GetPosition(int index) => _positions[index];
     }
 }
