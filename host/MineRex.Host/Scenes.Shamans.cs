@@ -80,7 +80,7 @@ namespace MineRex.Host
 
         /// <summary>
         /// A case location (the arena scene ShamanLocation_id): its ground and navmesh, the centre,
-        /// the hearth with the rite buttons, four evidence spots, two lamps, the van with the start
+        /// the hearth with the rite buttons, four evidence spots, two lamps, a woodshed corner to hide in, the van with the start
         /// spots and the drive button inside a sanctuary with two hunt doors, the van's equipment
         /// (the five tools and the thermos), offerings and things for the spirit to move.
         /// </summary>
@@ -103,6 +103,12 @@ namespace MineRex.Host
             Button<ShamanRiteButton>("DrumButton", site, new Vector3(-2f, 1.2f, 4f)).Configure("drum");
             Button<ShamanRiteButton>("BellButton", site, new Vector3(2f, 1.2f, 4f)).Configure("bell");
             Button<ShamanRiteButton>("SilenceButton", site, new Vector3(0f, 1.2f, 6.5f)).Configure(ShamanRiteButton.Silence);
+
+            // A woodshed corner to hide in: walls behind and on both sides, open to the south.
+            Transform nook = Child("Woodshed", site, new Vector3(-6f, 0f, -4f));
+            Shape(PrimitiveType.Cube, "BackWall", nook, new Vector3(0f, 1f, 0.7f), new Vector3(1.6f, 2f, 0.2f), solid: true);
+            Shape(PrimitiveType.Cube, "LeftWall", nook, new Vector3(-0.7f, 1f, 0f), new Vector3(0.2f, 2f, 1.6f), solid: true);
+            Shape(PrimitiveType.Cube, "RightWall", nook, new Vector3(0.7f, 1f, 0f), new Vector3(0.2f, 2f, 1.6f), solid: true);
 
             Transform van = Child("Van", site, new Vector3(0f, 0f, -14f));
             van.gameObject.AddComponent<ActivityArena>().Configure(new[]

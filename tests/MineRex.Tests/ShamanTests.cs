@@ -10,6 +10,7 @@ using MineRex.Data;
 using MineRex.Interaction;
 using MineRex.Networking;
 using MineRex.Player;
+using MineRex.UiKit;
 using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -194,5 +195,177 @@ namespace MineRex.Tests
             Assert.Contains("Дело раскрыто", Hud.JournalText);
             Assert.Contains(spirit == "draft" ? "Дух: Сквозняк" : "Дух: Ревнивица", Hud.JournalText);
         }
+
+        [Fact]
+        public void AWrongStrikeAngersTheSpiritAndItsPushStaggersTheShaman_MischiefScares_AndPocketedTeaRestoresSanity()
+        {
+            NetworkPlayer host = HostWithPlayer();
+            IntoTheOffice(host);
+            Go(host);
+            var sanity = Game.GetComponent<ShamanSanity>();
+            Assert.InRange(sanity.Of(0), 99.9f, 100f);
+
+            Use(host, "Drum");
+            Use(host, "DrumButton");
+            Frames(2);
+            // No rite here starts with the drum: a wrong step, and the spirit shoves the one it finds.
+            Assert.Contains("Не то — дух злится", Hud.ToastText);
+            Assert.True(Game.Anger >= 15f);
+            Assert.True(Part<PlayerMovement>(host).IsStaggered);
+
+            // Calm, the spirit creaks, whistles or nudges things within its first interval.
+            bool mischief = false;
+            for (int frame = 0; frame < 30 * 60 && !mischief; frame++)
+            {
+                Frames(1);
+                mischief = Clips().Any(c => c == "Shaman_0" || c == "Shaman_1")
+                    || Game.Props.Any(p => !p.IsTool && p.Body.linearVelocity.sqrMagnitude > 0f);
+            }
+            Assert.True(mischief);
+            Assert.True(sanity.Of(0) < 100f);
+            Assert.Contains("Рассудок", SlotInfo());
+
+            // The drum goes in the first pocket: it vanishes from the world; the hand takes the thermos.
+            GameObject drum = Find("Drum");
+            Press(Key.Digit2);
+            Frames(5);
+            Assert.True(Game.GetComponent<ShamanPockets>().IsPocketed(drum.GetComponent<ShamanProp>()));
+            Assert.False(drum.GetComponent<Renderer>().enabled);
+            Assert.False(drum.GetComponent<Collider>().enabled);
+            Use(host, "Thermos");
+            Assert.Contains("Чая осталось: 4", SlotInfo());
+            float before = sanity.Of(0);
+            Press(Key.Q);
+            Frames(2);
+            Assert.Equal(3, Game.TeaLeft);
+            Assert.True(sanity.Of(0) > before && sanity.Of(0) > 99.5f);
+            Assert.Contains("Глоток горячего чая", Hud.ToastText);
+
+            // Back to the first pocket: the thermos is put away and the drum comes back to hand.
+            Press(Key.Digit1);
+            Frames(10);
+            Assert.Equal("Drum", Part<PropGrabber>(host).Held.name);
+            Assert.True(drum.GetComponent<Renderer>().enabled);
+        }
+
+        [Fact]
+        public void ThePossessedPlantsAFalseEvidenceAndAfterTheDriveTheTeamVotesHimOut()
+        {
+            NetworkPlayer host = HostWithPlayer();
+            Guest(out NetworkConnection first, "Гость");
+            Guest(out NetworkConnection second, "Сосед");
+            IntoTheOffice(host, first, second);
+            Go(host, first, second);
+            Assert.Equal("restless-yurt", Game.CaseId);
+
+            // Whoever the pack's seed possessed, only his plant is taken.
+            var players = new (int id, System.Action plant)[]
+            {
+                (0, () => Press(Key.K)), (first.ClientId, () => As(first, Game.RequestPlantFake)), (second.ClientId, () => As(second, Game.RequestPlantFake)),
+            };
+            int possessed = -1;
+            foreach ((int id, System.Action plant) in players)
+            {
+                plant();
+                Frames(2);
+                if (Game.FakeEvidence != ShamanActivity.NoEvidence) { possessed = id; break; }
+            }
+            Assert.NotEqual(-1, possessed);
+            Assert.Contains(Game.Found, m => m.Evidence == Game.FakeEvidence);
+            var names = new Dictionary<int, string> { [0] = "Игрок", [first.ClientId] = "Гость", [second.ClientId] = "Сосед" };
+
+            Use(host, "DriveButton");
+            Frames(2);
+            Assert.Equal(ShamanActivity.OutcomeLeft, Game.Outcome);
+            Assert.True(Game.IsVoting);
+            Assert.True(Hud.IsVoteShown);
+
+            int hostsChoice = possessed != 0 ? possessed : first.ClientId;
+            GameObject.Find("Vote_" + hostsChoice).GetComponent<Button>().OnPointerClick(null);
+            foreach (NetworkConnection guest in new[] { first, second })
+                if (guest.ClientId != possessed) As(guest, () => Game.RequestVote(possessed));
+            Frames(3);
+            Assert.False(Game.IsVoting);
+            Assert.Equal(possessed, Game.PossessedReveal);
+            Assert.Equal(1, Game.VoteResult);
+            Assert.Equal(ActivityState.Results, Runner.State);
+            Assert.All(Runner.Ranking, e => Assert.Equal(e.ClientId == possessed ? 0f : PossessedVote.TeamBonus, e.Score));
+            Assert.Contains("Отряд уехал", Hud.JournalText);
+            Assert.Contains("Одержимым был " + names[possessed], Hud.JournalText);
+            Assert.Contains("Отряд угадал", Hud.JournalText);
+            Assert.Contains("Ложная улика:", Hud.JournalText);
+        }
+
+        [Fact]
+        public void TheDangerousCallFindsTheLairByFlourAndMirror_SealsItWithIncenseBellAndDrum_AndDrivesAway()
+        {
+            NetworkPlayer host = HostWithPlayer();
+            Game.HorrorEnabledForTests = true;
+            IntoTheOffice(host);
+            Frames(20);
+            Assert.Contains("Опасный вызов: найдите логово", Find("ShamanOfficeBoard").GetComponent<TextMeshPro>().text);
+            Go(host);
+            var toasts = new List<string>();
+            Game.Toast += key => toasts.Add(Loc.T(key));
+            Assert.True(Game.HorrorActive);
+            Assert.Contains("Найдите логово", Hud.JournalText);
+            Assert.Contains("Логово: ", Hud.JournalText);
+
+            // Flour, mirror and juniper from the van: two go in the pockets, the juniper stays in hand.
+            Use(host, "Flour");
+            Press(Key.Digit2);
+            Use(host, "Mirror");
+            Press(Key.Digit3);
+            Use(host, "Incense");
+            Vector3 lair = Game.HorrorLairForTests;
+            WalkTo(host, lair + new Vector3(0f, 0.9f, -1.5f));
+
+            Press(Key.Digit1);
+            Frames(10);
+            Assert.Equal("Flour", Part<PropGrabber>(host).Held.name);
+            Press(Key.F);
+            Assert.Contains("На муке следы — логово здесь", toasts);
+            Press(Key.Digit2);
+            Frames(10);
+            Press(Key.F);
+            Assert.Contains("В зеркале мелькнул дух — логово здесь", toasts);
+            Assert.Contains("Держите можжевельник у логова", Hud.JournalText);
+
+            Press(Key.Digit3);
+            Frames(10);
+            Assert.Equal("Incense", Part<PropGrabber>(host).Held.name);
+            Keyboard.current.SetKey(Key.F, true);
+            Seconds(4.6f);
+            Keyboard.current.SetKey(Key.F, false);
+            Frames(2);
+            Assert.Contains("Дым окутал логово — теперь колокольчик", toasts);
+
+            // The bell three times and the drum four, a second apart, at the lair.
+            foreach ((string tool, string next) in new[] { ("Bell", "Бубен в ритм у логова: 0/4"), ("Drum", "Логово запечатано") })
+            {
+                LookAt(host, host.transform.position + Vector3.up * 5f);
+                Press(Key.E);
+                Use(host, tool);
+                WalkTo(host, lair + new Vector3(0f, 0.9f, -1.5f));
+                for (int beat = 0; beat < (tool == "Bell" ? 3 : 4); beat++)
+                {
+                    Press(Key.F);
+                    Frames(58);
+                }
+                Assert.Contains(next, Hud.JournalText);
+            }
+            Assert.True(Game.HorrorSealed);
+            Assert.Equal(HorrorThreat.Warning, Game.HorrorThreatState);
+
+            Use(host, "DriveButton");
+            Frames(2);
+            Assert.Equal(ShamanActivity.OutcomeSolved, Game.Outcome);
+            Assert.Equal(ActivityState.Results, Runner.State);
+            Assert.Equal(160f, Runner.Ranking.Single().Score);
+            Assert.Contains("Все печати на месте (3/3)", Hud.JournalText);
+        }
+
+        /// <summary>The HUD's pocket line: the selected thing, the sanity bar and the tea.</summary>
+        static string SlotInfo() => GameObject.Find("ShamanSlotInfo").GetComponent<UiHint>().Text;
     }
 }
