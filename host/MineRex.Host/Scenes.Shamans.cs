@@ -119,7 +119,7 @@ namespace MineRex.Host
             Button<ShamanRiteButton>("DriveButton", van, new Vector3(0f, 1.2f, -2f)).Configure(ShamanRiteButton.Drive);
             var sanctuary = van.gameObject.AddComponent<ShamanSanctuary>();
             sanctuary.Configure(new Bounds(new Vector3(0f, 1.6f, 0f), new Vector3(8f, 4f, 7f)),
-                new[] { HuntDoor(van, 0, new Vector3(0f, 0f, 3.5f), external: true), HuntDoor(van, 1, new Vector3(4f, 0f, 0f), external: false) });
+                new[] { HuntDoor(van, 0, new Vector3(0f, 0f, 3.5f), external: true), HuntDoor(van, 1, new Vector3(3.2f, 0f, 0f), external: false) });
 
             ShamanProp[] props =
             {

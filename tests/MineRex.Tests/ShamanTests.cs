@@ -365,7 +365,209 @@ namespace MineRex.Tests
             Assert.Contains("Все печати на месте (3/3)", Hud.JournalText);
         }
 
+        [Fact]
+        public void NoiseWakesTheSpiritWhichHuntsTheExposed_HidingKeepsOneSafeTheDoorsCloseAndTheLairMovesAfter()
+        {
+            NetworkPlayer host = HostWithPlayer();
+            Guest(out NetworkConnection guest);
+            Game.HorrorEnabledForTests = true;
+            IntoTheOffice(host, guest);
+            Go(host, guest);
+            var toasts = new List<string>();
+            Game.Toast += key => toasts.Add(Loc.T(key));
+            var outerDoor = Find("HuntDoor 0").GetComponent<ShamanHuntDoor>();
+            var innerDoor = Find("HuntDoor 1").GetComponent<ShamanHuntDoor>();
+
+            // The host stands out in the open with the bell; ringing it away from the lair is noise.
+            Use(host, "Bell");
+            WalkTo(host, Aal + new Vector3(0f, 0.9f, 0f));
+            Seconds(26f);
+            Assert.Equal(HorrorThreat.Watching, Game.HorrorThreatState);
+            for (int ring = 0; ring < 4; ring++) Press(Key.F);
+            Frames(10);
+            Assert.Contains("Не здесь и не сейчас — шум", toasts);
+            Assert.Equal(HorrorThreat.Warning, Game.HorrorThreatState);
+            Assert.Contains("Дух проснулся!", toasts);
+            Assert.Contains("Дух проснулся — прячьтесь!", Hud.JournalText);
+
+            // Crouched in the woodshed corner he is hidden when the hunt begins; the sanctuary shuts.
+            WalkTo(host, Aal + new Vector3(-6f, 0.9f, -4f));
+            Keyboard.current.SetKey(Key.LeftCtrl, true);
+            Seconds(6.5f);
+            Assert.Equal(HorrorThreat.Hunting, Game.HorrorThreatState);
+            Frames(10);
+            Assert.Contains("Ты спрятался", toasts);
+            Assert.False(Find("Lamp0").GetComponent<Light>().enabled);
+            Assert.False(outerDoor.Open);
+            Assert.False(innerDoor.Open);
+            Assert.False(outerDoor.CanInteract(new InteractionContext()));
+            Assert.Equal("Заперто, пока дух охотится", outerDoor.Prompt);
+
+            // Nobody drives off in a hunt; the inner door opens for one in reach.
+            As(guest, Game.RequestDriveAway);
+            As(guest, () => Game.RequestHuntDoor(1));
+            Frames(2);
+            Assert.Equal(ShamanActivity.OutcomeNone, Game.Outcome);
+            Assert.True(innerDoor.Open);
+
+            // Out in the open again, he is seen, chased and downed.
+            Keyboard.current.SetKey(Key.LeftCtrl, false);
+            WalkTo(host, Aal + new Vector3(0f, 0.9f, 0f));
+            var combat = Part<PlayerCombat>(host);
+            for (int frame = 0; frame < 20 * 60 && combat.State == FighterState.Fine; frame++) Frames(1);
+            Assert.Equal(FighterState.KnockedOut, combat.State);
+            Assert.Equal(1, Game.HorrorSummaryNow.Downs);
+
+            // The hunt ends: the doors open, the lights come back and the lair moves elsewhere.
+            Vector3 lair = Game.HorrorLairForTests;
+            for (int frame = 0; frame < 30 * 60 && Game.HorrorThreatState == HorrorThreat.Hunting; frame++) Frames(1);
+            Frames(2);
+            Assert.Equal(HorrorThreat.Recovering, Game.HorrorThreatState);
+            Assert.True(outerDoor.Open);
+            Assert.True(Find("Lamp0").GetComponent<Light>().enabled);
+            Assert.NotEqual(lair, Game.HorrorLairForTests);
+            Assert.Contains("Дух перенёс логово", toasts);
+            Assert.Equal(ShamanActivity.OutcomeNone, Game.Outcome);
+        }
+
+        [Fact]
+        public void ABrokenCasePackIsReportedAndTheCallEndsWithAnError()
+        {
+            NetworkPlayer host = HostWithPlayer();
+            // A mod under the pack id the activity asks for first, its spirit with two evidence only.
+            string id = (string)typeof(ShamanActivity).GetField("_packId", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(Game);
+            string folder = Path.Combine(DataPath, "Mods", ShamanPack.PackType, "broken");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "manifest.json"), "{\"id\":\"" + id + "\",\"version\":1,\"formatVersion\":1,\"type\":\"shamans\",\"title\":\"Сломанный\",\"language\":\"ru\",\"author\":\"мод\",\"files\":[\"spirits.json\",\"cases.json\"]}");
+            File.WriteAllText(Path.Combine(folder, "spirits.json"), "{\"spirits\":[{\"id\":\"a\",\"name\":\"А\",\"evidence\":[\"cold\",\"smoke\"],\"rite\":[{\"step\":\"incense\"},{\"step\":\"silence\"}]}]}");
+            File.WriteAllText(Path.Combine(folder, "cases.json"), "{\"cases\":[{\"id\":\"c\",\"title\":\"Д\",\"intro\":\"И\",\"spirits\":[\"a\"]}]}");
+            ContentRegistry.GetOrCreate().Rescan();
+
+            IntoTheOffice(host);
+            Use(host, "ShamanReadyButton");
+            Seconds(6f);
+            Assert.Contains(Errors, e => e.Contains("пак дел не загрузился") && e.Contains("дух «a»: нужно ровно 3 разные улики"));
+            Assert.Equal(ActivityState.Results, Runner.State);
+            Assert.Equal(ActivityStopReason.Error, Runner.LastStopReason);
+        }
+
         /// <summary>The HUD's pocket line: the selected thing, the sanity bar and the tea.</summary>
         static string SlotInfo() => GameObject.Find("ShamanSlotInfo").GetComponent<UiHint>().Text;
+    }
+
+
+    public class ShamanPackRuleTests
+    {
+        static readonly string Folder = Path.Combine(Application.streamingAssetsPath, "Content", "shamans", "minerex.calls");
+
+        static ShamanPack Shipped(List<string> errors) => ShamanPackParser.Parse("minerex.calls", "Первые вызовы",
+            File.ReadAllText(Path.Combine(Folder, ShamanPack.SpiritsFile)), File.ReadAllText(Path.Combine(Folder, ShamanPack.CasesFile)), errors);
+
+        [Fact]
+        public void TheShippedPackIsValidAndACaseIsLaidOutTheSameFromTheSameSeed()
+        {
+            var errors = new List<string>();
+            ShamanPack pack = Shipped(errors);
+            Assert.True(ShamanPackValidator.Validate(pack, errors));
+            Assert.Empty(errors);
+            ShamanCase yurt = pack.FindCase("restless-yurt");
+
+            for (int seed = 1; seed <= 40; seed++)
+            {
+                ShamanCaseSetup setup = ShamanCaseSetup.Generate(pack, yurt, seed, 4, 3, out string error);
+                ShamanCaseSetup again = ShamanCaseSetup.Generate(pack, yurt, seed, 4, 3, out _);
+                Assert.Null(error);
+                Assert.Equal((setup.SpiritId, setup.LairAnchor, setup.PossessedIndex), (again.SpiritId, again.LairAnchor, again.PossessedIndex));
+                Assert.Equal(setup.EvidenceAnchors.OrderBy(p => p.Key), again.EvidenceAnchors.OrderBy(p => p.Key));
+                Assert.Contains(setup.SpiritId, yurt.Spirits);
+                Assert.Equal(pack.FindSpirit(setup.SpiritId).Evidence.Count, setup.EvidenceAnchors.Count);
+                foreach (var pair in setup.EvidenceAnchors)
+                    if (pair.Key == ShamanEvidence.Cold || pair.Key == ShamanEvidence.Reflection) Assert.Equal(setup.LairAnchor, pair.Value);
+                    else Assert.InRange(pair.Value, 0, 3);
+                Assert.InRange(setup.PossessedIndex, 0, 2);
+                // Two players are too few for a possessed one.
+                Assert.Equal(-1, ShamanCaseSetup.Generate(pack, yurt, seed, 4, 2, out _).PossessedIndex);
+            }
+
+            Assert.Null(ShamanCaseSetup.Generate(pack, yurt, 1, 0, 2, out string noAnchors));
+            Assert.Equal("в локации нет точек для улик", noAnchors);
+            Assert.Null(ShamanCaseSetup.Generate(pack, new ShamanCase { Id = "x", Spirits = { "nobody" } }, 1, 4, 2, out string noSpirits));
+            Assert.Equal("в деле «x» нет существующих духов", noSpirits);
+        }
+
+        [Fact]
+        public void TheValidatorNamesEveryBrokenRuleOfSpiritsStepsAndCases()
+        {
+            var errors = new List<string>();
+            ShamanPack pack = Shipped(errors);
+            SpiritDefinition glutton = pack.FindSpirit("glutton");
+            glutton.Evidence = new List<string> { "cold", "cold", "ghost" };
+            glutton.Dislikes = "axe";
+            glutton.FavoriteActions.Add("dance");
+            glutton.Horror.ChaseSpeedScale = 2f;
+            glutton.Horror.NoiseScale = float.NaN;
+            glutton.Rite = new List<RiteStep> { new() { Step = "offering" }, new() { Step = "sound", Tool = "flour", Count = 10 }, new() { Step = "silence", Seconds = 40f }, new() { Step = "dance" }, null, new() { Step = "incense" } };
+            glutton.Offering = null;
+            pack.FindSpirit("draft").Evidence = new List<string> { "footprints", "reflection", "smoke" };
+            pack.Spirits.Add(new SpiritDefinition { Id = "jealous", Name = "Двойник", Evidence = { "cold", "mess", "chime" }, Rite = { new() { Step = "incense" } } });
+            ShamanCase yurt = pack.FindCase("restless-yurt");
+            yurt.Dread = 4;
+            yurt.AngerPerMinute = 60f;
+            yurt.TimeLimitMinutes = -1f;
+            yurt.MessCount = 31;
+            yurt.Spirits.Add("ghost");
+            pack.Cases.Add(new ShamanCase { Id = "cold-corner", Spirits = new List<string>() });
+
+            errors.Add("раньше");
+            Assert.False(ShamanPackValidator.Validate(pack, errors));
+            string all = string.Join("\n", errors);
+            foreach (string expected in new[]
+            {
+                "дух «glutton»: нужно ровно 3 разные улики", "неизвестная улика «ghost»", "неизвестный прибор в dislikes «axe»",
+                "неизвестная шалость «dance»", "horror.chaseSpeedScale = 2", "horror.noiseScale = NaN", "в обряде 6 шаг(ов), нужно от 2 до 5",
+                "шаг 1: подношение — укажите item", "шаг 2: звук — tool «flour»", "шаг 2: звук — count от 1 до 9", "шаг 3: тишина — seconds от 1 до 30",
+                "шаг 4: неизвестный шаг «dance»", "шаг 5: неизвестный шаг «»", "дух «jealous»: улика «mess» — укажите messCategory",
+                "дух «jealous»: в обряде 1 шаг(ов)", "дух «jealous» описан дважды", "дело «restless-yurt»: dread = 4",
+                "дело «restless-yurt»: нет духа «ghost» в spirits.json", "у духов «draft» и «jealous» одинаковые улики (footprints,reflection,smoke)",
+                "дело «restless-yurt»: angerPerMinute от 0 до 50", "дело «restless-yurt»: timeLimitMinutes от 0 до 60", "дело «restless-yurt»: messCount от 0 до 30",
+                "дело «cold-corner»: нужны title и intro", "дело «cold-corner»: не указаны возможные духи", "дело «cold-corner» описано дважды",
+            })
+                Assert.Contains(expected, all);
+
+            // Only this call's errors count against the pack.
+            var earlier = new List<string> { "раньше" };
+            Assert.True(ShamanPackValidator.Validate(Shipped(new List<string>()), earlier));
+            Assert.False(ShamanPackValidator.Validate(new ShamanPack(), errors = new List<string>()));
+            Assert.Equal(new[] { "нет ни одного духа (spirits.json)", "нет ни одного дела (cases.json)" }, errors);
+        }
+
+        [Fact]
+        public void TheParserReportsEmptyNullBrokenTooNewAndMissingFiles()
+        {
+            var errors = new List<string>();
+            Assert.Null(ShamanPackParser.Parse("p", "t", " ", "null", errors));
+            Assert.Equal(new[] { "spirits.json: пустой файл", "cases.json: пустой файл" }, errors);
+            errors.Clear();
+            Assert.Null(ShamanPackParser.Parse("p", "t", "{", "{\"formatVersion\":2}", errors));
+            Assert.StartsWith("spirits.json: не JSON (", errors.Single());
+            errors.Clear();
+            Assert.Null(ShamanPackParser.Parse("p", "t", "{}", "{\"formatVersion\":2}", errors));
+            Assert.Equal("формат пака новее, чем понимает игра (1) — обновите игру", errors.Single());
+            errors.Clear();
+            ShamanPack pack = ShamanPackParser.Parse("p", "t", "{\"spirits\":null}", "{}", errors);
+            Assert.Empty(pack.Spirits);
+            Assert.Empty(errors);
+
+            var manifest = PackManifest.Parse(File.ReadAllText(Path.Combine(Folder, PackManifest.FileName)), errors);
+            string empty = Path.Combine(Path.GetTempPath(), "minerex-shamans-" + System.Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(empty);
+            try
+            {
+                Assert.Null(ShamanPackParser.Load(new ContentPack(manifest, empty, new ContentSource("моды", empty)), errors));
+                Assert.Equal("minerex.calls: нужны spirits.json и cases.json", errors.Single());
+                Assert.Equal(3, ShamanPackParser.Load(new ContentPack(manifest, Folder, new ContentSource("встроенные", Folder)), errors).Cases.Count);
+            }
+            finally { Directory.Delete(empty, true); }
+        }
     }
 }
