@@ -397,6 +397,12 @@ namespace MineRex.Tests
             Assert.Equal(HorrorThreat.Hunting, Game.HorrorThreatState);
             Frames(10);
             Assert.Contains("Ты спрятался", toasts);
+            // The dark: the headlamp, the drone under the hunt and the stamina bar.
+            Assert.NotNull(Find("ShamanHeadlamp"));
+            Assert.True(Find("ShamanHorrorSpirit").GetComponent<ShamanGhostVisual>().Visibility > 0f);
+            Assert.True(Game.HorrorAudioForTests.DroneIsPlaying);
+            Assert.True(Game.HorrorAudioForTests.DroneVolume > 0.2f);
+            Assert.NotNull(Part<StaminaHud>(host));
             Assert.False(Find("Lamp0").GetComponent<Light>().enabled);
             Assert.False(outerDoor.Open);
             Assert.False(innerDoor.Open);
@@ -449,6 +455,38 @@ namespace MineRex.Tests
             Assert.Contains(Errors, e => e.Contains("пак дел не загрузился") && e.Contains("дух «a»: нужно ровно 3 разные улики"));
             Assert.Equal(ActivityState.Results, Runner.State);
             Assert.Equal(ActivityStopReason.Error, Runner.LastStopReason);
+        }
+
+        [Fact]
+        public void APocketTakesOnlyVanEquipmentInReachOneToASlotAndALeaverDropsHisAtHisFeet()
+        {
+            NetworkPlayer host = HostWithPlayer();
+            NetworkPlayer player = Guest(out NetworkConnection guest);
+            IntoTheOffice(host, guest);
+            Go(host, guest);
+            var pockets = Game.GetComponent<ShamanPockets>();
+            ShamanProp Prop(string name) => Game.Props.Single(p => p.name == name);
+            void Pocket(string name, byte slot) => As(guest, () => Rpc(pockets, "ServerPocketRpc", (byte)Game.Props.ToList().IndexOf(Prop(name)), slot));
+
+            Pocket("Bowl", 0);
+            Pocket("Bell", 0);
+            Pocket("Drum", 0);
+            Frames(2);
+            Assert.False(pockets.IsPocketed(Prop("Bowl")));
+            Assert.True(pockets.IsPocketed(Prop("Bell")));
+            Assert.False(pockets.IsPocketed(Prop("Drum")));
+            Assert.True(Prop("Bell").transform.position.y < -20f);
+
+            PlaceAt(player, Aal + new Vector3(0f, 0.9f, 0f));
+            Pocket("Thermos", 1);
+            Frames(2);
+            Assert.False(pockets.IsPocketed(Prop("Thermos")));
+
+            As(guest, Runner.RequestLeave);
+            Frames(2);
+            Assert.False(pockets.IsPocketed(Prop("Bell")));
+            // Where he stood when he left; the runner then takes him back to the hub.
+            Assert.InRange(Vector3.Distance(Prop("Bell").transform.position, Aal + new Vector3(0f, 0.9f, 0f)), 0f, 1f);
         }
 
         /// <summary>The HUD's pocket line: the selected thing, the sanity bar and the tea.</summary>
@@ -570,4 +608,344 @@ namespace MineRex.Tests
             finally { Directory.Delete(empty, true); }
         }
     }
+
+    public class ShamanRiteRuleTests : PlayerTest
+    {
+        static SpiritDefinition Spirit(string id, params RiteStep[] rite) => new() { Id = id, Name = id, Offering = "bowl", Rite = rite.ToList() };
+        static RiteStep Sound(string tool, int count) => new() { Step = "sound", Tool = tool, Count = count };
+        static RiteStep Step(string step, string item = null) => new() { Step = step, Item = item };
+
+        [Fact]
+        public void TheTrackerCountsStrikesRestartsOnAMistakeAndTellsAnotherSpiritsRite()
+        {
+            SpiritDefinition bell = Spirit("bell", Sound("bell", 2), Step("silence"));
+            SpiritDefinition smoke = Spirit("smoke", Step("incense"), Step("silence"));
+            var tracker = new RiteTracker(bell, new[] { bell, smoke, null });
+            Assert.Equal(RiteResult.Correct, tracker.Perform(RiteAction.Strike("bell")));
+            Assert.Equal((0, 1), (tracker.CompletedSteps, tracker.CurrentStrikes));
+            Assert.Equal(RiteResult.Wrong, tracker.Perform(RiteAction.Strike("drum")));
+            Assert.Equal(0, tracker.CurrentStrikes);
+            tracker.Perform(RiteAction.Strike("bell"));
+            tracker.Perform(RiteAction.Strike("bell"));
+            Assert.Equal(1, tracker.CompletedSteps);
+            Assert.Equal(RiteResult.Completed, tracker.Perform(RiteAction.Silence()));
+            Assert.Equal(0, tracker.CompletedSteps);
+
+            // Another suspect's rite done first is the wrong rite.
+            Assert.Equal(RiteResult.Wrong, tracker.Perform(RiteAction.Incense()));
+            Assert.Equal(RiteResult.WrongRite, tracker.Perform(RiteAction.Silence()));
+
+            // A repeated first step restarts the rite on itself; an offering falls back to the spirit's own.
+            var twice = new RiteTracker(smoke, new SpiritDefinition[0]);
+            twice.Perform(RiteAction.Incense());
+            Assert.Equal(RiteResult.Correct, twice.Perform(RiteAction.Incense()));
+            Assert.Equal(1, twice.CompletedSteps);
+            var gift = new RiteTracker(Spirit("gift", Step("offering"), Step("offering", "ribbon")), new SpiritDefinition[0]);
+            Assert.Equal(RiteResult.Wrong, gift.Perform(RiteAction.Offering("ribbon")));
+            Assert.Equal(RiteResult.Correct, gift.Perform(RiteAction.Offering("bowl")));
+            Assert.Equal(RiteResult.Completed, gift.Perform(RiteAction.Offering("ribbon")));
+        }
+
+        [Fact]
+        public void TheSpiritsMoodFollowsItsAngerItsNatureWeighsTheEventsAndRampageIsFinal()
+        {
+            var config = ScriptableObject.CreateInstance<ShamanConfig>();
+            Assert.Equal(SpiritMood.Calm, SpiritBrain.MoodFor(32.9f, config));
+            Assert.Equal(SpiritMood.Mischief, SpiritBrain.MoodFor(33f, config));
+            Assert.Equal(SpiritMood.Angry, SpiritBrain.MoodFor(66f, config));
+            Assert.Equal(SpiritMood.Rampage, SpiritBrain.MoodFor(100f, config));
+
+            var plain = new SpiritBrain(config, new SpiritDefinition(), 0f, 1);
+            var touchy = new SpiritBrain(config, new SpiritDefinition { Dislikes = "bell", NoiseSensitive = true }, 0f, 1);
+            Assert.Equal((0f, 3f), (plain.DeltaFor(SpiritEvent.DislikedTool), plain.DeltaFor(SpiritEvent.Noise)));
+            Assert.Equal((8f, 12f), (touchy.DeltaFor(SpiritEvent.DislikedTool), touchy.DeltaFor(SpiritEvent.Noise)));
+            plain.Apply(SpiritEvent.CorrectStep);
+            Assert.Equal(0f, plain.Anger);
+            plain.Apply(SpiritEvent.WrongStep);
+            plain.Apply(SpiritEvent.CorrectOffering);
+            Assert.Equal(0f, plain.Anger);
+            Assert.False(plain.Apply(SpiritEvent.WrongRite));
+            Assert.True(plain.Apply(SpiritEvent.WrongRite));
+            Assert.True(plain.IsRampage);
+            Assert.False(plain.Apply(SpiritEvent.WrongRite));
+            Assert.False(plain.Tick(60f, null));
+
+            // Anger grows by the minute; a spirit that never creaks or nudges only whistles while calm.
+            var whistler = new SpiritBrain(config, new SpiritDefinition { NeverActions = { "creak", "nudge" } }, 30f, 7);
+            var actions = new List<SpiritAction>();
+            Assert.False(whistler.Tick(60f, actions));
+            Assert.Equal(30f, whistler.Anger, 3);
+            Assert.NotEmpty(actions);
+            Assert.All(actions, a => Assert.Equal(SpiritAction.Whistle, a));
+            Assert.True(whistler.Tick(140f, actions));
+        }
+
+        [Fact]
+        public void TheJournalNarrowsTheSuspectsAndTheGuideTellsTheNextStepAndWhyItEnded()
+        {
+            var errors = new List<string>();
+            string folder = Path.Combine(Application.streamingAssetsPath, "Content", "shamans", "minerex.calls");
+            ShamanPack pack = ShamanPackParser.Parse("p", "t", File.ReadAllText(Path.Combine(folder, "spirits.json")), File.ReadAllText(Path.Combine(folder, "cases.json")), errors);
+            ShamanCase yurt = pack.FindCase("restless-yurt");
+            string Names(params ShamanEvidence[] found) => string.Join(",", ShamanJournal.Candidates(pack, yurt, found).Select(s => s.Id));
+            Assert.Equal("glutton,draft,jealous", Names());
+            Assert.Equal("glutton,draft", Names(ShamanEvidence.Cold));
+            Assert.Equal("draft", Names(ShamanEvidence.Cold, ShamanEvidence.Chime));
+            Assert.Equal("", Names(ShamanEvidence.Chime, ShamanEvidence.Mess));
+
+            var draft = new List<SpiritDefinition> { pack.FindSpirit("draft") };
+            Assert.Equal("улики противоречат друг другу — одна из них ложная", ShamanGuide.Now(2, new List<SpiritDefinition>(), 0));
+            Assert.Equal("обойдите участок с приборами и найдите улики", ShamanGuide.Now(0, pack.Spirits, 0));
+            Assert.Equal("найдено улик: 1, подозреваемых: 3 — ищите дальше", ShamanGuide.Now(1, pack.Spirits, 0));
+            Assert.Equal("это Сквозняк; шаг обряда 2 из 2: тишина 5 с", ShamanGuide.Now(2, draft, 1));
+            Assert.Equal("обряд закончен", ShamanGuide.Now(2, draft, 2));
+            Assert.Equal("миска с едой → бубен ×3", ShamanGuide.DescribeRite(pack.FindSpirit("glutton")));
+
+            string rampage = ShamanGuide.Explain(ShamanActivity.OutcomeRampage, draft[0], new[] { ShamanEvidence.Cold }, 1);
+            Assert.StartsWith("Дух рассвирепел и выгнал вас\n\nЭто был Сквозняк. Его улики:\n  • холод — найдена\n  • звон — пропущена", rampage);
+            Assert.EndsWith("Его обряд: обнести очаг можжевельником по кругу → тишина 5 с\nВы успели 1 из 2 шагов", rampage);
+            Assert.DoesNotContain("Его обряд", ShamanGuide.Explain(ShamanActivity.OutcomeSolved, draft[0], null, 2));
+            Assert.Equal("Время вышло", ShamanGuide.Explain(ShamanActivity.OutcomeTimeout, null, null, 0));
+        }
+    }
+
+    public class ShamanHorrorRuleTests : PlayerTest
+    {
+        [Fact]
+        public void TheThreatWakesOnlyAfterTwentyFiveSecondsUnderPressureAndRunsWarningHuntAndRecovery()
+        {
+            var session = new HorrorSession();
+            session.Tick(10f, true);
+            session.Tick(10f, true);
+            Assert.Equal(16f, session.Pressure, 3);
+            session.AddNoise(100f);
+            Assert.Equal(HorrorThreat.Watching, session.Threat);
+            session.Tick(10f, false);
+            Assert.Equal(94f, session.Pressure, 3);
+            session.Tick(5f, true);
+            Assert.Equal(HorrorThreat.Warning, session.Threat);
+            session.Tick(6f, true);
+            Assert.Equal(HorrorThreat.Hunting, session.Threat);
+            session.Tick(23.9f, true);
+            Assert.Equal(HorrorThreat.Hunting, session.Threat);
+            session.Tick(0.2f, true);
+            Assert.Equal(HorrorThreat.Recovering, session.Threat);
+            Assert.Equal(42f, session.Pressure);
+            session.Tick(22f, false);
+            Assert.Equal(HorrorThreat.Watching, session.Threat);
+            session.Tick(float.NaN, true);
+            session.Tick(-1f, true);
+
+            // A harsher spirit and a dreadful case: pressure and the hunt scale together.
+            HorrorTuning tuning = HorrorTuning.For(new SpiritDefinition { Horror = new HorrorTraits { PressureScale = 1.5f, HuntScale = 2f } }, 3);
+            Assert.Equal(1.8f, tuning.PressureScale, 3);
+            Assert.Equal(2.3f, tuning.HuntScale, 3);
+            Assert.Equal((0.85f, 0.9f), (HorrorTuning.For(null, 1).PressureScale, HorrorTuning.For(null, 1).HuntScale));
+            var long_ = new HorrorSession(new HorrorTuning(1f, 1f, 2f, 1f));
+            long_.Tick(25f, true);
+            long_.AddNoise(60f);
+            long_.Tick(6f, true);
+            long_.Tick(47f, true);
+            Assert.Equal(HorrorThreat.Hunting, long_.Threat);
+        }
+
+        [Fact]
+        public void ProbesSpendAndRegrowCluesComeOnlyAtTheLairAndTheSealNeedsIncenseAndTheBeat()
+        {
+            var session = new HorrorSession();
+            Assert.Equal(HorrorUse.Wasted, session.Use("flour", false));
+            Assert.Equal(HorrorUse.Wasted, session.Use("mirror", false));
+            Assert.Equal(HorrorUse.Wasted, session.Use("mirror", false));
+            Assert.Equal(HorrorUse.Wasted, session.Use("mirror", false));
+            Assert.Equal(HorrorUse.Empty, session.Use("mirror", false));
+            Assert.Equal(20f, session.Pressure);
+            session.Tick(25f, false);
+            Assert.Equal((3, 1), (session.FlourLeft, session.MirrorLeft));
+            Assert.Equal(HorrorUse.Noise, session.Use("bell", true));
+            Assert.False(session.HoldIncense(4f, true));
+
+            Assert.Equal(HorrorUse.Trace, session.Use("flour", true));
+            Assert.Equal(HorrorUse.None, session.Use("flour", true));
+            Assert.Equal(HorrorUse.Reflection, session.Use("mirror", true));
+            Assert.False(session.HoldIncense(3f, true));
+            Assert.False(session.HoldIncense(1f, false));
+            Assert.Equal(2.5f, session.IncenseProgress);
+            Assert.False(session.HoldIncense(1f, true));
+            Assert.True(session.HoldIncense(0.5f, true));
+            Assert.Equal(1, session.SealStep);
+            session.Calm(100f);
+
+            Assert.Equal(HorrorUse.Noise, session.Use("drum", true));
+            Assert.Equal(HorrorUse.Beat, session.Use("bell", true));
+            session.Tick(0.5f, false);
+            Assert.Equal(HorrorUse.OffBeat, session.Use("bell", true));
+            for (int beat = 0; beat < 2; beat++)
+            {
+                session.Tick(1f, false);
+                Assert.Equal(HorrorUse.Beat, session.Use("bell", true));
+            }
+            Assert.Equal(2, session.SealStep);
+            Assert.Equal(HorrorThreat.Watching, session.Threat);
+            session.Tick(4f, false);
+            Assert.Equal(HorrorUse.Beat, session.Use("drum", true));
+            session.Tick(2f, false);
+            Assert.Equal(HorrorUse.OffBeat, session.Use("drum", true));
+            for (int beat = 0; beat < 3; beat++)
+            {
+                session.Tick(1f, false);
+                Assert.Equal(beat < 2 ? HorrorUse.Beat : HorrorUse.Sealed, session.Use("drum", true));
+            }
+            Assert.True(session.Sealed);
+            Assert.Equal(HorrorThreat.Warning, session.Threat);
+
+            // In a hunt only the juniper works: it repels once in 25 seconds, for five.
+            session.Tick(6f, false);
+            Assert.Equal(HorrorUse.None, session.Use("flour", true));
+            Assert.Equal(HorrorUse.Repelled, session.Use("incense", false));
+            Assert.Equal(5f, session.RepelledLeft);
+            Assert.Equal(HorrorUse.None, session.Use("incense", false));
+        }
+
+        [Fact]
+        public void TheSpiritPrefersWhatItSawHidingNeedsCoverAndTheHintsAndResultsReadTheRound()
+        {
+            var memory = new HorrorPerception();
+            memory.Observe(1, new Vector3(10f, 0f, 0f), 0f, 6f, false);
+            memory.Observe(2, new Vector3(50f, 0f, 0f), 0f, 3f, true);
+            Assert.True(memory.TryTarget(Vector3.zero, 1f, out int id, out _));
+            Assert.Equal(2, id);
+            memory.Observe(2, new Vector3(5f, 0f, 0f), 1f, 6f, false);
+            Assert.True(memory.TryTarget(Vector3.zero, 2f, out _, out Vector3 at));
+            Assert.Equal(new Vector3(50f, 0f, 0f), at);
+            Assert.True(memory.TryTarget(Vector3.zero, 4f, out id, out _));
+            Assert.Equal(1, id);
+            Assert.False(memory.TryTarget(Vector3.zero, 6f, out _, out _));
+
+            Assert.True(HorrorHidingRules.IsHidden(true, 0.6f, 5));
+            Assert.False(HorrorHidingRules.IsHidden(false, 0f, 8));
+            Assert.False(HorrorHidingRules.IsHidden(true, 0.7f, 8));
+            Assert.False(HorrorHidingRules.IsHidden(true, 0f, 4));
+            Assert.Equal((2.2f, 30f, 2f), (HorrorHidingRules.SightRange(true, 30f), HorrorHidingRules.SightRange(false, 30f), HorrorHidingRules.NoiseStrength(true, 8f)));
+
+            Vector3 van = Vector3.zero;
+            Assert.Equal(0, HorrorLairHint.Sector(van, Vector3.forward, new Vector3(0f, 0f, -10f)));
+            Assert.Equal(4, HorrorLairHint.Sector(van, Vector3.forward, new Vector3(0f, 0f, 10f)));
+            Assert.Equal(0, HorrorLairHint.Sector(van, Vector3.up, new Vector3(3f, 0f, 3f)));
+            Assert.Equal((0, 1, 3), (HorrorLairHint.Band(11.9f), HorrorLairHint.Band(12f), HorrorLairHint.Band(45f)));
+            Assert.Equal("Логово: на юг, недалеко", HorrorLairHint.Text(van, Vector3.forward, new Vector3(0f, 3f, 20f)));
+
+            Assert.Equal(150f, HorrorResultText.Score(new HorrorSummary(ShamanActivity.OutcomeSolved, 3, 1, 2, 0, 0, 0, 0)));
+            Assert.Equal(0f, HorrorResultText.Score(new HorrorSummary(ShamanActivity.OutcomeRampage, 0, 1, 3, 0, 0, 0, 0)));
+            Assert.Equal(("2:05", "0:00"), (HorrorResultText.Time(125), HorrorResultText.Time(-3)));
+            Assert.Equal("shaman.horror.tip_rhythm", HorrorResultText.TipKey(new HorrorSummary(ShamanActivity.OutcomeTimeout, 0, 0, 1, 0, 2, 2, 0)));
+            Assert.Equal("shaman.horror.tip_probe", HorrorResultText.TipKey(new HorrorSummary(ShamanActivity.OutcomeTimeout, 0, 0, 1, 0, 1, 2, 0)));
+            Assert.Equal("shaman.horror.tip_van", HorrorResultText.TipKey(new HorrorSummary(ShamanActivity.OutcomeRampage, 0, 0, 1, 0, 0, 0, 0)));
+            Assert.Null(HorrorResultText.TipKey(new HorrorSummary(ShamanActivity.OutcomeSolved, 3, 0, 1, 0, 5, 5, 0)));
+            Assert.StartsWith("<b>Дух победил</b>\nДух свалил всех: печатей 1/3\n\nПечати: 1, охоты: 2, переносы логова: 0, падения: 1, время 1:10\nДух: Обжора жадный",
+                HorrorResultText.Build(new HorrorSummary(ShamanActivity.OutcomeRampage, 1, 2, 1, 0, 0, 0, 70), "Обжора", "жадный"));
+
+            Assert.Equal((byte)12, HorrorAudioRules.StingFor(HorrorThreat.Warning, HorrorThreat.Hunting));
+            Assert.Equal(byte.MaxValue, HorrorAudioRules.StingFor(HorrorThreat.Hunting, HorrorThreat.Hunting));
+            Assert.Equal(0.38f, HorrorAudioRules.HeartbeatInterval(HorrorThreat.Hunting, 30f, 3f), 3);
+            Assert.Equal(0f, HorrorAudioRules.HeartbeatInterval(HorrorThreat.Watching, 30f, 3f));
+        }
+
+        [Fact]
+        public void TheSoundBankSynthesisesEverySoundOnceWithinFullScale()
+        {
+            for (byte sound = 0; sound < ShamanSounds.Count; sound++)
+            {
+                AudioClip clip = ShamanSounds.Get(sound);
+                Assert.Same(clip, ShamanSounds.Get(sound));
+                Assert.Equal("Shaman_" + sound, clip.name);
+                var samples = new float[clip.samples];
+                clip.GetData(samples, 0);
+                float peak = samples.Max(Mathf.Abs);
+                Assert.InRange(peak, 0.05f, 0.9501f);
+            }
+            Assert.Equal(8f, ShamanSounds.Get(ShamanSounds.Drone).length, 3);
+            Assert.Equal(ShamanSounds.Samples(200), ShamanSounds.Samples(ShamanSounds.Bad));
+            Assert.Equal(new[] { 0.95f, -0.25f }, ShamanSounds.Limit(new[] { 1.9f, -0.5f }));
+            Assert.Equal(new[] { 0.5f }, ShamanSounds.Limit(new[] { 0.5f }));
+        }
+    }
+
+    public class ShamanRuleTests : PlayerTest
+    {
+        [Fact]
+        public void SanityIsKeptExactlyOnTheServerRoundedUpForClientsAndForgetsLeavers()
+        {
+            var sanity = new GameObject("Sanity").AddComponent<ShamanSanity>();
+            sanity.ServerReset(new[] { 1, 2 });
+            sanity.ServerDrain(30f, 1.5f, id => id == 1);
+            Assert.Equal((100f, 100f), (sanity.Of(1), sanity.Of(2)));
+            sanity.ServerScare(Vector3.zero, 6f, 5f, id => id == 2 ? Vector3.zero : null);
+            Assert.Equal((100f, 95f), (sanity.Of(1), sanity.Of(2)));
+            sanity.ServerDrain(6000f, 1.5f, id => id == 1);
+            sanity.ServerGain(3, 30f);
+            var hunted = new List<int> { 9 };
+            sanity.ServerHunted(hunted);
+            Assert.Equal(new[] { 1 }, hunted);
+            sanity.ServerGain(1, 0.2f);
+            Assert.Equal(1f, sanity.Of(1));
+            sanity.ServerForget(1);
+            Assert.Equal(new[] { 2 }, sanity._entries.Select(e => e.ClientId));
+            Assert.Equal(100f, sanity.Of(7));
+        }
+
+        static ShamanCase Case(string location) => new() { Location = location };
+
+        [Fact]
+        public void CasesTurnWithinTheirLocationAndLocationsTurnOverTheAvailableOnes()
+        {
+            var cases = new[] { Case("aal"), Case("taiga-winter"), Case(null), Case("attic") };
+            Assert.Equal(2, ShamanCaseChoice.NextCase(cases, 0));
+            Assert.Equal(0, ShamanCaseChoice.NextCase(cases, 2));
+            Assert.Equal(1, ShamanCaseChoice.NextCase(cases, 1));
+            Assert.Equal(0, ShamanCaseChoice.NextCase(cases, 9));
+            Assert.Equal(-1, ShamanCaseChoice.NextCase(new ShamanCase[0], 0));
+
+            Assert.Equal(new[] { "aal", "taiga-winter", "attic" }, ShamanCaseChoice.Locations(cases, null));
+            Assert.Equal(1, ShamanCaseChoice.NextLocation(cases, 2, null));
+            Assert.Equal(3, ShamanCaseChoice.NextLocation(cases, 1, null));
+            Assert.Equal(0, ShamanCaseChoice.NextLocation(cases, 3, null));
+            Assert.Equal(2, ShamanCaseChoice.NextLocation(cases, 2, l => l == "aal"));
+            Assert.Equal(0, ShamanCaseChoice.NextLocation(cases, 1, l => l == "aal"));
+            Assert.Equal(0, ShamanCaseChoice.NextLocation(cases, -1, l => false));
+            Assert.Equal(2, ShamanCaseChoice.CountIn(cases, "aal"));
+        }
+
+        [Fact]
+        public void TheVoteNeedsAMajorityBesidesThePossessedWhoScoresOnlyIfItFails()
+        {
+            var participants = new[] { 1, 2, 3, 4 };
+            var votes = new Dictionary<int, int> { [1] = 4, [2] = 4, [4] = 1 };
+            Assert.False(PossessedVote.AllVoted(votes, participants, 4));
+            votes[3] = 2;
+            Assert.True(PossessedVote.AllVoted(votes, participants, 4));
+            Assert.True(PossessedVote.Guessed(votes, 4));
+            votes[2] = 3;
+            Assert.False(PossessedVote.Guessed(votes, 4));
+            Assert.False(PossessedVote.Guessed(new Dictionary<int, int> { [4] = 1 }, 4));
+            Assert.Equal((100, 0, 0, 50), (PossessedVote.BonusFor(4, 4, false), PossessedVote.BonusFor(4, 4, true), PossessedVote.BonusFor(1, 4, false), PossessedVote.BonusFor(1, 4, true)));
+        }
+
+        [Fact]
+        public void SanityDrainsByTheMinuteFrightsHalveAtTheEdgeTeaRestoresAndOnlyZeroIsHunted()
+        {
+            Assert.Equal(99.9f, ShamanSanityRules.Drain(100f, 0.5f, 12f), 3);
+            Assert.Equal(0f, ShamanSanityRules.Drain(0.05f, 60f, 1f));
+            Assert.Equal(85f, ShamanSanityRules.Scare(100f, 5f, 10f, 20f), 3);
+            Assert.Equal(90f, ShamanSanityRules.Scare(100f, 10f, 10f, 20f), 3);
+            Assert.Equal(100f, ShamanSanityRules.Scare(100f, 10.1f, 10f, 20f));
+            Assert.Equal((100f, 0f), (ShamanSanityRules.Tea(90f, 30f), ShamanSanityRules.Tea(5f, -10f)));
+            Assert.True(ShamanSanityRules.IsHunted(0f));
+            Assert.False(ShamanSanityRules.IsHunted(0.01f));
+
+            Assert.Equal("flour", ShamanEvidenceRules.ToolFor(ShamanEvidence.Footprints));
+            Assert.False(ShamanEvidenceRules.Reveals(ShamanEvidence.Cold, null));
+            Assert.True(ShamanEvidenceRules.RevealedByPresence(ShamanEvidence.Cold));
+        }
+    }
 }
+
