@@ -168,7 +168,7 @@ namespace MineRex.Tests
                 for (int degrees = 0; degrees <= 420; degrees += 30)
                 {
                     float a = degrees * Mathf.Deg2Rad;
-                    WalkTo(host, hearth + new Vector3(Mathf.Cos(a) * 2f, 0.9f, Mathf.Sin(a) * 2f));
+                    WalkTo(host, hearth + new Vector3(Mathf.Cos(a) * 1.2f, 0.9f, Mathf.Sin(a) * 1.2f));
                 }
                 Frames(10);
                 Assert.Equal(1, Game.RiteStep);

@@ -166,7 +166,7 @@ namespace UnityEngine
         public float value { get; set; }
     }
 
-    /// <summary>A curve through keys, evaluated linearly between them.</summary>
+    /// <summary>A curve: holds its keys.</summary>
     public sealed class AnimationCurve
     {
         public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
