@@ -42,6 +42,8 @@ namespace MineRex.Tests
             Frames(1);
             Assert.Equal(ActivityState.Countdown, runner.State);
             Seconds(5.1f);
+            foreach (NetworkConnection guest in guests) Arrive(guest);
+            Frames(1);
             Assert.Equal(ActivityState.Running, runner.State);
             return runner;
         }

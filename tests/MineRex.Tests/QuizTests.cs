@@ -43,6 +43,8 @@ namespace MineRex.Tests
             QuizRunner.RequestToggleReady();
             As(guest, QuizRunner.RequestToggleReady);
             Frames(60, 0.1f);
+            Arrive(guest);
+            Frames(2);
             Assert.Equal(ActivityState.Running, QuizRunner.State);
             Assert.Equal(QuizPhase.ChoosingQuestion, Quiz.Phase);
             return guest;
@@ -276,6 +278,8 @@ namespace MineRex.Tests
             QuizRunner.RequestToggleReady();
             As(guest, QuizRunner.RequestToggleReady);
             Frames(60, 0.1f);
+            Arrive(guest);
+            Frames(2);
             Assert.Equal(0, Quiz.PresenterId);
             Assert.Equal(new[] { -1, 1 }, Quiz.Seats);
             Assert.InRange(Vector3.Distance(Find("PresenterDesk").transform.position, host.transform.position), 0f, 0.1f);
@@ -878,6 +882,7 @@ namespace MineRex.Tests
             QuizRunner.RequestToggleReady();
             As(guest, QuizRunner.RequestToggleReady);
             Frames(60, 0.1f);
+            Arrive(guest);
             Quiz.RequestToggleMode();
             traps.RequestToggle();
             Frames(1);
