@@ -18,7 +18,14 @@ namespace UnityEngine
         {
             this.width = width;
             this.height = height;
+            this.depth = depth;
+            this.format = format;
         }
+
+        public int depth { get; }
+        public RenderTextureFormat format { get; }
+        public int antiAliasing { get; set; } = 1;
+        public bool IsCreated() => Pixels.Length == width * height && Pixels.Length > 0;
 
         public static RenderTexture active { get; set; }
 
@@ -52,6 +59,9 @@ namespace UnityEngine
 
     public static class GL
     {
+        public static bool invertCulling { get; set; }
+        public static Matrix4x4 GetGPUProjectionMatrix(Matrix4x4 proj, bool renderIntoTexture) => proj;
+
         public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor)
         {
             if (clearColor && RenderTexture.active != null) Array.Fill(RenderTexture.active.Pixels, backgroundColor);

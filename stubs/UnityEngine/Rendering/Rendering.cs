@@ -129,13 +129,6 @@ namespace UnityEngine
         public void DisableKeyword(string keyword) { }
     }
 
-    /// <summary>Low-level graphics state: held, nothing is drawn.</summary>
-    public static class GL
-    {
-        public static bool invertCulling { get; set; }
-        public static Matrix4x4 GetGPUProjectionMatrix(Matrix4x4 proj, bool renderIntoTexture) => proj;
-    }
-
     public static class Gizmos
     {
         public static Color color { get; set; }
@@ -151,28 +144,6 @@ namespace UnityEngine
 
 namespace UnityEngine
 {
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7 }
-
-    /// <summary>A render target: holds its size and format; nothing is drawn into it.</summary>
-    public sealed class RenderTexture : Texture
-    {
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
-        {
-            this.width = width;
-            this.height = height;
-            this.depth = depth;
-            this.format = format;
-        }
-
-        public int depth { get; }
-        public RenderTextureFormat format { get; }
-        public int antiAliasing { get; set; } = 1;
-        public bool IsCreated() => _created;
-        public bool Create() => _created = true;
-        public void Release() => _created = false;
-        bool _created;
-    }
-
     /// <summary>A line through points: holds them and its look.</summary>
     public sealed class LineRenderer : Renderer
     {
