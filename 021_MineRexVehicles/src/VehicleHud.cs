@@ -56,7 +56,7 @@ namespace MineRex.Vehicles
                 if (_drift == null)
                 {
                     UiCanvas canvas = UiCanvas.GetOrCreate();
-                    _drift = UiBuilder.OverlayLabel(canvas.Layer(UiLayer.Safe), "DriftScore", 28f, TextAlignmentOptions.BottomRight);
+                    _drift = UiBuilder.OverlayLabel(canvas.Layer(UiLayer.Hud), "DriftScore", 28f, TextAlignmentOptions.BottomRight);
                     // The drift label is made lazily, only for vehicles with drifting, and stacked
                     // above the name and speed in the corner.
                     canvas.Corner(UiCorner.TopRight).Add(_drift.rectTransform, 5);
@@ -91,7 +91,7 @@ namespace MineRex.Vehicles
         void Build()
         {
             UiCanvas canvas = UiCanvas.GetOrCreate();
-            RectTransform safe = canvas.Layer(UiLayer.Safe);
+            RectTransform safe = canvas.Layer(UiLayer.Hud);
             _help = UiBuilder.Hint(safe, "VehicleHelp", HelpWidth);
             canvas.Corner(UiCorner.TopLeft).Add((RectTransform)_help.transform, HelpOrder);
             UiCornerStack topRight = canvas.Corner(UiCorner.TopRight);

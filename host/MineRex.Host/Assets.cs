@@ -24,6 +24,12 @@ namespace MineRex.Host
             ["Nature/town"] = AudioClip.Create("town", 4410, 1, 44100, false),
             ["Music/menu"] = AudioClip.Create("menu", 44100, 1, 44100, false),
             ["Music/hub"] = AudioClip.Create("hub", 44100, 1, 44100, false),
+            ["Engine/priora/idle"] = AudioClip.Create("idle", 44100, 1, 44100, false),
+            ["Engine/priora/mid"] = AudioClip.Create("mid", 44100, 1, 44100, false),
+            ["Engine/priora/high"] = AudioClip.Create("high", 44100, 1, 44100, false),
+            ["Engine/priora/drift"] = AudioClip.Create("drift", 44100, 1, 44100, false),
+            ["Engine/priora/first-gear"] = AudioClip.Create("first-gear", 88200, 1, 44100, false),
+            ["Engine/priora/shift-up"] = AudioClip.Create("shift-up", 22050, 1, 44100, false),
         };
 
         /// <summary>Fills every clip list of an asset with one blank clip, as the asset file would fill them with sounds.</summary>

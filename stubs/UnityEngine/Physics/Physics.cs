@@ -397,6 +397,10 @@ namespace UnityEngine
             return Overlap(area, layerMask, queryTriggerInteraction);
         }
 
+        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => OverlapCapsule(start, end, radius, layerMask, queryTriggerInteraction).Length > 0;
+
         /// <summary>Overlap of two colliders' boxes placed at the given poses: the shortest way out, along one axis.</summary>
         public static bool ComputePenetration(Collider colliderA, Vector3 positionA, Quaternion rotationA,
             Collider colliderB, Vector3 positionB, Quaternion rotationB, out Vector3 direction, out float distance)
