@@ -361,4 +361,182 @@ namespace MineRex.Tests
             Assert.Contains(Log, l => l.StartsWith("[Vehicle] Priora: сбил"));
         }
     }
+
+    /// <summary>The server's rules for the car, its doors, the mechanic and flip recovery, in the world.</summary>
+    public class VehicleServerRuleTests : VehicleTest
+    {
+        [Fact]
+        public void EntryNeedsReach_ASeatedPlayerTakesNoSecondSeat_AndAnExitPoseFarFromTheCarIsNotTaken()
+        {
+            NetworkPlayer host = HostWithPlayer();
+            NetworkPlayer guest = Guest(out NetworkConnection connection);
+            Vehicle car = Car;
+            GetIn(guest, connection, Beside(7f, 0.9f, 0f));
+            Assert.Equal(Vehicle.NoOne, car.OccupantOf(1));
+
+            GetIn(guest, connection, Beside(2.3f, 0.9f, 0f));
+            using (RpcCaller.SpeakFor(connection)) car.Interact(new InteractionContext(guest.gameObject, car.transform.position));
+            Assert.Equal(new[] { -1, connection.ClientId, -1, -1 }, Enumerable.Range(0, 4).Select(car.OccupantOf));
+
+            PlaceAt(host, Beside(-2.3f, 0.9f, 0f));
+            LookAt(host, Find("DoorHandle 0").transform.position);
+            Press(Key.E);
+            Seconds(1f);
+            Vector3 parked = car.transform.position;
+            Rpc(car, "ServerExitRpc", parked + Vector3.forward * 50f, Quaternion.Euler(0f, 90f, 0f), Vector3.forward * 500f, Vector3.zero);
+            Assert.Equal(parked, car.transform.position);
+            Assert.Equal(90f, car.transform.eulerAngles.y, 1);
+            Assert.Equal(car.Config.MaxSpeed * 2f, car.GetComponent<Rigidbody>().linearVelocity.magnitude, 2);
+        }
+
+        [Fact]
+        public void ADriverWhoLeavesTheGameFreesHisSeatAndHandsTheCarBackToTheServer()
+        {
+            HostWithPlayer();
+            NetworkPlayer guest = Guest(out NetworkConnection connection);
+            Vehicle car = Car;
+            GetIn(guest, connection, Beside(-2.3f, 0.9f, 0f));
+            Assert.Equal(connection.ClientId, car.OccupantOf(0));
+            Assert.Equal(connection.ClientId, car.Owner.ClientId);
+            Assert.False(car.HasAuthority);
+
+            connection.Disconnect(true);
+            Frames(2);
+            Assert.Equal(Vehicle.NoOne, car.OccupantOf(0));
+            Assert.True(car.HasAuthority);
+
+            Assert.False(car.Owner.IsValid);
+        }
+
+        [Fact]
+        public void ADoorTakesOneToggleInItsCooldownAndNoneFromBeyondReach()
+        {
+            HostWithPlayer();
+            NetworkPlayer guest = Guest(out NetworkConnection connection);
+            VehicleDoors doors = Car.GetComponent<VehicleDoors>();
+            PlaceAt(guest, Beside(-6f, 0.9f, -0.6f));
+            using (RpcCaller.SpeakFor(connection)) doors.RequestToggle(3);
+            Assert.False(doors.IsOpen(3));
+
+            PlaceAt(guest, Beside(2.6f, 0.9f, -0.6f));
+            using (RpcCaller.SpeakFor(connection)) doors.RequestToggle(3);
+            using (RpcCaller.SpeakFor(connection)) doors.RequestToggle(3);
+            Assert.True(doors.IsOpen(3));
+            Seconds(0.5f);
+            using (RpcCaller.SpeakFor(connection)) doors.RequestToggle(3);
+            Assert.False(doors.IsOpen(3));
+        }
+
+        [Fact]
+        public void TheMechanicFindsNoSpaceOffTheNamedGroundAndAsksForAPauseBetweenCalls()
+        {
+            NetworkPlayer host = HostWithPlayer();
+            var mechanic = (VehicleMechanic)ServiceLocator.Get<IMechanicService>();
+            Vector3 parked = Car.transform.position;
+            PlaceAt(host, new Vector3(-40f, 0.9f, -130f));
+            mechanic.RequestCar();
+            Assert.Equal("phone.mechanic.no_space", mechanic.StatusKey);
+            Assert.Equal(parked.z, Car.transform.position.z, 2);
+            mechanic.RequestCar();
+            Assert.Equal("phone.mechanic.retry", mechanic.StatusKey);
+            Assert.False(mechanic.TryFindDelivery(new Vector3(0f, 30f, -60f), Vector3.forward, out _, out _));
+        }
+
+        [Fact]
+        public void ACarLeftOnItsSideStandsBackOnItsWheels()
+        {
+            HostWithPlayer();
+            Vehicle car = Car;
+            Transform body = car.transform;
+            car.ServerResetTo(body.position + Vector3.up, Quaternion.Euler(0f, 30f, 90f));
+            Seconds(2f);
+            Assert.True(Vector3.Dot(body.up, Vector3.up) < 0.3f);
+            Seconds(1.5f);
+            Assert.Equal(30f, body.eulerAngles.y, 1);
+            Assert.True(Vector3.Dot(body.up, Vector3.up) > 0.99f);
+            Seconds(2f);
+            Assert.InRange(body.position.y, -0.05f, 0.1f);
+        }
+    }
+
+    public class VehicleRuleTests : PlayerTest
+    {
+        static VehicleConfig Config => ScriptableObject.CreateInstance<VehicleConfig>();
+
+        [Fact]
+        public void TheTyresHoldUpToTheirGripDriveFadesAtTopSpeedAndBrakingNeverReverses()
+        {
+            VehicleConfig config = Config;
+            Assert.Equal(-4.5f, CarMath.LateralAcceleration(0.5f, 11f, 9f), 3);
+            Assert.Equal(11f, CarMath.LateralAcceleration(-5f, 11f, 9f), 3);
+            Assert.Equal(config.RearGrip * config.HandbrakeGripFactor, CarMath.RearGrip(0f, true, config), 3);
+            Assert.True(CarMath.RearGrip(config.Acceleration, false, config) < config.RearGrip);
+            Assert.Equal(0f, CarMath.DriveAcceleration(config.MaxSpeed, 1f, config));
+            Assert.Equal(0f, CarMath.DriveAcceleration(3f, -1f, config));
+            Assert.Equal(-config.Braking, CarMath.BrakeAcceleration(3f, -1f, false, config, 0.02f));
+            Assert.True(CarMath.DriveAcceleration(0f, -1f, config) < 0f);
+            Assert.Equal(-5f, CarMath.BrakeAcceleration(0.1f, 0f, true, config, 0.02f), 3);
+            Assert.Equal(-config.RollingDrag, CarMath.BrakeAcceleration(5f, 0f, false, config, 0.02f));
+            Assert.Equal(config.SteerAngleLow, CarMath.SteerAngle(0f, 1f, config));
+            Assert.Equal(-config.SteerAngleHigh, CarMath.SteerAngle(config.MaxSpeed, -1f, config));
+            Assert.Equal(0f, CarMath.SpringForce(0.1f, -100f, config));
+        }
+
+        [Fact]
+        public void ADriftSeriesGrowsItsMultiplierBridgesShortBreaksAndBanksItsBest()
+        {
+            VehicleConfig config = Config;
+            var series = new DriftSeries();
+            for (int i = 0; i < 82; i++) series.Tick(10f, 30f, true, 0.1f, config);
+            Assert.Equal(3, series.Multiplier);
+            float points = series.Points;
+            Assert.True(points > 0f);
+            series.Tick(10f, 5f, true, 1f, config);
+            series.Tick(10f, 30f, false, 0.4f, config);
+            Assert.Equal(points, series.Points);
+            Assert.Equal(0, series.Best);
+            series.Tick(2f, 30f, true, 0.2f, config);
+            Assert.Equal(Mathf.FloorToInt(points), series.Best);
+            Assert.Equal(0f, series.Points);
+
+            series.Tick(10f, 30f, true, 1f, config);
+            series.Tick(float.NaN, 30f, true, 0.1f, config);
+            Assert.Equal(0f, series.Points);
+            Assert.Equal(series.Best, series.Banked);
+        }
+
+        [Fact]
+        public void TheEngineLayersCrossFadeByRevsTheFirstGearNeedsALaunchAndTheEngineStopsWhenStill()
+        {
+            EngineSoundRules.LayerVolumes(850f, 850f, 2200f, 4200f, out float idle, out float mid, out float high);
+            Assert.Equal((1f, 0f, 0f), (idle, mid, high));
+            EngineSoundRules.LayerVolumes(2200f, 850f, 2200f, 4200f, out idle, out mid, out high);
+            Assert.Equal((0f, 1f, 0f), (idle, mid, high));
+            EngineSoundRules.LayerVolumes(2700f, 850f, 2200f, 4200f, out idle, out mid, out high);
+            Assert.Equal((0f, 0.5f, 0.5f), (idle, mid, high));
+            Assert.Equal(4200f, EngineSoundRules.RpmForSpeed(40f, 26f, 850f, 4200f));
+            Assert.Equal(850f, EngineSoundRules.RpmForSpeed(-5f, 26f, 850f, 4200f));
+
+            Assert.False(EngineSoundRules.FirstGearActive(5f, 2f, true, true, false, false, 12f, 0.5f));
+            Assert.True(EngineSoundRules.FirstGearActive(5f, 2f, true, true, false, true, 12f, 0.5f));
+            Assert.True(EngineSoundRules.FirstGearActive(5f, -0.4f, true, true, true, false, 12f, 0.5f));
+            Assert.False(EngineSoundRules.FirstGearActive(12f, 2f, true, true, true, false, 12f, 0.5f));
+            Assert.True(EngineSoundRules.ShouldShiftUp(true, 12f, 1f, true, true, 12f));
+            Assert.False(EngineSoundRules.ShouldShiftUp(false, 12f, 1f, true, true, 12f));
+            Assert.True(EngineSoundRules.EngineAudible(true, 0f, 4.9f, 5f));
+            Assert.False(EngineSoundRules.EngineAudible(true, 0f, 5f, 5f));
+            Assert.True(EngineSoundRules.EngineAudible(true, 0f, 100f, 0f));
+        }
+
+        [Fact]
+        public void TheRiverIsItsPlanBoxBelowTheSurface_AShoreIsDryOnlyPastTheInset()
+        {
+            Vector2 min = new(54f, -150f), max = new(66f, 150f);
+            Assert.True(WaterRescueMath.IsInWater(new Vector3(60f, -2f, 100f), min, max, -0.1f, 0.3f));
+            Assert.False(WaterRescueMath.IsInWater(new Vector3(60f, -2f, 151f), min, max, -0.1f, 0.3f));
+            Assert.False(WaterRescueMath.IsInWater(new Vector3(60f, 1f, 0f), min, max, -0.1f, 0.3f));
+            Assert.False(WaterRescueMath.IsDryShore(new Vector3(53f, 0f, 0f), min, max, 2f));
+            Assert.True(WaterRescueMath.IsDryShore(new Vector3(51f, 0f, 0f), min, max, 2f));
+        }
+    }
 }
