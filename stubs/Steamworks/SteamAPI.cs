@@ -23,6 +23,9 @@ namespace Steamworks
             return true;
         }
 
+        /// <summary>Whether this process's Steam runs (Init has run, Shutdown has not).</summary>
+        public static bool IsSteamRunning() => IsRunning;
+
         /// <summary>Delivers the results queued before this call; ones queued by the handlers wait for the next call.</summary>
         public static void RunCallbacks()
         {

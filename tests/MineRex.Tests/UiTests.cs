@@ -9,6 +9,7 @@ using MineRex.Networking;
 using MineRex.Player;
 using MineRex.Steam;
 using MineRex.UI;
+using MineRex.Vehicles;
 using Steamworks;
 using TMPro;
 using UnityEngine;
@@ -167,7 +168,7 @@ namespace MineRex.Tests
     public class LobbyPanelJobTests : UiTest
     {
         [Fact]
-        public void TheOwnerCreatesALobbySeesItsMembersInvitesAndStartsTheGameOverSteamAndAnnouncesIt()
+        public void TheOwnerCreatesALobbySeesItsMembersInvitesAndStartsTheGameOverSteamAndAnnouncesItWhereAMembersGameJoins()
         {
             BootToMenu();
             Frames(2);
@@ -194,6 +195,16 @@ namespace MineRex.Tests
             Assert.Equal(NetworkRoute.Steam, LastSessionStore.Current.Route);
             Assert.Equal(SceneNames.WorldNew, ActiveScene);
             Assert.Equal(SteamUser.GetSteamID().m_SteamID.ToString(), lobby.GameAddress);
+
+            // A member's game (another copy here) joins the game the lobby announces over Steam and enters the world.
+            var copy = new GameObject("MemberCopy");
+            NetworkManager member = copy.AddComponent<NetworkManager>();
+            copy.AddComponent<FishySteamworks.FishySteamworks>();
+            Assert.True(member.ClientManager.StartConnection(SteamMatchmaking.GetLobbyData(new CSteamID(lobby.LobbyId), SteamLobbyService.HostKey), 0));
+            Frames(2);
+            Assert.True(member.ClientManager.Started);
+            Assert.Contains(SceneNames.WorldNew, member.ClientManager.Connection.Scenes.Select(s => s.name));
+            Assert.True(NetworkPlayer.TryFind(member.ClientManager.Connection.ClientId, out _));
         }
 
         [Fact]
@@ -578,13 +589,12 @@ namespace MineRex.Tests
             Frames(2);
             Assert.Equal(Loc.T("onboarding.move"), hints.HintText);
 
-            // Walks to the house in steps, as a walking player's positions come (bodies move under physics, issue 8).
+            // Turns toward the house with the mouse and walks up to it holding W.
             Vector3 from = player.transform.position, to = Host.Scenes.ActivityHousePosition + new Vector3(0f, -0.1f, 2f);
-            for (int i = 1; i <= 12; i++)
-            {
-                player.transform.position = Vector3.Lerp(from, to, i / 12f);
-                Frames(1);
-            }
+            Turn(Mathf.Atan2(to.x - from.x, to.z - from.z) * Mathf.Rad2Deg);
+            Keyboard.current.SetKey(Key.W, true);
+            for (int i = 0; i < 300 && Vector3.Distance(player.transform.position, to) > 0.5f; i++) Frames(1);
+            Keyboard.current.SetKey(Key.W, false);
             Frames(1);
             Assert.Equal(Loc.T("onboarding.menu"), hints.HintText);
 
@@ -599,16 +609,22 @@ namespace MineRex.Tests
         }
 
         [Fact]
-        public void TabOpensThePhoneWithTheClockAndWithoutAMechanicServiceTheCallIsUnavailable()
+        public void TabOpensThePhoneWithTheClockAndItsCallBringsTheMechanicsCarToThePlayerOnFoot()
         {
-            HostWithPlayer();
+            NetworkPlayer player = HostWithPlayer();
             var phone = Object.FindAnyObjectByType<MobilePhone>();
             Press(Key.Tab);
             Assert.True(phone.IsOpen && UiInputFocus.IsBlocking());
             string shown = Shown("MobilePhone");
             Assert.Contains(Loc.T("phone.brand"), shown);
-            Assert.Contains(Loc.T("phone.mechanic.unavailable"), shown);
+            Assert.Contains(Loc.T("phone.mechanic.ready"), shown);
+            Assert.True(ButtonNamed("CallMechanic").interactable);
+
+            // The call goes to the car's mechanic, who brings it beside the player; here his reply comes within the click.
+            Click("CallMechanic");
+            Assert.Contains(Loc.T("phone.mechanic.delivered") + "\n" + Loc.T("phone.mechanic.wait", 20), Shown("MobilePhone"));
             Assert.False(ButtonNamed("CallMechanic").interactable);
+            Assert.InRange(Vector3.Distance(player.transform.position, Find("Priora").transform.position), 7f, 33f);
 
             Press(Key.Escape);
             Assert.False(phone.IsOpen);
@@ -701,6 +717,17 @@ namespace MineRex.Tests
             Assert.False(DebugPanels.Visible);
             Assert.False(Object.FindAnyObjectByType<ActivityHouseMenu>().IsOpen);
             Assert.True(Object.FindAnyObjectByType<ChatView>().IsOpen);
+        }
+
+        [Fact]
+        public void WithoutAMechanicInTheWorldThePhonesCallIsUnavailable()
+        {
+            HostWithPlayer();
+            Object.Destroy(Find("Priora").GetComponent<VehicleMechanic>());
+            Frames(1);
+            Press(Key.Tab);
+            Assert.Contains(Loc.T("phone.mechanic.unavailable"), Shown("MobilePhone"));
+            Assert.False(ButtonNamed("CallMechanic").interactable);
         }
 
         [Fact]
