@@ -106,6 +106,7 @@ namespace MineRex.Host
             Vehicles();
             Venues();
             Sites();
+            Delivery();
             Naadym();
             Quiz();
             Rayon();
@@ -119,6 +120,7 @@ namespace MineRex.Host
         static partial void Vehicles();
         static partial void Venues();
         static partial void Sites();
+        static partial void Delivery();
         static partial void Naadym();
         static partial void Quiz();
         static partial void Rayon();
