@@ -129,8 +129,8 @@ namespace MineRex.Host
                 ShamanThing("Incense", site, new Vector3(0.5f, 0.15f, -12.5f), null, null, ShamanIds.Incense),
                 ShamanThing("Drum", site, new Vector3(1f, 0.15f, -12.5f), null, null, ShamanIds.Drum),
                 ShamanThing("Thermos", site, new Vector3(1f, 0.15f, -15.5f), ShamanActivity.ThermosItem, null, null),
-                ShamanThing("Bowl", site, new Vector3(3f, 0.15f, 7f), "bowl", "dishes", null),
-                ShamanThing("Ribbon", site, new Vector3(-3f, 0.15f, 7f), "ribbon", null, null),
+                ShamanThing("Bowl", site, new Vector3(3f, 0.15f, 7f), "bowl", "dishes", null, mass: OfferingMass),
+                ShamanThing("Ribbon", site, new Vector3(-3f, 0.15f, 7f), "ribbon", null, null, mass: OfferingMass),
                 ShamanThing("Cup", site, new Vector3(-5f, 0.15f, 9f), null, "dishes", null),
                 ShamanThing("Plate", site, new Vector3(5f, 0.15f, 9f), null, "dishes", null),
                 ShamanThing("Socks", site, new Vector3(0f, 0.15f, 10f), null, "socks", null),
@@ -147,12 +147,18 @@ namespace MineRex.Host
             location.ConfigureSanctuary(sanctuary);
         }
 
+        /// <summary>
+        /// Offerings can't be picked up: they reach the hearth pushed. At this weight a push shoves one
+        /// a couple of metres along the ground rather than flinging it off the site.
+        /// </summary>
+        const float OfferingMass = 8f;
+
         /// <summary>A thing at the site: a networked prop (tools and the thermos go in hand and pocket; a heavy one is a chest).</summary>
-        static ShamanProp ShamanThing(string name, Transform site, Vector3 localPosition, string item, string category, string tool, bool heavy = false)
+        static ShamanProp ShamanThing(string name, Transform site, Vector3 localPosition, string item, string category, string tool, bool heavy = false, float mass = 1f)
         {
             GameObject thing = heavy
                 ? Prop(name, site.TransformPoint(localPosition), new Vector3(0.8f, 0.8f, 0.6f), 30f, 2)
-                : Prop(name, site.TransformPoint(localPosition), new Vector3(0.25f, 0.3f, 0.25f), 1f, 1);
+                : Prop(name, site.TransformPoint(localPosition), new Vector3(0.25f, 0.3f, 0.25f), mass, 1);
             thing.transform.SetParent(site, true);
             var prop = thing.AddComponent<ShamanProp>();
             prop.Configure(item, category, tool, heavy);

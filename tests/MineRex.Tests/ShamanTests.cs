@@ -60,6 +60,17 @@ namespace MineRex.Tests
             Press(Key.E);
         }
 
+        /// <summary>Stands behind a thing on its line to a point, looks at it and pushes it (the right button); it comes to rest.</summary>
+        protected static void PushToward(NetworkPlayer player, string thing, Vector3 to)
+        {
+            Vector3 at = Find(thing).transform.position, along = to - at;
+            along.y = 0f;
+            WalkTo(player, new Vector3(at.x, 0.9f, at.z) - along.normalized);
+            LookAt(player, at);
+            Click(Mouse.current.rightButton);
+            Seconds(1.5f);
+        }
+
         /// <summary>The host walks in through the office door; the guests ask the room in.</summary>
         protected static void IntoTheOffice(NetworkPlayer host, params NetworkConnection[] guests)
         {
@@ -67,6 +78,8 @@ namespace MineRex.Tests
             Use(host, "ShamanOfficeDoor");
             foreach (NetworkConnection guest in guests) As(guest, Runner.GetComponent<ActivityRoom>().RequestEnter);
             Frames(40, 0.05f);
+            foreach (NetworkConnection guest in guests) Arrive(guest);
+            Frames(10, 0.05f);
         }
 
         /// <summary>Everyone in the office is ready (the host by the button); the countdown takes them to the location.</summary>
@@ -75,6 +88,8 @@ namespace MineRex.Tests
             Use(host, "ShamanReadyButton");
             foreach (NetworkConnection guest in guests) As(guest, Runner.RequestToggleReady);
             Seconds(6f);
+            foreach (NetworkConnection guest in guests) Arrive(guest);
+            Frames(2);
             Assert.Equal(ActivityState.Running, Runner.State);
         }
 
@@ -185,8 +200,17 @@ namespace MineRex.Tests
             }
             Assert.Contains("Верно — дух успокаивается", Hud.ToastText);
 
-            Use(host, "SilenceButton");
-            Seconds(6f);
+            if (spirit == "draft")
+            {
+                Use(host, "SilenceButton");
+                Seconds(6f);
+            }
+            else
+            {
+                // The ribbon is no thing to pick up: the bell goes in the pocket and pushes take the ribbon to the hearth.
+                Press(Key.Digit3);
+                for (int push = 0; push < 8 && Game.Outcome == ShamanActivity.OutcomeNone; push++) PushToward(host, "Ribbon", hearth);
+            }
             Assert.Equal(ShamanActivity.OutcomeSolved, Game.Outcome);
             Frames(2);
             Assert.Equal(ActivityState.Results, Runner.State);
@@ -222,6 +246,8 @@ namespace MineRex.Tests
                     || Game.Props.Any(p => !p.IsTool && p.Body.linearVelocity.sqrMagnitude > 0f);
             }
             Assert.True(mischief);
+            // Whatever the spirit moved comes to rest before a hand reaches for it.
+            Seconds(2f);
             Assert.True(sanity.Of(0) < 100f);
             Assert.Contains("Рассудок", SlotInfo());
 
@@ -415,6 +441,15 @@ namespace MineRex.Tests
             Frames(2);
             Assert.Equal(ShamanActivity.OutcomeNone, Game.Outcome);
             Assert.True(innerDoor.Open);
+
+            // The spirit out in the yard finds nobody; the bell thrown out of the corner lands, and it hears where.
+            Game.SetFolkloreSpiritForTests(Aal + new Vector3(-10f, 0f, -12f));
+            Frames(10);
+            Assert.False(Game.HuntHasTargetForTests);
+            LookAt(host, Aal + new Vector3(-6f, 0f, -9f));
+            Click(Mouse.current.leftButton);
+            Seconds(1f);
+            Assert.True(Game.HuntHasTargetForTests);
 
             // Out in the open again, he is seen, chased and downed.
             Keyboard.current.SetKey(Key.LeftCtrl, false);
