@@ -201,7 +201,7 @@ namespace MineRex.Activities.Quiz
         public IReadOnlyList<string> FinalAnswerLines => _finalAnswerLines;
 
         /// <summary>До старта партии — пока её ещё настраивают.</summary>
-        public bool CanChangeOptions => _runner != null && (_runner.State is ActivityState.Idle or ActivityState.Gathering or ActivityState.PendingStart);
+        public bool CanChangeOptions => _runner != null && (_runner.State is ActivityState.Idle or ActivityState.Lobby or ActivityState.Countdown);
 
         // --- отображение ---
 
@@ -289,8 +289,8 @@ namespace MineRex.Activities.Quiz
             }
 
             // Phase is captured before Buzz because a successful press changes it; only a refused
-            // press during reading counts as a false start.
-            var reading = _game.Phase == QuizPhase.Reading;
+            // press during the reading of a normal question counts as a false start.
+            var reading = _game.Phase == QuizPhase.Reading && _game.Question.Type == QuizQuestionType.Normal;
             if (_game.Buzz(caller.ClientId))
             {
                 Debug.Log($"[Activity] {Id}: первым нажал {NameOf(caller.ClientId)}.");
@@ -669,10 +669,10 @@ namespace MineRex.Activities.Quiz
             if (pack == null)
             {
                 Debug.LogError($"[Activity] {Id}: пак «{packId}» не загрузился:\n{string.Join("\n", problems)}", this);
-                _header.Value = PackErrorText;
-                // On a failed load the header keeps the error text, and the runner is told to stop
-                // with an error.
+                // On a failed load the runner is told to stop with an error, and the header keeps
+                // the error text: it is set after the stop, which clears the header.
                 context.Finish(ActivityStopReason.Error);
+                _header.Value = PackErrorText;
                 return;
             }
 
@@ -715,7 +715,7 @@ namespace MineRex.Activities.Quiz
             // _packIdSync — настоящий id загруженного пака.
             _packIdSync.Value = pack.Manifest.Id;
             // Зерно не задаём — жеребьёвка случайная.
-            _game = new QuizGame(pack, rules, players, seed: null);
+            _game = new QuizGame(pack, rules, players, seed: 0);
             // Handlers are attached before Start so the first phase change is already mirrored and
             // timed.
             _game.PhaseChanged += OnGamePhaseChanged;
@@ -742,7 +742,7 @@ namespace MineRex.Activities.Quiz
             // Партия кончилась — сообщаем ранеру.
             if (_game.Phase == QuizPhase.Finished)
             {
-                _context.Finish(ActivityStopReason.Completed);
+                _context.Finish(ActivityStopReason.Finished);
             }
         }
 
@@ -773,8 +773,10 @@ namespace MineRex.Activities.Quiz
             _presenterQuestion = null;
             _spokenAnswer.Value = string.Empty;
             _finalAnswerLines.Clear();
+            var previous = _phase.Value;
             _phase.Value = QuizPhase.None;
             _phaseDuration.Value = 0f;
+            ServerPhaseChanged?.Invoke(previous, QuizPhase.None);
             _seats.Clear();
             _header.Value = string.Empty;
             _questionText.Value = string.Empty;
@@ -1097,18 +1099,18 @@ namespace MineRex.Activities.Quiz
                     return FinishedText;
             }
 
-            // Once the engine phase is reset to None after the game, the runner's finished state
-            // still shows the winners.
-            if (_runner != null && _runner.State == ActivityState.Finished)
-            {
-                return $"{FinishedText}{NL}<size=70%>{_runner.WinnersText}</size>";
-            }
-
             // A header with no phase remains only after a failed pack load, so the error stays on
             // screen.
             if (!string.IsNullOrEmpty(_header.Value))
             {
                 return _header.Value;
+            }
+
+            // Once the engine phase is reset to None after the game, the runner's finished state
+            // still shows the winners.
+            if (_runner != null && _runner.State == ActivityState.Results)
+            {
+                return $"{FinishedText}{NL}<size=70%>{_runner.WinnersText}</size>";
             }
 
             return $"{QuizScreenText.Idle}{NL}<size=50%>{Loc.T("quiz.screen.idle_info", SelectedPackTitle, DescribeMode(_mode.Value))}</size>";

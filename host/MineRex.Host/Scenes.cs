@@ -6,6 +6,7 @@ using FishNet.Managing.Transporting;
 using FishNet.Object;
 using FishNet.Transporting.Multipass;
 using FishNet.Transporting.Tugboat;
+using MineRex.Activities.Shamans;
 using MineRex.Core;
 using MineRex.Networking;
 using MineRex.Steam;
@@ -26,6 +27,9 @@ namespace MineRex.Host
             [SceneNames.MainMenu] = MainMenu,
             [SceneNames.WorldNew] = WorldNew,
             [ActivityRoomScene] = ActivityRoom,
+            [ShamanIds.OfficeScene] = ShamanOffice,
+            [ShamanIds.LocationScene(ShamanIds.DefaultLocation)] = AalLocation,
+            [ShamanIds.LocationScene("kyzyl-house")] = KyzylHouseLocation,
         };
 
         static void Bootstrap()
@@ -102,6 +106,7 @@ namespace MineRex.Host
             Vehicles();
             Venues();
             Sites();
+            Delivery();
             Naadym();
             Quiz();
             Rayon();
@@ -115,6 +120,7 @@ namespace MineRex.Host
         static partial void Vehicles();
         static partial void Venues();
         static partial void Sites();
+        static partial void Delivery();
         static partial void Naadym();
         static partial void Quiz();
         static partial void Rayon();

@@ -10,6 +10,7 @@ using FishNet.Transporting.Tugboat;
 using MineRex.Core;
 using MineRex.Networking;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using Xunit;
 using UnitySceneManager = UnityEngine.SceneManagement.SceneManager;
 
@@ -82,6 +83,24 @@ namespace MineRex.Tests
             NetworkRoot root = Object.FindAnyObjectByType<NetworkRoot>();
             object config = typeof(NetworkRoot).GetField("_config", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(root);
             typeof(NetworkConfig).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(config, value);
+        }
+
+        /// <summary>
+        /// A simulated guest's game takes the teleports the server sent it, as the guest's own game
+        /// runs them: its avatar arrives there, the pose the server then hears from it.
+        /// </summary>
+        protected static void Arrive(NetworkConnection guest)
+        {
+            foreach ((object avatar, _, object[] args) in guest.TargetRpcs.Where(r => r.Method == "TargetTeleport"))
+                avatar.GetType().GetMethod("TeleportLocal", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(avatar, new[] { args[1], args[2] });
+            guest.TargetRpcs.RemoveAll(r => r.Method == "TargetTeleport");
+        }
+
+        /// <summary>Turns the local player's view by <paramref name="degrees"/> with the mouse.</summary>
+        protected static void Turn(float degrees)
+        {
+            Mouse.current.delta.SetValue(new Vector2(degrees / (0.09f * SettingsService.GetOrCreate().Current.MouseSensitivity), 0f));
+            Frames(1);
         }
 
         protected static string ActiveScene => UnitySceneManager.GetActiveScene().name;

@@ -12,6 +12,12 @@ namespace UnityEngine.Rendering
 
     public struct ScriptableRenderContext { }
 
+    public struct SubMeshDescriptor
+    {
+        public Bounds bounds;
+        public int indexCount;
+    }
+
     public static class RenderPipelineManager
     {
         public static event Action<ScriptableRenderContext, Camera> beginCameraRendering;
@@ -90,12 +96,21 @@ namespace UnityEngine
 
         public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
 
-        public Bounds bounds
+        /// <summary>The mesh's bounds in the renderer's own space; a unit box without a mesh.</summary>
+        public Bounds localBounds
         {
             get
             {
                 Mesh mesh = GetComponent<MeshFilter>()?.sharedMesh ?? (this as SkinnedMeshRenderer)?.sharedMesh;
-                Bounds local = mesh != null ? mesh.bounds : new Bounds(Vector3.zero, Vector3.one);
+                return mesh != null ? mesh.bounds : new Bounds(Vector3.zero, Vector3.one);
+            }
+        }
+
+        public Bounds bounds
+        {
+            get
+            {
+                Bounds local = localBounds;
                 var world = new Bounds(transform.TransformPoint(local.center), Vector3.zero);
                 for (int i = 0; i < 8; i++)
                     world.Encapsulate(transform.TransformPoint(local.center + Vector3.Scale(local.extents,
@@ -158,6 +173,10 @@ namespace UnityEngine
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
         public void SetTriangles(List<int> inTriangles, int submesh) => triangles = inTriangles.ToArray();
         public void SetColors(List<Color> inColors) => colors = inColors.ToArray();
+        public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) uv = uvs.ToArray(); }
+        /// <summary>One submesh holds every triangle.</summary>
+        public int subMeshCount => 1;
+        public SubMeshDescriptor GetSubMesh(int index) => new() { bounds = bounds, indexCount = triangles.Length };
 
         public void RecalculateBounds()
         {
@@ -194,6 +213,7 @@ namespace UnityEngine
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
         public float spotAngle { get; set; } = 30f;
+        public float innerSpotAngle { get; set; } = 21.8f;
         public float bounceIntensity { get; set; } = 1f;
         public float colorTemperature { get; set; } = 6570f;
         public LightShadows shadows { get; set; }

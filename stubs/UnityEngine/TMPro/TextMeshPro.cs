@@ -24,7 +24,11 @@ namespace TMPro
 
     public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
 
-    public sealed class TMP_FontAsset : ScriptableObject { }
+    public sealed class TMP_FontAsset : ScriptableObject
+    {
+        /// <summary>The font file the asset was made from (set by the program that hands in the asset).</summary>
+        public Font sourceFontFile { get; set; }
+    }
 
     public abstract class TMP_Text : MaskableGraphic
     {
@@ -54,6 +58,10 @@ namespace TMPro
         }
 
         public void SetText(string value) => text = value;
+
+        /// <summary>No text mesh is built here: the bounds stay empty.</summary>
+        public Bounds textBounds => default;
+        public void ForceMeshUpdate() { }
     }
 
     public class TextMeshProUGUI : TMP_Text { }
