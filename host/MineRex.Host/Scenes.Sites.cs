@@ -98,6 +98,8 @@ namespace MineRex.Host
 
             GameObject ball = Shape(PrimitiveType.Sphere, "Ball", pitch, new Vector3(0f, 0.47f, 0f), Vector3.one * 0.7f, solid: true);
             ball.AddComponent<Rigidbody>().mass = 0.43f;
+            // The ball rolls: the grass barely holds it back.
+            ball.GetComponent<Collider>().sharedMaterial = new PhysicsMaterial("Ball") { dynamicFriction = 0.05f, staticFriction = 0.05f, frictionCombine = PhysicsMaterialCombine.Minimum };
             football.Configure(config, pitch, ball.GetComponent<Rigidbody>());
             new GameObject("FootballHud").AddComponent<FootballHud>().Configure(football, runner);
         }

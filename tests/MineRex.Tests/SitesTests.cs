@@ -28,13 +28,13 @@ namespace MineRex.Tests
         /// <summary>The side of the mound a cell looks out to.</summary>
         protected static Vector3 Outward(Transform cell) => new(0f, 0f, Mathf.Sign(cell.localPosition.z));
 
-        /// <summary>A guest runs to a point at 6 m/s, his client's position updates arriving frame by frame.</summary>
-        protected static void Run(NetworkPlayer guest, Vector3 to)
+        /// <summary>A guest runs to a point (6 m/s unless told), his client's position updates arriving frame by frame.</summary>
+        protected static void Run(NetworkPlayer guest, Vector3 to, float speed = 6f)
         {
             while (guest.transform.position != to)
             {
                 Vector3 step = to - guest.transform.position;
-                guest.transform.position += step.magnitude > 0.1f ? step.normalized * 0.1f : step;
+                guest.transform.position += step.magnitude > speed / 60f ? step.normalized * (speed / 60f) : step;
                 Frames(1);
             }
         }
@@ -57,9 +57,29 @@ namespace MineRex.Tests
             Frames(1);
             Assert.StartsWith($"Раскрыто: 0/{burials.Length}, в музее: 0, разбито: 0", hud.Text);
 
+            // The shovel thrown at a cell takes a layer a throw, and this time breaks the find.
+            var dug = burials[0];
+            site.ForceShovelBreakForTests = true;
+            GameObject shovel = Find("Shovel");
+            Transform cell = site.Cells[dug.Cell].transform;
+            StepUpTo(host, shovel.transform.position, new Vector3(0f, 0f, -1f), 1.2f);
+            for (int layer = 0; layer < dug.Layer; layer++)
+            {
+                Press(Key.E);
+                Assert.Same(shovel.GetComponent<GrabbableProp>(), Part<PropGrabber>(host).Held);
+                // From far enough off for the shovel to leave his hands clear of the mound, at the cell's face.
+                StepUpTo(host, cell.position + Outward(cell) * 0.7f, Outward(cell), 1.8f);
+                Click(Mouse.current.leftButton);
+                Seconds(0.5f);
+                Assert.Equal((layer + 1) * config.BrushStrokesPerLayer, site.StrokesOf(dug.Cell));
+                StepUpTo(host, shovel.transform.position, Outward(cell), 1.2f);
+            }
+            Assert.Equal(1, site.Broken);
+            Assert.Contains("Найдено, но разбито: глиняный черепок", hud.FeedText);
+
             // The host brushes a cell with E from beside the mound until its find's layer is off.
-            var first = burials[0];
-            Transform cell = site.Cells[first.Cell].transform;
+            var first = burials[1];
+            cell = site.Cells[first.Cell].transform;
             for (int stroke = 0; stroke < first.Layer * config.BrushStrokesPerLayer; stroke++)
             {
                 StepUpTo(host, cell.position + Vector3.up * (cell.localScale.y * 0.5f) + Outward(cell) * 0.5f, Outward(cell), 1.1f);
@@ -67,30 +87,9 @@ namespace MineRex.Tests
                 Press(Key.E);
             }
             Assert.Equal(first.Layer * config.BrushStrokesPerLayer, site.StrokesOf(first.Cell));
-            Assert.Equal(1, site.Revealed);
+            Assert.Equal(2, site.Revealed);
             Assert.Equal(site.CellHeight(first.Cell), cell.localScale.y, 4);
             Assert.Contains("Найдено: глиняный черепок", hud.FeedText);
-
-            // The shovel thrown at a cell takes a layer a throw, and this time breaks the find.
-            var dug = burials[1];
-            site.ForceShovelBreakForTests = true;
-            GameObject shovel = Find("Shovel");
-            cell = site.Cells[dug.Cell].transform;
-            for (int layer = 0; layer < dug.Layer; layer++)
-            {
-                StepUpTo(host, shovel.transform.position, Outward(cell), 1.2f);
-                Press(Key.E);
-                StepUpTo(host, cell.position, Outward(cell));
-                Click(Mouse.current.leftButton);
-                Physics.Collide(shovel.GetComponent<Collider>(), cell.GetComponent<Collider>(), shovel.GetComponent<Rigidbody>().linearVelocity);
-                Seconds(0.5f);
-            }
-            Assert.Equal(dug.Layer * config.BrushStrokesPerLayer, site.StrokesOf(dug.Cell));
-            Frames(2);
-            Assert.Equal(1, site.Broken);
-            Assert.Contains("Найдено, но разбито: глиняный черепок", hud.FeedText);
-            // The pieces lie about for a while and are cleared away.
-            Seconds(6f);
 
             // The guest brushes out the rest from beside each cell.
             foreach (var burial in burials.Skip(2))
@@ -136,64 +135,76 @@ namespace MineRex.Tests
             ActivityRunner runner = Play("Football", blueConnection, redConnection);
             var football = runner.GetComponent<FootballActivity>();
             var hud = Object.FindAnyObjectByType<FootballHud>();
+            FootballConfig config = football.Config;
             Transform pitch = football.transform.Find("Pitch");
             Rigidbody ball = football.Ball;
+            Vector3 centre = pitch.TransformPoint(new Vector3(0f, 0.47f, 0f));
             Assert.Equal(new[] { 0, 1, 0 }, runner.Participants.Select(football.TeamOf));
             Frames(1);
             Assert.Equal("красные 0 : 0 синие", hud.ScoreText);
-            Seconds(1.1f);
+            Run(blue, pitch.TransformPoint(new Vector3(4f, 0.95f, 9f)));
+            Run(red, pitch.TransformPoint(new Vector3(-4f, 0.95f, -9f)));
 
-            // The blue player runs at the ball and pushes it on ahead of him.
-            Vector3 run = -pitch.right;
-            blue.transform.position = ball.position - run * 3f + Vector3.up * 0.55f;
-            Run(blue, ball.position - run * 0.5f + Vector3.up * 0.55f);
-            Assert.Equal(0f, Vector3.Distance(run * (6f * football.Config.DribbleFactor), ball.linearVelocity), 3);
+            // The host runs at the ball towards the far goal and drives it on ahead of him over the
+            // pitch's +x line: red's goal, although that end lies at world -x.
+            LookAt(host, pitch.TransformPoint(new Vector3(11f, 1.6f, 0f)));
+            Keyboard.current.SetKey(Key.W, true);
+            for (int i = 0; i < 120 && ball.linearVelocity.sqrMagnitude < 0.01f; i++) Frames(1);
+            Assert.True(Vector3.Angle(pitch.right, ball.linearVelocity) < 10f);
+            for (int i = 0; i < 600 && football.ScoreRed == 0; i++) Frames(1);
+            Keyboard.current.SetKey(Key.W, false);
+            Assert.Equal((1, 0), (football.ScoreRed, football.ScoreBlue));
+            Assert.Equal(centre, ball.position);
+            Assert.Equal($"ГОЛ! За красные забил {host.PlayerName}", hud.GoalBannerText);
+            Assert.Equal($"Гол! Забил {host.PlayerName} (красные), счёт 1:0", Chat.History.Last().Describe());
+            Frames(1);
+            Assert.Equal("красные 1 : 0 синие", hud.ScoreText);
 
-            // The host passes to his red teammate: the ball goes to him, not along the aim.
-            Vector3 spot = pitch.TransformPoint(new Vector3(-1.5f, 0.9f, 0f));
-            football.ServerPutBall(pitch.TransformPoint(new Vector3(0f, 0.35f, 0f)));
-            PlaceAt(host, spot);
-            Run(red, pitch.TransformPoint(new Vector3(8f, 0.9f, -5f)));
-            LookAt(host, pitch.TransformPoint(new Vector3(10f, 0.9f, 0f)));
+            // From the centre spot he passes to his red teammate: the ball rolls to him, not along the aim.
+            Seconds(config.KickoffPause);
+            Run(red, pitch.TransformPoint(new Vector3(8f, 0.95f, -5f)));
+            PlaceAt(host, pitch.TransformPoint(new Vector3(-1.2f, 0.95f, 0f)));
+            LookAt(host, pitch.TransformPoint(new Vector3(11f, 1.6f, 0f)));
             Click(Mouse.current.rightButton);
-            Vector3 toRed = red.transform.position - ball.position;
-            toRed.y = 0f;
-            Assert.True(Vector3.Angle(toRed, ball.linearVelocity) < 2f);
-            Assert.Equal(toRed.magnitude * football.Config.PassSpeedPerMeter, new Vector2(ball.linearVelocity.x, ball.linearVelocity.z).magnitude, 2);
+            Seconds(1.5f);
+            Vector3 off = red.transform.position - ball.position;
+            Assert.InRange(new Vector2(off.x, off.z).magnitude, 0f, 1.2f);
+            Run(red, pitch.TransformPoint(new Vector3(8f, 0.95f, -8f)), 1f);
 
-            // The host kicks at the far goal with a half-charged shot; the HUD shows the charge.
-            Seconds(football.Config.KickCooldown);
+            // The host kicks from behind the ball at the goal with a full charge; the HUD shows the charge as he holds it.
+            Vector3 goal = pitch.TransformPoint(new Vector3(11f, 0.35f, 0f));
+            PlaceAt(host, ball.position - (goal - ball.position).normalized * 1.2f + Vector3.up * 0.6f);
+            LookAt(host, goal + Vector3.up * 1.25f);
             Mouse.current.leftButton.SetPressed(true);
             Seconds(0.4f);
             Assert.True(hud.IsChargeShown);
+            Seconds(0.4f);
             Mouse.current.leftButton.SetPressed(false);
             Frames(1);
-            Vector3 aim = pitch.right;
-            Assert.Equal(Mathf.Lerp(football.Config.MinKickSpeed, football.Config.MaxKickSpeed, 0.5f), ball.linearVelocity.magnitude, 0);
-            Assert.True(Vector3.Angle(aim, new Vector3(ball.linearVelocity.x, 0f, ball.linearVelocity.z)) < 1f);
+            Assert.InRange(ball.linearVelocity.magnitude, config.MaxKickSpeed - 0.5f, config.MaxKickSpeed);
+            for (int i = 0; i < 180 && football.ScoreRed == 1; i++) Frames(1);
+            Assert.Equal(2, football.ScoreRed);
 
-            // The ball over the pitch's +x line is red's goal, although that end lies at world -x.
-            football.ServerPutBall(pitch.TransformPoint(new Vector3(football.Config.PitchHalfLength + 0.5f, 0.35f, 0f)));
-            Frames(1);
-            Assert.Equal((1, 0), (football.ScoreRed, football.ScoreBlue));
-            Assert.Equal(pitch.TransformPoint(new Vector3(0f, 0.47f, 0f)), ball.position);
-            Assert.Equal($"ГОЛ! За красные забил {host.PlayerName}", hud.GoalBannerText);
-            Assert.Equal($"Гол! Забил {host.PlayerName} (красные), счёт 1:0", Chat.History.Last().Describe());
+            // A ball kicked out over the side line comes back to the centre spot.
+            Seconds(config.KickoffPause);
+            PlaceAt(host, pitch.TransformPoint(new Vector3(0f, 0.95f, -1.2f)));
+            LookAt(host, pitch.TransformPoint(new Vector3(0f, 1.6f, 14f)));
+            Click(Mouse.current.leftButton);
+            for (int i = 0; i < 300 && ball.position != centre; i++) Frames(1);
+            Assert.Equal(centre, ball.position);
+            Assert.Equal(2, football.ScoreRed);
 
-            // A ball out over the side line comes back to the centre spot.
-            Seconds(football.Config.KickoffPause);
-            football.ServerPutBall(pitch.TransformPoint(new Vector3(0f, 0.35f, 15f)));
-            Frames(1);
-            Assert.Equal(pitch.TransformPoint(new Vector3(0f, 0.47f, 0f)), ball.position);
-
-            for (int goal = 0; goal < football.Config.GoalsToWin; goal++)
-            {
-                football.ServerPutBall(pitch.TransformPoint(new Vector3(-football.Config.PitchHalfLength - 0.5f, 0.35f, 0f)));
-                Seconds(football.Config.KickoffPause + 0.1f);
-            }
+            // The third goal wins the match for red.
+            Seconds(config.KickCooldown);
+            PlaceAt(host, pitch.TransformPoint(new Vector3(-1.2f, 0.95f, 0f)));
+            LookAt(host, pitch.TransformPoint(new Vector3(11f, 1.6f, 0f)));
+            Mouse.current.leftButton.SetPressed(true);
+            Seconds(0.8f);
+            Mouse.current.leftButton.SetPressed(false);
+            for (int i = 0; i < 180 && runner.State == ActivityState.Running; i++) Frames(1);
             Assert.Equal(ActivityState.Results, runner.State);
             Assert.Equal(ActivityStopReason.Finished, runner.LastStopReason);
-            Assert.Equal(new[] { (1, 3f), (0, 1f), (2, 1f) }, runner.Ranking.Select(e => (e.ClientId, e.Score)));
+            Assert.Equal(new[] { (0, 3f), (2, 3f), (1, 0f) }, runner.Ranking.Select(e => (e.ClientId, e.Score)));
             Assert.Empty(Errors);
         }
 
@@ -224,10 +235,15 @@ namespace MineRex.Tests
             var reversals = new System.Collections.Generic.List<float>();
             LogMath.ReversalTimes(log._seed.Value, config.ReverseMinGap, config.ReverseMaxGap, 600f, reversals);
 
-            // The log sweeps over the host where he stands and knocks him down.
+            // The log sweeps over the host where he stands and knocks him off the platform: he is out
+            // with the seconds he stood.
             var ragdoll = Part<RagdollController>(host);
             for (int i = 0; i < 600 && !ragdoll.IsDown; i++) Frames(1);
             Assert.True(ragdoll.IsDown);
+            for (int i = 0; i < 300 && !runner.IsEliminated(0); i++) Frames(1);
+            Assert.True(runner.IsEliminated(0));
+            float fell = SpinTime();
+            Assert.True(host.transform.position.y < log.transform.position.y + 2f);
 
             // The rotor turns by the angle every peer works out from the seed, and turns back at its first reversal.
             bool warned = false;
@@ -248,12 +264,7 @@ namespace MineRex.Tests
             // The rotor is turned at the fixed step, at most a step behind.
             Assert.True(Vector3.Angle(Quaternion.Euler(0f, angle, 0f) * Vector3.right, rotor.rotation * Vector3.right) < 3f);
 
-            // The host falls off the platform: he is out with the seconds he stood, and judges with Q.
-            while (ragdoll.IsDown) Frames(1);
-            float fell = SpinTime();
-            PlaceAt(host, log.transform.position + new Vector3(-8f, 0.9f, 0f));
-            Frames(1);
-            Assert.True(runner.IsEliminated(0));
+            // Off the platform, the host judges: Q orders a reversal.
             float judged = SpinTime();
             Press(Key.Q);
             Assert.InRange(Assert.Single(log._judgeReversals) - judged - config.JudgeLead, -0.001f, 0.2f);
@@ -307,12 +318,14 @@ namespace MineRex.Tests
             Assert.Equal(site.Config.MaxStrokes, site.StrokesOf(0));
             Assert.False(site.CanBrush(0));
 
-            // The shovel digs only on a hard hit near the cell, once in its cooldown.
+            // Held, the shovel touches nothing of itself; it digs only on a hard hit near the cell, once in its cooldown.
             Collider shovel = Find("Shovel").GetComponent<Collider>();
             Collider target = site.Cells[1].GetComponent<Collider>();
+            StepUpTo(host, shovel.transform.position, new Vector3(0f, 0f, -1f), 1.2f);
+            Press(Key.E);
             Physics.Collide(shovel, target, Vector3.forward * 10f);
             Assert.Equal(0, site.StrokesOf(1));
-            shovel.transform.position = target.transform.position + Vector3.up;
+            StepUpTo(host, target.transform.position, Outward(target.transform));
             Physics.Collide(shovel, target, Vector3.forward * (site.Config.ShovelMinSpeed - 0.5f));
             Assert.Equal(0, site.StrokesOf(1));
             Physics.Collide(shovel, target, Vector3.forward * 10f);
@@ -394,22 +407,21 @@ namespace MineRex.Tests
             As(firstConnection, () => log.RequestJudge(LogEventKind.Reverse));
             Assert.Empty(log._judgeReversals);
 
-            // The host and the first guest step off; the host's order holds the guest's back, then his own.
-            var ragdoll = Part<RagdollController>(host);
-            while (ragdoll.IsDown) Frames(1);
-            PlaceAt(host, log.transform.position + new Vector3(-8f, 0.9f, 0f));
+            // The log knocks the host off and the first guest steps off; the host's order holds the
+            // guest's back, then his own.
+            for (int i = 0; i < 900 && !runner.IsEliminated(0); i++) Frames(1);
             Run(first, log.transform.position + new Vector3(8f, 0.9f, 0f));
             Assert.True(runner.IsEliminated(0) && runner.IsEliminated(firstConnection.ClientId));
             log.RequestJudge(LogEventKind.Surge);
             As(firstConnection, () => log.RequestJudge(LogEventKind.Reverse));
             Assert.Single(log._judgeSurges);
             Assert.Empty(log._judgeReversals);
-            Seconds(log.Config.JudgeGlobalCooldown);
+            Seconds(log.Config.JudgeGlobalCooldown + 0.1f);
             log.RequestJudge(LogEventKind.Surge);
             As(firstConnection, () => log.RequestJudge(LogEventKind.Reverse));
             Assert.Single(log._judgeSurges);
             Assert.Single(log._judgeReversals);
-            Seconds(log.Config.JudgeCooldown - log.Config.JudgeGlobalCooldown + 0.1f);
+            Seconds(log.Config.JudgeCooldown - log.Config.JudgeGlobalCooldown);
             log.RequestJudge(LogEventKind.Surge);
             Assert.Equal(2, log._judgeSurges.Count);
 
