@@ -64,7 +64,7 @@ namespace MineRex.Activities.Delivery
             // Outside a running or finished session for the local participant, all UI is hidden
             // and the receipt tracking is reset. The next run then starts counting deliveries from
             // zero.
-            if (_activity == null || _runner == null || !_runner.IsNetworkSpawned || !_runner.IsLocalParticipant || (_runner.State != ActivityState.Running && _runner.State != ActivityState.Finished))
+            if (_activity == null || _runner == null || !_runner.IsNetworkSpawned || !_runner.IsLocalParticipant || (_runner.State != ActivityState.Running && _runner.State != ActivityState.Results))
             {
                 if (_recovery != null) _recovery.gameObject.SetActive(false);
                 if (_cargoButton != null) _cargoButton.gameObject.SetActive(false);
@@ -82,10 +82,10 @@ namespace MineRex.Activities.Delivery
             if (_hint == null)
             {
                 var canvas = UiCanvas.GetOrCreate();
-                _hint = UiBuilder.Hint(canvas.Layer(UiLayer.Popups), "DeliveryHint", Width);
+                _hint = UiBuilder.Hint(canvas.Layer(UiLayer.Hud), "DeliveryHint", Width);
                 _hint.Center(); _hint.SetStyle(18, false); canvas.Corner(UiCorner.BottomRight).Add((RectTransform)_hint.transform, 0);
             }
-            if (_runner.State == ActivityState.Finished)
+            if (_runner.State == ActivityState.Results)
             {
                 _hint.Show(Loc.T("delivery.result", _activity.Delivered, _activity.Total, _activity.Broken, _activity.TeamScore));
                 if (_recovery != null) _recovery.gameObject.SetActive(false);
@@ -123,7 +123,7 @@ namespace MineRex.Activities.Delivery
             if (_detailsButton == null)
             {
                 var canvas = UiCanvas.GetOrCreate();
-                _detailsButton = UiBuilder.Button(canvas.Layer(UiLayer.Popups), "DeliveryDetails", Loc.T("delivery.details"), () => _details = !_details);
+                _detailsButton = UiBuilder.Button(canvas.Layer(UiLayer.Hud), "DeliveryDetails", Loc.T("delivery.details"), () => _details = !_details);
                 _detailsButton.GetComponent<LayoutElement>().preferredWidth = 220f;
                 canvas.Corner(UiCorner.TopLeft).Add((RectTransform)_detailsButton.transform, 2);
             }
@@ -131,7 +131,7 @@ namespace MineRex.Activities.Delivery
             if (_activity.UsesLocations && _recovery == null)
             {
                 var canvas = UiCanvas.GetOrCreate();
-                _recovery = UiBuilder.Button(canvas.Layer(UiLayer.Popups), "DeliveryRecovery", Loc.T("delivery.recover"), () => _activity.RequestRecovery());
+                _recovery = UiBuilder.Button(canvas.Layer(UiLayer.Hud), "DeliveryRecovery", Loc.T("delivery.recover"), () => _activity.RequestRecovery());
                 var rect = (RectTransform)_recovery.transform; rect.sizeDelta = new(320, 42); _recovery.GetComponent<LayoutElement>().preferredWidth = 320f;
                 canvas.Corner(UiCorner.TopLeft).Add(rect, 0);
             }
@@ -141,7 +141,7 @@ namespace MineRex.Activities.Delivery
             if (_cargoButton == null)
             {
                 var canvas = UiCanvas.GetOrCreate();
-                _cargoButton = UiBuilder.Button(canvas.Layer(UiLayer.Popups), "DeliveryCargo", Loc.T("delivery.cargo.toggle"), () => _activity.RequestToggleCargo());
+                _cargoButton = UiBuilder.Button(canvas.Layer(UiLayer.Hud), "DeliveryCargo", Loc.T("delivery.cargo.toggle"), () => _activity.RequestToggleCargo());
                 var rect = (RectTransform)_cargoButton.transform; rect.sizeDelta = new(320, 42); _cargoButton.GetComponent<LayoutElement>().preferredWidth = 320f;
                 canvas.Corner(UiCorner.TopLeft).Add(rect, 1);
             }
