@@ -1,4 +1,5 @@
 using System.Linq;
+using Object = UnityEngine.Object;
 using FishNet.Connection;
 using FishNet.Object.Delegating;
 using MineRex.Activities;
@@ -6,9 +7,13 @@ using MineRex.Activities.Delivery;
 using MineRex.Core;
 using MineRex.Interaction;
 using MineRex.Player;
+using MineRex.UI;
+using TMPro;
 using MineRex.Vehicles;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
+using UnityEngine.UI;
 using Xunit;
 
 namespace MineRex.Tests
@@ -129,6 +134,153 @@ namespace MineRex.Tests
             Assert.All(runner.Ranking, e => Assert.Equal(delivery.TeamScore, e.Score));
             Assert.Equal(Loc.T("delivery.result", 6, 6, 0, delivery.TeamScore), Hud.Text);
             Assert.Empty(Errors);
+        }
+
+        [Fact]
+        public void PlayersHoldingHPullTheEmptyVanTowardsThemUntilTheyLetGo()
+        {
+            NetworkPlayer host = HostWithPlayer();
+            NetworkPlayer guest = Guest(out NetworkConnection connection);
+            ActivityRunner runner = Play("Delivery", connection);
+            DeliveryActivity delivery = Delivery;
+            Vehicle van = Van;
+            Vector3 start = van.transform.position;
+
+            // The host stands 5 m ahead of the van, the guest 5 m ahead and a little aside; both pull.
+            PlaceAt(host, van.transform.TransformPoint(new Vector3(0f, 0.9f, 5f)));
+            PlaceAt(guest, van.transform.TransformPoint(new Vector3(1f, 0.9f, 5f)));
+            Keyboard.current.SetKey(Key.H, true);
+            for (int i = 0; i < 10; i++)
+            {
+                As(connection, () => delivery.RequestPull(true));
+                Seconds(0.15f);
+            }
+            Assert.Equal(2, delivery.PullerCount);
+            Assert.Contains(Loc.T("delivery.pulling", 2), Hud.Text);
+            Vector3 pulled = van.transform.position - start;
+            Assert.InRange(Vector3.Dot(pulled, van.transform.forward), 0.5f, 3f);
+
+            // The host lets go at once; the guest's game goes quiet and his rope drops after the timeout.
+            Keyboard.current.SetKey(Key.H, false);
+            Frames(2);
+            Assert.Equal(1, delivery.PullerCount);
+            Seconds(delivery.Config.PullTimeout + 0.1f);
+            Assert.Equal(0, delivery.PullerCount);
+            Seconds(3f);
+            Assert.InRange(van.GetComponent<Rigidbody>().linearVelocity.magnitude, 0f, 0.05f);
+            Assert.Empty(Errors);
+        }
+
+        [Fact]
+        public void HoldingHomePutsTheVanOffTheRoadBackAtTheLastGate_TheButtonAgainAtOnceIsRefused()
+        {
+            NetworkPlayer host = HostWithPlayer();
+            Play("Delivery");
+            DeliveryActivity delivery = Delivery;
+            Vehicle van = Van;
+            DeliveryLocation route = delivery.Route;
+
+            // Past the first gate the driver swerves right off the road into the field and gets out.
+            Drive(host);
+            Keyboard.current.SetKey(Key.W, true);
+            while (van.transform.position.x > 30f) Frames(1);
+            Keyboard.current.SetKey(Key.D, true);
+            Seconds(1.5f);
+            Keyboard.current.SetKey(Key.W, false);
+            Keyboard.current.SetKey(Key.D, false);
+            Hold(Key.S, 2f);
+            Assert.True(van.transform.position.z > -135f);
+            Press(Key.E);
+            float progress = delivery.RouteProgressKm;
+            Assert.Equal(route.PassedDistance(1) / 1000f, progress, 3);
+
+            Hold(Key.Home, 1.3f);
+            Vector3 gate = route.RouteGates[0].position;
+            Assert.InRange(Vector3.Distance(new Vector3(gate.x, 0f, gate.z), new Vector3(van.transform.position.x, 0f, van.transform.position.z)), 0f, 0.1f);
+            Assert.True(Vector3.Angle(new Vector3(-1f, 0f, 0f), van.transform.forward) < 1f);
+            Assert.Equal(progress, delivery.RouteProgressKm);
+
+            // The recovery button of the detailed view, pressed at once, is refused until the cooldown passes.
+            Press(Key.I);
+            Find("DeliveryRecovery").GetComponent<Button>().OnPointerClick(new PointerEventData(EventSystem.current));
+            Frames(1);
+            Assert.Equal("delivery.recover.wait", delivery.CargoFeedback);
+            Assert.Contains(Loc.T("delivery.recover.wait"), Hud.Text);
+            Assert.Empty(Errors);
+        }
+
+[Fact]
+        public void AThrownCrateBreaksAndCountsAgainstTheOrder_AllBrokenEndsTheRunWithNoScore()
+        {
+            NetworkPlayer host = HostWithPlayer();
+            ActivityRunner runner = Play("Delivery");
+            DeliveryActivity delivery = Delivery;
+
+            Take(host, Crate(3));
+            Click(Mouse.current.leftButton);
+            Seconds(2f);
+            Assert.True(Crate(3).IsBrokenNetworked);
+            Assert.Equal(1, delivery.Broken);
+            Assert.Equal(5, delivery.Remaining);
+            Assert.StartsWith("Доставлено 0/6 · разбито 1 · в кузове 0", Hud.Text);
+
+            // The rest go the same way: with nothing left to deliver the run ends, and no time is paid for.
+            foreach (int i in new[] { 0, 1, 2, 4, 5 }) Crate(i).RequestBreak();
+            Frames(2);
+            Assert.Equal(ActivityState.Results, runner.State);
+            Assert.Equal(ActivityStopReason.Finished, runner.LastStopReason);
+            Assert.Equal(0, delivery.TeamScore);
+            Assert.Equal(Loc.T("delivery.result", 0, 6, 6, 0), Hud.Text);
+        }
+
+        [Fact]
+        public void TheHostPicksTheRouteInTheHouseOfGames_AGuestCannot_AndTheLongRouteIsPlayed()
+        {
+            NetworkPlayer host = HostWithPlayer();
+            Guest(out NetworkConnection connection);
+            DeliveryActivity delivery = Delivery;
+            var house = Object.FindAnyObjectByType<ActivityHouseMenu>();
+            PlaceAt(host, Host.Scenes.ActivityHousePosition + new Vector3(0f, -0.1f, -2f));
+            LookAt(host, house.transform.position);
+            Press(Key.E);
+            Assert.True(house.IsOpen);
+            Button[] buttons = Object.FindObjectsByType<Button>(FindObjectsInactive.Include, FindObjectsSortMode.None);
+            Click(buttons.Single(b => b.name.StartsWith("Game ") && b.GetComponentInChildren<TMP_Text>().text.Contains("Доставка")));
+            Button change = buttons.Single(b => b.name == "ChangeDifficulty");
+            Assert.Equal(Loc.T("delivery.route", Loc.T("delivery.route.0")), change.GetComponentInChildren<TMP_Text>().text);
+            Click(change);
+            Seconds(0.6f);
+            Click(change);
+            Seconds(0.6f);
+            Assert.Equal(2, delivery.Difficulty);
+            Assert.Equal(Loc.T("delivery.route", Loc.T("delivery.route.2")), change.GetComponentInChildren<TMP_Text>().text);
+            As(connection, delivery.RequestCycleDifficulty);
+            Assert.Equal(2, delivery.Difficulty);
+            Press(Key.Escape);
+
+            Play("Delivery");
+            Assert.Same(Find("DeliveryRoute2").GetComponent<DeliveryLocation>(), delivery.Route);
+            Assert.Equal(0.205f, delivery.RouteLengthKm, 4);
+            Assert.Equal(6, delivery.Route.RouteGates.Count);
+            Frames(1);
+            Assert.Contains(Loc.T("delivery.route.2") + " · " + Loc.T("delivery.progress", 0f, 0.205f), Hud.Text);
+            // While it runs the route stays.
+            delivery.RequestCycleDifficulty();
+            Assert.Equal(2, delivery.Difficulty);
+        }
+
+        static void Click(Button button)
+        {
+            button.OnPointerClick(new PointerEventData(EventSystem.current));
+            Frames(1);
+        }
+
+                /// <summary>Holds a key for a while, as the player does.</summary>
+        static void Hold(Key key, float seconds)
+        {
+            Keyboard.current.SetKey(key, true);
+            Seconds(seconds);
+            Keyboard.current.SetKey(key, false);
         }
     }
 }
