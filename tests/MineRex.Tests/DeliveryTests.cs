@@ -284,3 +284,147 @@ namespace MineRex.Tests
         }
     }
 }
+
+namespace MineRex.Tests
+{
+    public class DeliveryRuleTests : DeliveryTest
+    {
+        [Fact]
+        public void TheServerRefusesCargoFarFromTheBackWhileTheVanMovesTooOftenAndToOutsiders()
+        {
+            NetworkPlayer host = HostWithPlayer();
+            NetworkPlayer guest = Guest(out NetworkConnection connection);
+            NetworkPlayer outsider = Guest(out NetworkConnection outside);
+            Play("Delivery", connection);
+            DeliveryActivity delivery = Delivery;
+            string Said() => connection.TargetRpcs.Where(r => r.Method == "TargetCargoFeedback").Select(r => (string)r.Args[1]).LastOrDefault();
+
+            PlaceAt(guest, Crate(1).transform.position + new Vector3(0f, 0.65f, -1f));
+            using (RpcCaller.SpeakFor(connection)) Crate(1).RequestOwnership();
+            As(connection, delivery.RequestLoadHeldCargo);
+            Assert.Equal("delivery.cargo.far", Said());
+            // Asked again at once from the back, he is not heard until the cooldown passes.
+            PlaceAt(guest, Behind(2.5f));
+            As(connection, delivery.RequestLoadHeldCargo);
+            Assert.Equal(0, delivery.SecuredCount);
+            Seconds(0.5f);
+
+            // The van pulling away is loaded by no one.
+            Drive(host);
+            Keyboard.current.SetKey(Key.W, true);
+            Seconds(0.4f);
+            Keyboard.current.SetKey(Key.W, false);
+            PlaceAt(guest, Behind(2.5f));
+            As(connection, delivery.RequestLoadHeldCargo);
+            Assert.Equal("delivery.cargo.moving", Said());
+            Assert.Equal(0, delivery.SecuredCount);
+
+            // Someone not signed up is not answered at all.
+            PlaceAt(outsider, Behind(2.5f));
+            As(outside, delivery.RequestToggleCargo);
+            Assert.DoesNotContain(outside.TargetRpcs, r => r.Method == "TargetCargoFeedback");
+        }
+
+        [Fact]
+        public void KSecuresOnlySettledCratesWhoseTurnedBoxFitsTheBay_AndAgainUnloadsThemBehind()
+        {
+            NetworkPlayer host = HostWithPlayer();
+            Play("Delivery");
+            DeliveryActivity delivery = Delivery;
+            Transform van = Van.transform;
+            Crate(0).ServerRestore(van.TransformPoint(new Vector3(0.6f, 1.6f, -0.9f)), van.rotation);
+            Crate(1).ServerRestore(van.TransformPoint(new Vector3(-0.6f, 1.6f, -0.9f)), van.rotation * Quaternion.Euler(0f, 45f, 0f));
+            PlaceAt(host, Behind(3f));
+            Press(Key.K);
+            Assert.Equal("delivery.cargo.none", delivery.CargoFeedback);
+
+            Seconds(1f);
+            Press(Key.K);
+            Assert.Equal("delivery.cargo.loaded", delivery.CargoFeedback);
+            Assert.Equal(1, delivery.SecuredCount);
+            Assert.True(Crate(0).GetComponent<Rigidbody>().isKinematic);
+            Assert.False(Crate(1).GetComponent<Rigidbody>().isKinematic);
+
+            Seconds(0.6f);
+            Press(Key.K);
+            Assert.Equal("delivery.cargo.unloaded", delivery.CargoFeedback);
+            Assert.Equal(0, delivery.SecuredCount);
+            Assert.Equal(0f, Van.ExtraLoad);
+            Assert.True(van.InverseTransformPoint(Crate(0).transform.position).z < -3f);
+            Assert.True(Crate(0).GetComponent<GrabbableProp>().PickupAllowed);
+        }
+
+        [Fact]
+        public void GatesPassInOrder_ProgressGrowsOnlyOnTheRoadUpToTheNextGate_AndAFallenVanComesBack()
+        {
+            HostWithPlayer();
+            Play("Delivery");
+            DeliveryActivity delivery = Delivery;
+            Vehicle van = Van;
+            DeliveryLocation route = delivery.Route;
+            Quaternion west = van.transform.rotation;
+            void Put(float x, float z, float y = 0.02f)
+            {
+                van.ServerResetTo(new Vector3(x, y, z), west);
+                Frames(2);
+            }
+
+            // 30 m off the road level with the end, nothing counts; on the road past the first gate, only up to it.
+            Put(-10f, -110f);
+            Assert.Equal(0f, delivery.RouteProgressKm);
+            Put(-4f, -140f);
+            Assert.False(delivery.RouteComplete);
+            Assert.Equal(route.PassedDistance(1) / 1000f, delivery.RouteProgressKm, 3);
+            Put(15f, -140f);
+            Put(-10f, -140f);
+            Assert.True(delivery.RouteComplete);
+            Assert.Equal(delivery.RouteLengthKm, delivery.RouteProgressKm, 3);
+
+            // Fallen deeper than FallRecoveryDepth, the van is back at the last gate.
+            Put(-10f, -140f, -30f);
+            Assert.InRange(Vector3.Distance(route.RouteGates[1].position, van.transform.position), 0f, 0.1f);
+        }
+
+        [Fact]
+        public void APullerTooFarIsNotHeldAndOneTooCloseHoldsASlackRope()
+        {
+            HostWithPlayer();
+            NetworkPlayer guest = Guest(out NetworkConnection connection);
+            Play("Delivery", connection);
+            DeliveryActivity delivery = Delivery;
+            Vehicle van = Van;
+
+            PlaceAt(guest, van.transform.TransformPoint(new Vector3(0f, 0.9f, delivery.Config.PullReach + 3f)));
+            As(connection, () => delivery.RequestPull(true));
+            Frames(1);
+            Assert.Equal(0, delivery.PullerCount);
+
+            PlaceAt(guest, van.transform.TransformPoint(new Vector3(-1.5f, 0.9f, 0f)));
+            Vector3 start = van.transform.position;
+            for (int i = 0; i < 8; i++)
+            {
+                As(connection, () => delivery.RequestPull(true));
+                Seconds(0.15f);
+            }
+            Assert.Equal(1, delivery.PullerCount);
+            Assert.InRange(Vector3.Distance(start, van.transform.position), 0f, 0.02f);
+        }
+
+        [Fact]
+        public void AnOrderIsDoneWhenEveryCrateIsDeliveredOrBroken_TimeCountsOnlyWhenDoneWithDeliveries_ACrateFitsOnlyWhole()
+        {
+            var config = ScriptableObject.CreateInstance<DeliveryConfig>();
+            Assert.False(DeliveryRules.IsDone(0, 0, 0));
+            Assert.False(DeliveryRules.IsDone(6, 4, 1));
+            Assert.True(DeliveryRules.IsDone(6, 4, 2));
+            Assert.Equal(56f, DeliveryRules.Score(5, 30f, true, config));
+            Assert.Equal(50f, DeliveryRules.Score(5, 30f, false, config));
+            Assert.Equal(0f, DeliveryRules.Score(0, 30f, true, config));
+
+            Bounds crate = new(Vector3.zero, Vector3.one * 0.5f);
+            Assert.True(DeliveryCargoRules.Fits(config.CargoBay, crate, Matrix4x4.TRS(config.CargoSlot(5), Quaternion.identity, Vector3.one)));
+            Assert.False(DeliveryCargoRules.Fits(config.CargoBay, crate, Matrix4x4.TRS(config.CargoSlot(6), Quaternion.identity, Vector3.one)));
+            Assert.False(DeliveryCargoRules.Fits(config.CargoBay, crate, Matrix4x4.TRS(new Vector3(0.6f, 1.25f, -0.9f), Quaternion.Euler(0f, 45f, 0f), Vector3.one)));
+        }
+    }
+}
