@@ -17,7 +17,7 @@ namespace MineRex.Host
         /// <summary>
         /// Delivery: the station at the depot (runner, sign-up zone, ready button, board), six
         /// crates on the depot's ground, the road west along the hub's south edge that turns north
-        /// past the shamans' office, and the three routes along it (short, medium, long), each with
+        /// onto the car's road, and the three routes along it (short, medium, long), each with
         /// its gates and the receiver's yard at its end; the van is the Priora, which each run
         /// brings to the road's start.
         /// </summary>
@@ -42,11 +42,11 @@ namespace MineRex.Host
                 crates[i] = crate.GetComponent<NetworkedPhysicsProp>();
             }
 
-            // The road: west along z -140, then north at x -75.
-            Vector3[] road = { DeliveryVanStart, new(-10f, 0.02f, -140f), new(-75f, 0.02f, -140f), new(-75f, 0.02f, -50f) };
+            // The road: west along z -140, then north at x 0 onto the car's road up to the spawn.
+            Vector3[] road = { DeliveryVanStart, new(0f, 0.02f, -140f), new(0f, 0.02f, -100f), new(0f, 0.02f, -20f) };
             var roads = new GameObject("Roads").transform;
-            Shape(PrimitiveType.Cube, "DeliveryRoad", roads, new Vector3(-15f, -0.04f, -140f), new Vector3(130f, 0.12f, 10f), solid: true);
-            Shape(PrimitiveType.Cube, "DeliveryRoadNorth", roads, new Vector3(-75f, -0.04f, -92.5f), new Vector3(10f, 0.12f, 85f), solid: true);
+            Shape(PrimitiveType.Cube, "DeliveryRoad", roads, new Vector3(20f, -0.04f, -140f), new Vector3(50f, 0.12f, 10f), solid: true);
+            Shape(PrimitiveType.Cube, "DeliveryRoadNorth", roads, new Vector3(0f, -0.04f, -118.5f), new Vector3(10f, 0.12f, 33f), solid: true);
 
             Vehicle van = GameObject.Find("Priora").GetComponent<Vehicle>();
             Transform vanStart = Child("DeliveryVanStart", depot, DeliveryVanStart - DeliveryDepot);

@@ -113,7 +113,7 @@ namespace MineRex.Tests
             // The host drives west along the road past the route's gates and stops at the receiver.
             Drive(host);
             Keyboard.current.SetKey(Key.W, true);
-            while (van.transform.position.x > -2f) Frames(1);
+            while (van.transform.position.x > 12f) Frames(1);
             Keyboard.current.SetKey(Key.W, false);
             Keyboard.current.SetKey(Key.S, true);
             while (van.ForwardSpeed > 0.1f) Frames(1);
@@ -121,7 +121,7 @@ namespace MineRex.Tests
             Seconds(1f);
             Assert.True(delivery.RouteComplete);
             Assert.Equal(delivery.RouteLengthKm, delivery.RouteProgressKm, 3);
-            Assert.Equal(6, Enumerable.Range(0, 6).Count(i => Crate(i).transform.position.x < 0f));
+            Assert.All(Enumerable.Range(0, 6), i => Assert.Equal(van.transform.TransformPoint(delivery.Config.CargoSlot(i)), Crate(i).transform.position));
             Assert.Contains(Loc.T("delivery.cargo.unload_hint"), Hud.Text);
 
             // Out of the van, K unloads the cargo behind it: the receiver takes every crate.
@@ -180,10 +180,10 @@ namespace MineRex.Tests
             Vehicle van = Van;
             DeliveryLocation route = delivery.Route;
 
-            // Past the first gate the driver swerves right off the road into the field and gets out.
+            // Near the route's gate the driver swerves right off the road into the field and gets out.
             Drive(host);
             Keyboard.current.SetKey(Key.W, true);
-            while (van.transform.position.x > 30f) Frames(1);
+            while (van.transform.position.x > 15f) Frames(1);
             Keyboard.current.SetKey(Key.D, true);
             Seconds(1.5f);
             Keyboard.current.SetKey(Key.W, false);
@@ -260,10 +260,10 @@ namespace MineRex.Tests
 
             Play("Delivery");
             Assert.Same(Find("DeliveryRoute2").GetComponent<DeliveryLocation>(), delivery.Route);
-            Assert.Equal(0.205f, delivery.RouteLengthKm, 4);
-            Assert.Equal(6, delivery.Route.RouteGates.Count);
+            Assert.Equal(0.16f, delivery.RouteLengthKm, 4);
+            Assert.Equal(4, delivery.Route.RouteGates.Count);
             Frames(1);
-            Assert.Contains(Loc.T("delivery.route.2") + " · " + Loc.T("delivery.progress", 0f, 0.205f), Hud.Text);
+            Assert.Contains(Loc.T("delivery.route.2") + " · " + Loc.T("delivery.progress", 0f, 0.16f), Hud.Text);
             // While it runs the route stays.
             delivery.RequestCycleDifficulty();
             Assert.Equal(2, delivery.Difficulty);
@@ -358,10 +358,12 @@ namespace MineRex.Tests
         public void GatesPassInOrder_ProgressGrowsOnlyOnTheRoadUpToTheNextGate_AndAFallenVanComesBack()
         {
             HostWithPlayer();
+            Delivery.RequestCycleDifficulty();
             Play("Delivery");
             DeliveryActivity delivery = Delivery;
             Vehicle van = Van;
             DeliveryLocation route = delivery.Route;
+            Assert.Equal(2, route.RouteGates.Count);
             Quaternion west = van.transform.rotation;
             void Put(float x, float z, float y = 0.02f)
             {
@@ -369,19 +371,19 @@ namespace MineRex.Tests
                 Frames(2);
             }
 
-            // 30 m off the road level with the end, nothing counts; on the road past the first gate, only up to it.
-            Put(-10f, -110f);
+            // 20 m off the road, nothing counts; on the road past the first gate, only up to it.
+            Put(20f, -110f);
             Assert.Equal(0f, delivery.RouteProgressKm);
-            Put(-4f, -140f);
+            Put(0f, -110f);
             Assert.False(delivery.RouteComplete);
             Assert.Equal(route.PassedDistance(1) / 1000f, delivery.RouteProgressKm, 3);
-            Put(15f, -140f);
-            Put(-10f, -140f);
+            Put(0f, -130f);
+            Put(0f, -100f);
             Assert.True(delivery.RouteComplete);
             Assert.Equal(delivery.RouteLengthKm, delivery.RouteProgressKm, 3);
 
             // Fallen deeper than FallRecoveryDepth, the van is back at the last gate.
-            Put(-10f, -140f, -30f);
+            Put(0f, -100f, -30f);
             Assert.InRange(Vector3.Distance(route.RouteGates[1].position, van.transform.position), 0f, 0.1f);
         }
 
