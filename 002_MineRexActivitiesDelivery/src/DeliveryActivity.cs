@@ -203,9 +203,9 @@ namespace MineRex.Activities.Delivery
             {
                 if (!crate.ServerIsCarriedBy(caller.ClientId)) continue;
                 var slot = FreeSlot(crate);
-                if (slot < 0) { Feedback(caller, "delivery.cargo.full"); return; }
+                if (slot < 0) { TargetCargoFeedback(caller, "delivery.cargo.full"); return; }
                 Secure(crate, slot);
-                Feedback(caller, "delivery.cargo.loaded");
+                TargetCargoFeedback(caller, "delivery.cargo.loaded");
                 return;
             }
         }
@@ -219,7 +219,7 @@ namespace MineRex.Activities.Delivery
             {
                 for (var slot = 0; slot < _slots.Length; slot++)
                     if (_slots[slot] != null) Unload(slot);
-                Feedback(caller, "delivery.cargo.unloaded");
+                TargetCargoFeedback(caller, "delivery.cargo.unloaded");
                 return;
             }
 
@@ -237,7 +237,7 @@ namespace MineRex.Activities.Delivery
                 Secure(crate, slot);
                 loaded = true;
             }
-            Feedback(caller, loaded ? "delivery.cargo.loaded" : "delivery.cargo.none");
+            TargetCargoFeedback(caller, loaded ? "delivery.cargo.loaded" : "delivery.cargo.none");
         }
 
         /// <summary>Участник у кузова, машина почти стоит, и запросы не чаще CargoRequestCooldown.</summary>
@@ -251,12 +251,12 @@ namespace MineRex.Activities.Delivery
             var van = _route.Van;
             if (Vector3.Distance(avatar.Position, van.transform.TransformPoint(_config.CargoBay.center)) > _config.CargoReach)
             {
-                Feedback(caller, "delivery.cargo.far");
+                TargetCargoFeedback(caller, "delivery.cargo.far");
                 return false;
             }
             if (van.ServerSpeed > _config.LoadingMaxSpeed)
             {
-                Feedback(caller, "delivery.cargo.moving");
+                TargetCargoFeedback(caller, "delivery.cargo.moving");
                 return false;
             }
             return true;
@@ -371,8 +371,6 @@ namespace MineRex.Activities.Delivery
             _feedbackUntil = Time.unscaledTime + _config.ReceiptSeconds;
         }
 
-        private void Feedback(NetworkConnection caller, string key) => TargetCargoFeedback(caller, key);
-
         // --- Маршрут ---
 
         /// <summary>
@@ -397,7 +395,7 @@ namespace MineRex.Activities.Delivery
             if (caller == null || _context == null || _route == null || !_context.Participants.Contains(caller.ClientId)) return;
             if (Time.time < _recoveryReady)
             {
-                Feedback(caller, "delivery.recover.wait");
+                TargetCargoFeedback(caller, "delivery.recover.wait");
                 return;
             }
             _recoveryReady = Time.time + _config.RecoveryCooldown;
