@@ -4,6 +4,7 @@ using System.Linq;
 using FishNet.Managing;
 using FishNet.Managing.Scened;
 using MineRex.Activities;
+using MineRex.Activities.Log;
 using MineRex.Core;
 using MineRex.Networking;
 using MineRex.Player;
@@ -494,25 +495,19 @@ namespace MineRex.Tests
             Assert.True(Runner.IsLocalParticipant);
         }
 
-        /// <summary>A game whose host sets its difficulty, as the log and delivery games do.</summary>
-        sealed class HostDifficulty : MonoBehaviour, IActivityDifficulty
-        {
-            public int Difficulty { get; private set; }
-            public bool CanChangeDifficulty => true;
-            public bool IsServerInitialized => GetComponent<ActivityRunner>().IsServerInitialized;
-            public void RequestCycleDifficulty() => Difficulty = (Difficulty + 1) % 3;
-        }
-
         [Fact]
         public void TheHostCyclesTheDifficultyOfAGameThatHasOne()
         {
             NetworkPlayer player = HostWithPlayer();
-            Runner.gameObject.AddComponent<HostDifficulty>();
+            var log = ActivityRunner.All.Single(r => r.name == "Log").GetComponent<LogActivity>();
             OpenHouse(player);
+            Object.FindObjectsByType<Button>(FindObjectsInactive.Include, FindObjectsSortMode.None)
+                .Single(b => b.name.StartsWith("Game ") && b.GetComponentInChildren<TMP_Text>().text.Contains("Бревно")).OnPointerClick(new PointerEventData(EventSystem.current));
+            Frames(1);
             Assert.Equal(Loc.T("ui.log.difficulty", Loc.T("ui.log.level.0")), ButtonNamed("ChangeDifficulty").GetComponentInChildren<TMP_Text>().text);
             Click("ChangeDifficulty");
             Seconds(0.2f);
-            Assert.Equal(1, Runner.GetComponent<IActivityDifficulty>().Difficulty);
+            Assert.Equal((1, 2), (log.Difficulty, log.AxisCount));
             Assert.Equal(Loc.T("ui.log.difficulty", Loc.T("ui.log.level.1")), ButtonNamed("ChangeDifficulty").GetComponentInChildren<TMP_Text>().text);
         }
     }
