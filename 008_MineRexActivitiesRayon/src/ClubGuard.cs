@@ -54,7 +54,7 @@ namespace MineRex.Activities.Rayon {
             _replyUntil = Time.time + (_config != null ? _config.ReplySeconds : 3.5f);
             if (_bubble != null) _bubble.text = phrase;
             TolobSounds.Play(TolobSoundKind.Murmur, transform.position + Vector3.up * 1.6f,
-                TolobRole.Wrestler, syllables: ClubGuardRules.SyllablesFor(phrase), table: _sounds);
+                TolobRole.Wrestler, _replies, syllables: ClubGuardRules.SyllablesFor(phrase), table: _sounds);
         }
 
         private void Update() {
@@ -69,7 +69,7 @@ namespace MineRex.Activities.Rayon {
             // The yaw snaps to the target each frame with no smoothing; any easing would have to
             // happen inside TolobView.Show.
             _yaw = TargetYawForTests;
-            TolobView.Show(transform, _home, _yaw, sitting: false, speaking: IsReplying, Time.deltaTime);
+            TolobView.Show(transform, _home, _yaw, sitting: false, talking: IsReplying, Time.deltaTime);
             UpdateBubble(camera);
         }
 

@@ -247,10 +247,10 @@ namespace MineRex.Activities.Rayon {
                     _tolobs[i].SetPositionAndRotation(_ridePoints[point].position,
                         Quaternion.Euler(0f, _car.transform.eulerAngles.y, 0f));
                     TolobView.Show(_tolobs[i], _ridePoints[point].position,
-                        _car.transform.eulerAngles.y, sitting: true, speaking: false, deltaTime);
+                        _car.transform.eulerAngles.y, sitting: true, talking: false, deltaTime);
                 } else
                     TolobView.Show(_tolobs[i], _shownPositions[i], _shownYaws[i],
-                        _shownSitting[i], speaking: false, deltaTime);
+                        _shownSitting[i], talking: false, deltaTime);
             }
         }
     }

@@ -95,7 +95,7 @@ namespace MineRex.Activities.Rayon
             if (_state == null)
             {
                 var canvas = UiCanvas.GetOrCreate();
-                var hint = canvas.Layer(UiLayer.Hints);
+                var hint = canvas.Layer(UiLayer.Hud);
                 var stack = canvas.Corner(UiCorner.TopLeft);
                 _state = UiBuilder.Hint(hint, "SquatState", Width);
                 _state.Center();

@@ -954,14 +954,14 @@ namespace MineRex.Activities.Rayon
                 if (TolobVoiceRules.FellDown(_soundState[index], state))
                 {
                     PlaySound(index, TolobSoundKind.Fall, 0, _tolobs[index].position, true);
-                    if (state == 1) { PlaySound(index, TolobSoundKind.Groan, 0); }
+                    if (state == 1) { PlaySound(index, TolobSoundKind.Grunt, 0); }
                 }
                 else if (TolobVoiceRules.StartedFleeing(_soundState[index], state) || (weapon != 0 && _soundWeapon[index] == 0))
                 {
                     PlaySound(index, TolobSoundKind.Shout, 0);
                 }
                 if (TolobVoiceRules.LaughStarted(_soundActivity[index], activity)) { PlaySound(index, TolobSoundKind.Laugh, 0); }
-                if (talking && !_soundTalking[index]) { PlaySound(index, TolobSoundKind.Chatter, 3); }
+                if (talking && !_soundTalking[index]) { PlaySound(index, TolobSoundKind.Murmur, 3); }
             }
             // The baseline is updated every frame, primed or not, so each sound fires once per
             // transition.
@@ -1626,7 +1626,7 @@ namespace MineRex.Activities.Rayon
             var line = Loc.T(TolobEncounterRules.LineKey((TolobEncounter)encounter));
             if (label != null) { label.text = line; }
             // The number of voice syllables comes from the length of the localised line.
-            PlaySound(_shownAsker, TolobSoundKind.Talk, TolobVoiceRules.SyllablesFor(line.Length));
+            PlaySound(_shownAsker, TolobSoundKind.Ask, TolobVoiceRules.SyllablesFor(line.Length));
         }
 
         [TargetRpc]

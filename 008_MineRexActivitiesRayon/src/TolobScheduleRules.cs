@@ -9,6 +9,8 @@ namespace MineRex.Activities.Rayon
         Club,
         Pub,
         Benches,
+        /// <summary>Свой лагерь — исходное место толоба, без метки.</summary>
+        Camp,
     }
 
     /// <summary>

@@ -315,6 +315,23 @@ namespace UnityEngine
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => SphereCastAll(ray.origin, radius, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
 
+        /// <summary>The capsule's box swept along the direction; colliders it starts in are hit at distance 0.</summary>
+        public static RaycastHit[] CapsuleCastAll(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity,
+            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            Vector3 center = (point1 + point2) * 0.5f;
+            Vector3 size = new Vector3(Mathf.Abs(point2.x - point1.x), Mathf.Abs(point2.y - point1.y), Mathf.Abs(point2.z - point1.z)) + Vector3.one * (radius * 2f);
+            var hits = new List<RaycastHit>();
+            foreach (Collider c in Candidates(layerMask, queryTriggerInteraction))
+            {
+                Bounds box = c.bounds;
+                box.extents += size * 0.5f;
+                if (HitBox(c, box, center, direction, maxDistance, out RaycastHit hit)) hits.Add(hit);
+            }
+            hits.Sort((a, b) => a.distance.CompareTo(b.distance));
+            return hits.ToArray();
+        }
+
         public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Fill(Cast(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction, true), results);
