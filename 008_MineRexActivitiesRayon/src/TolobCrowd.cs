@@ -109,6 +109,8 @@ namespace MineRex.Activities.Rayon
         private float _brawlEnd;
         private float _chaseUntil;
         private int _target = -1;
+        /// <summary>Кого оставили в последний раз: его репутация задаёт паузу до следующей встречи.</summary>
+        private int _leftTarget = -1;
 
         private NetworkObject _networkObject;
 
@@ -493,7 +495,7 @@ namespace MineRex.Activities.Rayon
                         _state = StateIdle;
                         //Отказались — лагерь длиннее, согласились — чаще (ТЗ §3.3).
                         _timer = UnityEngine.Random.Range(_config.MinInterval, _config.MaxInterval)
-                            * TolobReputation.IntervalScale(_reputation.Get(_target), _config.Reputation);
+                            * TolobReputation.IntervalScale(_reputation.Get(_leftTarget), _config.Reputation);
                     }
                     break;
             }
@@ -884,6 +886,7 @@ namespace MineRex.Activities.Rayon
                 ShowIntent(_target >= 0 ? _target : _chaseTarget, "tolobs.intent.leaving");
             }
             _state = StateLeave;
+            _leftTarget = _target;
             _target = -1;
             for (var i = 0; i < _walkers.Length; i++)
             {
