@@ -278,5 +278,134 @@ namespace MineRex.Tests
             Assert.Equal(0f, tolob.GetComponentInChildren<Animator>().GetFloat(TolobAnimator.DownParam));
             Assert.Empty(Errors);
         }
+
+        [Fact]
+        public void HitATolobAndHisMatesTakeUpBottlesAndSticks_RingTheAttackerAndShoveHimDown()
+        {
+            NetworkPlayer host = HostWithPlayer();
+            TolobCrowd crowd = Crowd;
+            var hud = UnityEngine.Object.FindAnyObjectByType<TolobCrowdHud>();
+            crowd.ForcedRollForTests = 0f;
+            Transform tolob = crowd.Tolobs[0];
+            PlaceAt(host, tolob.position + new Vector3(0f, 0.9f, -1.2f));
+
+            Punch(host, tolob);
+            Assert.Equal("Толобы сейчас толкнут — отойди", hud.Text);
+            Frames(5);
+            var armed = crowd.Tolobs.Select(t => t.GetComponent<TolobProps>()).Where(p => p.Shown == TolobPropKind.Stick || p.Shown == TolobPropKind.Bottle).ToList();
+            Assert.NotEmpty(armed);
+            Assert.All(armed, p => Assert.True(p.transform.Find("Body/Art/Socket_Hand_R/Prop_" + p.Shown).gameObject.activeSelf));
+            Assert.True(Until(() => Part<RagdollController>(host).IsRagdolled, 5f));
+            Assert.True(crowd.GroupShovesForTests > 0);
+            Assert.Empty(Errors);
+        }
+
+        [Fact]
+        public void ATolobAGuestKnocksDownIsHelpedUpByAMateBeforeHisKnockOutIsOver()
+        {
+            HostWithPlayer();
+            NetworkPlayer guest = Guest(out NetworkConnection connection);
+            TolobCrowd crowd = Crowd;
+            crowd.ForcedRollForTests = 1f;
+            int index = Enumerable.Range(0, crowd.Tolobs.Count).First(i => crowd.Tolobs[i].GetComponent<TolobNpc>().FightsBack(crowd.Traits[i]));
+            Transform tolob = crowd.Tolobs[index];
+            var npc = tolob.GetComponent<TolobNpc>();
+            Arrive(guest, tolob.position + new Vector3(0f, 0.9f, -1.2f));
+
+            for (int i = 0; i < 5; i++)
+            {
+                using (RpcCaller.SpeakFor(connection)) Rpc(Part<PlayerCombat>(guest), "ServerAttackRpc", tolob.position - guest.transform.position);
+                Seconds(Part<PlayerCombat>(guest).Config.PunchCooldown + 0.05f);
+            }
+            Assert.True(npc.IsDown, $"{npc.Health} {guest.transform.position} {tolob.position} {Part<PlayerCombat>(guest).State}");
+            Assert.Equal("Гость вырубил толоба", Chat.History.Last().Describe());
+            float down = Time.time;
+            Assert.Contains(Enumerable.Range(0, crowd.Tolobs.Count), i => crowd.AssistForTests(i) == 2);
+            Assert.True(Until(() => !npc.IsDown, 10f));
+            Assert.InRange(Time.time - down, 5.5f, 8f);
+            Assert.Empty(Errors);
+        }
+
+        [Fact]
+        public void TheCrowdSpitsAndBrawls_ItsVoicesAndBlowsAreHeardNearby()
+        {
+            NetworkPlayer host = HostWithPlayer();
+            TolobCrowd crowd = Crowd;
+            var heard = new System.Collections.Generic.List<TolobSoundKind>();
+            Action<TolobSoundKind, Vector3> listen = (kind, _) => heard.Add(kind);
+            TolobSounds.Played += listen;
+            try
+            {
+                PlaceAt(host, Centroid(crowd) + new Vector3(0f, 0.9f, -5f));
+                Assert.True(Until(() => heard.Contains(TolobSoundKind.Spit), 21f));
+                Assert.Contains(UnityEngine.Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None),
+                    a => a.name == "One shot audio" && a.clip.name.StartsWith("Tolob_Spit:"));
+                Assert.True(SpitMark.Count > 0);
+
+                // One sneaks up on another and knocks him down, then runs off; he gets up later.
+                Assert.True(crowd.TriggerBrawlForTests());
+                (int aggressor, int victim) = crowd.BrawlForTests;
+                var npc = crowd.Tolobs[victim].GetComponent<TolobNpc>();
+                Assert.True(Until(() => npc.IsDown, 12f));
+                Assert.True(crowd.IsFleeingForTests(aggressor));
+                Frames(5);
+                Assert.Contains(TolobSoundKind.Hit, heard);
+                Assert.Contains(TolobSoundKind.Fall, heard);
+                Assert.True(Until(() => !npc.IsDown, 7f));
+                Assert.Empty(Errors);
+            }
+            finally { TolobSounds.Played -= listen; }
+        }
+
+        [Fact]
+        public void ByNightTheCrowdWalksTheYardGroundToTheBenchesObeliskAndClubAroundTheObelisk()
+        {
+            HostWithPlayer();
+            TolobCrowd crowd = Crowd;
+            UnityEngine.Object.FindAnyObjectByType<MineRex.World.DayNightCycle>().HourOverride = 23f;
+            var markers = UnityEngine.Object.FindObjectsByType<TolobPlaceMarker>(FindObjectsSortMode.None);
+            Bounds obelisk = Find("Obelisk").GetComponent<Collider>().bounds;
+            for (int frame = 0; frame < 40 * 60; frame++)
+            {
+                Frames(1);
+                foreach (Transform tolob in crowd.Tolobs)
+                {
+                    Assert.False(obelisk.Contains(tolob.position + Vector3.up), tolob.name + " walked through the obelisk");
+                    Assert.InRange(tolob.position.y, -0.05f, 0.1f);
+                }
+            }
+            var night = new[] { TolobPlaceKind.Benches, TolobPlaceKind.Obelisk, TolobPlaceKind.Club };
+            Assert.All(crowd.Tolobs, t => Assert.Contains(markers, m => night.Contains(m.Kind) && Flat(t.position - m.transform.position) <= m.Radius * 2f + 0.5f));
+            Assert.Empty(Errors);
+        }
+
+        [Fact]
+        public void TheClubGuardTurnsToThePlayerAndAnswersEachPressOfEWithHisNextLine()
+        {
+            NetworkPlayer host = HostWithPlayer();
+            Transform guard = Find("ClubGuard").transform;
+            var bubble = guard.Find("Bubble").GetComponent<TMPro.TMP_Text>();
+            var heard = new System.Collections.Generic.List<TolobSoundKind>();
+            Action<TolobSoundKind, Vector3> listen = (kind, _) => heard.Add(kind);
+            TolobSounds.Played += listen;
+            try
+            {
+                PlaceAt(host, guard.position + new Vector3(1.2f, 0.9f, 1.2f));
+                Seconds(1f);
+                Assert.Equal(45f, guard.eulerAngles.y, 0);
+                LookAt(host, guard.position + Vector3.up);
+                foreach (string line in new[] { "Клуб откроется позже.", "Без шума, ребята.", "Проходи, не задерживайся.", "Клуб откроется позже." })
+                {
+                    Press(Key.E);
+                    Assert.Equal(line, bubble.text);
+                    Assert.True(bubble.gameObject.activeSelf);
+                }
+                Assert.Equal(4, heard.Count(k => k == TolobSoundKind.Murmur));
+                Seconds(3.6f);
+                Assert.False(bubble.gameObject.activeSelf);
+                Assert.Empty(Errors);
+            }
+            finally { TolobSounds.Played -= listen; }
+        }
     }
 }
