@@ -1,6 +1,7 @@
 using FishNet.Object;
 using MineRex.Activities;
 using MineRex.Activities.Rayon;
+using MineRex.Vehicles;
 using TMPro;
 using UnityEngine;
 
@@ -14,14 +15,15 @@ namespace MineRex.Host
         /// <summary>
         /// The yard on its own ground: the Tolob crowd with its camp, the places it keeps to by the
         /// hour (obelisk, club, pub, benches), the club with its guard at the door, the squat game
-        /// "Сиди на картонке" (a station with its cardboards, its own Tolobs and HUD) and the
-        /// crowd's HUD.
+        /// "Сиди на картонке" (a station with its cardboards, its own Tolobs and HUD), the
+        /// crowd's HUD, and by the car park the Tolobs who ride the Priora.
         /// </summary>
         static partial void Rayon()
         {
             Transform yard = new GameObject("Rayon").transform;
             yard.position = RayonYard;
-            Child("RayonGround", yard, new Vector3(0f, -0.5f, 0f)).gameObject.AddComponent<BoxCollider>().size = new Vector3(48f, 1f, 60f);
+            // Двор — площадь на 2 см над землёй: сюда механик может пригнать машину.
+            Child("Squares", yard, new Vector3(0f, -0.48f, 0f)).gameObject.AddComponent<BoxCollider>().size = new Vector3(48f, 1f, 60f);
             var combat = Config<TolobCombatConfig>();
             var controller = new RuntimeAnimatorController { name = "Tolob", Parameters = TolobParameters() };
 
@@ -74,6 +76,33 @@ namespace MineRex.Host
             });
             Serialize(squat, "_config", Config<RayonConfig>());
             new GameObject("SquatHud").AddComponent<SquatHud>().Configure(squat, runner);
+
+            PrioraRiders(crowdConfig, combat, controller);
+        }
+
+        /// <summary>
+        /// The Tolobs by the car park who get into the Priora while its radio plays: its three
+        /// passenger seats and its roof are their ride points.
+        /// </summary>
+        static void PrioraRiders(TolobCrowdConfig config, TolobCombatConfig combat, RuntimeAnimatorController controller)
+        {
+            var car = GameObject.Find("Priora").GetComponent<Vehicle>();
+            var go = new GameObject("PrioraTolobs");
+            go.transform.position = PrioraParking + new Vector3(7f, 0f, 0f);
+            go.AddComponent<NetworkObject>();
+            var riders = go.AddComponent<PrioraTolobs>();
+            Serialize(riders, "_tolobs", new[]
+            {
+                Tolob("PrioraTolob 0", go.transform, new Vector3(0f, 0f, -2f), -90f, combat, controller, 21),
+                Tolob("PrioraTolob 1", go.transform, new Vector3(0.5f, 0f, 0f), -90f, combat, controller, 22),
+                Tolob("PrioraTolob 2", go.transform, new Vector3(0f, 0f, 2f), -90f, combat, controller, 23),
+            });
+            Transform body = car.transform;
+            Serialize(riders, "_ridePoints", new[] { body.Find("Seat 1"), body.Find("Seat 2"), body.Find("Seat 3"), Child("Roof", body, new Vector3(0f, 1.4f, -0.4f)) });
+            Serialize(riders, "_rideSeats", new[] { 1, 2, 3, -1 });
+            Serialize(riders, "_config", config);
+            Serialize(riders, "_car", car);
+            Serialize(riders, "_radio", car.GetComponent<CarRadio>());
         }
 
         /// <summary>

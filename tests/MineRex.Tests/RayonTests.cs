@@ -5,6 +5,8 @@ using FishNet.Connection;
 using FishNet.Object.Delegating;
 using MineRex.Activities;
 using MineRex.Activities.Rayon;
+using MineRex.Interaction;
+using MineRex.Vehicles;
 using MineRex.Player;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -72,6 +74,19 @@ namespace MineRex.Tests
             LookAt(player, tolob.position + Vector3.up * 1.1f);
             Click(Mouse.current.leftButton);
             Seconds(Part<PlayerCombat>(player).Config.PunchCooldown);
+        }
+
+        protected static Vehicle Car => Find("Priora").GetComponent<Vehicle>();
+
+        /// <summary>The host walks up to the Priora's driver door, presses E on its handle and turns the radio on with R.</summary>
+        protected static void DriveWithMusic(NetworkPlayer host)
+        {
+            PlaceAt(host, Car.transform.TransformPoint(new Vector3(-2.3f, 0.9f, 0f)));
+            LookAt(host, Find("DoorHandle 0").transform.position);
+            Press(Key.E);
+            Assert.Equal(0, Car.LocalSeat);
+            Press(Key.R);
+            Assert.True(Car.GetComponent<CarRadio>().IsPlaying);
         }
 
         protected static string Bubble(Transform tolob) => tolob.Find(TolobView.BubbleName).GetComponent<TMPro.TMP_Text>().text;
@@ -406,6 +421,59 @@ namespace MineRex.Tests
                 Assert.Empty(Errors);
             }
             finally { TolobSounds.Played -= listen; }
+        }
+
+        [Fact]
+        public void WhileThePriorasRadioPlaysTheTolobsByTheCarParkRideIn_AGuestTakesASeatFromOne_AndSilenceSendsThemOut()
+        {
+            NetworkPlayer host = HostWithPlayer();
+            NetworkPlayer guest = Guest(out NetworkConnection connection);
+            Vehicle car = Car;
+            var riders = UnityEngine.Object.FindAnyObjectByType<PrioraTolobs>();
+            DriveWithMusic(host);
+            Assert.True(Until(() => riders.RidingCount == 3, 15f));
+            Seconds(0.2f);
+            Assert.All(riders.Tolobs, t => Assert.Contains(riders.RidePoints, p => (t.position - p.position).magnitude < 0.05f));
+            Assert.Equal(3 * 75f, car.ExtraLoad);
+
+            // The guest gets in beside the driver: a Tolob sitting there steps out for the free point left.
+            Arrive(guest, car.transform.TransformPoint(new Vector3(2.3f, 0.9f, 0f)));
+            using (RpcCaller.SpeakFor(connection)) car.Interact(new InteractionContext(guest.gameObject, car.transform.position));
+            Assert.Equal(guest.OwnerId, car.OccupantOf(1));
+            Assert.True(Until(() => riders.RidingCount == 3 && riders.Tolobs.All(t => (t.position - riders.RidePoints[0].position).magnitude > 0.5f), 5f));
+            Seconds(0.2f);
+            Assert.All(riders.Tolobs, t => Assert.Contains(riders.RidePoints.Skip(1), p => (t.position - p.position).magnitude < 0.05f));
+
+            // The music stops: they all get out beside the car and walk back.
+            Press(Key.R);
+            Assert.Equal(0, riders.RidingCount);
+            Assert.Equal(0f, car.ExtraLoad);
+            Seconds(6f);
+            Assert.All(riders.Tolobs, t => Assert.True(Flat(t.position - riders.transform.position) < 3f));
+            Assert.Empty(Errors);
+        }
+
+        [Fact]
+        public void AParkedCarPlayingMusicInTheYardSetsTheCrowdDancingRoundItUntilItFallsSilent()
+        {
+            NetworkPlayer host = HostWithPlayer();
+            TolobCrowd crowd = Crowd;
+            Vehicle car = Car;
+            PlaceAt(host, Centroid(crowd) + new Vector3(0f, 0.9f, -8f));
+            car.GetComponent<VehicleMechanic>().RequestCar();
+            Frames(2);
+            Assert.InRange(Flat(car.transform.position - host.transform.position), 7f, 33f);
+            DriveWithMusic(host);
+            Assert.True(Until(() => crowd.DanceCarForTests == car, 2f));
+            var dancers = Enumerable.Range(0, crowd.Tolobs.Count).Where(crowd.IsDancingForTests).ToList();
+            Assert.NotEmpty(dancers);
+            Seconds(10f);
+            Assert.All(dancers, i => Assert.InRange(Flat(crowd.Tolobs[i].position - car.transform.position), 3f, 7f));
+
+            Press(Key.R);
+            Assert.True(Until(() => crowd.DanceCarForTests == null, 2f));
+            Assert.DoesNotContain(Enumerable.Range(0, crowd.Tolobs.Count), crowd.IsDancingForTests);
+            Assert.Empty(Errors);
         }
     }
 }
