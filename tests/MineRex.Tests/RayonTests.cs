@@ -477,3 +477,307 @@ namespace MineRex.Tests
         }
     }
 }
+
+namespace MineRex.Tests
+{
+    public class SquatRuleTests : RayonTest
+    {
+        [Fact]
+        public void AFallOutranksLeavingTheCardboardABriefStandIsForgivenAndTheRoundEndsWithOneSitterOrNone()
+        {
+            Assert.Equal(SquatOut.Fell, SquatRules.Judge(true, 5f, 1.1f, 0f, 0.4f));
+            Assert.Equal(SquatOut.LeftCardboard, SquatRules.Judge(false, 1.2f, 1.1f, 5f, 0.4f));
+            Assert.Equal(SquatOut.None, SquatRules.Judge(false, 1.1f, 1.1f, 0.4f, 0.4f));
+            Assert.Equal(SquatOut.Stood, SquatRules.Judge(false, 0f, 1.1f, 0.41f, 0.4f));
+            Assert.False(SquatRules.IsOver(1, 1));
+            Assert.True(SquatRules.IsOver(1, 0));
+            Assert.False(SquatRules.IsOver(3, 2));
+            Assert.True(SquatRules.IsOver(3, 1));
+
+            var config = ScriptableObject.CreateInstance<RayonConfig>();
+            Assert.Equal(6f, config.ShoveInterval(0f), 3);
+            Assert.Equal(4.25f, config.ShoveInterval(30f), 3);
+            Assert.Equal(2.5f, config.ShoveInterval(600f), 3);
+            Assert.Equal(0.5f, config.HardChance(60f), 3);
+        }
+
+        [Fact]
+        public void OneWhoLeavesTheGameIsDroppedNotCountedOut_ABriefStandIsForgiven_AndSteppingOffTheCardboardIsOut()
+        {
+            NetworkPlayer host = HostWithPlayer();
+            NetworkPlayer guest = Guest(out NetworkConnection first);
+            NetworkPlayer second = Guest(out NetworkConnection other, "Гость 2");
+            var squat = Station("Squat").GetComponent<SquatActivity>();
+            var outs = new System.Collections.Generic.List<(int, SquatOut)>();
+            squat.PlayerOut += (id, reason) => outs.Add((id, reason));
+            ActivityRunner runner = Play("Squat", first, other);
+            squat.QuietForTests = true;
+            guest.transform.position = squat.Cardboards[1].position + Vector3.up * 0.9f;
+            second.transform.position = squat.Cardboards[2].position + Vector3.up * 0.9f;
+            Keyboard.current.SetKey(Key.LeftCtrl, true);
+            Squats(guest, first, true);
+            Squats(second, other, true);
+            Seconds(4.1f);
+
+            As(first, runner.RequestLeave);
+            Frames(1);
+            Assert.False(squat.IsOut(guest.OwnerId));
+            Assert.Equal(2, squat.StillSitting);
+            Assert.Equal(ActivityState.Running, runner.State);
+
+            Squats(second, other, false);
+            Seconds(0.2f);
+            Squats(second, other, true);
+            Seconds(1f);
+            Assert.False(squat.IsOut(second.OwnerId));
+
+            Vector3 from = second.transform.position;
+            for (int i = 1; i <= 30; i++)
+            {
+                second.transform.position = from + new Vector3(0f, 0f, -2f * i / 30f);
+                Frames(1);
+                if (squat.IsOut(second.OwnerId)) break;
+            }
+            Assert.Equal(new[] { (second.OwnerId, SquatOut.LeftCardboard) }, outs);
+            Frames(1);
+            Assert.Equal(ActivityState.Results, runner.State);
+            Assert.Equal(host.OwnerId, runner.Ranking.Single(e => e.Place == 1).ClientId);
+            Assert.Empty(Errors);
+        }
+    }
+
+    public class TolobEncounterRuleTests
+    {
+        [Fact]
+        public void AFriendOrAnEscapeEndsItCalmly_TalkingMayEarnAnEscortOrAShove_RefusingAShoveOrPeace_SilenceAShove()
+        {
+            Assert.Equal(SmokeOutcome.LostInterest, SmokeRules.Resolve(SmokeChoice.Talk, true, false, 0.99f, 0.6f, 0.5f));
+            Assert.Equal(SmokeOutcome.LostInterest, SmokeRules.Resolve(SmokeChoice.None, false, true, 0f, 0.6f, 0.5f));
+            Assert.Equal(SmokeOutcome.Escort, SmokeRules.Resolve(SmokeChoice.Talk, false, false, 0.59f, 0.6f, 0.5f));
+            Assert.Equal(SmokeOutcome.Shoved, SmokeRules.Resolve(SmokeChoice.Talk, false, false, 0.6f, 0.6f, 0.5f));
+            Assert.Equal(SmokeOutcome.Shoved, SmokeRules.Resolve(SmokeChoice.NoSmoke, false, false, 0.49f, 0.6f, 0.5f));
+            Assert.Equal(SmokeOutcome.LostInterest, SmokeRules.Resolve(SmokeChoice.NoSmoke, false, false, 0.5f, 0.6f, 0.5f));
+            Assert.Equal(SmokeOutcome.Shoved, SmokeRules.Resolve(SmokeChoice.None, false, false, 0f, 0.6f, 0.5f));
+        }
+
+        [Fact]
+        public void StandingIsCappedFadesBackToNothingAndSwaysTheChancesAndThePause()
+        {
+            var table = new TolobReputationTable();
+            var reputation = new TolobReputation(table);
+            reputation.Add(0, 4f);
+            reputation.Add(0, 4f);
+            Assert.Equal(5f, reputation.Get(0));
+            reputation.Add(1, -0.2f);
+            reputation.Tick(60f);
+            Assert.Equal(4.6f, reputation.Get(0), 3);
+            Assert.Equal(0f, reputation.Get(1));
+            Assert.Equal(0.8f, TolobReputation.AgreeChance(0.6f, 4f, table), 3);
+            Assert.Equal(0.3f, TolobReputation.RefuseShoveChance(0.5f, 4f, table), 3);
+            Assert.Equal(0.6f, TolobReputation.IntervalScale(-3f, table));
+            Assert.Equal(1f, TolobReputation.IntervalScale(2.9f, table));
+            Assert.Equal(1.6f, TolobReputation.IntervalScale(3f, table));
+            Assert.Equal("+2", TolobCrowdHud.FormatReputation(2));
+            Assert.Equal("−3", TolobCrowdHud.FormatReputation(-3));
+            Assert.Equal("0", TolobCrowdHud.FormatReputation(0));
+        }
+
+        [Fact]
+        public void ASnapshotCountsAsNewerAcrossTheRevisionsWrap()
+        {
+            Assert.True(TolobCrowd.IsNewerSnapshot(1u, uint.MaxValue));
+            Assert.True(TolobCrowd.IsNewerSnapshot(6u, 5u));
+            Assert.False(TolobCrowd.IsNewerSnapshot(5u, 5u));
+            Assert.False(TolobCrowd.IsNewerSnapshot(4u, 5u));
+        }
+
+        [Fact]
+        public void EveryLineTheYardShowsIsInRussianAndInEnglish()
+        {
+            var keys = new System.Collections.Generic.List<string>
+            {
+                "rayon.sit_down", "rayon.holding", "rayon.hint", "rayon.you_out", "rayon.out_hint", "tolobs.ask", "tolobs.reputation",
+                "tolobs.intent.chase", "tolobs.intent.flee", "tolobs.intent.leaving", "tolobs.intent.warning", "club.guard.talk",
+                "fight.npcKo", "fight.npcKilled", "npc.tolob",
+            };
+            foreach (TolobEncounter kind in Enum.GetValues(typeof(TolobEncounter)))
+            {
+                keys.Add(TolobEncounterRules.LineKey(kind));
+                keys.Add(TolobEncounterRules.OptionsKey(kind));
+                foreach (SmokeOutcome outcome in new[] { SmokeOutcome.Escort, SmokeOutcome.Shoved, SmokeOutcome.LostInterest })
+                    keys.Add(TolobEncounterRules.OutcomeKey(kind, outcome));
+            }
+            foreach (SquatOut reason in Enum.GetValues(typeof(SquatOut))) keys.Add(SquatHud.ReasonKey(reason));
+            for (int i = 0; i < ClubGuardRules.ReplyCount; i++) keys.Add(ClubGuardRules.ReplyKey(i));
+            foreach (string language in new[] { "ru", "en" })
+            {
+                var lines = System.IO.File.ReadAllLines(System.IO.Path.Combine(Application.streamingAssetsPath, "Localization", language + ".lang"))
+                    .Where(l => l.Contains('=')).Select(l => l.Substring(0, l.IndexOf('=')).Trim()).ToHashSet();
+                Assert.All(keys, key => Assert.Contains(key, lines));
+            }
+        }
+    }
+
+    public class TolobCombatRuleTests : PlayerTest
+    {
+        [Fact]
+        public void AKnifeKillsWhereFistsOnlyFloor_DrinkStrengthensFistsOnly_AndTheyFleeAwayFromTheThreat()
+        {
+            var config = ScriptableObject.CreateInstance<TolobCombatConfig>();
+            Assert.Equal(NpcRules.Outcome.Hurt, NpcRules.Apply(100f, 55f, true, out float left));
+            Assert.Equal(45f, left);
+            Assert.Equal(NpcRules.Outcome.Dead, NpcRules.Apply(left, 55f, true, out _));
+            Assert.Equal(NpcRules.Outcome.Down, NpcRules.Apply(20f, 20f, false, out _));
+            Assert.Equal(30f, NpcRules.Damage(false, true, config));
+            Assert.Equal(55f, NpcRules.Damage(true, true, config));
+            Assert.True(TolobNpc.IsKilling(new MineRex.Interaction.NpcHit(0, Vector3.zero, true, false, "x"), NpcRules.Outcome.Hurt));
+
+            Vector3 flee = NpcRules.FleePoint(Vector3.zero, new Vector3(0f, 0f, -1f), 7, 8f);
+            Assert.Equal(8f, flee.magnitude, 3);
+            Assert.True(Vector3.Angle(Vector3.forward, flee) <= 60f);
+            Assert.True(Vector3.Angle(Vector3.forward, NpcRules.FleePoint(Vector3.zero, Vector3.zero, 0, 8f)) <= 60f);
+            for (int step = 0; step < 20; step++)
+                Assert.InRange(NpcRules.WanderPoint(Vector3.zero, 3, step, 9f).magnitude, 0.35f * 9f - 0.01f, 9.01f);
+        }
+
+        [Fact]
+        public void ADownedTolobTakesNoHitsIsNotFlooredTwiceAndHelpNeverShortensHisLieBelowTheMinimum_TheKilledAreNotHelped()
+        {
+            var config = ScriptableObject.CreateInstance<TolobCombatConfig>();
+            var npc = new GameObject("Tolob").AddComponent<TolobNpc>();
+            npc.Configure(config, 1);
+            int hits = 0;
+            npc.ServerHit += (_, _) => hits++;
+            var fist = new MineRex.Interaction.NpcHit(0, Vector3.zero, false, false, "x");
+            for (int i = 0; i < 6; i++) npc.ServerTakeHit(fist);
+            Assert.True(npc.IsDown);
+            Assert.Equal(5, hits);
+            Assert.False(npc.ServerKnockDown(60f));
+            Assert.True(npc.ServerHelpUp(0f));
+            Frames(Mathf.CeilToInt((config.MinimumDownSeconds - 0.1f) * 60f));
+            Assert.False(npc.ServerTick());
+            Frames(12);
+            Assert.True(npc.ServerTick());
+            Assert.Equal(config.Health, npc.Health);
+
+            npc.ServerTakeHit(new MineRex.Interaction.NpcHit(0, Vector3.zero, true, false, "x"));
+            npc.ServerTakeHit(new MineRex.Interaction.NpcHit(0, Vector3.zero, true, false, "x"));
+            Assert.Equal(2, npc.ShownState);
+            Assert.False(npc.ServerHelpUp(0f));
+        }
+    }
+
+    public class TolobScheduleRuleTests
+    {
+        [Fact]
+        public void TheDayPartsWrapMidnightAndTheCampNeedsNoMarker()
+        {
+            Assert.Equal(TolobDayPart.Day, TolobScheduleRules.PartOf(7f, 7f, 17f, 22f));
+            Assert.Equal(TolobDayPart.Day, TolobScheduleRules.PartOf(16.9f, 7f, 17f, 22f));
+            Assert.Equal(TolobDayPart.Evening, TolobScheduleRules.PartOf(17f, 7f, 17f, 22f));
+            Assert.Equal(TolobDayPart.Night, TolobScheduleRules.PartOf(22f, 7f, 17f, 22f));
+            Assert.Equal(TolobDayPart.Night, TolobScheduleRules.PartOf(25f, 7f, 17f, 22f));
+
+            var table = new TolobScheduleTable();
+            var available = new bool[Enum.GetValues(typeof(TolobPlaceKind)).Length];
+            available[(int)TolobPlaceKind.Camp] = true;
+            // The shipped table has no camp slot: with no marker found a Tolob keeps his place.
+            Assert.Equal(-1, TolobScheduleRules.PickSlot(table, TolobDayPart.Day, TolobTraits.Default, available, 0.5f));
+            typeof(TolobScheduleTable).GetField("_slots", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(table, new[]
+            {
+                new TolobScheduleTable.Slot(TolobDayPart.Night, TolobPlaceKind.Club, 1f, false, 0),
+                new TolobScheduleTable.Slot(TolobDayPart.Night, TolobPlaceKind.Camp, 1f, true, 31),
+            });
+            Assert.Equal(1, TolobScheduleRules.PickSlot(table, TolobDayPart.Night, TolobTraits.Default, available, 0f));
+            available[(int)TolobPlaceKind.Club] = true;
+            var wrestler = new TolobTraits(TolobRole.Wrestler, 0.9f, 0.1f, 0.5f, 1f);
+            // The club pulls the wrestler 1.6 times harder: 1.6 of the 2.6 total.
+            Assert.Equal(0, TolobScheduleRules.PickSlot(table, TolobDayPart.Night, wrestler, available, 0.6f));
+            Assert.Equal(1, TolobScheduleRules.PickSlot(table, TolobDayPart.Night, wrestler, available, 0.63f));
+        }
+    }
+
+    public class NpcGroundMotionRuleTests : PlayerTest
+    {
+        static Transform Box(string name, Vector3 center, Vector3 size)
+        {
+            var box = new GameObject(name);
+            box.transform.position = center;
+            box.AddComponent<BoxCollider>().size = size;
+            return box.transform;
+        }
+
+        static Vector3 Step(Transform actor, Vector3 from, Vector3 to) => NpcGroundMotion.Resolve(actor, from, to, 0.3f, 1.8f, 0.35f);
+
+        [Fact]
+        public void ANpcKeepsToTheGroundStopsShortOfWallsClimbsStepsButNotLedgesAndPassesThroughTolobs()
+        {
+            Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(20f, 1f, 20f));
+            Transform actor = new GameObject("Npc").transform;
+            Box("Own", Vector3.up, Vector3.one).SetParent(actor, false);
+
+            Assert.Equal(new Vector3(1f, 0.025f, 0f), Step(actor, Vector3.zero, new Vector3(1f, 0f, 0f)));
+            Assert.Equal(new Vector3(0f, 0.025f, 0f), Step(actor, Vector3.zero, new Vector3(0f, 0f, 12f)));
+
+            Box("Wall", new Vector3(2f, 1f, 0f), new Vector3(0.2f, 2f, 4f));
+            Vector3 stopped = Step(actor, Vector3.zero, new Vector3(3f, 0f, 0f));
+            Assert.InRange(stopped.x, 1.5f, 1.6f);
+            Assert.False(NpcGroundMotion.CanWalk(actor, Vector3.zero, new Vector3(4f, 0f, 0f), 0.3f, 1.8f, 0.35f));
+            Assert.True(NpcGroundMotion.CanWalk(actor, Vector3.zero, new Vector3(-4f, 0f, 0f), 0.3f, 1.8f, 0.35f));
+
+            Box("Step", new Vector3(0f, 0.15f, -3f), new Vector3(4f, 0.3f, 2f));
+            Assert.Equal(0.325f, Step(actor, new Vector3(0f, 0f, -1.5f), new Vector3(0f, 0f, -2.5f)).y, 3);
+            Box("Ledge", new Vector3(0f, 0.3f, 3f), new Vector3(4f, 0.6f, 2f));
+            Assert.True(Step(actor, new Vector3(0f, 0f, 1.5f), new Vector3(0f, 0f, 2.5f)).z < 2f);
+
+            var tolob = new GameObject("Tolob").AddComponent<TolobNpc>();
+            Box("TolobBody", Vector3.up, new Vector3(0.6f, 2f, 0.6f)).SetParent(tolob.transform, false);
+            tolob.transform.position = new Vector3(-2f, 0f, 0f);
+            Assert.Equal(new Vector3(-3f, 0.025f, 0f), Step(actor, Vector3.zero, new Vector3(-3f, 0f, 0f)));
+        }
+    }
+
+    public class TolobVoiceRuleTests : PlayerTest
+    {
+        [Fact]
+        public void TheSynthSpeaksLongerForMoreSyllablesTheSameSeedSaysTheSameAndNoOneTooFarHearsIt()
+        {
+            float[] two = TolobVoiceSynth.Babble(2, 140f, 0.25f, 1), six = TolobVoiceSynth.Babble(6, 140f, 0.25f, 1);
+            Assert.True(six.Length > two.Length * 2);
+            Assert.Equal(six, TolobVoiceSynth.Babble(6, 140f, 0.25f, 1));
+            Assert.NotEqual(six, TolobVoiceSynth.Babble(6, 140f, 0.25f, 2));
+            foreach (float[] samples in new[] { six, TolobVoiceSynth.Laugh(140f, 1), TolobVoiceSynth.Shout(140f, 1), TolobVoiceSynth.Grunt(140f, 1), TolobVoiceSynth.Spit(1) })
+            {
+                Assert.InRange(samples.Max(Mathf.Abs), 0.5f, 1f);
+                Assert.True(samples.Length < TolobVoiceSynth.SampleRate * 3);
+            }
+            Assert.Equal(2, TolobVoiceRules.SyllablesFor(1));
+            Assert.Equal(9, TolobVoiceRules.SyllablesFor(100));
+
+            var table = new TolobSoundTable();
+            var listener = new GameObject("Camera") { tag = "MainCamera" };
+            listener.AddComponent<Camera>();
+            listener.transform.position = new Vector3(0f, 0f, 40f);
+            Assert.False(TolobSounds.Play(TolobSoundKind.Shout, Vector3.zero, TolobRole.Kid, 1, 0, table));
+            listener.transform.position = new Vector3(0f, 0f, 10f);
+            Assert.True(TolobSounds.Play(TolobSoundKind.Shout, Vector3.zero, TolobRole.Kid, 1, 0, table));
+            Assert.Contains(UnityEngine.Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None), a => a.clip.name == "Tolob_Shout:Kid:1:0");
+        }
+    }
+
+    public class ClubGuardRuleTests
+    {
+        [Fact]
+        public void TheGuardTurnsToANearPlayerNoFurtherThanHisLimitAndRepliesInTurn()
+        {
+            Assert.Equal(45f, ClubGuardRules.TargetYaw(Vector3.zero, 0f, new Vector3(5f, 0f, 5f), true, 8f, 100f), 3);
+            Assert.Equal(0f, ClubGuardRules.TargetYaw(Vector3.zero, 0f, new Vector3(9f, 0f, 0f), true, 8f, 100f));
+            Assert.Equal(0f, ClubGuardRules.TargetYaw(Vector3.zero, 0f, new Vector3(0.3f, 0f, 0f), true, 8f, 100f));
+            Assert.Equal(0f, ClubGuardRules.TargetYaw(Vector3.zero, 0f, Vector3.zero, false, 8f, 100f));
+            Assert.Equal(-100f, ClubGuardRules.TargetYaw(Vector3.zero, 0f, new Vector3(-1f, 0f, -5f), true, 8f, 100f), 3);
+            Assert.Equal(370f, ClubGuardRules.TargetYaw(Vector3.zero, 350f, Quaternion.Euler(0f, 10f, 0f) * Vector3.forward * 5f, true, 8f, 100f), 2);
+            Assert.Equal(new[] { "club.guard.1", "club.guard.2", "club.guard.3", "club.guard.1", "club.guard.2" },
+                new[] { 0, 1, 2, 3, -1 }.Select(ClubGuardRules.ReplyKey));
+        }
+    }
+}
