@@ -160,14 +160,11 @@ namespace UnityEngine
             get
             {
                 Bounds local = LocalBounds();
-                // TransformPoint's sum, with the world pose read once rather than per corner.
-                Vector3 position = transform.position, scale = transform.lossyScale;
-                Quaternion rotation = transform.rotation;
-                var world = new Bounds(position + rotation * Vector3.Scale(scale, local.center), Vector3.zero);
+                var world = new Bounds(transform.TransformPoint(local.center), Vector3.zero);
                 for (int i = 0; i < 8; i++)
                 {
                     Vector3 corner = local.center + Vector3.Scale(local.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
-                    world.Encapsulate(position + rotation * Vector3.Scale(scale, corner));
+                    world.Encapsulate(transform.TransformPoint(corner));
                 }
                 return world;
             }
