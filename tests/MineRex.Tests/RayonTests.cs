@@ -120,15 +120,13 @@ namespace MineRex.Tests
             Assert.Equal(SquatActivity.PhasePlaying, squat.Phase);
             Assert.StartsWith("Сидишь: 0 с", hud.Text);
 
-            // A Tolob walks up to each squatter in turn and shoves: the host staggers or falls.
-            var movement = Part<PlayerMovement>(host);
-            var ragdoll = Part<RagdollController>(host);
-            Assert.True(Until(() => movement.IsStaggered || ragdoll.IsRagdolled, 40f), $"out {squat.IsOut(host.OwnerId)} spoke {spoke} sitting {squat.StillSitting} at {host.transform.position} tolobs {string.Join(",", squat.Tolobs.Select(t => t.position))}");
+            // A Tolob walks up to one of the squatters to shove him, saying his line.
+            NetworkPlayer[] squatters = { host, guest, second };
+            Assert.True(Until(() => squat.Tolobs.Any(t => squatters.Any(p => Flat(t.position - p.transform.position) < 1.3f)), 20f));
             Assert.True(spoke > 0);
-            Assert.Contains(squat.Tolobs, t => Flat(t.position - host.transform.position) < 2f);
             Assert.Equal("Братан, закурить есть?", squat.Tolobs.Select(Bubble).First(s => s.Length > 0));
 
-            // Knocked over or not, he falls (G): out, while the other two squat on.
+            // The host falls (G): out, while the other two squat on.
             if (!squat.IsOut(host.OwnerId)) Press(Key.G);
             Frames(1);
             Assert.True(squat.IsOut(host.OwnerId));
@@ -147,6 +145,24 @@ namespace MineRex.Tests
             Assert.Equal(3, places[host.OwnerId].Place);
             Assert.Equal(places[second.OwnerId].Score + 10f, places[guest.OwnerId].Score, 3);
             Assert.True(places[second.OwnerId].Score > places[host.OwnerId].Score);
+            Assert.Empty(Errors);
+        }
+
+        [Fact]
+        public void ALoneSquatterIsShovedByTheTolobsAndWhenHeFallsTheRoundEndsWithHisTime()
+        {
+            NetworkPlayer host = HostWithPlayer();
+            var squat = Station("Squat").GetComponent<SquatActivity>();
+            ActivityRunner runner = Play("Squat");
+            Keyboard.current.SetKey(Key.LeftCtrl, true);
+            Seconds(4.1f);
+            var movement = Part<PlayerMovement>(host);
+            var ragdoll = Part<RagdollController>(host);
+            Assert.True(Until(() => movement.IsStaggered || ragdoll.IsRagdolled, 15f));
+            if (!squat.IsOut(host.OwnerId)) Press(Key.G);
+            Frames(1);
+            Assert.Equal(ActivityState.Results, runner.State);
+            Assert.Equal(Mathf.Round(squat.Elapsed * 10f) / 10f, runner.Ranking.Single().Score, 3);
             Assert.Empty(Errors);
         }
 
@@ -332,7 +348,7 @@ namespace MineRex.Tests
                 using (RpcCaller.SpeakFor(connection)) Rpc(Part<PlayerCombat>(guest), "ServerAttackRpc", tolob.position - guest.transform.position);
                 Seconds(Part<PlayerCombat>(guest).Config.PunchCooldown + 0.05f);
             }
-            Assert.True(npc.IsDown, $"{npc.Health} {guest.transform.position} {tolob.position} {Part<PlayerCombat>(guest).State}");
+            Assert.True(npc.IsDown);
             Assert.Equal("Гость вырубил толоба", Chat.History.Last().Describe());
             float down = Time.time;
             Assert.Contains(Enumerable.Range(0, crowd.Tolobs.Count), i => crowd.AssistForTests(i) == 2);
