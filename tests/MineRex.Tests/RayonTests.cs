@@ -483,7 +483,7 @@ namespace MineRex.Tests
             Assert.True(Until(() => crowd.DanceCarForTests == car, 2f));
             var dancers = Enumerable.Range(0, crowd.Tolobs.Count).Where(crowd.IsDancingForTests).ToList();
             Assert.NotEmpty(dancers);
-            Seconds(10f);
+            Seconds(15f);
             Assert.All(dancers, i => Assert.InRange(Flat(crowd.Tolobs[i].position - car.transform.position), 3f, 7f));
 
             Press(Key.R);
