@@ -109,6 +109,8 @@ namespace MineRex.Activities.Rayon
         private float _brawlEnd;
         private float _chaseUntil;
         private int _target = -1;
+        /// <summary>Кого оставили в последний раз: его репутация задаёт паузу до следующей встречи.</summary>
+        private int _leftTarget = -1;
 
         private NetworkObject _networkObject;
 
@@ -493,7 +495,7 @@ namespace MineRex.Activities.Rayon
                         _state = StateIdle;
                         //Отказались — лагерь длиннее, согласились — чаще (ТЗ §3.3).
                         _timer = UnityEngine.Random.Range(_config.MinInterval, _config.MaxInterval)
-                            * TolobReputation.IntervalScale(_reputation.Get(_target), _config.Reputation);
+                            * TolobReputation.IntervalScale(_reputation.Get(_leftTarget), _config.Reputation);
                     }
                     break;
             }
@@ -884,6 +886,7 @@ namespace MineRex.Activities.Rayon
                 ShowIntent(_target >= 0 ? _target : _chaseTarget, "tolobs.intent.leaving");
             }
             _state = StateLeave;
+            _leftTarget = _target;
             _target = -1;
             for (var i = 0; i < _walkers.Length; i++)
             {
@@ -954,14 +957,14 @@ namespace MineRex.Activities.Rayon
                 if (TolobVoiceRules.FellDown(_soundState[index], state))
                 {
                     PlaySound(index, TolobSoundKind.Fall, 0, _tolobs[index].position, true);
-                    if (state == 1) { PlaySound(index, TolobSoundKind.Groan, 0); }
+                    if (state == 1) { PlaySound(index, TolobSoundKind.Grunt, 0); }
                 }
                 else if (TolobVoiceRules.StartedFleeing(_soundState[index], state) || (weapon != 0 && _soundWeapon[index] == 0))
                 {
                     PlaySound(index, TolobSoundKind.Shout, 0);
                 }
                 if (TolobVoiceRules.LaughStarted(_soundActivity[index], activity)) { PlaySound(index, TolobSoundKind.Laugh, 0); }
-                if (talking && !_soundTalking[index]) { PlaySound(index, TolobSoundKind.Chatter, 3); }
+                if (talking && !_soundTalking[index]) { PlaySound(index, TolobSoundKind.Murmur, 3); }
             }
             // The baseline is updated every frame, primed or not, so each sound fires once per
             // transition.
@@ -1626,7 +1629,7 @@ namespace MineRex.Activities.Rayon
             var line = Loc.T(TolobEncounterRules.LineKey((TolobEncounter)encounter));
             if (label != null) { label.text = line; }
             // The number of voice syllables comes from the length of the localised line.
-            PlaySound(_shownAsker, TolobSoundKind.Talk, TolobVoiceRules.SyllablesFor(line.Length));
+            PlaySound(_shownAsker, TolobSoundKind.Ask, TolobVoiceRules.SyllablesFor(line.Length));
         }
 
         [TargetRpc]
