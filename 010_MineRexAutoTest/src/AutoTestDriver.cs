@@ -111,7 +111,7 @@ namespace MineRex.AutoTest
                 // null and throws here.
                 typeof(MineRex.Cinema.YouTubeFetcher).GetField("_percent", flags).SetValue(fetcher, 42);
                 typeof(MineRex.Cinema.YouTubeFetcher).GetField("_state", flags)
-                    .SetValue(fetcher, MineRex.Cinema.FetchState.Active);
+                    .SetValue(fetcher, MineRex.Cinema.FetchState.Running);
                 typeof(MineRex.Cinema.CinemaScreen).GetField("_youtube", flags).SetValue(screen, fetcher);
             }
             // Both roles wait for "42" in the shared status. On the client this shows the host's
@@ -142,6 +142,10 @@ namespace MineRex.AutoTest
         /// лежат до конца нокаута и не встают раньше времени.</summary>
         IEnumerator CheckWorldNpcFall()
         {
+#if !MINEREX_RAYON
+            // Без 008_MineRexActivitiesRayon в сборке нет толпы: проверка падения пропускается.
+            yield break;
+#else
             MineRex.Activities.Rayon.TolobCrowd crowd = null;
             yield return Until(() => (crowd = FindObjectsByType<MineRex.Activities.Rayon.TolobCrowd>()
                 .Where(c => c.IsNetworkSpawned && c.IsClientInitialized)
@@ -215,14 +219,15 @@ namespace MineRex.AutoTest
                 yield return new WaitForSecondsRealtime(RideSampleSeconds);
             }
             Log($"NPCFALL complete samples={samples} actors={animators.Length}");
+#endif
         }
 
         IEnumerator RunVehicleRide()
         {
             Vehicle car = null;
             yield return EnterWorld(_args.Role == AutoTestRole.Host
-                    ? m => m.HostVia(NetworkRoute.Local)
-                    : m => m.JoinVia(_args.Address, NetworkRoute.Local),
+                    ? m => m.HostVia(NetworkRoute.Direct)
+                    : m => m.JoinVia(_args.Address, NetworkRoute.Direct),
                 _args.Role == AutoTestRole.Host ? HostName : ClientName);
             if (!_ok) yield break;
             Log("READY");
@@ -468,7 +473,7 @@ namespace MineRex.AutoTest
 
         IEnumerator RunHost()
         {
-            yield return EnterWorld(menu => menu.HostVia(NetworkRoute.Local), HostName);
+            yield return EnterWorld(menu => menu.HostVia(NetworkRoute.Direct), HostName);
             if (!_ok) yield break;
             Log("READY");
             yield return Until(() => _network.ConnectedClientCount >= 2, ConnectTimeout, "клиент не подключился");
@@ -497,7 +502,7 @@ namespace MineRex.AutoTest
 
         IEnumerator RunClient()
         {
-            yield return EnterWorld(menu => menu.JoinVia(_args.Address, NetworkRoute.Local), ClientName);
+            yield return EnterWorld(menu => menu.JoinVia(_args.Address, NetworkRoute.Direct), ClientName);
             if (!_ok) yield break;
             Log("READY");
             var games = Games();
@@ -583,7 +588,7 @@ namespace MineRex.AutoTest
 
             LogPositions(runner, round: 1);
             runner.ServerFinishNow();
-            yield return Until(() => runner.State == ActivityState.Finished, StepTimeout, id + ": нет итогов");
+            yield return Until(() => runner.State == ActivityState.Results, StepTimeout, id + ": нет итогов");
             if (!_ok) yield break;
             yield return new WaitForSecondsRealtime(1f); // синхронизация Result — прежде, чем таблица исчезнет
             LogRank(runner, round: 1);
@@ -623,7 +628,7 @@ namespace MineRex.AutoTest
             else Log($"SPECTATE {id} skipped: игра закончилась сразу после ухода клиента ({runner.State})");
 
             runner.ServerFinishNow();
-            yield return Until(() => runner.State == ActivityState.Finished, StepTimeout, id + ": нет итогов второго раунда");
+            yield return Until(() => runner.State == ActivityState.Results, StepTimeout, id + ": нет итогов второго раунда");
             if (!_ok) yield break;
             yield return new WaitForSecondsRealtime(1f);
             LogRank(runner, round: 2);
@@ -638,7 +643,7 @@ namespace MineRex.AutoTest
         IEnumerator ClientGame(ActivityRunner runner)
         {
             var id = runner.ActivityId;
-            yield return Until(() => runner.State == ActivityState.Recruiting && runner.Participants.Count >= 1,
+            yield return Until(() => runner.State == ActivityState.Lobby && runner.Participants.Count >= 1,
                 ConnectTimeout, id + ": хост не открыл запись");
             if (!_ok) yield break;
             Log("GAME begin " + id);
@@ -662,7 +667,7 @@ namespace MineRex.AutoTest
             }
 
             LogPositions(runner, round: 1);
-            yield return Until(() => runner.State == ActivityState.Finished, StepTimeout, id + ": нет итогов у клиента");
+            yield return Until(() => runner.State == ActivityState.Results, StepTimeout, id + ": нет итогов у клиента");
             if (!_ok) yield break;
             yield return new WaitForSecondsRealtime(1f);
             LogRank(runner, round: 1);
@@ -731,7 +736,7 @@ namespace MineRex.AutoTest
                 Log($"SPECTATE {id} skipped: игра уже закончилась ({runner.State})");
             }
 
-            yield return Until(() => runner.State == ActivityState.Finished, StepTimeout, id + ": нет итогов второго раунда у клиента");
+            yield return Until(() => runner.State == ActivityState.Results, StepTimeout, id + ": нет итогов второго раунда у клиента");
             if (!_ok) yield break;
             yield return new WaitForSecondsRealtime(1f);
             LogRank(runner, round: 2);
@@ -808,7 +813,7 @@ namespace MineRex.AutoTest
         {
             // Клиент записывается, обрывает связь посреди игры и подключается заново
             var runner = Find(activityId);
-            yield return Until(() => runner.State == ActivityState.Recruiting && runner.Participants.Count >= 1,
+            yield return Until(() => runner.State == ActivityState.Lobby && runner.Participants.Count >= 1,
                 ConnectTimeout, "реконнект: хост не открыл запись");
             if (!_ok) yield break;
             Log("RECONNECT begin " + activityId);
@@ -825,7 +830,7 @@ namespace MineRex.AutoTest
             if (!_ok) yield break;
             yield return new WaitForSecondsRealtime(2f); // в меню после обрыва
 
-            yield return EnterWorld(m => m.JoinVia(_args.Address, NetworkRoute.Local), ClientName);
+            yield return EnterWorld(m => m.JoinVia(_args.Address, NetworkRoute.Direct), ClientName);
             if (!_ok) yield break;
             // After reconnecting, the runner is looked up again by id, because the earlier
             // reference may belong to the world that was unloaded.

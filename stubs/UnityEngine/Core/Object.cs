@@ -73,6 +73,8 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
             => (T)Engine.Clone(original, parent, false, (position, rotation));
 
+        public static T[] FindObjectsByType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None);
+
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
             => FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
 
