@@ -19,7 +19,11 @@ namespace MineRex.Host
 
         static partial void Vehicles()
         {
-            Shape(PrimitiveType.Cube, "Road", new GameObject("Roads").transform, new Vector3(0f, -0.04f, -60f), new Vector3(10f, 0.12f, 84f), solid: true);
+            Transform roads = new GameObject("Roads").transform;
+            Shape(PrimitiveType.Cube, "Road", roads, new Vector3(0f, -0.04f, -60f), new Vector3(10f, 0.12f, 84f), solid: true);
+            // The autotest's ride (-autotest-vehicle) sets the car at (-35, 0.5, 205) heading east
+            // and drives it 15 s: its straight, level with the land and the Naadym field.
+            Shape(PrimitiveType.Cube, "RideRoad", roads, new Vector3(137.5f, -0.5f, 205f), new Vector3(365f, 1f, 20f), solid: true);
             Priora(PrioraParking);
 
             var shore = new GameObject("RiverShore");

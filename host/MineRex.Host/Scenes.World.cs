@@ -154,14 +154,15 @@ namespace MineRex.Host
 
         /// <summary>
         /// The world's bounds over the hub, where the players are (with the activity's arena north
-        /// of it), and a hall away from it (an interior), and the culling of the zone the camera
-        /// is not in.
+        /// of it), a hall away from it (an interior) and the autotest ride's straight east of the
+        /// Naadym field, and the culling of the zone the camera is not in.
         /// </summary>
         static void Zones()
         {
             var hub = new WorldZone("hub", new Vector3(-160f, -20f, -160f), new Vector3(160f, 80f, 300f));
             var hall = new WorldZone("hall", new Vector3(320f, -10f, -30f), new Vector3(380f, 20f, 30f));
-            new GameObject("WorldBounds").AddComponent<WorldBounds>().SetZones(new[] { hub, hall }, 4f, 3f);
+            var ride = new WorldZone("ride", new Vector3(-50f, -20f, 185f), new Vector3(330f, 80f, 225f));
+            new GameObject("WorldBounds").AddComponent<WorldBounds>().SetZones(new[] { hub, hall, ride }, 4f, 3f);
             new GameObject("ZoneVisibility").AddComponent<ZoneVisibility>();
         }
 
