@@ -142,10 +142,6 @@ namespace MineRex.AutoTest
         /// лежат до конца нокаута и не встают раньше времени.</summary>
         IEnumerator CheckWorldNpcFall()
         {
-#if !MINEREX_RAYON
-            // Без 008_MineRexActivitiesRayon в сборке нет толпы: проверка падения пропускается.
-            yield break;
-#else
             MineRex.Activities.Rayon.TolobCrowd crowd = null;
             yield return Until(() => (crowd = FindObjectsByType<MineRex.Activities.Rayon.TolobCrowd>()
                 .Where(c => c.IsNetworkSpawned && c.IsClientInitialized)
@@ -219,7 +215,6 @@ namespace MineRex.AutoTest
                 yield return new WaitForSecondsRealtime(RideSampleSeconds);
             }
             Log($"NPCFALL complete samples={samples} actors={animators.Length}");
-#endif
         }
 
         IEnumerator RunVehicleRide()

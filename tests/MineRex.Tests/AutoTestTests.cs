@@ -99,7 +99,7 @@ namespace MineRex.Tests
         }
 
         /// <summary>The world's games but the shamans' (its probe needs the dangerous call, which the world's instance has off).</summary>
-        static readonly string[] Games = { "delivery", "naadym.archery", "naadym.khoomei", "naadym.khuresh", "quiz", TimedTestActivity.ActivityId };
+        static readonly string[] Games = { "delivery", "excavation", "football", "log", "naadym.archery", "naadym.khoomei", "naadym.khuresh", "quiz", "rayon.squat", TimedTestActivity.ActivityId };
 
         [Fact]
         public void TheHostRolePlaysTheGamesAndTheReconnectWithAClient()
@@ -120,61 +120,29 @@ namespace MineRex.Tests
             Assert.Contains("RECONNECT back participants=1 session=2 connections=2", lines);
         }
 
-        /// <summary>The client's part of the ride: the passenger's seat, out again, then the
-        /// driver's seat, where a simulated client has no game to drive the car it now owns.</summary>
-        IEnumerable<NetworkConnection> Rider()
-        {
-            while (!Said("READY")) yield return null;
-            NetworkConnection guest = Connect();
-            Vehicle car = Vehicle.Active.Single(v => v.name.StartsWith("Priora"));
-            var getIn = new InteractionContext(guest.FirstObject.gameObject, car.transform.position);
-            while (car.OccupantOf(0) != 0) yield return guest;
-            while (car.OccupantOf(1) != guest.ClientId)
-            {
-                As(guest, () => car.Interact(getIn));
-                yield return guest;
-            }
-            while (!Said("RIDE host-driver complete")) yield return guest;
-            As(guest, () => Rpc(car, "OnLocalExitRequested"));
-            while (car.OccupantOf(1) != -1 || car.transform.position.x > -25f) yield return guest;
-            while (car.OccupantOf(0) != guest.ClientId)
-            {
-                As(guest, () => car.Interact(getIn));
-                yield return guest;
-            }
-            for (int i = 0; i < 300; i++) yield return guest;
-            guest.Disconnect(true);
-        }
-
+        /// <summary>
+        /// The ride's checks before the drive: the cinema's shared preparation status, and the crowd
+        /// knocked down with the client in the world. The Animator stand-in plays no controller
+        /// states ("Lying") and has no bones, so the crowd's samples fail and the driver, as it does
+        /// after any failure, skips the drive.
+        /// </summary>
         [Fact]
-        public void TheRideIsDrivenByTheHostAndTheCarOutlivesTheClientsDrop()
+        public void TheRideChecksTheCinemaAndTheCrowdsFallFirst()
         {
             Start("-batchmode", "-autotest", "host", "-autotest-vehicle");
-            int frames = 0;
-            foreach (NetworkConnection guest in Rider())
+            NetworkConnection guest = null;
+            for (int frames = 0; frames < 20 * 300 && !Engine.HasQuit; frames++)
             {
+                if (guest == null && Said("READY")) guest = Connect();
                 if (guest != null) Arrive(guest);
                 Frames(1, 0.05f);
-                if (Engine.HasQuit || ++frames > 20 * 300) break;
             }
-            for (int i = 0; i < 20 * 60 && !Engine.HasQuit; i++) Frames(1, 0.05f);
             string[] lines = Lines;
             Assert.Contains("CINEMAPREP visible=Качаю с YouTube: 42%", lines);
-            if (Type.GetType("MineRex.Activities.Rayon.TolobCrowd, MineRex.Activities.Rayon") != null)
-            {
-                // With the yard (008) in the build its crowd's fall is checked first: the Animator
-                // stand-in plays no controller states ("Lying"), so the samples fail and the driver
-                // skips the ride after a failure.
-                Assert.Contains(lines, l => l.StartsWith("NPCFALL complete"));
-                Assert.DoesNotContain(lines, l => l.StartsWith("RIDE"));
-                return;
-            }
-            Assert.Contains(lines, l => l.StartsWith("RIDE host-driver complete driving=True"));
-            Assert.Contains("RIDE seated seat=1 attempts=1", lines);
-            Assert.Contains("RIDE disconnect vehicle-preserved", lines);
-            // The client's own drive needs its game's copy of the car, which a simulated client lacks.
-            Assert.Equal(new[] { "FAIL client-driver: не набрали скорость" }, lines.Where(l => l.StartsWith("FAIL")));
-            Assert.Equal(("DONE failures=1", 1), (lines.Last(), Engine.ExitCode));
+            Assert.Contains(lines, l => l.StartsWith("NPCFALL complete") && l.EndsWith("actors=5"));
+            Assert.Equal(new[] { "FAIL NPC визуально встал или повторил падение до окончания нокаута" }, lines.Where(l => l.StartsWith("FAIL")).Distinct());
+            Assert.DoesNotContain(lines, l => l.StartsWith("RIDE"));
+            Assert.Equal(1, Engine.ExitCode);
         }
 
         [Fact]
