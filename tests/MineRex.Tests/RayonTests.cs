@@ -68,6 +68,13 @@ namespace MineRex.Tests
             Frames(1);
         }
 
+        /// <summary>The host keeps by the crowd, wherever the hour takes it, until it comes for him: whether it came.</summary>
+        protected static bool ComesFor(NetworkPlayer host, TolobCrowd crowd) => Until(() =>
+        {
+            if (crowd.Tolobs.Min(t => Flat(t.position - host.transform.position)) > 10f) PlaceAt(host, Centroid(crowd) + new Vector3(0f, 0.9f, -4f));
+            return crowd.ServerState == TolobCrowd.StateApproach;
+        }, 30f);
+
         /// <summary>Swings at a Tolob's chest as the mouse would and waits out the cooldown.</summary>
         protected static void Punch(NetworkPlayer player, Transform tolob)
         {
@@ -120,19 +127,20 @@ namespace MineRex.Tests
             Assert.Equal(SquatActivity.PhasePlaying, squat.Phase);
             Assert.StartsWith("Сидишь: 0 с", hud.Text);
 
-            // A Tolob walks up to one of the squatters to shove him, saying his line.
-            NetworkPlayer[] squatters = { host, guest, second };
-            Assert.True(Until(() => squat.Tolobs.Any(t => squatters.Any(p => Flat(t.position - p.transform.position) < 1.3f)), 20f));
-            Assert.True(spoke > 0);
+            // A Tolob sets off for one of the squatters to shove him, saying his line; the host
+            // falls (G) before one can reach him: out, while the other two squat on.
+            Assert.True(Until(() => spoke > 0, 20f));
             Assert.Equal("Братан, закурить есть?", squat.Tolobs.Select(Bubble).First(s => s.Length > 0));
-
-            // The host falls (G): out, while the other two squat on.
-            if (!squat.IsOut(host.OwnerId)) Press(Key.G);
+            Press(Key.G);
             Frames(1);
             Assert.True(squat.IsOut(host.OwnerId));
             Assert.Equal(ActivityState.Running, runner.State);
             Assert.StartsWith("Ты выбыл", hud.Text);
             Assert.Contains($"{host.PlayerName} упал с картонки", hud.FeedText);
+
+            // A Tolob walks up to one of the two to shove him.
+            NetworkPlayer[] squatters = { guest, second };
+            Assert.True(Until(() => squat.Tolobs.Any(t => squatters.Any(p => Flat(t.position - p.transform.position) < 1.3f)), 20f));
 
             // The second guest stands up: out too, and the first is the yard's champion.
             Seconds(1f);
@@ -201,8 +209,7 @@ namespace MineRex.Tests
             Assert.Equal("Толобы уходят", hud.Text);
             Assert.True(Until(() => crowd.ServerState == TolobCrowd.StateIdle, 30f));
             float idle = Time.time;
-            PlaceAt(host, Centroid(crowd) + new Vector3(0f, 0.9f, -4f));
-            Assert.True(Until(() => crowd.ServerState == TolobCrowd.StateApproach, 30f));
+            Assert.True(ComesFor(host, crowd));
             float pause = Time.time - idle;
             Assert.True(Until(() => crowd.ServerState == TolobCrowd.StateAsk, 12f));
             Frames(1);
@@ -233,12 +240,11 @@ namespace MineRex.Tests
             Assert.True(Part<RagdollController>(host).IsRagdolled);
             Assert.Equal("Толобы тебя толкнули\n<size=80%>Репутация во дворе: 0</size>", hud.Text);
 
-            // Next time the guest stands by him: the crowd loses interest at once.
+            // Next time the guest comes to his side: the crowd loses interest at once.
             Assert.True(Until(() => crowd.ServerState == TolobCrowd.StateIdle, 30f));
             Seconds(3f);
-            Vector3 by = Centroid(crowd) + new Vector3(0f, 0.9f, -4f);
-            PlaceAt(host, by);
-            Arrive(guest, by + new Vector3(1f, 0f, -1f));
+            Assert.True(ComesFor(host, crowd));
+            Arrive(guest, host.transform.position + new Vector3(1f, 0f, -1f));
             SmokeOutcome outcome = SmokeOutcome.None;
             crowd.LocalOutcome += o => outcome = o;
             Assert.True(Until(() => crowd.ServerState == TolobCrowd.StateLeave, 30f));
@@ -367,17 +373,22 @@ namespace MineRex.Tests
             TolobSounds.Played += listen;
             try
             {
-                PlaceAt(host, Centroid(crowd) + new Vector3(0f, 0.9f, -5f));
+                // He stands mid-yard: wherever the hour takes the crowd, it is within earshot.
+                PlaceAt(host, Host.Scenes.RayonYard + new Vector3(0f, 0.9f, 0f));
                 Assert.True(Until(() => heard.Contains(TolobSoundKind.Spit), 21f));
                 Assert.Contains(UnityEngine.Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None),
                     a => a.name == "One shot audio" && a.clip.name.StartsWith("Tolob_Spit:"));
                 Assert.True(SpitMark.Count > 0);
 
                 // One sneaks up on another and knocks him down, then runs off; he gets up later.
-                Assert.True(crowd.TriggerBrawlForTests());
-                (int aggressor, int victim) = crowd.BrawlForTests;
+                // One walking off to the hour's place may outpace him: then another has a go.
+                int aggressor = -1, victim = -1;
+                Assert.True(Until(() =>
+                {
+                    if (crowd.BrawlForTests.aggressor < 0 && crowd.TriggerBrawlForTests()) (aggressor, victim) = crowd.BrawlForTests;
+                    return victim >= 0 && crowd.Tolobs[victim].GetComponent<TolobNpc>().IsDown;
+                }, 30f));
                 var npc = crowd.Tolobs[victim].GetComponent<TolobNpc>();
-                Assert.True(Until(() => npc.IsDown, 12f));
                 Assert.True(crowd.IsFleeingForTests(aggressor));
                 Frames(5);
                 Assert.Contains(TolobSoundKind.Hit, heard);
@@ -475,7 +486,7 @@ namespace MineRex.Tests
             NetworkPlayer host = HostWithPlayer();
             TolobCrowd crowd = Crowd;
             Vehicle car = Car;
-            PlaceAt(host, Centroid(crowd) + new Vector3(0f, 0.9f, -8f));
+            PlaceAt(host, Centroid(crowd) + new Vector3(0f, 0.9f, -16f));
             car.GetComponent<VehicleMechanic>().RequestCar();
             Frames(2);
             Assert.InRange(Flat(car.transform.position - host.transform.position), 7f, 33f);
