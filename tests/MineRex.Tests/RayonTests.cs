@@ -486,6 +486,7 @@ namespace MineRex.Tests
             NetworkPlayer host = HostWithPlayer();
             TolobCrowd crowd = Crowd;
             Vehicle car = Car;
+            // The mechanic brings the car 8 m ahead of him: beside the crowd, not onto it.
             PlaceAt(host, Centroid(crowd) + new Vector3(0f, 0.9f, -16f));
             car.GetComponent<VehicleMechanic>().RequestCar();
             Frames(2);
