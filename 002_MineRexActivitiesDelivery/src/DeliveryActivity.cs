@@ -289,10 +289,14 @@ namespace MineRex.Activities.Delivery
             var crate = _slots[slot];
             _slots[slot] = null;
             IgnoreVan(crate, false);
-            // За задним бортом, рядами по местам кузова.
+            // За задним бортом, рядами по местам кузова; где место занято (там стоит игрок) — вбок от него.
             var local = _config.CargoSlot(slot);
             var van = _route.Van.transform;
-            crate.ServerRestore(van.TransformPoint(new Vector3(local.x, 0.5f, local.z - _config.CargoBay.size.z - 1.2f)), van.rotation);
+            var spot = van.TransformPoint(new Vector3(local.x, 0.5f, local.z - _config.CargoBay.size.z - 1.2f));
+            var half = Vector3.Scale(crate.GetComponent<BoxCollider>().size, crate.transform.lossyScale) * 0.5f;
+            for (var aside = 0; aside < 4 && Physics.OverlapBox(spot, half, van.rotation, ~0, QueryTriggerInteraction.Ignore).Length > 0; aside++)
+                spot += van.right * (Mathf.Sign(local.x) * half.x * 2f);
+            crate.ServerRestore(spot, van.rotation);
             _stillFor.Remove(crate);
             OnSlotsChanged();
         }

@@ -142,6 +142,15 @@ namespace MineRex.Player
             {
                 combat.enabled = !spectating;
             }
+
+            // The ghost's capsule is a trigger, so only the movement's ride spring keeps him on the
+            // ground: he gets up and does not fall again while he watches.
+            RagdollController ragdoll;
+            if (TryGetComponent<RagdollController>(out ragdoll))
+            {
+                if (spectating) ragdoll.GetUpNow();
+                ragdoll.enabled = !spectating;
+            }
         }
 
         private void OnSpectatingChanged(bool previous, bool next, bool asServer)

@@ -263,9 +263,11 @@ namespace MineRex.Host
             SeatingArea area = bench.AddComponent<SeatingArea>();
             for (int i = 0; i < 2; i++)
             {
-                GameObject spot = Shape(PrimitiveType.Cube, "Seat " + i, bench.transform, new Vector3(-0.4f + 0.8f * i, 0.25f, 0f), new Vector3(0.7f, 0.5f, 0.5f), solid: true);
-                Transform sit = Child("SitPoint", spot.transform, new Vector3(0f, StandingCentre - 0.25f, 0f));
-                Transform exit = Child("ExitPoint", spot.transform, new Vector3(0f, StandingCentre - 0.25f, 0.9f));
+                var seat = new Vector3(-0.4f + 0.8f * i, 0.25f, 0f);
+                GameObject spot = Shape(PrimitiveType.Cube, "Seat " + i, bench.transform, seat, new Vector3(0.7f, 0.5f, 0.5f), solid: true);
+                // The points hang off the bench, not the scaled seat; one gets up behind it, the table being in front.
+                Transform sit = Child("SitPoint", bench.transform, seat + new Vector3(0f, StandingCentre - 0.25f, 0f));
+                Transform exit = Child("ExitPoint", bench.transform, seat + new Vector3(0f, StandingCentre - 0.25f, -0.9f));
                 spot.AddComponent<SeatSpot>().Configure(area, i, sit, exit);
             }
         }

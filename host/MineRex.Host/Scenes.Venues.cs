@@ -68,10 +68,12 @@ namespace MineRex.Host
             SeatingArea area = seats.AddComponent<SeatingArea>();
             for (int i = 0; i < 4; i++)
             {
-                GameObject spot = Shape(PrimitiveType.Cube, "CinemaSeat " + i, seats.transform, new Vector3(-1.2f + 0.8f * (i % 2) + 1.6f * (i / 2), 0.25f, -2f - 2f * (i / 2)), new Vector3(0.7f, 0.5f, 0.5f), solid: true);
+                var seat = new Vector3(-1.2f + 0.8f * (i % 2) + 1.6f * (i / 2), 0.25f, -2f - 2f * (i / 2));
+                GameObject spot = Shape(PrimitiveType.Cube, "CinemaSeat " + i, seats.transform, seat, new Vector3(0.7f, 0.5f, 0.5f), solid: true);
+                // As on the hub's bench: the points hang off the row, not the scaled seat, and one gets up behind it.
                 spot.AddComponent<SeatSpot>().Configure(area, i,
-                    Child("SitPoint", spot.transform, new Vector3(0f, StandingCentre - 0.25f, 0f)),
-                    Child("ExitPoint", spot.transform, new Vector3(-0.9f, StandingCentre - 0.25f, 0f)));
+                    Child("SitPoint", seats.transform, seat + new Vector3(0f, StandingCentre - 0.25f, 0f)),
+                    Child("ExitPoint", seats.transform, seat + new Vector3(0f, StandingCentre - 0.25f, -0.9f)));
             }
             var unlit = Shader.Find("Universal Render Pipeline/Unlit");
             go.AddComponent<CinemaReactions>().Configure(area, picture.transform,

@@ -105,7 +105,7 @@ namespace MineRex.Host
             sign.gameObject.AddComponent<NightSwitchedLight>().Configure(cycle, signLight, 2f,
                 new[] { sign }, new Color(1f, 0.3f, 0.6f));
 
-            WorldBlock("HallFloor", new Vector3(350f, -0.5f, 0f), new Vector3(50f, 1f, 50f), "Wood");
+            WorldBlock("HallFloor", new Vector3(350f, -0.5f, 0f), new Vector3(50f, 1f, 50f), "Wood").gameObject.AddComponent<BoxCollider>();
             var torch = new GameObject("Torch");
             torch.transform.position = new Vector3(350f, 2f, 0f);
             var fire = torch.AddComponent<Light>();

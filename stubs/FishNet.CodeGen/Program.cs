@@ -3,6 +3,9 @@
 // - every [ServerRpc] method whose last parameter is a NetworkConnection gets, at its start,
 //     if (caller == null) caller = FishNet.Object.Delegating.RpcCaller.Of(this);
 //   so a handler sees which client called it (FishNet's generated code passes the sender);
+// - every [ServerRpc] then goes on with
+//     if (FishNet.Object.Delegating.RpcCaller.HeldBack(this, "Name", new object[] { arguments })) return;
+//   so one sent during the OnGUI pass runs after it (FishNet's server reads it on its next tick);
 // - every [TargetRpc] starts with
 //     if (!FishNet.Object.Delegating.RpcCaller.Reaches(this, connection, "Name", new object[] { arguments })) return;
 //   so it runs only when its target is this process's client (FishNet sends it to that client);
@@ -81,18 +84,7 @@ namespace FishNet.CodeGen
                     reaches.Parameters.Add(new ParameterDefinition(new ArrayType(module.TypeSystem.Object)));
                     il.InsertBefore(first, il.Create(OpCodes.Ldarg_0));
                     il.InsertBefore(first, il.Create(OpCodes.Ldarg, method.Parameters[0]));
-                    il.InsertBefore(first, il.Create(OpCodes.Ldstr, method.Name));
-                    il.InsertBefore(first, il.Create(OpCodes.Ldc_I4, method.Parameters.Count));
-                    il.InsertBefore(first, il.Create(OpCodes.Newarr, module.TypeSystem.Object));
-                    foreach (ParameterDefinition parameter in method.Parameters)
-                    {
-                        il.InsertBefore(first, il.Create(OpCodes.Dup));
-                        il.InsertBefore(first, il.Create(OpCodes.Ldc_I4, parameter.Index));
-                        il.InsertBefore(first, il.Create(OpCodes.Ldarg, parameter));
-                        if (parameter.ParameterType.IsValueType || parameter.ParameterType.IsPrimitive)
-                            il.InsertBefore(first, il.Create(OpCodes.Box, parameter.ParameterType));
-                        il.InsertBefore(first, il.Create(OpCodes.Stelem_Ref));
-                    }
+                    NameAndArguments(il, first, method, module);
                     il.InsertBefore(first, il.Create(OpCodes.Call, reaches));
                     il.InsertBefore(first, il.Create(OpCodes.Brtrue, first));
                     il.InsertBefore(first, il.Create(OpCodes.Ret));
@@ -111,18 +103,29 @@ namespace FishNet.CodeGen
                     filled++;
                     continue;
                 }
-                if (!method.HasParameters) continue;
-                ParameterDefinition caller = method.Parameters[method.Parameters.Count - 1];
-                if (caller.ParameterType.FullName != Connection) continue;
-                if (!method.CustomAttributes.Any(a => a.AttributeType.FullName == ServerRpc)) continue;
-
-                var of = new MethodReference("Of", caller.ParameterType, rpcCaller) { HasThis = false };
-                of.Parameters.Add(new ParameterDefinition(module.TypeSystem.Object));
-                il.InsertBefore(first, il.Create(OpCodes.Ldarg, caller));
-                il.InsertBefore(first, il.Create(OpCodes.Brtrue, first));
+                if (!method.CustomAttributes.Any(a => a.AttributeType.FullName == ServerRpc) || method.ReturnType.FullName != "System.Void") continue;
+                ParameterDefinition caller = method.HasParameters ? method.Parameters[method.Parameters.Count - 1] : null;
+                if (caller != null && caller.ParameterType.FullName == Connection)
+                {
+                    var of = new MethodReference("Of", caller.ParameterType, rpcCaller) { HasThis = false };
+                    of.Parameters.Add(new ParameterDefinition(module.TypeSystem.Object));
+                    Instruction filledIn = il.Create(OpCodes.Nop);
+                    il.InsertBefore(first, il.Create(OpCodes.Ldarg, caller));
+                    il.InsertBefore(first, il.Create(OpCodes.Brtrue, filledIn));
+                    il.InsertBefore(first, il.Create(OpCodes.Ldarg_0));
+                    il.InsertBefore(first, il.Create(OpCodes.Call, of));
+                    il.InsertBefore(first, il.Create(OpCodes.Starg, caller));
+                    il.InsertBefore(first, filledIn);
+                }
+                var heldBack = new MethodReference("HeldBack", module.TypeSystem.Boolean, rpcCaller) { HasThis = false };
+                heldBack.Parameters.Add(new ParameterDefinition(module.TypeSystem.Object));
+                heldBack.Parameters.Add(new ParameterDefinition(module.TypeSystem.String));
+                heldBack.Parameters.Add(new ParameterDefinition(new ArrayType(module.TypeSystem.Object)));
                 il.InsertBefore(first, il.Create(OpCodes.Ldarg_0));
-                il.InsertBefore(first, il.Create(OpCodes.Call, of));
-                il.InsertBefore(first, il.Create(OpCodes.Starg, caller));
+                NameAndArguments(il, first, method, module);
+                il.InsertBefore(first, il.Create(OpCodes.Call, heldBack));
+                il.InsertBefore(first, il.Create(OpCodes.Brfalse, first));
+                il.InsertBefore(first, il.Create(OpCodes.Ret));
                 filled++;
             }
 
@@ -131,6 +134,23 @@ namespace FishNet.CodeGen
             module.Assembly.CustomAttributes.Add(new CustomAttribute(marker));
             module.Write(path, new WriterParameters { WriteSymbols = symbols });
             return filled;
+        }
+
+        /// <summary>Pushes the method's name and a new object[] of its arguments, before <paramref name="first"/>.</summary>
+        static void NameAndArguments(ILProcessor il, Instruction first, MethodDefinition method, ModuleDefinition module)
+        {
+            il.InsertBefore(first, il.Create(OpCodes.Ldstr, method.Name));
+            il.InsertBefore(first, il.Create(OpCodes.Ldc_I4, method.Parameters.Count));
+            il.InsertBefore(first, il.Create(OpCodes.Newarr, module.TypeSystem.Object));
+            foreach (ParameterDefinition parameter in method.Parameters)
+            {
+                il.InsertBefore(first, il.Create(OpCodes.Dup));
+                il.InsertBefore(first, il.Create(OpCodes.Ldc_I4, parameter.Index));
+                il.InsertBefore(first, il.Create(OpCodes.Ldarg, parameter));
+                if (parameter.ParameterType.IsValueType || parameter.ParameterType.IsPrimitive)
+                    il.InsertBefore(first, il.Create(OpCodes.Box, parameter.ParameterType));
+                il.InsertBefore(first, il.Create(OpCodes.Stelem_Ref));
+            }
         }
     }
 }

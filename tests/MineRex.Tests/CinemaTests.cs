@@ -284,7 +284,7 @@ namespace MineRex.Tests
         [Fact]
         public void ASeatedViewerThrowsATomatoThatSplatsOnTheScreenForEveryone_StandingTooSoonOrTooFarIsRefused()
         {
-            HostWithPlayer();
+            NetworkPlayer host = HostWithPlayer();
             NetworkPlayer guest = Guest(out NetworkConnection viewer);
             var reactions = Find("CinemaGameplay").GetComponent<CinemaReactions>();
             var seats = Find("CinemaSeats").GetComponent<SeatingArea>();
@@ -314,6 +314,16 @@ namespace MineRex.Tests
             using (RpcCaller.SpeakFor(viewer)) reactions.RequestReact(0, screen - Vector3.forward * 20f);
             Frames(1);
             Assert.Equal(1, reactions.ReactionsPlayed);
+
+            // The host sits beside him with E and gets up with E onto the floor behind the row, not onto the next seat.
+            Transform seat = Find("CinemaSeat 1").transform;
+            PlaceAt(host, seat.position + new Vector3(0f, 0.65f, -1f));
+            LookAt(host, seat.position);
+            Press(UnityEngine.InputSystem.Key.E);
+            Assert.Equal(0, seats.OccupantOf(1));
+            Press(UnityEngine.InputSystem.Key.E);
+            Seconds(0.6f);
+            Assert.InRange(host.transform.position.y, 0.8f, 1f);
         }
 
         [Fact]

@@ -352,6 +352,9 @@ namespace MineRex.Tests
             Assert.Equal(0f, Van.ExtraLoad);
             Assert.True(van.InverseTransformPoint(Crate(0).transform.position).z < -3f);
             Assert.True(Crate(0).GetComponent<GrabbableProp>().PickupAllowed);
+            // The host stands at the back where its row would be: the crate comes down whole beside him.
+            Seconds(1f);
+            Assert.False(Crate(0).IsBrokenNetworked);
         }
 
         [Fact]

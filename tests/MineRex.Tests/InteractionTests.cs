@@ -252,6 +252,10 @@ namespace MineRex.Tests
             Assert.False(seat.IsSeated);
             Assert.Equal(spot.ExitPoint.position.x, host.transform.position.x, 3);
             Assert.True(Part<PlayerInteraction>(host).enabled);
+            // He stands on the ground beside the bench, clear of it and of the table.
+            Seconds(0.6f);
+            Assert.InRange(host.transform.position.y, 0.8f, 1f);
+            Assert.All(new[] { "Seat 0", "Seat 1", "Table" }, n => Assert.False(Find(n).GetComponent<Collider>().bounds.Intersects(Part<Collider>(host).bounds)));
 
             PlaceAt(guest, new Vector3(8f, 0.9f, 8f));
             Seconds(1.1f);

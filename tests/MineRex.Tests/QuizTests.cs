@@ -165,6 +165,7 @@ namespace MineRex.Tests
             Frames(1);
             GUI.Click("200");
             Frames(1);
+            Assert.Empty(Errors);
             Until(QuizPhase.Buzzing);
             As(guest, () => Quiz.RequestBuzz(1));
             Assert.Equal(1, Quiz.AnswererId);

@@ -264,7 +264,8 @@ namespace MineRex.Tests
             // The rotor is turned at the fixed step, at most a step behind.
             Assert.True(Vector3.Angle(Quaternion.Euler(0f, angle, 0f) * Vector3.right, rotor.rotation * Vector3.right) < 3f);
 
-            // Off the platform, the host judges: Q orders a reversal.
+            // Off the platform, the host judges: Q orders a reversal. Out, he watches on his feet on the ground.
+            Assert.InRange(host.transform.position.y, 0.8f, 1f);
             float judged = SpinTime();
             Press(Key.Q);
             Assert.InRange(Assert.Single(log._judgeReversals) - judged - config.JudgeLead, -0.001f, 0.2f);
@@ -283,6 +284,8 @@ namespace MineRex.Tests
             Assert.Equal(ActivityState.Results, runner.State);
             Assert.Equal(new[] { third.ClientId, connection.ClientId, 0 }, runner.Ranking.Select(e => e.ClientId));
             Assert.Equal(fell, runner.Ranking[2].Score, 1);
+            Assert.False(ragdoll.IsDown || host.IsSpectating);
+            Assert.InRange(host.transform.position.y, 0.8f, 1f);
             Assert.Empty(Errors);
         }
     }

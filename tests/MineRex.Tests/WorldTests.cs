@@ -318,10 +318,13 @@ namespace MineRex.Tests
             Assert.True(hall.forceRenderingOff);
             Assert.False(ground.forceRenderingOff);
 
-            Stand(new Vector3(350f, 0f, 0f));
+            Stand(new Vector3(350f, 0.95f, 0f));
             Assert.Equal("hall", zones.Current.Name);
             Assert.True(ground.forceRenderingOff);
             Assert.False(hall.forceRenderingOff);
+            // The hall's floor holds him.
+            Frames(60);
+            Assert.InRange(player.Position.y, 0.8f, 1f);
         }
 
         [Fact]

@@ -6,8 +6,12 @@
 // runs only when its target is this process's client of the object (Reaches); one sent to another
 // client is noted on that connection with its arguments (NetworkConnection.TargetRpcs, stand-in
 // only). An [ObserversRpc(ExcludeOwner = true)] does not run when the owner is this process's
-// client.
+// client. A [ServerRpc] sent during the OnGUI pass is held back (HeldBack) and runs once the pass
+// is over, as FishNet's server runs it when it reads its messages.
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 using FishNet.Connection;
 using FishNet.Managing.Client;
 
@@ -16,6 +20,9 @@ namespace FishNet.Object.Delegating
     public static class RpcCaller
     {
         private static NetworkConnection _speaker;
+        private static readonly List<(object Behaviour, string Method, object[] Args)> Held = new();
+
+        static RpcCaller() => UnityEngine.Engine.GuiPassEnded += SendHeld;
 
         /// <summary>Stand-in only: until disposed, server RPCs called here come from <paramref name="client"/>.</summary>
         public static IDisposable SpeakFor(NetworkConnection client)
@@ -34,6 +41,31 @@ namespace FishNet.Object.Delegating
             if (target != null && target == LocalClient(behaviour)) return true;
             target?.TargetRpcs.Add((behaviour, method, args));
             return false;
+        }
+
+        /// <summary>Whether a server RPC called now waits: one sent during the OnGUI pass reaches the server after it.</summary>
+        public static bool HeldBack(object behaviour, string method, object[] args)
+        {
+            if (!UnityEngine.Engine.InGuiPass) return false;
+            Held.Add((behaviour, method, args));
+            return true;
+        }
+
+        /// <summary>The server runs the RPCs held back in the OnGUI pass, in the order they were sent.</summary>
+        private static void SendHeld()
+        {
+            var sent = Held.ToArray();
+            Held.Clear();
+            foreach ((object behaviour, string method, object[] args) in sent)
+            {
+                if (behaviour is UnityEngine.Object live && live == null) continue;
+                MethodInfo rpc = null;
+                for (Type type = behaviour.GetType(); rpc == null; type = type.BaseType)
+                    rpc = type.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
+                        .FirstOrDefault(m => m.Name == method && m.GetParameters().Length == args.Length);
+                try { rpc.Invoke(behaviour, args); }
+                catch (TargetInvocationException e) { UnityEngine.Debug.LogException(e.InnerException); }
+            }
         }
 
         /// <summary>Whether <paramref name="behaviour"/>'s owner is this process's client.</summary>

@@ -28,6 +28,12 @@ namespace UnityEngine
         /// <summary>Raised at the start of each frame, before any message (input devices latch here).</summary>
         internal static event Action FrameStarted;
 
+        /// <summary>Stand-in only: true while the frame's OnGUI messages are sent.</summary>
+        public static bool InGuiPass { get; private set; }
+
+        /// <summary>Stand-in only: raised when the frame's OnGUI pass is over.</summary>
+        public static event Action GuiPassEnded;
+
         public static bool HasQuit { get; private set; }
         public static int ExitCode { get; private set; }
 
@@ -77,7 +83,10 @@ namespace UnityEngine
             Broadcast("Update");
             ResumeCoroutines(Wait.Frame);
             Broadcast("LateUpdate");
+            InGuiPass = true;
             Broadcast("OnGUI");
+            InGuiPass = false;
+            GuiPassEnded?.Invoke();
             ResumeCoroutines(Wait.EndOfFrame);
             ProcessDestroys();
             if (_quitting) Shutdown();
