@@ -307,9 +307,16 @@ namespace MineRex.Tests
         }
 
         [Fact]
-        public void LeavingARunEndsItAndCancellingRecordsTheReasonOnlyForARun()
+        public void LeavingALobbyStartsTheReadyOnesLeavingARunEndsItAndCancellingRecordsTheReasonOnlyForARun()
         {
             var machine = Machine();
+            machine.Join(1);
+            machine.Join(2);
+            machine.SetReady(1, true);
+            machine.Leave(2);
+            Assert.Equal(ActivityState.Countdown, machine.State);
+            machine.Cancel();
+
             machine.Join(1);
             machine.RequestStart();
             machine.Cancel();

@@ -147,6 +147,11 @@ namespace MineRex.Activities
                     {
                         SetState(ActivityState.Idle);
                     }
+                    else if (_ready.Count == _participants.Count &&
+                             _participants.Count >= _rules.MinPlayers)
+                    {
+                        SetState(ActivityState.Countdown);
+                    }
                     break;
                 case ActivityState.Countdown:
                     if (_participants.Count == 0)
