@@ -245,7 +245,9 @@ namespace MineRex.Activities.Excavation
         [ServerRpc(RequireOwnership = false)]
         private void ServerShovelRpc(int cell, FishNet.Object.NetworkObject shovel, NetworkConnection caller = null)
         {
-            if (!CanDig(cell) || shovel == null
+            if (!CanDig(cell) || shovel == null || caller == null || !_context.Participants.Contains(caller.ClientId)
+                || caller.FirstObject == null || !caller.FirstObject.TryGetComponent<MineRex.Networking.IPlayerAvatar>(out var avatar)
+                || Flat(avatar.Position - shovel.transform.position) > _config.Reach
                 || Vector3.Distance(shovel.transform.position, _cells[cell].transform.position) > ShovelReach
                 || (_shovelReady.TryGetValue(cell, out var readyAt) && Time.time < readyAt))
             {

@@ -296,7 +296,7 @@ namespace MineRex.Tests
     public class SiteServerRuleTests : SiteTest
     {
         [Fact]
-        public void TheExcavationTakesNoBrushFromOutsidersFromAfarOrOnADugOutCellNorASlowFarOrHastyShovel()
+        public void TheExcavationTakesNoBrushFromOutsidersFromAfarOrOnADugOutCellNorAnOutsidersSlowFarOrHastyShovel()
         {
             NetworkPlayer host = HostWithPlayer();
             NetworkPlayer guest = Guest(out NetworkConnection connection);
@@ -329,6 +329,7 @@ namespace MineRex.Tests
             Physics.Collide(shovel, target, Vector3.forward * 10f);
             Assert.Equal(0, site.StrokesOf(1));
             StepUpTo(host, target.transform.position, Outward(target.transform));
+            As(outside, () => site.RequestShovel(1, shovel.GetComponent<FishNet.Object.NetworkObject>()));
             Physics.Collide(shovel, target, Vector3.forward * (site.Config.ShovelMinSpeed - 0.5f));
             Assert.Equal(0, site.StrokesOf(1));
             Physics.Collide(shovel, target, Vector3.forward * 10f);
