@@ -38,8 +38,18 @@ namespace MineRex.Activities.Excavation
 
         public void Configure(ExcavationActivity activity, ActivityRunner runner)
         {
+            if (isActiveAndEnabled && _activity != null)
+            {
+                _activity.FindRevealed -= OnFindRevealed;
+            }
+
             _activity = activity;
             _runner = runner;
+
+            if (isActiveAndEnabled && _activity != null)
+            {
+                _activity.FindRevealed += OnFindRevealed;
+            }
         }
 
         private void OnEnable()
