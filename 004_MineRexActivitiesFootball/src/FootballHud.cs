@@ -45,8 +45,18 @@ namespace MineRex.Activities.Football
 
         public void Configure(FootballActivity activity, ActivityRunner runner)
         {
+            if (isActiveAndEnabled && _activity != null)
+            {
+                _activity.Goal -= OnGoal;
+            }
+
             _activity = activity;
             _runner = runner;
+
+            if (isActiveAndEnabled && _activity != null)
+            {
+                _activity.Goal += OnGoal;
+            }
         }
 
         public bool CapturesPrimaryAction => Active;
