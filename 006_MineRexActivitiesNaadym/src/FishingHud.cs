@@ -36,7 +36,19 @@ namespace MineRex.Activities.Naadym
         public string StateText => _stateHint != null && _stateHint.IsShown ? _stateHint.Text : string.Empty;
         public bool AreBarsShown => _progress != null && _progress.gameObject.activeSelf;
 
-        public void Configure(FishingService service) => _service = service;
+        public void Configure(FishingService service)
+        {
+            if (isActiveAndEnabled && _service != null)
+            {
+                _service.LocalMessage -= OnMessage;
+            }
+
+            _service = service;
+            if (isActiveAndEnabled && _service != null)
+            {
+                _service.LocalMessage += OnMessage;
+            }
+        }
 
         private void OnEnable()
         {
