@@ -329,7 +329,7 @@ namespace MineRex.Activities.Naadym
                     typeof(RectTransform), typeof(Image)).GetComponent<RectTransform>();
                 note.SetParent(_notesRoot, false);
                 note.pivot = new Vector2(0f, 0.5f);
-                note.anchorMin = note.anchorMax = new Vector2(0f, 0.5f);
+                note.anchorMin = note.anchorMax = new Vector2(0f, 0f);
                 note.sizeDelta = new Vector2(LaneWidth - 16f, NoteHeight);
 
                 var image = note.GetComponent<Image>();
