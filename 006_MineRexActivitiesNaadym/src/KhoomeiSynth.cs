@@ -22,6 +22,7 @@ namespace MineRex.Activities.Naadym
             // 176,400 samples.
             int count = Mathf.CeilToInt(seconds * SampleRate);
             var samples = new float[count];
+            float whistleCycles = 0f;
 
             for (int i = 0; i < count; i++)
             {
@@ -36,7 +37,8 @@ namespace MineRex.Activities.Naadym
 
                 // An overtone that drifts up and down over the clip — the whistle.
                 float vibrato = 880f + 220f * Mathf.Sin(2f * Mathf.PI * phase);
-                float whistle = Mathf.Sin(2f * Mathf.PI * vibrato * t) * 0.08f;
+                float whistle = Mathf.Sin(2f * Mathf.PI * whistleCycles) * 0.08f;
+                whistleCycles = Mathf.Repeat(whistleCycles + vibrato / SampleRate, 1f);
 
                 samples[i] = drone + whistle;
             }
