@@ -794,6 +794,12 @@ namespace MineRex.Activities.Quiz
             // next window.
             _phaseDuration.Value = _game.PhaseDuration;
 
+            // Каждый новый вопрос начинается без итога предыдущего.
+            if (next == QuizPhase.ChoosingQuestion)
+            {
+                _lastResult.Value = string.Empty;
+            }
+
             Mirror();
 
             if (previous != next)
