@@ -149,8 +149,10 @@ namespace MineRex.Activities.Quiz
             if (!string.IsNullOrEmpty(image) && local == null)
             {
                 RequestFromServer(image);
-                // The shown path is not updated, so the next frame retries and picks the file up
-                // from the cache once it is written.
+                // The old picture is hidden and the shown path reset, so the next frame retries and
+                // picks the file up from the cache once it is written.
+                HideImage();
+                _shownImage = string.Empty;
                 return;
             }
 
