@@ -164,8 +164,9 @@ namespace MineRex.Activities.Rayon {
             if ((anyoneActive || _wasActive) && _broadcastTimer <= 0f) {
                 _broadcastTimer = BroadcastInterval;
                 Broadcast();
-            }
-            _wasActive = anyoneActive;
+                _wasActive = anyoneActive;
+            } else
+                _wasActive |= anyoneActive;
         }
 
         /// <summary>Ближайшая к толобу свободная точка: место не занято игроком, на нём не едет другой
