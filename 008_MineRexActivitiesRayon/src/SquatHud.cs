@@ -31,8 +31,10 @@ namespace MineRex.Activities.Rayon
 
         public void Configure(SquatActivity activity, ActivityRunner runner)
         {
+            if (isActiveAndEnabled && _activity != null) _activity.PlayerOut -= OnPlayerOut;
             _activity = activity;
             _runner = runner;
+            if (isActiveAndEnabled && _activity != null) _activity.PlayerOut += OnPlayerOut;
         }
 
         private void OnEnable()
