@@ -45,7 +45,9 @@ namespace MineRex.Activities.Rayon
         {
             if (tolob == null || config == null)
                 return null;
-            var props = tolob.GetComponent<TolobProps>() ?? tolob.gameObject.AddComponent<TolobProps>();
+            var props = tolob.GetComponent<TolobProps>();
+            if (props == null)
+                props = tolob.gameObject.AddComponent<TolobProps>();
             props._config = config;
             props._animator = tolob.GetComponent<TolobAnimator>();
             return props;
