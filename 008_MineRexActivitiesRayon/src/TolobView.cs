@@ -82,7 +82,7 @@ namespace MineRex.Activities.Rayon
                         // When lying, the seated body is hidden and the standing one is tipped
                         // over instead.
                         sittingModel.gameObject.SetActive(!lying && sitting);
-                        standModel.gameObject.SetActive(true);
+                        standModel.gameObject.SetActive(lying || !sitting);
                         float rate = 1f - Mathf.Exp(-10f * deltaTime);
                         standModel.localRotation = Quaternion.Slerp(standModel.localRotation,
                             lying ? Lying : Quaternion.identity, rate);
