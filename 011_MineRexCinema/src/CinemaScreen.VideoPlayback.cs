@@ -79,12 +79,18 @@ namespace MineRex.Cinema
                 _buffering = false;
                 // If the partial file is already playing it is kept, so the picture does not
                 // restart; only a resync seek is requested.
-                if (_progressive && _prepared)
+                if (_progressive && _prepared && !_hitPartialEnd)
                 {
                     // Плеер уже играет частичный файл — только перематываем к общему времени.
                     _progressive = false;
                     _forceSeek = true;
                     return;
+                }
+                if (_hitPartialEnd)
+                {
+                    _hitPartialEnd = false;
+                    _prepared = false;
+                    _video.Stop();
                 }
                 _progressive = false;
                 StartVideo(_transfer.ReadyPath);
