@@ -433,7 +433,7 @@ namespace MineRex.Cinema
             // Progress is sent only when it changes by at least 5 points, or on reaching 100 or
             // the failure mark, to limit RPC traffic.
             if (_reportedName == Name && _reported >= 0
-                && (percent == _reported || percent < 100 && percent < _reported + 5))
+                && (percent == _reported || _reported != FailedMark && percent < 100 && percent < _reported + 5))
                 return;
             _reportedName = Name;
             _reported = percent;
