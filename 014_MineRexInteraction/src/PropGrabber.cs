@@ -133,6 +133,8 @@ namespace MineRex.Interaction
             // Saved before either branch changes it, so Release can restore the prop's own
             // damping.
             _savedAngularDamping = prop.Body.angularDamping;
+            foreach (PropGrabber other in prop.Holders)
+                if (other != this && other.Held == prop) { _savedAngularDamping = other._savedAngularDamping; break; }
 
             if (prop.HoldInView && prop.MaxHolders == 1)
             {
