@@ -169,7 +169,7 @@ namespace MineRex.Player
                 // The offset is clamped to MoveRadius and then divided by it, so the magnitude
                 // ends up in [0,1]; for example, a 150px drag right gives (1,0), and 50px gives
                 // (0.5,0).
-                _move = TouchMath.Clamp(touch.screenPosition - _moveCenter, MoveRadius) / MoveRadius;
+                _move = TouchMath.Clamp(AnchoredFromScreen(touch.screenPosition) - _joystickBase.anchoredPosition, MoveRadius) / MoveRadius;
                 // The handle sits at the clamped offset, so it never leaves the base ring.
                 _joystickHandle.anchoredPosition = _move * MoveRadius;
             }
