@@ -342,7 +342,7 @@ namespace MineRex.Player
             float sway = Mathf.Sin(_swayTime * 0.9f) + 0.5f * Mathf.Sin(_swayTime * 2.3f);
             // Lateral push is 6 times drunkenness times a sway between -1.5 and 1.5, so at Drunk 1
             // it peaks at 9 units of acceleration.
-            _body.AddForce(transform.right * (sway * 6f * Drunk), ForceMode.Acceleration);
+            _body.AddForce(transform.right * (sway * 6f * Drunk * deltaTime), ForceMode.VelocityChange);
         }
 
         private void LateUpdate()
