@@ -73,6 +73,7 @@ namespace MineRex.Player
             // The flag is cleared first, so a handler of EmoteStopped that calls StopEmote returns
             // early instead of stopping twice.
             IsEmoting = false;
+            _seatLocked = false;
             _animator.SetBool(IsEmotingHash, false);
             // Clears a pending trigger so a trigger set this frame does not restart the emote
             // after the stop.
