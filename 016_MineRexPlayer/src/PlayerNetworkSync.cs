@@ -281,9 +281,9 @@ namespace MineRex.Player
             PlayerSnapshot snapshot,
             Channel channel = Channel.Unreliable)
         {
-            // Grace is extended both while ragdolled and on the first snapshot after getting up,
-            // since getting up moves the body to the ground.
-            if (snapshot.Ragdolled || _lastServerSnapshot.Ragdolled)
+            // Grace starts on the first snapshot after getting up, since getting up moves the body
+            // to the ground; while ragdolled, validation uses the ragdoll speed limits.
+            if (!snapshot.Ragdolled && _lastServerSnapshot.Ragdolled)
             {
                 _validationGraceUntil = Time.time + _config.GraceAfterRagdoll;
             }
