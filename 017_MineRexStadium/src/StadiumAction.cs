@@ -8,7 +8,8 @@ using FishNet.Transporting;
 using MineRex.Core;
 using MineRex.Interaction;
 
-namespace MineRex.Stadium;
+namespace MineRex.Stadium
+{
 
 /// <summary>Buttons on the music console.</summary>
 public enum StadiumAction
@@ -21,4 +22,5 @@ public enum StadiumAction
     Previous,
     VolumeUp,
     VolumeDown,
+}
 }
