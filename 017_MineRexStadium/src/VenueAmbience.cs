@@ -162,8 +162,8 @@ public sealed class VenueAmbience : MonoBehaviour
                 // The 2-second wait is set only while something is missing; once both are found,
                 // searching stops.
                 _searchTimer = 2f;
-                _cinema ??= FindAnyObjectByType<CinemaScreen>();
-                _listener ??= FindAnyObjectByType<AudioListener>();
+                if (_cinema == null) _cinema = FindAnyObjectByType<CinemaScreen>();
+                if (_listener == null) _listener = FindAnyObjectByType<AudioListener>();
             }
         }
         if (_cinema == null || _listener == null)
