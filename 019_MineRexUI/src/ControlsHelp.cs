@@ -100,7 +100,7 @@ namespace MineRex.UI
             if (reader != _reader)
             {
                 _reader = reader;
-                if (_open) Toggle();
+                if (_open) { _open = false; if (_card != null) Destroy(_card.gameObject); }
                 _hintUntil = reader != null ? Time.unscaledTime + HintSeconds : 0f;
             }
             // F1 is ignored while no reader exists, since the card could not be built.
