@@ -38,7 +38,7 @@ namespace MineRex.Vehicles
         public Leaf GetLeaf(int index) => _leaves[index];
         public bool IsReady => _networkObject != null && _networkObject.IsSpawned;
         public bool IsOpen(int index) => index >= 0 && index < Count && (_openMask.Value & (1 << index)) != 0;
-        public void Configure(VehicleDoorsConfig config, Leaf[] leaves) { _config = config; _leaves = leaves; }
+        public void Configure(VehicleDoorsConfig config, Leaf[] leaves) { _config = config; _leaves = leaves; _angles = new float[Count]; _readyAt = new float[Count]; }
         public override void Awake() { base.Awake(); GetComponents(); }
         public override void OnStartServer() { base.OnStartServer(); ServerResetDoors(); }
         public override void OnStartClient() { base.OnStartClient(); ApplyInstant(); }
