@@ -117,7 +117,7 @@ namespace MineRex.Vehicles
         /// Тело в воде, когда оно над рекой и ниже её поверхности с учётом запаса.
         public static bool IsInWater(Vector3 point, Vector2 min, Vector2 max, float waterY, float margin)
         {
-            return InsideRiver(point, min, max) && point.y < waterY + margin;
+            return InsideRiver(point, min, max) && point.y < waterY - margin;
         }
 
         /// Сухо и не у самой воды: такую точку не жалко запомнить берегом.

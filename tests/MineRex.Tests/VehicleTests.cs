@@ -535,6 +535,7 @@ namespace MineRex.Tests
             Assert.True(WaterRescueMath.IsInWater(new Vector3(60f, -2f, 100f), min, max, -0.1f, 0.3f));
             Assert.False(WaterRescueMath.IsInWater(new Vector3(60f, -2f, 151f), min, max, -0.1f, 0.3f));
             Assert.False(WaterRescueMath.IsInWater(new Vector3(60f, 1f, 0f), min, max, -0.1f, 0.3f));
+            Assert.False(WaterRescueMath.IsInWater(new Vector3(60f, -0.2f, 0f), min, max, -0.1f, 0.3f));
             Assert.False(WaterRescueMath.IsDryShore(new Vector3(53f, 0f, 0f), min, max, 2f));
             Assert.True(WaterRescueMath.IsDryShore(new Vector3(51f, 0f, 0f), min, max, 2f));
         }
