@@ -260,6 +260,10 @@ namespace MineRex.World
 
             // Scaling always starts from the last outdoor capture, not from the current probe, so
             // the dimming does not build up frame after frame.
+            if (!_skyDimmed)
+            {
+                _skyProbe = RenderSettings.ambientProbe;
+            }
             RenderSettings.ambientProbe = _skyProbe * indoor;
             _skyDimmed = true;
         }
