@@ -35,6 +35,8 @@ namespace MineRex.World
 
         float _lastFactor = -1f;
 
+        DayNightCycle _builtFor;
+
         MaterialPropertyBlock _block;
 
         public int LitCount
@@ -123,11 +125,18 @@ namespace MineRex.World
 
                 var config = _cycle.Config;
                 Build(config.LampPoolSize, config.LampRange, config.LampColor);
+                _builtFor = _cycle;
             }
 
             if (_cycle.Config == null)
             {
                 return;
+            }
+
+            if (_builtFor != _cycle)
+            {
+                _builtFor = _cycle;
+                Build(_cycle.Config.LampPoolSize, _cycle.Config.LampRange, _cycle.Config.LampColor);
             }
 
             var factor = _cycle.NightFactor;
