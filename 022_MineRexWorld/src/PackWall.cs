@@ -135,6 +135,13 @@ namespace MineRex.World
                 _imageRenderer.enabled = false;
             }
 
+            if (_audioSource != null && _audioSource.clip != null)
+            {
+                _audioSource.Stop();
+                Destroy(_audioSource.clip);
+                _audioSource.clip = null;
+            }
+
             if (pack == null)
             {
                 Fail(NoPackText);
