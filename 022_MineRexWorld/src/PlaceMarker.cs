@@ -111,7 +111,7 @@ namespace MineRex.World
             Vector3 d = new Vector3(-0.5f, 1f, 0.5f);
             // Vertices are not shared between faces, so the normals are flat; the winding order
             // sets which side faces out.
-            Vector3[] verts = { apex, b, a, apex, c, b, apex, d, c, apex, a, d, a, b, c, a, c, d };
+            Vector3[] verts = { apex, a, b, apex, b, c, apex, c, d, apex, d, a, a, c, b, a, d, c };
             int[] tris = new int[verts.Length];
             for (int i = 0; i < tris.Length; i++)
             {
