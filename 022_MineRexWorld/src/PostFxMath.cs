@@ -11,8 +11,8 @@ namespace MineRex.World
             golden = Mathf.Clamp01(golden);
 
             // Dusk is zero without golden and grows as daylight rises to 0.5; with golden=1 and
-            // daylight=0 it is already SmoothStep(0,0.5,0.5)=1.
-            float dusk = golden * Mathf.SmoothStep(0f, 0.5f, daylight + golden * 0.5f);
+            // daylight=0 it is already at full strength 1.
+            float dusk = golden * Smooth(Mathf.Clamp01((daylight + golden * 0.5f) * 2f));
             // Multiplying by 1.8 reaches full day at about daylight 0.56, so colours change mostly
             // in the first half of sunrise.
             float day = Smooth(Mathf.Clamp01(daylight * 1.8f));

@@ -484,9 +484,9 @@ namespace MineRex.Tests
             Assert.Equal(Config.FilterNight, night.ColorFilter);
 
             PostFxState dusk = PostFxMath.Evaluate(Config, 0.5f, 1f);
-            Assert.Equal(Mathf.Lerp(Config.SaturationNight, Mathf.Lerp(Config.SaturationDay, Config.SaturationDusk, 0.5f), Smooth(0.9f)),
+            Assert.Equal(Mathf.Lerp(Config.SaturationNight, Mathf.Lerp(Config.SaturationDay, Config.SaturationDusk, 1f), Smooth(0.9f)),
                 dusk.Saturation, 0.0001f);
-            Assert.Equal(Color.Lerp(Config.FilterNight, Color.Lerp(Config.FilterDay, Config.FilterDusk, 0.5f), Smooth(0.9f)), dusk.ColorFilter);
+            Assert.Equal(Color.Lerp(Config.FilterNight, Color.Lerp(Config.FilterDay, Config.FilterDusk, 1f), Smooth(0.9f)), dusk.ColorFilter);
         }
     }
 
