@@ -53,6 +53,8 @@ namespace MineRex.World
             _snowMaterial = snowMaterial;
             _iceRenderers = ice;
             _iceMaterial = iceMaterial;
+            _summerSnow = Remember(_snowRenderers);
+            _summerIce = Remember(_iceRenderers);
             _winterColliders = winterColliders;
             _summerColliders = summerColliders;
             _winterObjects = winterObjects;
@@ -63,8 +65,7 @@ namespace MineRex.World
         {
             base.Awake();
             // Summer materials are captured before the first Apply, so the originals are whatever
-            // the renderers hold at Awake; configuring renderers after Awake leaves the remembered
-            // arrays sized for the old set.
+            // the renderers hold at Awake; Configure captures them again for a new renderer set.
             _summerSnow = Remember(_snowRenderers);
             _summerIce = Remember(_iceRenderers);
             _winter.OnChange += OnWinterChanged;
