@@ -1,4 +1,5 @@
-namespace MineRex.Activities.Rayon;
+namespace MineRex.Activities.Rayon
+{
 
 /// <summary>
 /// Во что превратилось приседание одного участника за кадр.
@@ -22,4 +23,5 @@ public static class SquatRules
     /// </summary>
     public static bool IsOver(int participants, int stillSitting)
         => stillSitting == 0 || participants > 1 && stillSitting <= 1;
+}
 }

@@ -1,6 +1,7 @@
 using UnityEngine;
 
-namespace MineRex.Activities.Rayon;
+namespace MineRex.Activities.Rayon
+{
 
 /// <summary>
 /// Одна фигура без тела: сидит на месте, идёт к цели, убегает и возвращается домой.
@@ -129,4 +130,5 @@ public sealed class TolobAgent
         Position += delta / distance * Mathf.Min(step, distance - reach * 0.5f);
         return false;
     }
+}
 }

@@ -2,7 +2,8 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 
-namespace MineRex.Activities.Rayon;
+namespace MineRex.Activities.Rayon
+{
 
 /// <summary>
 /// Индексы вариантов аниматора и имена клипов.
@@ -314,4 +315,5 @@ public sealed class TolobAnimator : MonoBehaviour
         // Animators without the upper layer are skipped silently.
         if (layer >= 0) animator.CrossFadeInFixedTime(state, 0.2f, layer);
     }
+}
 }

@@ -1,6 +1,7 @@
 using UnityEngine;
 
-namespace MineRex.Activities.Rayon;
+namespace MineRex.Activities.Rayon
+{
 
 /// <summary>
 /// Боевые правила толобов.
@@ -61,4 +62,5 @@ public sealed class TolobCombatConfig : ScriptableObject
     /// Running in a chase reuses the flee speed; there is no separate setting.
     /// </summary>
     public float RunSpeed => _fleeSpeed;
+}
 }

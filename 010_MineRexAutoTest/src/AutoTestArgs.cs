@@ -1,7 +1,8 @@
 using System;
 using System.Collections.Generic;
 
-namespace MineRex.AutoTest;
+namespace MineRex.AutoTest
+{
 
 /// <summary>
 /// 실행 인자 파싱 (`-autotest host|client|none`, `-autotest-address <addr>`,
@@ -97,4 +98,5 @@ public sealed class AutoTestArgs
 
         return new AutoTestArgs(role, address, games, vehicleRide);
     }
+}
 }

@@ -1,4 +1,5 @@
-namespace MineRex.AutoTest;
+namespace MineRex.AutoTest
+{
 
 /// <summary>자동 테스트 역할 (`-autotest host|client`). None = 자동 테스트 없음.</summary>
 public enum AutoTestRole
@@ -6,4 +7,5 @@ public enum AutoTestRole
     None,
     Host,
     Client,
+}
 }

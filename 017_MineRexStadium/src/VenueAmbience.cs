@@ -2,7 +2,8 @@ using UnityEngine;
 using MineRex.Cinema;
 using MineRex.Core;
 
-namespace MineRex.Stadium;
+namespace MineRex.Stadium
+{
 
 /// <summary>
 /// Keeps the two attractions from talking over each other. Visitors can hear both mediums at the
@@ -208,4 +209,5 @@ public sealed class VenueAmbience : MonoBehaviour
             lamp.intensity = Mathf.MoveTowards(lamp.intensity, target, Time.deltaTime * _cinemaLampBase[index] * 1.5f);
         }
     }
+}
 }

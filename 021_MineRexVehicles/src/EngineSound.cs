@@ -1,7 +1,8 @@
 using MineRex.Core;
 using UnityEngine;
 
-namespace MineRex.Vehicles;
+namespace MineRex.Vehicles
+{
 
 /// <summary>
 /// Звук двигателя: три постоянных цикла (холостой/средний/высокий), которые плавно
@@ -282,4 +283,5 @@ public static class EngineSoundRules
         if (Mathf.Abs(to - from) < 0.00001f) return value >= to ? 1f : 0f;
         return Mathf.Clamp01((value - from) / (to - from));
     }
+}
 }

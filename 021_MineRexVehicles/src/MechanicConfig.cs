@@ -1,6 +1,7 @@
 using UnityEngine;
 
-namespace MineRex.Vehicles;
+namespace MineRex.Vehicles
+{
 
 /// <summary>Спец-автомобиль механика: кулдаун, расстояние доставки, безопасный поиск.</summary>
 [CreateAssetMenu(menuName = "MineRex/Mechanic Config")]
@@ -26,4 +27,5 @@ public sealed class MechanicConfig : ScriptableObject
     public float SearchStep => _searchStep;
     public int SearchRings => _searchRings;
     public Vector3 Clearance => _clearance;
+}
 }
