@@ -40,8 +40,12 @@ namespace MineRex.Activities.Naadym
 
         public void Configure(ArcheryActivity activity, ActivityRunner runner)
         {
+            if (isActiveAndEnabled && _activity != null)
+                _activity.Shot -= OnShot;
             _activity = activity;
             _runner = runner;
+            if (isActiveAndEnabled && _activity != null)
+                _activity.Shot += OnShot;
         }
 
         public bool IsShown => _panel != null && _panel.gameObject.activeSelf;

@@ -28,9 +28,19 @@ namespace MineRex.Activities.Naadym
 
         public void Configure(KhoomeiActivity activity, ActivityRunner runner, AudioSource audio)
         {
+            if (isActiveAndEnabled && _activity != null)
+            {
+                _activity.Judged -= OnJudged;
+            }
+
             _activity = activity;
             _runner = runner;
             _audio = audio;
+
+            if (isActiveAndEnabled && _activity != null)
+            {
+                _activity.Judged += OnJudged;
+            }
         }
 
         /// <summary>

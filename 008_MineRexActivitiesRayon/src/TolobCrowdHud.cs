@@ -35,7 +35,16 @@ namespace MineRex.Activities.Rayon
 
         public void Configure(TolobCrowd crowd)
         {
+            if (isActiveAndEnabled && _crowd != null)
+            {
+                _crowd.LocalOutcome -= OnOutcome;
+            }
+
             _crowd = crowd;
+            if (isActiveAndEnabled && _crowd != null)
+            {
+                _crowd.LocalOutcome += OnOutcome;
+            }
         }
 
         /// <summary>

@@ -137,8 +137,10 @@ namespace MineRex.Activities.Shamans
 
         public void Configure(ShamanActivity activity, ActivityRunner runner)
         {
+            if (isActiveAndEnabled && _activity != null) _activity.Toast -= OnToast;
             _activity = activity;
             _runner = runner;
+            if (isActiveAndEnabled && _activity != null) _activity.Toast += OnToast;
         }
 
         void OnEnable()
