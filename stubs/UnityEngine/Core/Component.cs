@@ -51,7 +51,8 @@ namespace UnityEngine
 
         internal void SetEnabledSilently(bool value) => _enabled = value;
 
-        public bool isActiveAndEnabled => !Destroyed && _enabled && gameObject != null && gameObject.activeInHierarchy;
+        // True once OnEnable has been sent, as in Unity (false inside Awake).
+        public bool isActiveAndEnabled => !Destroyed && Enabled;
     }
 
     public class MonoBehaviour : Behaviour
