@@ -31,18 +31,18 @@ namespace MineRex.Activities.Quiz
                 var round = pack.Rounds[r];
                 // The label is built before the null check, so a null round still gets a readable
                 // "Раунд N" prefix in its error.
-                string rp = string.IsNullOrWhiteSpace(round?.Name) ? $"Раунд {r + 1}" : round.Name;
-                if (round == null) { errors.Add($"{rp}: пустой раунд"); continue; }
+                string roundPath = string.IsNullOrWhiteSpace(round?.Name) ? $"Раунд {r + 1}" : round.Name;
+                if (round == null) { errors.Add($"{roundPath}: пустой раунд"); continue; }
 
                 if (round.IsFinal)
                 {
                     // A final anywhere but last is reported but still validated, so its own theme
                     // and question errors are listed too.
-                    if (r != pack.Rounds.Count - 1) errors.Add($"{rp}: финал должен быть последним раундом");
+                    if (r != pack.Rounds.Count - 1) errors.Add($"{roundPath}: финал должен быть последним раундом");
                 }
                 else normal++;
 
-                ValidateRound(round, rp, mediaExists, errors);
+                ValidateRound(round, roundPath, mediaExists, errors);
             }
 
             // Counts only non-final rounds, so a pack made of a single final round fails here.
@@ -63,21 +63,21 @@ namespace MineRex.Activities.Quiz
                 var theme = themes[t];
                 // Every error carries a "round → theme → question" path so the author can find the
                 // spot in the pack.
-                string tp = roundPath + " → " + (string.IsNullOrWhiteSpace(theme?.Name) ? $"тема {t + 1}" : theme.Name);
-                if (theme == null) { errors.Add($"{tp}: пустая тема"); continue; }
+                string themePath = roundPath + " → " + (string.IsNullOrWhiteSpace(theme?.Name) ? $"тема {t + 1}" : theme.Name);
+                if (theme == null) { errors.Add($"{themePath}: пустая тема"); continue; }
 
-                if (string.IsNullOrWhiteSpace(theme.Name)) errors.Add($"{tp}: нет названия темы");
+                if (string.IsNullOrWhiteSpace(theme.Name)) errors.Add($"{themePath}: нет названия темы");
 
                 var questions = theme.Questions ?? new List<QuizQuestion>();
                 // In a final each theme holds exactly one question; in a normal round it holds 1
                 // to MaxQuestionsPerTheme, for example 0 or 7 questions are reported.
                 if (round.IsFinal ? questions.Count != 1 : questions.Count < 1 || questions.Count > MaxQuestionsPerTheme)
                     errors.Add(round.IsFinal
-                        ? $"{tp}: в теме финала ровно 1 вопрос, сейчас {questions.Count}"
-                        : $"{tp}: вопросов должно быть от 1 до {MaxQuestionsPerTheme}, сейчас {questions.Count}");
+                        ? $"{themePath}: в теме финала ровно 1 вопрос, сейчас {questions.Count}"
+                        : $"{themePath}: вопросов должно быть от 1 до {MaxQuestionsPerTheme}, сейчас {questions.Count}");
 
                 for (int q = 0; q < questions.Count; q++)
-                    ValidateQuestion(questions[q], round.IsFinal, $"{tp} → вопрос {q + 1}", mediaExists, errors);
+                    ValidateQuestion(questions[q], round.IsFinal, $"{themePath} → вопрос {q + 1}", mediaExists, errors);
             }
         }
 

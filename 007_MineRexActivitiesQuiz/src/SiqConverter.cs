@@ -385,10 +385,10 @@ namespace MineRex.Activities.Quiz
                 }
             }
 
-            var type4 = Child(question, "type");
-            var name = Attr(type4, "name");
+            var typeElement = Child(question, "type");
+            var name = Attr(typeElement, "name");
             var parameters = new Dictionary<string, string>();
-            foreach (var param in Children(type4, "param"))
+            foreach (var param in Children(typeElement, "param"))
             {
                 var key = Attr(param, "name") ?? string.Empty;
                 // With duplicate parameter names, the first value wins.

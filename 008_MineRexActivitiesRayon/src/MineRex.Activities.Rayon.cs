@@ -148,10 +148,10 @@ namespace MineRex.Activities.Rayon
             _out.Clear();
             _elapsed.Value = 0f;
 
-            int i2 = 0;
+            int seatIndex = 0;
             foreach (var owner in context.Participants)
             {
-                var cardboard = _cardboards[i2 % _cardboards.Length];
+                var cardboard = _cardboards[seatIndex % _cardboards.Length];
                 if (context.TryGetAvatar(owner, out var ava))
                 {
                     ava.ServerTeleport(cardboard.position + Vector3.up * 0.1f, cardboard.rotation);
@@ -163,7 +163,7 @@ namespace MineRex.Activities.Rayon
                     Cardboard = cardboard.position,
                     FallsAtStart = ava?.Falls ?? 0
                 };
-                i2++;
+                seatIndex++;
             }
 
             _phase.Value = PhaseSitDown;

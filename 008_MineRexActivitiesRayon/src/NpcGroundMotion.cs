@@ -46,11 +46,11 @@ namespace MineRex.Activities.Rayon {
         /// <summary>Дойдёт ли NPC из <paramref name="from"/> к <paramref name="to"/> по прямой, шагами по 0.4 м.</summary>
         public static bool CanWalk(Transform actor, Vector3 from, Vector3 to,
             float radius, float height, float step) {
-            var to2 = to - from;
-            to2.y = 0f;
-            float total = to2.magnitude;
+            var flatOffset = to - from;
+            flatOffset.y = 0f;
+            float total = flatOffset.magnitude;
             if (total < 0.1f) return true;
-            var direction = to2 / total;
+            var direction = flatOffset / total;
             var position = from;
             float moved = 0f;
             while (moved < total - 0.05f) {

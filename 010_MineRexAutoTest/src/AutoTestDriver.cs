@@ -175,9 +175,9 @@ namespace MineRex.AutoTest
                         ?.ServerTeleport(strike, Quaternion.identity);
                 }
                 yield return new WaitForSecondsRealtime(0.5f);
-                foreach (var t0 in crowd.Tolobs)
+                foreach (var tolob in crowd.Tolobs)
                 {
-                    var npc = t0.GetComponent<MineRex.Activities.Rayon.TolobNpc>();
+                    var npc = tolob.GetComponent<MineRex.Activities.Rayon.TolobNpc>();
                     // Hits go in until the NPC is down, capped at 64 so a hit that never knocks
                     // down cannot loop forever; the Check right after reports that case.
                     for (var i = 0; i < 64 && !npc.IsDown; i++)

@@ -594,8 +594,8 @@ namespace MineRex.Player
             // An id already bound to a different connected client counts as taken. Stale bindings
             // are pruned first so that a reconnecting player is not blocked by their own old
             // connection.
-            bool taken2 = IdentityBindings.TryGetValue(playerId, out int holder) && holder != OwnerId;
-            IdentityCheck idCheck = IdentityValidation.Check(playerId, taken2, GetConnectionAddress(OwnerId));
+            bool boundToOther = IdentityBindings.TryGetValue(playerId, out int holder) && holder != OwnerId;
+            IdentityCheck idCheck = IdentityValidation.Check(playerId, boundToOther, GetConnectionAddress(OwnerId));
             // The name is kept even when the id is rejected; only profile restore and binding are
             // skipped.
             if (idCheck != IdentityCheck.Accept)

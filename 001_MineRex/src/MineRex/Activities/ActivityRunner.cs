@@ -617,11 +617,11 @@ namespace MineRex.Activities
             }
             if (caller == null || _machine == null || !_machine.IsParticipant(caller.ClientId)) return;
             // был в арене (или ехал туда) — вернуть на площадку и снять сцену
-            bool was_in_arena = _inArena.Contains(caller.ClientId);
-            bool was_arriving = _arriving.Contains(caller.ClientId);
+            bool wasInArena = _inArena.Contains(caller.ClientId);
+            bool wasArriving = _arriving.Contains(caller.ClientId);
             ServerLeave(caller.ClientId);
-            if (was_in_arena) SendBack(caller.ClientId, 0, 1);
-            if (was_in_arena || was_arriving) UnloadArenaFor(new List<int> { caller.ClientId });
+            if (wasInArena) SendBack(caller.ClientId, 0, 1);
+            if (wasInArena || wasArriving) UnloadArenaFor(new List<int> { caller.ClientId });
             Debug.Log(LogPrefix + $"{ActivityId}: игрок #{caller.ClientId} вышел сам.");
         }
 
