@@ -275,12 +275,12 @@ namespace MineRex.Activities.Log
             // An order lands JudgeLead seconds ahead in spin time, so every peer sees it in the
             // synced list before it takes effect.
             float when = SpinTime + Config.JudgeLead;
-            if ((byte)kind == (byte)LogEventKind.Reverse) _judgeReversals.Add(when);
+            if (kind == LogEventKind.Reverse) _judgeReversals.Add(when);
             else _judgeSurges.Add(when);
 
             Debug.Log("[Activity] " + string.Format(
                 "{0}: судья #{1} — {2} через {3:0.0} с.",
-                Id, clientId, (byte)kind == (byte)LogEventKind.Reverse ? "разворот" : "ускорение", Config.JudgeLead));
+                Id, clientId, kind == LogEventKind.Reverse ? "разворот" : "ускорение", Config.JudgeLead));
             return true;
         }
 
@@ -442,7 +442,7 @@ namespace MineRex.Activities.Log
             float logTop = Config.LogHeight + Config.LogRadius;          // выше — мимо
             float bodyTop = feetHeight + (crouching ? Config.CrouchHeight : Config.StandingHeight);
             float angle = LogMath.AngleOf(offset);
-            float espan = LogMath.HalfWidth(distance, Config.LogRadius, Config.PlayerRadius);
+            float halfWidth = LogMath.HalfWidth(distance, Config.LogRadius, Config.PlayerRadius);
 
             int axes = AxisCount;
             bool hit = false;
@@ -452,7 +452,7 @@ namespace MineRex.Activities.Log
             {
                 hit = LogMath.BeamTouchesBody(LogMath.IsHighAxis(Config.HighBeamMask, a),
                     feetHeight, bodyTop, logTop, Config.HighBeamBottom, Config.HighBeamTop) &&
-                    LogMath.SweepAxisHits(from, to, angle, espan, a, axes);
+                    LogMath.SweepAxisHits(from, to, angle, halfWidth, a, axes);
             }
             if (!hit) return;
 

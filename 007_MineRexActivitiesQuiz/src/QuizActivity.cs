@@ -681,8 +681,7 @@ namespace MineRex.Activities.Quiz
 
             // The presenter is decided before seating, because the presenter must not take a
             // player seat.
-            var presenterId = rules.Mode == QuizMode.Host ? FindHostClientId() : -1;
-            _presenter.Value = presenterId;
+            _presenter.Value = rules.Mode == QuizMode.Host ? FindHostClientId() : -1;
             _presenterQuestion = null;
             PresenterAnswer = string.Empty;
 
