@@ -214,8 +214,7 @@ namespace MineRex.Activities.Rayon
                 // The max value holds off replanning until the first day part is seen, because
                 // only Schedule sets a real replan time.
                 _replanAt[i] = float.MaxValue;
-                // This matches WanderRadius, the radius used when wandering around the camp.
-                _wanderRadius[i] = 9f;
+                _wanderRadius[i] = WanderRadius;
                 _walkers[i] = new CrowdWalker(_tolobs[i].position, _tolobs[i].eulerAngles.y);
                 _npcs[i] = _tolobs[i].GetComponent<TolobNpc>();
                 _shownPositions[i] = _tolobs[i].position;

@@ -18,8 +18,8 @@ namespace MineRex.Activities.Shamans
         public const float BeatMin = 0.7f;
         public const float BeatMax = 1.4f;
 
-        public int FlourLeft { get; private set; } = 3;
-        public int MirrorLeft { get; private set; } = 3;
+        public int FlourLeft { get; private set; } = ProbeCharges;
+        public int MirrorLeft { get; private set; } = ProbeCharges;
         private float _flourRegen;
         private float _mirrorRegen;
 

@@ -643,8 +643,8 @@ namespace MineRex.Player
                 return;
             }
             _profileId = playerId;
-            // The first save comes 10 seconds after the restore.
-            _nextProfileSave = Time.unscaledTime + 10f;
+            // The first save comes ProfileSaveSeconds after the restore.
+            _nextProfileSave = Time.unscaledTime + ProfileSaveSeconds;
             PlayerProfile profile;
             if (!PlayerProfileStore.TryGet(playerId, out profile))
             {
@@ -682,7 +682,7 @@ namespace MineRex.Player
             // The current place is saved only above y = -2 and when the store accepts it as a
             // world place. Otherwise the previous saved place is carried over, so a fall never
             // overwrites a good spot.
-            if (transform.position.y > -2f && PlayerProfileStore.IsWorldPlace(transform.position))
+            if (transform.position.y > MinSavedPlaceY && PlayerProfileStore.IsWorldPlace(transform.position))
             {
                 profile.Scene = gameObject.scene.name;
                 profile.Position = transform.position;
