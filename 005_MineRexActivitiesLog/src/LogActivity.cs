@@ -16,7 +16,7 @@ using UiCorner = MineRex.UiKit.UiCorner;
 namespace MineRex.Activities.Log
 {
     /// <summary>
-    /// Активность «Вращающееся бревно» (4.3): игроки стоят на помосте, над которым вращается бревно —
+    /// Активность «Вращающееся бревно»: игроки стоят на помосте, над которым вращается бревно —
     /// удар отбрасывает. Кто упал с помоста или не добрался до него — выбывает; очки — время на помосте,
     /// выиграл тот, кто продержался дольше всех.
     ///
@@ -24,7 +24,6 @@ namespace MineRex.Activities.Log
     /// (<see cref="LogMath.AngleWithEvents"/>): развороты следуют из семени, а выбывшие-судьи
     /// (<see cref="ServerJudge"/>) добавляют свои развороты и ускорения.
     ///
-    /// Часть 5.5a:
     /// • сложность выбирает конфиг и показанный префаб, число осей — сложность +1 (<see cref="Config"/>,
     ///   <see cref="AxisCount"/>);
     /// • попадание ловит <see cref="LogMath.SweepAxisHits"/> — по всем осям и по всему углу, пройденному за шаг.
@@ -90,7 +89,7 @@ namespace MineRex.Activities.Log
 
         private const float SurgeWarningSeconds = 1.3f;
 
-        /// <summary>Исходный масштаб помоста — от него отсчитываем его сужение (5.5b).</summary>
+        /// <summary>Исходный масштаб помоста — от него отсчитываем его сужение.</summary>
         private Vector3 _platformFullScale;
 
         private readonly LogRound _round = new();
@@ -109,15 +108,15 @@ namespace MineRex.Activities.Log
 
         public string Id => ActivityId;
 
-        /// <summary>Конфиг текущей сложности (5.5a); без списка сложностей — основной конфиг.</summary>
+        /// <summary>Конфиг текущей сложности; без списка сложностей — основной конфиг.</summary>
         public LogConfig Config =>
             _difficultyConfigs.Length == 0 ? _config
                 : _difficultyConfigs[Mathf.Clamp(_difficulty.Value, 0, _difficultyConfigs.Length - 1)];
 
-        /// <summary>Текущая сложность (5.5a).</summary>
+        /// <summary>Текущая сложность.</summary>
         public int Difficulty => _difficulty.Value;
 
-        /// <summary>Переключать сложность можно до игры и в конце, пока идёт — нельзя (4.3).</summary>
+        /// <summary>Переключать сложность можно до игры и в конце, пока идёт — нельзя.</summary>
         public bool CanChangeDifficulty => _runner != null &&
             (_runner.State == ActivityState.Idle || _runner.State == ActivityState.Lobby || _runner.State == ActivityState.Results);
 
@@ -222,18 +221,18 @@ namespace MineRex.Activities.Log
             }
         }
 
-        /// <summary>Текущий радиус помоста, м (во время игры — с сужением 5.5b).</summary>
+        /// <summary>Текущий радиус помоста, м (во время игры — с сужением).</summary>
         public float CurrentPlatformRadius =>
             Config != null && IsSpinning
                 ? LogMath.PlatformRadius(SpinTime, _platformRadius, Config.ShrinkDelay, Config.ShrinkSpeed, Config.MinPlatformRadius)
                 : _platformRadius;
 
-        /// <summary>Секунд до ближайшего разворота (7.4); бревно не крутится — бесконечность.</summary>
+        /// <summary>Секунд до ближайшего разворота; бревно не крутится — бесконечность.</summary>
         public float TimeToReversal => IsSpinning
             ? LogMath.TimeToNext(SpinTime, Events, LogEventKind.Reverse)
             : float.PositiveInfinity;
 
-        /// <summary>Секунд до ближайшего ускорения (7.5); бревно не крутится — бесконечность.</summary>
+        /// <summary>Секунд до ближайшего ускорения; бревно не крутится — бесконечность.</summary>
         public float TimeToSurge => IsSpinning
             ? LogMath.TimeToNext(SpinTime, Events, LogEventKind.Surge)
             : float.PositiveInfinity;
@@ -267,7 +266,7 @@ namespace MineRex.Activities.Log
             // are set only when an order is accepted.
             if (now < _judgeGlobalReady || _judgeReady.TryGetValue(clientId, out float ready) && now < ready)
             {
-                return false; // глобальный (7.8) или личный
+                return false; // глобальный или личный
             }
 
             _judgeGlobalReady = now + Config.JudgeGlobalCooldown;
@@ -521,7 +520,7 @@ namespace MineRex.Activities.Log
             }
         }
         
-        /// <summary>Поднимает высокие оси (по HighBeamMask, 5.5a) показанного префаба на их высоту.</summary>
+        /// <summary>Поднимает высокие оси (по HighBeamMask) показанного префаба на их высоту.</summary>
         private void ApplyBeamHeights()
         {
             if (Config == null || Difficulty < 0 || Difficulty >= _difficultyVisuals.Length || _difficultyVisuals[Difficulty] == null) return;

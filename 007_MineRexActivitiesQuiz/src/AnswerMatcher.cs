@@ -3,7 +3,7 @@ using System;
 namespace MineRex.Activities.Quiz
 {
     /// <summary>
-    /// Проверка письменного ответа на автомате (6.4): нормализация как у
+    /// Проверка письменного ответа на автомате: нормализация как у
     /// <see cref="SimpleAnswerMatcher"/>, и опечатки прощаются — до доли
     /// <see cref="QuizRules.FuzzyFraction"/> длины правильного ответа (но не меньше одной).
     /// Ответы короче <see cref="QuizRules.FuzzyMinLength"/> — только точное совпадение (уж ≠ ужик).

@@ -94,7 +94,7 @@ namespace MineRex.Activities.Quiz
         /// <summary>Строки ответов финалистов со ставками — для вердикта ведущего.</summary>
         public readonly SyncList<string> _finalAnswerLines = new();
 
-        // --- Этап 2 обн. 5: какой пак сыграть (только до старта) ---
+        // --- Какой пак сыграть (только до старта) ---
         public readonly SyncVar<string> _packIdSync = new(string.Empty);
 
         /// <summary>Медиа текущего вопроса — пути внутри пака; пусто — нет.</summary>

@@ -33,11 +33,11 @@ namespace MineRex.Activities.Quiz
         /// </summary>
         private readonly Dictionary<int, float> _lockedUntil = new Dictionary<int, float>();
 
-        // Аукцион (6.3).
+        // Аукцион.
         private readonly List<int> _auctionOrder = new List<int>();
         private readonly HashSet<int> _auctionPassed = new HashSet<int>();
 
-        // Финал (6.2).
+        // Финал.
         private readonly List<int> _finalists = new List<int>();
         private readonly List<int> _finalThemesLeft = new List<int>();
         private readonly List<int> _finalOrder = new List<int>();
@@ -335,7 +335,7 @@ namespace MineRex.Activities.Quiz
         }
 
         /// <summary>
-        /// Кнопка игрока. При чтении обычного вопроса — фальстарт (6.4): кнопка
+        /// Кнопка игрока. При чтении обычного вопроса — фальстарт: кнопка
         /// блокируется на время FalseStartLockout. true — игрок получил право ответа.
         /// </summary>
         public bool Buzz(int playerId)
@@ -584,7 +584,7 @@ namespace MineRex.Activities.Quiz
             ChooseQuestion(ChooserId, pick.theme, pick.question);
         }
 
-        // --- Особые вопросы (6.3) -------------------------------------------------
+        // --- Особые вопросы -------------------------------------------------
 
         /// <summary>Кот: передача выбирающему отвечать вместо себя; target обязан быть в игре.</summary>
         public bool GiveCat(int playerId, int targetId)
@@ -723,7 +723,7 @@ namespace MineRex.Activities.Quiz
             BeginSpecialAnswer(winner, stake);
         }
 
-        // --- Финал (6.2) ------------------------------------------------------------
+        // --- Финал ------------------------------------------------------------
 
         private void StartFinal()
         {

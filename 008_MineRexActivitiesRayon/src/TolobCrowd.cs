@@ -295,7 +295,7 @@ namespace MineRex.Activities.Rayon
                 _walkers[i].Goal = mob ? hit.AttackerPosition
                     : (_fleeing[i] ? npc.FleePoint(hit.AttackerPosition) : hit.AttackerPosition);
 
-                //Паника и массовка (ТЗ_паника_и_массовка §3.5): сосед
+                //Паника и массовка: сосед
                 //переворачивается — стая его обступает, разбегается или...
                 if (!mob) { GroupReact(i, hit); }
                 Broadcast(true);
@@ -505,7 +505,7 @@ namespace MineRex.Activities.Rayon
                 // NPC state changes such as getting up are pushed at once over the reliable
                 // channel.
                 if (_npcs[i] != null && _npcs[i].ServerTick()) { Broadcast(true); }
-                //Лежачий заново не планируется и не двигается (ТЗ_бой_с_толобами).
+                //Лежачий заново не планируется и не двигается.
                 if (_npcs[i] != null && _npcs[i].IsDown) { continue; }
 
                 // A zero _reactUntil means "no reaction". When a reaction expires, every per-tolob
@@ -563,7 +563,7 @@ namespace MineRex.Activities.Rayon
             {
                 if (Reacting(i) || i == _chatA || i == _chatB || _dancing[i]) { continue; }
 
-                //Дошёл — отдых; отдохнувшему — новая точка круга (ТЗ_расписание §3.4).
+                //Дошёл — отдых; отдохнувшему — новая точка круга.
                 if (_walkers[i].Goal != null && Flat(_walkers[i].Goal.Value - _walkers[i].Position) <= 0.25f)
                 {
                     _walkers[i].Goal = null;

@@ -7,7 +7,7 @@ using UnityEngine.SceneManagement;
 namespace MineRex.Networking
 {
     /// <summary>
-    /// Отладочный HUD сети (3.2): состояние, список игроков, диагностика.
+    /// Отладочный HUD сети: состояние, список игроков, диагностика.
     /// Виден, когда включены отладочные панели; показывает, запущен ли
     /// клон ParrelSync (<see cref="ParrelSyncCloneDetector"/>).
     /// </summary>

@@ -140,7 +140,7 @@ namespace MineRex.Player
     }
 
     /// <summary>
-    /// The arms and the knife in first person (7.9).
+    /// The arms and the knife in first person.
     ///
     /// Nothing here is an animation asset. A pose is a position and a rotation for each arm, and the view adds up where it
     /// wants the hands to be: the guard, a punch that winds one arm up and throws it through, a stab with the right arm,

@@ -4,7 +4,7 @@ using MineRex.Core;
 namespace MineRex.Player
 {
     /// <summary>
-    /// What the server does with the identity a client claims (7.8): trust it, or reject it before the player can speak.
+    /// What the server does with the identity a client claims: trust it, or reject it before the player can speak.
     ///
     /// Public so tests drive every rule without a connection to fake, and so the rejection reason is written down in one
     /// place.
@@ -32,7 +32,7 @@ namespace MineRex.Player
         }
 
         /// <summary>
-        /// Whether a Steam claim belongs to the account on the other end of the connection — the case that matters (7.8).
+        /// Whether a Steam claim belongs to the account on the other end of the connection — the case that matters.
         ///
         /// Without it any client could claim any Steam id and read what is keyed by that id. The connection address is
         /// read as the peer's 64-bit SteamID and compared with the claimed one.

@@ -1,7 +1,7 @@
 namespace MineRex.Player
 {
     /// <summary>
-    /// The multiplayer decision for an impact sound, kept apart so it can be tested without MonoBehaviours or RPCs (7.6).
+    /// The multiplayer decision for an impact sound, kept apart so it can be tested without MonoBehaviours or RPCs.
     /// </summary>
     public static class ImpactRouting
     {

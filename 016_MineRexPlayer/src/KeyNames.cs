@@ -4,7 +4,7 @@ using UnityEngine.InputSystem;
 namespace MineRex.Player
 {
     /// <summary>
-    /// Turns the <c>{key:<i>Action</i>}</c> markers loc strings carry into what that action is bound to right now (7.12).
+    /// Turns the <c>{key:<i>Action</i>}</c> markers loc strings carry into what that action is bound to right now.
     ///
     /// The name comes from the Input System itself, so it changes when the key does.
     /// </summary>
@@ -80,7 +80,7 @@ namespace MineRex.Player
         }
 
         /// <summary>
-        /// The parts of the Move composite, one per <c>WASD</c> letter, in the order the prompt reads them (7.12).
+        /// The parts of the Move composite, one per <c>WASD</c> letter, in the order the prompt reads them.
         /// </summary>
         private static readonly string[] MoveParts = { "up", "left", "down", "right" };
 

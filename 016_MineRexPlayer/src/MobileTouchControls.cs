@@ -206,7 +206,7 @@ namespace MineRex.Player
             _throwHeld = false;
             _jumpHeld = false;
             if (_joystickBase != null) _joystickBase.gameObject.SetActive(false);
-            // Toggles (Bег/Присесть) stay on across focus changes, like a held key would.
+            // Toggles (Бег/Присесть) stay on across focus changes, like a held key would.
         }
 
         private Vector2 AnchoredFromScreen(Vector2 screenPosition)

@@ -4,7 +4,7 @@ using UnityEngine;
 namespace MineRex.World
 {
     /// <summary>
-    /// Процедурные петли ветра и сверчков (7.5): WAVе-данные в коде, без ассетов.
+    /// Процедурные петли ветра и сверчков: WAV-данные в коде, без ассетов.
     /// Чистый сэмплер + упаковка в AudioClip.
     /// </summary>
     public static class AmbientSynth

@@ -3,7 +3,7 @@ using UnityEngine;
 namespace MineRex.World
 {
     /// <summary>
-    /// Тонкая настройка день/ночь (7.4): длина суток, час старта, цвета/интенсивность солнца и окружения.
+    /// Тонкая настройка день/ночь: длина суток, час старта, цвета/интенсивность солнца и окружения.
     /// </summary>
     [CreateAssetMenu(fileName = "DayCycleConfig", menuName = "MineRex/World/Day Cycle Config")]
     public sealed class DayCycleConfig : ScriptableObject

@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace MineRex.Activities
 {
-    /// <summary>Арена активности: точки появления участников и зрителей (33.2b).</summary>
+    /// <summary>Арена активности: точки появления участников и зрителей.</summary>
     public sealed class ActivityArena : MonoBehaviour
     {
         [Tooltip("Точки появления участников (по кругу)")]

@@ -51,7 +51,7 @@ namespace MineRex.Activities
 
         public string DisplayName => Resolve(_displayName);
 
-        /// <summary>«@ключ» локализации или обычный текст (#49); пусто вместо null.</summary>
+        /// <summary>«@ключ» локализации или обычный текст; пусто вместо null.</summary>
         public static string Resolve(string text)
         {
             // Only a leading "@" marks a localization key; "@house.x" looks up "house.x". Null

@@ -35,7 +35,7 @@ namespace MineRex.Activities
 
         public ActivityRules Rules { get; }
 
-        /// <summary>Очки игроков за этот матч (66.6): массовка начисляет, комната пишет в итоги.</summary>
+        /// <summary>Очки игроков за этот матч: массовка начисляет, комната пишет в итоги.</summary>
         public ScoreBoard Scores { get; }
 
         /// <summary>СЕРВЕР (Фаза 6.1): выбить участника из матча.</summary>

@@ -26,7 +26,7 @@ namespace MineRex.Activities
 
         public bool IsClosed => _closed;
 
-        /// <summary>Настройка после спауна, не из инспектора (18.1c).</summary>
+        /// <summary>Настройка после спауна, не из инспектора.</summary>
         public void Configure(ActivityRunner[] runners, Collider[] blockers, GameObject closedVisual)
         {
             // Null arrays here would throw in Update's foreach loops; pass empty arrays instead.

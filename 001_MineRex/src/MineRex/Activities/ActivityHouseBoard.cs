@@ -7,7 +7,7 @@ using UnityEngine;
 namespace MineRex.Activities
 {
     /// <summary>
-    /// Табло корпуса: по строке на активность и строки мест, текст подгоняет сам TMP (без скроллов, #50).
+    /// Табло корпуса: по строке на активность и строки мест, текст подгоняет сам TMP (без скроллов).
     /// Обновляется раз в четверть секунды, не каждым кадром.
     /// </summary>
     public sealed class ActivityHouseBoard : MonoBehaviour
@@ -41,7 +41,7 @@ namespace MineRex.Activities
                 builder.Append(builder.Length > 0 ? "\n" : string.Empty).Append("<b>").Append(runner.DisplayName).Append("</b>  ")
                     .Append(ActivityHouseStatus.Describe(state, participants, runner.Rules.MaxPlayers));
             }
-            // Места кампуса (5.7l) — через пустую строку после активностей.
+            // Места кампуса — через пустую строку после активностей.
             var places = PlacesLine("\n");
             if (places.Length > 0)
             {
