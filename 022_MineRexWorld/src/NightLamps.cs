@@ -122,10 +122,6 @@ namespace MineRex.World
                     _cycle = null;
                     return;
                 }
-
-                var config = _cycle.Config;
-                Build(config.LampPoolSize, config.LampRange, config.LampColor);
-                _builtFor = _cycle;
             }
 
             if (_cycle.Config == null)
