@@ -12,7 +12,7 @@ namespace MineRex.World
 
             // Same formula as in PostFxMath; the sky and post effects must change in step, so
             // change it in both places.
-            float dusk = golden * Mathf.SmoothStep(0f, 0.5f, daylight + golden * 0.5f);
+            float dusk = golden * Smooth(Mathf.Clamp01((daylight + golden * 0.5f) * 2f));
             float day = Smooth(Mathf.Clamp01(daylight * 1.8f));
 
             Color tint = Color.Lerp(config.SkyNightTint,

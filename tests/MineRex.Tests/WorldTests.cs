@@ -446,10 +446,10 @@ namespace MineRex.Tests
             // Stars show below daylight 0.4: at 0.2 they are half there.
             Assert.Equal(0.5f, SkyMath.Evaluate(Config, 0.2f, 0f).StarAlpha, 0.001f);
 
-            // At half daylight on the horizon the dusk shade is half in, over a nearly full day.
+            // At half daylight on the horizon the dusk shade is full, over a nearly full day.
             SkyState dusk = SkyMath.Evaluate(Config, 0.5f, 1f);
-            Assert.Equal(Color.Lerp(Config.NightFog, Color.Lerp(Config.DayFog, Config.DuskFog, 0.5f), Smooth(0.9f)), dusk.Horizon);
-            Assert.Equal(Mathf.Lerp(Config.NightAtmosphere, Mathf.Lerp(Config.DayAtmosphere, Config.DuskAtmosphere, 0.5f), Smooth(0.9f)),
+            Assert.Equal(Color.Lerp(Config.NightFog, Color.Lerp(Config.DayFog, Config.DuskFog, 1f), Smooth(0.9f)), dusk.Horizon);
+            Assert.Equal(Mathf.Lerp(Config.NightAtmosphere, Mathf.Lerp(Config.DayAtmosphere, Config.DuskAtmosphere, 1f), Smooth(0.9f)),
                 dusk.Atmosphere, 0.0001f);
         }
 
