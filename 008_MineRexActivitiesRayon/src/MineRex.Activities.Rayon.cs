@@ -357,10 +357,11 @@ namespace MineRex.Activities.Rayon
                 IPlayerAvatar avatar = null;
                 int target = agent.Target;
                 Vector3? targetPosition = null;
-                // Only a target who is still sitting is chased. Once the target is out, or the
-                // activity has stopped, the step receives no position.
-                if (target >= 0 && _sitters.ContainsKey(target) && _context != null
-                    && _context.TryGetAvatar(target, out avatar))
+                // A sitter is chased while he still sits; one who hit a Tolob is chased while the
+                // reaction lasts, sitter or not. Otherwise the step receives no position.
+                if (target >= 0 && (_sitters.ContainsKey(target) && _context != null || _reactUntil[i] > 0f)
+                    && ServerManager.Clients.TryGetValue(target, out var connection) && connection.FirstObject != null
+                    && connection.FirstObject.TryGetComponent(out avatar))
                 {
                     targetPosition = avatar.Position;
                 }

@@ -297,7 +297,13 @@ namespace MineRex.Tests
 
             Punch(host, tolob);
             Assert.Equal(80f, npc.Health);
-            for (int i = 0; i < 4; i++) Punch(host, tolob);
+            // He hits back: whenever that floors the host, he gets up and steps in again.
+            for (int i = 0; i < 4; i++)
+            {
+                Assert.True(Until(() => !Part<RagdollController>(host).IsDown, 10f));
+                PlaceAt(host, tolob.position + new Vector3(0f, 0.9f, -1.2f));
+                Punch(host, tolob);
+            }
             Assert.True(npc.IsDown);
             Assert.Equal($"{host.PlayerName} вырубил толоба", Chat.History.Last().Describe());
             Frames(10);
@@ -313,6 +319,20 @@ namespace MineRex.Tests
             Assert.Equal(100f, npc.Health);
             Frames(10);
             Assert.Equal(0f, tolob.GetComponentInChildren<Animator>().GetFloat(TolobAnimator.DownParam));
+            Assert.Empty(Errors);
+        }
+
+        [Fact]
+        public void ASquatTolobHitOutsideTheGameGoesAtTheOneWhoHitHimAndShovesHim()
+        {
+            NetworkPlayer host = HostWithPlayer();
+            var squat = Station("Squat").GetComponent<SquatActivity>();
+            Transform tolob = squat.Tolobs.First(t => t.GetComponent<TolobNpc>().FightsBack());
+            PlaceAt(host, tolob.position + new Vector3(0f, 0.9f, -1.6f));
+
+            LookAt(host, tolob.position + Vector3.up * 1.1f);
+            Click(Mouse.current.leftButton);
+            Assert.True(Until(() => Part<PlayerMovement>(host).IsStaggered || Part<RagdollController>(host).IsRagdolled, 5f));
             Assert.Empty(Errors);
         }
 
